@@ -45,7 +45,7 @@ public sealed record LicensePayload
     public DateTimeOffset ExpiresAt { get; init; }
 
     /// <summary>active | suspended | revoked | replaced.</summary>
-    public string Status { get; init; } = LicenseStatus.Active;
+    public string Status { get; init; } = LicenseStatuses.Active;
 
     /// <summary>Replacement license id when status is replaced.</summary>
     public string? ReplacedBy { get; init; }

@@ -88,11 +88,11 @@ public static class LicenseRules
         // offline window, so only the most serious block is reported.
         LicenseBlock block = licence.Status switch
         {
-            LicenseStatus.Suspended => LicenseBlock.Suspended,
-            LicenseStatus.Revoked => LicenseBlock.Revoked,
-            LicenseStatus.Replaced => LicenseBlock.Replaced,
-            _ when licence.Status == LicenseStatus.Expired || now > licence.ExpiresAt =>
-                licence.Kind == LicenseKinds.Trial ? LicenseBlock.TrialOver : LicenseBlock.LicenseOver,
+            LicenseStatuses.Suspended => LicenseBlock.Suspended,
+            LicenseStatuses.Revoked => LicenseBlock.Revoked,
+            LicenseStatuses.Replaced => LicenseBlock.Replaced,
+            _ when licence.Status == LicenseStatuses.Expired || now > licence.ExpiresAt =>
+                licence.Kind == LicenseKinds.Trial ? LicenseBlock.TrialEnded : LicenseBlock.Expired,
             _ when clockWentBack || now < licence.CheckedAt - ClockTolerance => LicenseBlock.ClockBack,
             _ when now > licence.OfflineUntil => LicenseBlock.OfflineOver,
             _ => LicenseBlock.None,
@@ -102,7 +102,7 @@ public static class LicenseRules
         // A warning is only given when there is no block; a stale-check warning takes precedence
         // over expiry.
         LicenseWarning warning = block != LicenseBlock.None ? LicenseWarning.None
-            : !file && now - licence.CheckedAt > NotCheckedWarning ? LicenseWarning.CheckFailing
+            : !file && now - licence.CheckedAt > NotCheckedWarning ? LicenseWarning.NotChecked
             : licence.ExpiresAt - now <= (file ? FileExpiringWarning : ExpiringWarning) ? LicenseWarning.Expiring
             : LicenseWarning.None;
 
