@@ -226,3 +226,24 @@ public sealed class DocumentApprovalRequest
     public List<DocumentApprovalDocument>? Documents { get; set; }
     public string DocumentType { get; set; } = "";
 }
+
+/// <summary>
+/// Optional lot and serial columns chosen for a company's lot files (fields of
+/// LotWorkbook.LotOptions / SerialOptions). The choice is stored as {"lot": [...], "serial": [...]},
+/// so the names are fixed here for both the request body and the stored form.
+/// </summary>
+public sealed class LotColumnsRequest
+{
+    public UdfSapTargetRow? Target { get; set; }
+    [JsonPropertyName("lot")] public List<string> Lot { get; set; } = new();
+    [JsonPropertyName("serial")] public List<string> Serial { get; set; } = new();
+}
+
+/// <summary>Export template of a source document type for the copy screen: the company, the
+/// source type and, when saving, the chosen columns in order.</summary>
+public sealed class DocumentCopyTemplateRequest
+{
+    public UdfSapTargetRow? Target { get; set; }
+    public string SourceType { get; set; } = "";
+    public List<DocumentTemplateColumn>? Columns { get; set; }
+}

@@ -146,6 +146,14 @@ public sealed class MasterPreviewSheet
     public int Total { get; set; }
 }
 
+/// <summary>One block of the example sheet: its title, then the header row and the example rows.</summary>
+public sealed class MasterPreviewSection
+{
+    public string Title { get; set; } = "";
+    /// <summary>The header row first, then one entry per example row, each cell as shown.</summary>
+    public List<List<string>> Entries { get; set; } = new();
+}
+
 public sealed class MasterPreviewColumn
 {
     public string Label { get; set; } = "";
@@ -167,6 +175,8 @@ public sealed class MasterCountResponse
 
 public sealed class MasterListCount
 {
+    /// <summary>The list (collection) counted.</summary>
+    public string Id { get; set; } = "";
     public int Count { get; set; }
     /// <summary>Λέξη για το κείμενο, ενικός/πληθυντικός.</summary>
     public string Word { get; set; } = "";
@@ -209,6 +219,23 @@ public sealed class MasterCheckResult
     public string Source { get; set; } = "";
 }
 
+/// <summary>What the check found for one object of the file.</summary>
+public sealed class MasterCheckRow
+{
+    public string ImportId { get; set; } = "";
+    public int RowNumber { get; set; }
+    public string Code { get; set; } = "";
+    public string Name { get; set; } = "";
+    /// <summary>"add" | "edit" | "same" | "skip" | "error"</summary>
+    public string Kind { get; set; } = "";
+    /// <summary>The dimension a cost center stands in; empty elsewhere.</summary>
+    public string Scope { get; set; } = "";
+    public List<MasterChange> Changes { get; set; } = new();
+    public List<DocumentIssue> Issues { get; set; } = new();
+    /// <summary>Why a row is skipped; empty otherwise.</summary>
+    public string Skip { get; set; } = "";
+}
+
 public sealed class MasterCheckStatus
 {
     public string CheckId { get; set; } = "";
@@ -245,4 +272,80 @@ public static class MasterResultStatus
     /// </summary>
     public static bool IsDone(string status) =>
         status is Created or Updated or Failed or Unknown or Conflict or NotSent;
+}
+
+/// <summary>One column the template picker offers.</summary>
+public sealed class MasterTemplateField
+{
+    public string Path { get; set; } = "";
+    public string Sheet { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string Section { get; set; } = "";
+    public string Kind { get; set; } = "";
+    /// <summary>Table.Column in SAP; empty for a column that has none of its own.</summary>
+    public string SystemName { get; set; } = "";
+    public string Note { get; set; } = "";
+    public bool Required { get; set; }
+}
+
+/// <summary>The template picker: the columns offered, the saved template and the preset columns.</summary>
+public sealed class MasterCatalogResponse
+{
+    public List<MasterTemplateField> Fields { get; set; } = new();
+    /// <summary>Null when no template has been saved.</summary>
+    public List<DocumentTemplateColumn>? Saved { get; set; }
+    public List<string> Sheets { get; set; } = new();
+    public List<string> Warnings { get; set; } = new();
+    public List<string> Preset { get; set; } = new();
+}
+
+/// <summary>One object of a write job and how its write went.</summary>
+public sealed class MasterJobRow
+{
+    public string ImportId { get; set; } = "";
+    public int RowNumber { get; set; }
+    public string Kind { get; set; } = "";
+    public string Code { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Scope { get; set; } = "";
+    /// <summary>One of <see cref="MasterResultStatus"/>; empty for a row that is not written.</summary>
+    public string Status { get; set; } = "";
+    public string Message { get; set; } = "";
+    /// <summary>SAP's own error text behind <see cref="Message"/>.</summary>
+    public string Detail { get; set; } = "";
+}
+
+/// <summary>A write job as the page follows it.</summary>
+public sealed class MasterJobResponse
+{
+    public string JobId { get; set; } = "";
+    /// <summary>"RUNNING" | "COMPLETED" | "STOPPED"</summary>
+    public string Status { get; set; } = "";
+    public string Message { get; set; } = "";
+    public bool StopRequested { get; set; }
+    public string Environment { get; set; } = "";
+    public string Company { get; set; } = "";
+    public string CardType { get; set; } = "";
+    public string Mode { get; set; } = "";
+    public string FileName { get; set; } = "";
+    public int Total { get; set; }
+    public int Processed { get; set; }
+    public int Created { get; set; }
+    public int Updated { get; set; }
+    public int Failed { get; set; }
+    public int Unknown { get; set; }
+    public int Conflict { get; set; }
+    public int NotSent { get; set; }
+    public int Same { get; set; }
+    /// <summary>Codes SAP gave the objects added by series.</summary>
+    public List<string> NewCodes { get; set; } = new();
+    /// <summary>Lines such as "2 địa chỉ vừa thêm cho KH0001".</summary>
+    public List<string> AddedRows { get; set; } = new();
+    /// <summary>Cells whose earlier value the undo file cannot write back.</summary>
+    public int UndoGaps { get; set; }
+    public string CompleteNote { get; set; } = "";
+    public DateTimeOffset StartedAt { get; set; }
+    public DateTimeOffset? FinishedAt { get; set; }
+    /// <summary>Only when the detail is asked for.</summary>
+    public List<MasterJobRow>? Rows { get; set; }
 }

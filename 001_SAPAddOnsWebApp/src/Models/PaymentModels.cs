@@ -34,6 +34,9 @@ public sealed class PaymentReferenceLine
 {
     public string Kind { get; set; } = "";
     public string Number { get; set; } = "";
+    /// <summary>Partner and branch of the settled document, as signed in the file.</summary>
+    public string CardCode { get; set; } = "";
+    public string Branch { get; set; } = "";
     public string DocDate { get; set; } = "";
     /// <summary>Υπόλοιπο όπως ήταν τη στιγμή του κατεβάσματος.</summary>
     public double BalanceAtDownload { get; set; }
@@ -74,4 +77,59 @@ public sealed class PaymentReferenceStartRequest
     /// </summary>
     public bool AsDraft { get; set; }
     public UdfSapTargetRow? Target { get; set; }
+}
+
+/// <summary>
+/// One open item a payment can settle: an installment of an invoice, credit note or down payment,
+/// or a partner line of a journal entry, with its amounts at the time it was read. Key is
+/// "objType-docEntry-line".
+/// </summary>
+public sealed class PaymentOpenItem
+{
+    public string Key { get; set; } = "";
+    public int ObjType { get; set; }
+    /// <summary>Invoice, CreditNote, DownPayment or Journal.</summary>
+    public string Kind { get; set; } = "";
+    public int DocEntry { get; set; }
+    public int DocNum { get; set; }
+    /// <summary>Installment of a document, or line of a journal entry.</summary>
+    public int Line { get; set; }
+    public string SeriesName { get; set; } = "";
+    public string DocDate { get; set; } = "";
+    public string DueDate { get; set; } = "";
+    public string CardCode { get; set; } = "";
+    public string CardName { get; set; } = "";
+    public string Reference { get; set; } = "";
+    public string Currency { get; set; } = "";
+    /// <summary>Null when the item belongs to no branch.</summary>
+    public int? Branch { get; set; }
+    public double Total { get; set; }
+    public double Balance { get; set; }
+    /// <summary>
+    /// True when the item is in a foreign currency; TotalFC and BalanceFC are then the amounts
+    /// to settle, otherwise they stay 0.
+    /// </summary>
+    public bool Foreign { get; set; }
+    public double TotalFC { get; set; }
+    public double BalanceFC { get; set; }
+}
+
+/// <summary>
+/// Search for open items to settle: payment type (IncomingPayments / VendorPayments), company,
+/// date range (yyyy-MM-dd), kinds, partner, document numbers and branch; Keys are the items
+/// chosen for the download.
+/// </summary>
+public sealed class PaymentReferenceFilter
+{
+    public string DocumentType { get; set; } = "";
+    public UdfSapTargetRow? Target { get; set; }
+    public string? FromDate { get; set; }
+    public string? ToDate { get; set; }
+    public List<string>? Kinds { get; set; }
+    /// <summary>Partner code, or the picker's "name – code" text.</summary>
+    public string? Partner { get; set; }
+    /// <summary>Document numbers separated by spaces, commas or semicolons.</summary>
+    public string? DocNumbers { get; set; }
+    public int? BranchId { get; set; }
+    public List<string>? Keys { get; set; }
 }

@@ -100,7 +100,7 @@ public sealed class UdfImportValidationResponse
     public string UploadedAt { get; set; } = "";
     public UdfImportSummary Summary { get; set; } = new();
     public List<UdfImportPreviewRow> Rows { get; set; } = [];
-    public List<ExcelPreviewSheet> Sheets { get; set; } = [];
+    public List<DocumentGridSheet> Sheets { get; set; } = [];
 }
 
 public sealed class UdfImportPreviewRow

@@ -27,7 +27,7 @@ public static class AppAuth
     /// IsPersistent false.
     /// </summary>
     public static Task SignInAsync(HttpContext http, SapLogin login, bool window)
-        => http.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, Principal(login.UserName, login.Id, window), new() { IsPersistent = window });
+        => http.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, Principal(login.UserName, login.Id, window, login), new() { IsPersistent = window });
 
     public static Task SignInWindowAsync(HttpContext http)
         => http.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, WindowOnly(), new() { IsPersistent = true });
@@ -36,10 +36,13 @@ public static class AppAuth
     /// The session claim is added only when a session id is given, so window-only principals have
     /// none.
     /// </summary>
-    private static ClaimsPrincipal Principal(string name, string? session, bool window)
+    private static ClaimsPrincipal Principal(string name, string? session, bool window, SapLogin? login = null)
     {
         List<Claim> claims = [new Claim(ClaimTypes.Name, name)];
         if (session is not null) claims.Add(new Claim(Session, session));
+        // A SAP sign-in also names its company and level (a client sign-in or a Service Layer one).
+        if (login is not null) claims.Add(new Claim(SapSignInService.ClaimCompanyName, login.Company.Name));
+        if (login is not null) claims.Add(new Claim(SapSignInService.ClaimLevel, login.Company.Method == "CLIENT" ? SapClientSignIn.Level : SapSignInService.LevelControl));
         if (window) claims.Add(new Claim(Window, "1"));
         return new ClaimsPrincipal(new ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme));
     }

@@ -72,7 +72,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
     public override IReadOnlyList<MasterField> HiddenFields => Hidden;
     public override MasterSheet Main => MainSheet;
     public override IReadOnlyList<MasterSheet> ListSheets => Lists;
-    public override IReadOnlyDictionary<string, (string Key, string Order)> InternalKeys => Keys;
+    public override IReadOnlyDictionary<string, (string Property, string Column)> InternalKeys => Keys;
 
     // ===== Loại đối tác: BP_TypesEnum (cCustomer/cSupplier/cLid).
 
@@ -88,24 +88,24 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
     private static readonly IReadOnlyList<MasterField> Fields = new[]
     {
         new MasterField("CardCode", "CardCode", "Code", Head, MasterKind.Text,
-            "Mã đối tác. Thêm mới theo series của SAP thì không có cột này: SAP cấp mã khi ghi."),
+            "Mã đối tác. Thêm mới theo series của SAP thì không có cột này: SAP cấp mã khi ghi.", ManualDefault: true),
         new MasterField("CardName", "CardName", "Name", Head, MasterKind.Text,
-            "Tên đối tác. Bắt buộc khi thêm mới.", Required: true),
+            "Tên đối tác. Bắt buộc khi thêm mới.", Required: true, ManualDefault: true),
         new MasterField("CardForeignName", "CardFName", "Foreign Name", Head, MasterKind.Text,
-            "Tên nước ngoài (tên tiếng Anh) của đối tác.", ManualOnly: true),
+            "Tên nước ngoài (tên tiếng Anh) của đối tác.", ManualOnly: true, ManualDefault: true),
         new MasterField("GroupCode", "GroupCode", "Group", Head, MasterKind.IntegerLookup,
             "Nhóm đối tác. Danh sách chỉ có nhóm của loại đối tác đã chọn (lead dùng nhóm khách hàng).",
-            Ref: "Groups"),
+            Ref: "Groups", ManualDefault: true),
         new MasterField("Currency", "Currency", "Currency", Head, MasterKind.Lookup,
-            "Loại tiền của đối tác; \"##\" là mọi loại tiền.", Ref: "Currencies"),
+            "Loại tiền của đối tác; \"##\" là mọi loại tiền.", Ref: "Currencies", ManualDefault: true),
         new MasterField("FederalTaxID", "LicTradNum", "Federal Tax ID", Head, MasterKind.Text,
-            "Mã số thuế.", ManualOnly: true),
+            "Mã số thuế.", ManualOnly: true, ManualDefault: true),
 
-        new MasterField("Phone1", "Phone1", "Tel 1", General, MasterKind.Text, "Điện thoại 1.", ManualOnly: true),
+        new MasterField("Phone1", "Phone1", "Tel 1", General, MasterKind.Text, "Điện thoại 1.", ManualOnly: true, ManualDefault: true),
         new MasterField("Phone2", "Phone2", "Tel 2", General, MasterKind.Text, "Điện thoại 2.", ManualOnly: true, ManualDefault: false),
-        new MasterField("Cellular", "Cellular", "Mobile Phone", General, MasterKind.Text, "Điện thoại di động.", ManualOnly: true),
+        new MasterField("Cellular", "Cellular", "Mobile Phone", General, MasterKind.Text, "Điện thoại di động.", ManualOnly: true, ManualDefault: true),
         new MasterField("Fax", "Fax", "Fax", General, MasterKind.Text, "Số fax.", ManualOnly: true, ManualDefault: false),
-        new MasterField("EmailAddress", "E_Mail", "E-Mail", General, MasterKind.Text, "Địa chỉ email.", ManualOnly: true),
+        new MasterField("EmailAddress", "E_Mail", "E-Mail", General, MasterKind.Text, "Địa chỉ email.", ManualOnly: true, ManualDefault: true),
         new MasterField("Website", "IntrntSite", "Web Site", General, MasterKind.Text, "Trang web.", ManualOnly: true, ManualDefault: false),
         new MasterField("ShippingType", "ShipType", "Shipping Type", General, MasterKind.IntegerLookup,
             "Hình thức vận chuyển mặc định.", Ref: "ShippingTypes", ManualDefault: false),
@@ -135,7 +135,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
             "Ghi chú ở tab General (ô Remarks).", ManualOnly: true, ManualDefault: false),
         new MasterField("SalesPersonCode", "SlpCode", "Sales Employee", General, MasterKind.IntegerLookup,
             "Nhân viên bán hàng phụ trách (cửa sổ nhà cung cấp gọi là Buyer).", Ref: "SalesPersons",
-            LabelVariant: "Buyer"),
+            LabelVariant: "Buyer", ManualDefault: true),
         new MasterField("ChannelBP", "ChannlBP", "BP Channel Code", General, MasterKind.Text,
             "Mã đối tác kênh phân phối.", ManualOnly: true, ManualDefault: false),
         new MasterField("DefaultTechnician", "DfTcnician", "Technician", General, MasterKind.IntegerLookup,
@@ -146,7 +146,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
             "Ngôn ngữ in chứng từ cho đối tác.", Ref: "Languages", ManualDefault: false),
         new MasterField("Active", "", "Active", General, MasterKind.YesNo,
             "Đối tác đang dùng (Yes) hay ngừng dùng (No, SAP gọi là Inactive).",
-            Options: YesNo),
+            Options: YesNo, ManualDefault: true),
         new MasterField("ValidFrom", "validFrom", "Active - From", General, MasterKind.Date,
             "Ngày bắt đầu dùng (SAP: Advanced → Active From).", ManualOnly: true, ManualDefault: false),
         new MasterField("ValidTo", "validTo", "Active - To", General, MasterKind.Date,
@@ -167,11 +167,11 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
             "Mã định vị toàn cầu (GLN).", ManualOnly: true, ManualDefault: false),
 
         new MasterField("PayTermsGrpCode", "GroupNum", "Payment Terms", PaymentTerms, MasterKind.IntegerLookup,
-            "Điều khoản thanh toán.", Ref: "PaymentTerms"),
+            "Điều khoản thanh toán.", Ref: "PaymentTerms", ManualDefault: true),
         new MasterField("IntrestRatePercent", "IntrstRate", "Interest on Arrears %", PaymentTerms, MasterKind.Number,
             "Lãi phạt trả chậm (%).", ManualDefault: false),
         new MasterField("PriceListNum", "ListNum", "Price List", PaymentTerms, MasterKind.IntegerLookup,
-            "Bảng giá dùng cho đối tác.", Ref: "PriceLists"),
+            "Bảng giá dùng cho đối tác.", Ref: "PriceLists", ManualDefault: true),
         new MasterField("DiscountPercent", "Discount", "Total Discount %", PaymentTerms, MasterKind.Number,
             "Chiết khấu tổng (%).", ManualDefault: false),
         new MasterField("CreditLimit", "CreditLine", "Credit Limit", PaymentTerms, MasterKind.Number,
@@ -197,7 +197,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
         new MasterField("DebitorAccount", "DebPayAcct", "Accounts Receivable", Accounting, MasterKind.Lookup,
             "Tài khoản công nợ của đối tác (cửa sổ nhà cung cấp gọi là Accounts Payable). Chỉ tài "
                 + "khoản có cờ Control Account.", Ref: "ControlAccounts",
-            LabelVariant: "Accounts Payable"),
+            LabelVariant: "Accounts Payable", ManualDefault: true),
         new MasterField("DownPaymentClearAct", "DpmClear", "Down Payment Clearing Account", Accounting, MasterKind.Lookup,
             "Tài khoản cấn trừ tiền trả trước.", Ref: "Accounts", ManualOnly: true, ManualDefault: false),
         new MasterField("DownPaymentInterimAccount", "DpmIntAct", "Down Payment Interim Account", Accounting, MasterKind.Lookup,
@@ -265,16 +265,16 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
         {
             new MasterField("AddressType", "AdresType", "Bill To / Ship To", "Địa chỉ", MasterKind.Enum,
                 "Địa chỉ xuất hóa đơn (Bill To) hay giao hàng (Ship To).", Options: AddressTypes,
-                Required: true),
+                Required: true, ManualDefault: true),
             new MasterField("AddressName", "Address", "Address ID", "Địa chỉ", MasterKind.Text,
                 "Tên của địa chỉ, không trùng trong cùng loại của một đối tác. Dùng để nhận ra địa chỉ "
-                + "khi sửa.", Required: true),
+                + "khi sửa.", Required: true, ManualDefault: true),
             new MasterField("AddressName2", "Address2", "Address Name 2", "Địa chỉ", MasterKind.Text,
                 "Dòng tên địa chỉ thứ hai.", ManualOnly: true, ManualDefault: false),
             new MasterField("AddressName3", "Address3", "Address Name 3", "Địa chỉ", MasterKind.Text,
                 "Dòng tên địa chỉ thứ ba.", ManualOnly: true, ManualDefault: false),
             new MasterField("Street", "Street", "Street / PO Box", "Địa chỉ", MasterKind.Text, "Số nhà, đường.",
-                ManualOnly: true),
+                ManualOnly: true, ManualDefault: true),
             new MasterField("StreetNo", "StreetNo", "Street No.", "Địa chỉ", MasterKind.Text,
                 "Số nhà.", ManualOnly: true, ManualDefault: false),
             new MasterField("Block", "Block", "Block", "Địa chỉ", MasterKind.Text,
@@ -282,16 +282,16 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
             new MasterField("BuildingFloorRoom", "Building", "Building/Floor/Room", "Địa chỉ", MasterKind.Text,
                 "Tòa nhà, tầng, phòng.", ManualOnly: true, ManualDefault: false),
             new MasterField("City", "City", "City", "Địa chỉ", MasterKind.Text, "Tỉnh / thành phố.",
-                ManualOnly: true),
+                ManualOnly: true, ManualDefault: true),
             new MasterField("ZipCode", "ZipCode", "Zip Code", "Địa chỉ", MasterKind.Text,
                 "Mã bưu chính.", ManualOnly: true, ManualDefault: false),
             new MasterField("County", "County", "County", "Địa chỉ", MasterKind.Text, "Quận / huyện.",
-                ManualOnly: true),
+                ManualOnly: true, ManualDefault: true),
             new MasterField("State", "State", "State", "Địa chỉ", MasterKind.Lookup,
                 "Bang / tỉnh theo danh mục của SAP (thuộc Country/Region).", Ref: "States",
                 ManualOnly: true, ManualDefault: false),
             new MasterField("Country", "Country", "Country/Region", "Địa chỉ", MasterKind.Lookup,
-                "Quốc gia.", Ref: "Countries", ManualOnly: true),
+                "Quốc gia.", Ref: "Countries", ManualOnly: true, ManualDefault: true),
             new MasterField("TypeOfAddress", "AddrType", "Address Type", "Địa chỉ", MasterKind.Text,
                 "Kiểu địa chỉ (ô Address Type của SAP, ví dụ Street).", ManualOnly: true,
                 ManualDefault: false),
@@ -301,7 +301,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
                 "Mã định vị toàn cầu của địa chỉ.", ManualOnly: true, ManualDefault: false),
             new MasterField(DefaultField, "", "Set as Default", "Địa chỉ", MasterKind.YesNo,
                 "Yes: địa chỉ mặc định của loại này (Bill To / Ship To) cho đối tác.",
-                Options: YesNo),
+                Options: YesNo, ManualDefault: true),
         }, "địa chỉ", true);
 
     /// <summary>
@@ -313,7 +313,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
         {
             new MasterField("Name", "Name", "Contact ID", "Người liên hệ", MasterKind.Text,
                 "Tên người liên hệ, không trùng trong một đối tác. Dùng để nhận ra người liên hệ khi sửa.",
-                Required: true),
+                Required: true, ManualDefault: true),
             new MasterField("FirstName", "FirstName", "First Name", "Người liên hệ", MasterKind.Text,
                 "Tên.", ManualOnly: true, ManualDefault: false),
             new MasterField("MiddleName", "MiddleName", "Middle Name", "Người liên hệ", MasterKind.Text,
@@ -323,7 +323,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
             new MasterField("Title", "Title", "Title", "Người liên hệ", MasterKind.Text,
                 "Danh xưng (Ông, Bà…).", ManualOnly: true, ManualDefault: false),
             new MasterField("Position", "Position", "Position", "Người liên hệ", MasterKind.Text,
-                "Chức vụ.", ManualOnly: true),
+                "Chức vụ.", ManualOnly: true, ManualDefault: true),
             new MasterField("Address", "Address", "Address", "Người liên hệ", MasterKind.Text,
                 "Địa chỉ của người liên hệ.", ManualOnly: true, ManualDefault: false),
             new MasterField("Phone1", "Tel1", "Telephone 1", "Người liên hệ", MasterKind.Text,
@@ -331,11 +331,11 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
             new MasterField("Phone2", "Tel2", "Telephone 2", "Người liên hệ", MasterKind.Text,
                 "Điện thoại 2.", ManualOnly: true, ManualDefault: false),
             new MasterField("MobilePhone", "Cellolar", "Mobile Phone", "Người liên hệ", MasterKind.Text,
-                "Điện thoại di động.", ManualOnly: true),
+                "Điện thoại di động.", ManualOnly: true, ManualDefault: true),
             new MasterField("Fax", "Fax", "Fax", "Người liên hệ", MasterKind.Text, "Số fax.",
                 ManualOnly: true, ManualDefault: false),
             new MasterField("E_Mail", "E_MailL", "E-Mail", "Người liên hệ", MasterKind.Text, "Email.",
-                ManualOnly: true),
+                ManualOnly: true, ManualDefault: true),
             new MasterField("EmailGroupCode", "EmlGrpCode", "E-Mail Group", "Người liên hệ", MasterKind.Lookup,
                 "Nhóm email của người liên hệ.", Ref: "EmailGroups", ManualOnly: true, ManualDefault: false),
             new MasterField("Pager", "Pager", "Pager", "Người liên hệ", MasterKind.Text, "Số máy nhắn tin.",
@@ -368,7 +368,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
             new MasterField("Active", "Active", "Active", "Người liên hệ", MasterKind.YesNo,
                 "Người liên hệ còn dùng.", Options: YesNo, ManualDefault: false),
             new MasterField(DefaultField, "", "Set as Default", "Người liên hệ", MasterKind.YesNo,
-                "Yes: người liên hệ mặc định của đối tác.", Options: YesNo),
+                "Yes: người liên hệ mặc định của đối tác.", Options: YesNo, ManualDefault: true),
         }, "người liên hệ", true);
 
     /// <summary>
@@ -380,15 +380,15 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
         new[]
         {
             new MasterField("Country", "Country", "Bank Country/Region", "Ngân hàng", MasterKind.Lookup,
-                "Quốc gia của ngân hàng.", Ref: "Countries"),
+                "Quốc gia của ngân hàng.", Ref: "Countries", ManualDefault: true),
             new MasterField("BankCode", "BankCode", "Bank Code", "Ngân hàng", MasterKind.Lookup,
-                "Ngân hàng theo danh mục Banks của SAP.", Ref: "Banks", Required: true),
+                "Ngân hàng theo danh mục Banks của SAP.", Ref: "Banks", Required: true, ManualDefault: true),
             new MasterField("AccountNo", "Account", "Account No.", "Ngân hàng", MasterKind.Text,
-                "Số tài khoản. Cùng Bank Code dùng để nhận ra tài khoản khi sửa.", Required: true),
+                "Số tài khoản. Cùng Bank Code dùng để nhận ra tài khoản khi sửa.", Required: true, ManualDefault: true),
             new MasterField("AccountName", "AcctName", "Bank Account Name", "Ngân hàng", MasterKind.Text,
-                "Tên chủ tài khoản.", ManualOnly: true),
+                "Tên chủ tài khoản.", ManualOnly: true, ManualDefault: true),
             new MasterField("Branch", "Branch", "Branch", "Ngân hàng", MasterKind.Text, "Chi nhánh ngân hàng.",
-                ManualOnly: true),
+                ManualOnly: true, ManualDefault: true),
             new MasterField("IBAN", "IBAN", "IBAN", "Ngân hàng", MasterKind.Text, "Số IBAN.",
                 ManualOnly: true, ManualDefault: false),
             new MasterField("BICSwiftCode", "SwiftNum", "BIC/SWIFT Code", "Ngân hàng", MasterKind.Text,
@@ -402,7 +402,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
             new MasterField("ZipCode", "ZipCode", "Zip Code", "Ngân hàng", MasterKind.Text,
                 "Địa chỉ ngân hàng: mã bưu chính.", ManualOnly: true, ManualDefault: false),
             new MasterField(DefaultField, "", "Set as Default", "Ngân hàng", MasterKind.YesNo,
-                "Yes: tài khoản ngân hàng mặc định của đối tác.", Options: YesNo),
+                "Yes: tài khoản ngân hàng mặc định của đối tác.", Options: YesNo, ManualDefault: true),
         }, "tài khoản ngân hàng", true);
 
     /// <summary>
@@ -414,7 +414,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
         new[]
         {
             new MasterField("BPLID", "BPLId", "Branch", "Chi nhánh", MasterKind.IntegerLookup,
-                "Chi nhánh được dùng đối tác này.", Ref: "Branches", Required: true),
+                "Chi nhánh được dùng đối tác này.", Ref: "Branches", Required: true, ManualDefault: true),
             new MasterField("DisabledForBP", "DisabledBP", "Inactive", "Chi nhánh", MasterKind.YesNo,
                 "Yes: tạm ngừng dùng đối tác ở chi nhánh này.", Options: YesNo, ManualDefault: false),
         }, "chi nhánh", true);
@@ -595,7 +595,7 @@ public sealed class BusinessPartnerDefinition : MasterDefinition
     /// To and a Ship To row and partner 2 one Bill To, matching the text in ExampleTitle; the other
     /// lists give partner 1 a single row.
     /// </summary>
-    public override (int Number, string Sub)[] ExampleRowsOf(MasterSheet sheet) =>
+    public override (int Number, string? Kind)[] ExampleRowsOf(MasterSheet sheet) =>
         sheet.Collection switch
         {
             "" => new[] { (1, (string?)null), (2, (string?)null) },

@@ -37,7 +37,7 @@ namespace SAP_AddOns_WebApp.Services
         public override IReadOnlyList<MasterField> HiddenFields { get; } = System.Array.Empty<MasterField>();
         public override IReadOnlyList<MasterSheet> ListSheets { get; } = System.Array.Empty<MasterSheet>();
 
-        public override IReadOnlyDictionary<string, (string Lookup, string Column)> InternalKeys { get; }
+        public override IReadOnlyDictionary<string, (string Property, string Column)> InternalKeys { get; }
             = new Dictionary<string, (string, string)>(System.StringComparer.Ordinal);
 
         private CostCenterDefinition()
@@ -172,25 +172,25 @@ namespace SAP_AddOns_WebApp.Services
         {
             new MasterField("CenterCode", "PrcCode", "Cost Center", "Cost Centers – Setup", MasterKind.Text,
                 "Mã cost center, tự đặt (SAP không cấp mã tự động). Chứng từ, bút toán chọn mã này ở cột Distr. Rule; không trùng mã quy tắc phân bổ đã có.",
-                newRequired: true),
+                RequiredToCreate: true),
             new MasterField("CenterName", "PrcName", "Name", "Cost Centers – Setup", MasterKind.Text,
                 "Tên cost center. Bắt buộc khi thêm mới.", null, false, true,
-                newRequired: true),
+                RequiredToCreate: true),
             new MasterField(DimensionField, "DimCode", "Dimension", "Cost Centers – Setup", MasterKind.IntegerLookup,
                 "Chiều (dimension) của cost center, chọn trong các chiều đang dùng. Bắt buộc khi thêm mới; cost center đã có không đổi được chiều.",
-                "Dimensions", newRequired: true),
+                "Dimensions", RequiredToCreate: true),
             new MasterField("GroupCode", "GrpCode", "Sort Code", "Cost Centers – Setup", MasterKind.Text,
-                "Mã sắp xếp, dùng để chọn cost center trong báo cáo.", clear: true),
+                "Mã sắp xếp, dùng để chọn cost center trong báo cáo.", Clearable: true),
             new MasterField("CostCenterType", "CCTypeCode", "Cost Center Type", "Cost Centers – Setup", MasterKind.Lookup,
-                "Loại cost center (danh mục Cost Center Types của SAP).", "CostCenterTypes", clear: true),
+                "Loại cost center (danh mục Cost Center Types của SAP).", "CostCenterTypes", Clearable: true),
             new MasterField("EffectiveFrom", "ValidFrom", "Effective From", "Cost Centers – Setup", MasterKind.Date,
                 "Ngày bắt đầu hiệu lực. Nên điền ngày trước chứng từ sớm nhất sẽ dùng cost center (ví dụ ngày số dư đầu kỳ).",
-                newRequired: true),
+                RequiredToCreate: true),
             new MasterField("EffectiveTo", "ValidTo", "Effective To", "Cost Centers – Setup", MasterKind.Date,
-                "Ngày hết hiệu lực; để trống nếu không có. #XOA: bỏ ngày hết hiệu lực.", clear: true, clearable: true),
+                "Ngày hết hiệu lực; để trống nếu không có. #XOA: bỏ ngày hết hiệu lực.", Clearable: true, ClearsDate: true),
             new MasterField("Active", "Active", "Active", "Cost Centers – Setup", MasterKind.YesNo,
                 "Yes: đang dùng; No: ngừng dùng (chứng từ không chọn được). Không xóa cost center bằng file: muốn bỏ thì đặt No.",
-                options: MasterDefinition.YesNo, newRequired: true),
+                Options: MasterDefinition.YesNo, RequiredToCreate: true),
             new MasterField("CenterOwner", "CCOwner", "Owner", "Cost Centers – Setup", MasterKind.IntegerLookup,
                 "Nhân viên phụ trách cost center.", "Employees"),
         };
@@ -231,7 +231,7 @@ namespace SAP_AddOns_WebApp.Services
         /// Three new example rows; a null Existing means none of them stands for a cost center
         /// already in SAP.
         /// </summary>
-        public override (int Number, string? Existing)[] ExampleRowsOf(MasterSheet sheet)
+        public override (int Number, string? Kind)[] ExampleRowsOf(MasterSheet sheet)
             => new[] { (1, (string?)null), (2, (string?)null), (3, (string?)null) };
 
         /// <summary>

@@ -107,7 +107,7 @@ namespace SAP_AddOns_WebApp.Services
                 Columns = NoSourceColumns(template, uncheckedColumns),
                 Labels = NoSourceLabels(uncheckedColumns),
                 BinCodes = binCodes.Count <= PartnerLimit ? binCodes : new List<string>(),
-                ManagedItems = managedItems.Select(item => ManagedItem(item, documentType, units)).ToList()
+                ManagedItems = managedItems.Select(new ManagedItemContext { targetType = documentType, units = units }.ToManagedItem).ToList()
             }, null);
             // For example, a document type "X" at 14:05 on 3 March 2025 gives
             // "X_LoSerial_KhongGoc_20250303_1405.xlsx".

@@ -6,11 +6,11 @@ namespace SAP_AddOns_WebApp.Services;
 
 public sealed partial class DocumentCopyService
 {
-    private async Task<(byte[] Content, string FileName)> DownloadCopyAsync(LotDownloadFilter filter, CancellationToken cancellationToken)
+    private async Task<(byte[] Content, string FileName)> DownloadCopyAsync(DocumentCopyFilter filter, CancellationToken cancellationToken)
     {
         RequireLotFlow(filter);
         if (filter.SourceType.Length == 0)
-            return await DownloadLotTemplateAsync(filter, cancellationToken);
+            return await LotFileNoSourceAsync(filter, cancellationToken);
         bool inheritsName = DocumentCopyFlows.InheritsLots(filter.SourceType, filter.TargetType);
 
         var query = ParseFilter(filter);
@@ -18,7 +18,7 @@ public sealed partial class DocumentCopyService
         // which documents are read.
         if (filter.DocEntries is { Count: 0 })
             throw new ArgumentException("Chưa chọn chứng từ nào để xuất. Tick các chứng từ cần lấy trong danh sách rồi tải lại.");
-        SapCompany company = filter.Target;
+        UdfSapTargetRow company = filter.Target!;
         bool newNames = DocumentCopyFlows.EntersNewNumbers(filter.SourceType, filter.TargetType);
         // Logistics is empty when numbers are new or inherited, since no stock suggestion is made
         // then; otherwise any value other than FIFO or NONE falls back to FEFO.
@@ -42,7 +42,7 @@ public sealed partial class DocumentCopyService
         List<(string Item, string Warehouse)> pairs;
         await using (var reads = _reads.Open(company))
         {
-            data = await ReadOpenAsync(filter, query, reads, SapDocumentFields.Full, cancellationToken, filter.DocEntries, template);
+            data = await OpenDocumentsAsync(reads, filter, query, filter.DocEntries ?? [], SapDocumentFields.Full, template, cancellationToken);
             if (data.TooMany)
                 throw new ArgumentException($"Có hơn {DocumentLimit} chứng từ còn mở theo bộ lọc này. Thu hẹp bộ lọc rồi tải lại.");
             if (data.Documents.Count == 0)
@@ -97,8 +97,8 @@ public sealed partial class DocumentCopyService
         var document = new DocumentCopyWorkbook.MarkerInfo(
             filter.SourceType, filter.TargetType, LotWorkbook.FileKey(company),
             new() { Layout = "COPY", DocumentType = filter.TargetType, Environment = company.Environment, Host = company.HOST, Company = company.Name },
-            Loaded: loadedAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
-            Locked: locked, Filled: ["DocDate", .. (from c in template.Columns select c.Path).Where(p => p != "DocDate" && _rules.NewDocument.ContainsKey(p) && !LotWorkbook.FixedFields.Contains(p))]);
+            DownloadedAt: loadedAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
+            Locked: locked, NewDocument: ["DocDate", .. (from c in template.Columns select c.Path).Where(p => p != "DocDate" && _rules.NewDocument.ContainsKey(p) && !LotWorkbook.FixedFields.Contains(p))]);
 
         // The unit-of-measure column is only needed when some line uses a factor other than 1.
         bool foreign = lines.Any(x => Number(x.Line, "UnitsOfMeasurment") is > 0 and var u && !Same(u, 1));

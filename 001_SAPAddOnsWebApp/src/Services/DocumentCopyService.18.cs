@@ -159,21 +159,21 @@ public sealed partial class DocumentCopyService
                     else if (line.Manage == "Serial")
                         source = stock.SerialBins
                             .Where(b => String.Equals(Str(b, "ItemCode"), line.Item, StringComparison.OrdinalIgnoreCase)
-                                        && String.Equals(Str(b, "WhsCode"), line.Warehouse, StringComparison.OrdinalIgnoreCase)
-                                        && String.Equals(Str(b, "SysNumber"), row.Text("SysNumber"), StringComparison.Ordinal))
+                                        && String.Equals(Str(b, "WarehouseCode"), line.Warehouse, StringComparison.OrdinalIgnoreCase)
+                                        && String.Equals(Str(b, "SerialNumber"), row.Text("SerialNumber"), StringComparison.Ordinal))
                             .Select(b => Str(b, "BinCode"))
                             .FirstOrDefault(stock.UsableForIssue) ?? "";
                     else if (TryQuantity(row.Text("Quantity"), out var quantity))
                     {
                         var batch = row.Text("BatchNumber");
                         var candidates = (line.Manage == "Lô"
-                                ? stock.BatchBins.Where(b => String.Equals(Key(Str(b, "ItemCode"), Str(b, "WhsCode")), line.Key, StringComparison.Ordinal) && String.Equals(Str(b, "BatchNumber"), batch, StringComparison.Ordinal)).Select(b => (Str(b, "BinCode"), Math.Max(0, Num(b, "OnHandQty"))))
-                                : stock.ItemBins.Where(b => String.Equals(Key(Str(b, "ItemCode"), Str(b, "WhsCode")), line.Key, StringComparison.Ordinal)).Select(b => (Str(b, "BinCode"), Math.Max(0, Num(b, "OnHandQty")))))
+                                ? stock.BatchBins.Where(b => Matches(b, line.Item, line.Warehouse) && String.Equals(Str(b, "BatchNumber"), batch, StringComparison.Ordinal)).Select(b => (Str(b, "BinCode"), Math.Max(0, Num(b, "Quantity"))))
+                                : stock.ItemBins.Where(b => Matches(b, line.Item, line.Warehouse)).Select(b => (Str(b, "BinCode"), Math.Max(0, Num(b, "Quantity")))))
                             .OrderBy(c => c.Item1, StringComparer.OrdinalIgnoreCase);
                         // A bin is chosen only when its on-hand quantity alone equals the row
                         // quantity. Candidates are ordered by bin code, so among several exact
                         // matches the first code wins. Negative on-hand counts as zero.
-                        source = candidates.Where(c => ApproximatelyEqual(c.Item2, quantity)).Select(c => c.Item1).FirstOrDefault() ?? "";
+                        source = candidates.Where(c => Same(c.Item2, quantity)).Select(c => c.Item1).FirstOrDefault() ?? "";
                         // Booking the chosen bin into usage keeps later suggestions from drawing
                         // on the same stock again.
                         if (source.Length > 0)

@@ -88,7 +88,7 @@ public sealed partial class DocumentCopyService
                 AsDraft = request.AsDraft,
                 Layout = "COPY",
                 ReconcileByNumbers = true,
-                ReadNumbers = (numbers, token) => ReadTargetNumbersAsync(request.Target, numbers, token),
+                ReadNumbers = (numbers, token) => new RunningContext { service = this, request = request, check = check }.ReadLineNumbers(numbers, token),
             };
             AttachLots(noSource, check, check.Lots, request.Target);
             var started = _imports.StartJob(noSource);

@@ -30,7 +30,7 @@ public sealed partial class DocumentCopyService
         // phải hiện ra trước khi gửi SAP, không để lộ sau khi đã tạo ở SAP.
         var unlinked = read.Rows
             .Where(r => Key(r.Values, "DocEntry") == null || Key(r.Values, "DocumentLines[0].LineNum") == null)
-            .Select(r => r.ExcelRow)
+            .Select(r => r.Row)
             .ToList();
         // Unlinked rows stop the whole file before grouping. The grouping and the LineNum read
         // below rely on these keys being non-null.
@@ -50,7 +50,7 @@ public sealed partial class DocumentCopyService
         // Groups keep the order in which each DocEntry first appears in the file.
         var groups = read.Rows
             .GroupBy(r => Key(r.Values, "DocEntry")!.Value)
-            .Select(g => (DocEntry: g.Key, Rows: g.Select(r => new SourceRow(r.ExcelRow, r.Values)).ToList()))
+            .Select(g => (DocEntry: g.Key, Rows: g.Select(r => new SourceRow(r.Row, r.Values)).ToList()))
             .ToList();
         if (groups.Count == 0)
         {
@@ -105,7 +105,7 @@ public sealed partial class DocumentCopyService
 
         try
         {
-            drafts = await ExistingDraftsAsync(reads, flow.SourceType, flow.TargetType, documents, cancellationToken);
+            drafts = await FetchExistingCopiesAsync(documents, flow.SourceType, flow.TargetType, reads, cancellationToken);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {

@@ -27,7 +27,7 @@ public sealed partial class DocumentCopyService
         }
         // Columns that keep their original value get a hidden "Orig." copy in the KEY group. A
         // signature column always comes last.
-        foreach (var c in columns.Where(c => KeepsOriginal(c.Path, info)))
+        foreach (var c in columns.Where(c => LotWorkbook.KeepsOriginal(c.Path, info)))
             list.Add(new DocumentWorkbook.SheetColumn("Orig." + c.Path,
                 "Giá trị gốc " + c.Label, "KEY", c.DataType));
         list.Add(new DocumentWorkbook.SheetColumn("Key.Signature",
@@ -178,7 +178,7 @@ public sealed partial class DocumentCopyService
         // The warehouses argument defaults to every warehouse on the lines. The bin queries narrow
         // it to the bin warehouses. Every query also passes the transactionable batch statuses.
         SapReadArgs Args(List<string> items, IEnumerable<string>? used = null) => SapReadArgs.List("items", items).With(
-            List: SapReadArgs.List("warehouses", used ?? warehouses).List("statuses", [.. SapCatalog.TransactionableBatchStatuses]));
+            "warehouses", (used ?? warehouses).ToList()).With("statuses", SapCatalog.TransactionableBatchStatuses.ToList());
     }
 
     static string StockUnreadable(string what, SapReadException error, string? alternative = null)

@@ -217,7 +217,7 @@ public sealed partial class DocumentCopyService
         // The target connection is non-null here because the lot-flow check passes only with a
         // chosen company.
         await using var reads = _reads.Open(filter.Target!);
-        var data = await ReadOpenAsync(filter, query, reads, SapDocumentFields.Compact, cancellationToken);
+        var data = await OpenDocumentsAsync(reads, filter, query, [], SapDocumentFields.Compact, null, cancellationToken);
         var response = OpenResponse(filter, query, data);
         if (!response.Success) return response;
         try

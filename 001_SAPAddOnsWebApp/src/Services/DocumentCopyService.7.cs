@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
-using LotWorkbook;
+using static SAP_AddOns_WebApp.Services.LotWorkbook;
 
 namespace SAP_AddOns_WebApp.Services;
 

@@ -219,10 +219,10 @@ public sealed partial class DocumentCopyService
             if (!results.TryGetValue(key, out var result)) continue;
             lines.Add(new Dictionary<string, object>(line, StringComparer.Ordinal)
             {
-                ["__Status"] = DocumentCopyWorkbook.ResultSheetType(result), ["__Message"] = result.Error,
+                ["__Status"] = new ResultContext { request = request }.StatusText(result), ["__Message"] = result.Error,
                 ["__DocNum"] = result.DocNum, ["__DocEntry"] = result.DocEntry, ["__DraftEntry"] = result.DraftEntry, ["__Detail"] = result.Detail,
             });
-            statuses.Add(DocumentCopyWorkbook.ResultSheetType(result));
+            statuses.Add(new ResultContext { request = request }.StatusText(result));
             // The keep set uses the same key the lot, serial and bin rows carry in __DocEntry, so
             // their rows follow their lines.
             keep.Add(data.Book.Info.NoSource ? key : DocumentWorkbook.Display(line.GetValueOrDefault("DocumentLines[0].LotDoc")).Trim());

@@ -23,7 +23,7 @@ public sealed partial class DocumentCopyService
         // A row counts only if it fills some field other than a system field. Rows that carry only
         // system values are ignored, so a trailing row with nothing but those columns raises no
         // error.
-        var withData = read.Rows.Where(r => r.Fields.Keys.Any(k => !DocumentWorkbook.IsSystemField(k) && Cell(r.Fields, k).Length > 0)).ToList();
+        var withData = read.Rows.Select(r => (Number: r.Row, Fields: r.Values)).Where(r => r.Fields.Keys.Any(k => !DocumentWorkbook.IsSystemField(k) && Cell(r.Fields, k).Length > 0)).ToList();
         // Any data row without an import id stops the whole sheet, not just that row. The message
         // lists at most IssuesPerKind row numbers and adds an ellipsis when there are more.
         var stray = withData.Where(r => Cell(r.Fields, "ImportId").Length == 0).Select(r => r.Number).ToList();

@@ -10,7 +10,7 @@ public sealed partial class DocumentImportService
     /// Kiểm tra phiếu thu / phiếu chi trong file với dữ liệu tham chiếu của công ty (đối tác, tài khoản,
     /// phân bổ, luồng tiền, kỳ kế toán), ghi nhãn tra cứu vào kết quả và hoàn thiện payload của từng phiếu.
     /// </summary>
-    private async Task PreviewPaymentsAsync(DocumentImportPreviewResult response, string documentType, List<(DocumentImportPayloadRow, JsonElement)> documents, string target, CancellationToken cancellationToken)
+    private async Task PreviewPaymentsAsync(DocumentImportValidateResponse response, string documentType, List<(DocumentImportPayloadRow, JsonElement)> documents, UdfSapTargetRow target, CancellationToken cancellationToken)
     {
         var isAccountPayment = MarketingDocumentTypes.IsAccountPayment(documentType);
         // Codes are deduplicated case-insensitively so each partner is fetched once however many

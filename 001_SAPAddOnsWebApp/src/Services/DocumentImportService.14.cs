@@ -31,7 +31,7 @@ public sealed partial class DocumentImportService
         {
             using JsonDocument document = JsonDocument.Parse(payload);
             string cardCode = DocumentCopyService.Text(document.RootElement, "CardCode");
-            (HashSet<string> ourSerials, Dictionary<string, double> ourBatches) = CollectMarks(document.RootElement);
+            (HashSet<string> ourSerials, Dictionary<string, double> ourBatches) = TrackingNumbers(document.RootElement);
             // A document with no lots or serials cannot be matched by marks; the outcome keeps its
             // status and only gains a note.
             if (ourSerials.Count == 0 && ourBatches.Count == 0)
@@ -69,7 +69,7 @@ public sealed partial class DocumentImportService
                 using JsonDocument result = await GetJsonAsync(client, session, configured.Environment, path);
                 foreach (JsonElement current in result.RootElement.GetProperty("value").EnumerateArray())
                 {
-                    (HashSet<string> serials, Dictionary<string, double> batches) = CollectMarks(current);
+                    (HashSet<string> serials, Dictionary<string, double> batches) = TrackingNumbers(current);
                     documents.Add((DocumentCopyService.Text(current, "DocEntry"), DocumentCopyService.Text(current, "DocNum"), serials, batches));
                 }
 
@@ -118,7 +118,7 @@ public sealed partial class DocumentImportService
                             string serial = Field("SerialNumber");
                             if (serial != null && serial.Length > 0)
                             {
-                                serials.Add(MarkKey(itemCode, serial));
+                                serials.Add(TrackingKey(itemCode, serial));
                                 // A row with a serial number is counted only as a serial, even if
                                 // it also carries a batch.
                                 continue;
@@ -131,7 +131,7 @@ public sealed partial class DocumentImportService
                                 // item/batch key, rounded to 6 decimals so that repeated additions
                                 // compare within the 1e-06 tolerance used below.
                                 double quantity = Math.Abs(Convert.ToDouble(row.GetValueOrDefault("Quantity") ?? (object)0, CultureInfo.InvariantCulture));
-                                string key = MarkKey(itemCode, batch);
+                                string key = TrackingKey(itemCode, batch);
                                 batches[key] = Math.Round(batches.GetValueOrDefault(key) + quantity, 6);
                             }
                         }
@@ -225,7 +225,7 @@ public sealed partial class DocumentImportService
             var key = JournalKey(payload);
             // The posting date narrows the search only when it holds at least a yyyy-MM-dd prefix;
             // the first 10 characters are compared to ReferenceDate.
-            string filter = $"JdtNum gt {lastEntry}" + (key.PostingDate.Length >= 10 ? " and ReferenceDate eq '" + key.PostingDate.Substring(0, 10) + "'" : "");
+            string filter = $"JdtNum gt {lastEntry}" + (key.Date.Length >= 10 ? " and ReferenceDate eq '" + key.Date.Substring(0, 10) + "'" : "");
             using JsonDocument result = await GetJsonAsync(client, session, environment, "JournalEntries?$filter=" + Uri.EscapeDataString(filter) + "&$select=JdtNum,Number,Memo,Reference,JournalEntryLines");
             // Entries already in claimed are passed to the matcher so one created entry is not
             // confirmed for two rows; Clone keeps the elements usable after the JsonDocument is
@@ -286,7 +286,7 @@ public sealed partial class DocumentImportService
             var key = PaymentKey(payload);
             // Candidate payments come from the given entity after lastEntry, and on the posting
             // date when one is available.
-            List<JsonElement> list = (await PaymentsAfterAsync(client, session, environment, entity, lastEntry, key.PostingDate, draftCode))
+            List<JsonElement> list = (await PaymentsAfterAsync(client, session, environment, entity, lastEntry, key.Card, draftCode))
                 .Where(e => MatchesPayment(e, key, claimed))
                 .ToList();
             if (list.Count == 1)

@@ -4,7 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using SAP_AddOns_WebApp.Models;
-using static SAP_AddOns_WebApp.Services.DocumentExcelWorkbook;
+using static SAP_AddOns_WebApp.Services.DocumentWorkbook;
 
 namespace SAP_AddOns_WebApp.Services;
 
@@ -167,7 +167,7 @@ public sealed partial class DocumentImportService
                 {
                     voucherList = await VoucherTakesListAsync(client, session, configured.Environment);
                     if (configured.ConnectionMethod != "DI_API")
-                        lastVoucher = await LastJournalVoucherAsync(target);
+                        lastVoucher = await CountReBalanceIncomingPaymentsAsync(target);
                 }
             }
             int? lastEntry = null;

@@ -3,7 +3,6 @@ using System.Data;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using SAP_AddOns_WebApp.Constants;
 using SAP_AddOns_WebApp.Models;
 
 namespace SAP_AddOns_WebApp.Services;

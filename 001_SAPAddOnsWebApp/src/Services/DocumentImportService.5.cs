@@ -246,11 +246,11 @@ public sealed partial class DocumentImportService
                 .With("to", day)
                 .With("created", DateTime.Today.AddDays(-1)), CancellationToken.None);
             var match = result.Rows
-                .Where(r => int.TryParse(Text(r, "BatchNum"), out var n) && n > lastVoucher && !claimed.Contains(Text(r, "BatchNum")))
-                .Where(r => Text(r, "Memo") == key.Memo && Text(r, "Ref1") == key.Reference)
-                .Where(r => key.Debit == 0 || (double.TryParse(Text(r, "LocTotal"), System.Globalization.NumberStyles.Float,
+                .Where(r => int.TryParse(ValueText(r, "BatchNum"), out var n) && n > lastVoucher && !claimed.Contains(ValueText(r, "BatchNum")))
+                .Where(r => ValueText(r, "Memo") == key.Memo && ValueText(r, "Ref1") == key.Reference)
+                .Where(r => key.Debit == 0 || (double.TryParse(ValueText(r, "LocTotal"), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var total) && Math.Abs(total - key.Debit) < 0.005))
-                .Select(r => Text(r, "BatchNum"))
+                .Select(r => ValueText(r, "BatchNum"))
                 .Distinct()
                 .ToList();
             if (match.Count != 1)
@@ -304,8 +304,8 @@ public sealed partial class DocumentImportService
                 Check(row, field, null, $"{PaymentName(field, documentType)} phải là số ('{value}'). Nhập dạng số trong Excel, không kèm đ, VND.", "error");
             }
         }
-        var cashSum = (double?)Number(payload, "CashSum") ?? 0d;
-        var transferSum = (double?)Number(payload, "TransferSum") ?? 0d;
+        var cashSum = (double?)Given(payload, "CashSum") ?? 0d;
+        var transferSum = (double?)Given(payload, "TransferSum") ?? 0d;
         if (cashSum < 0 || transferSum < 0)
         {
             Check(row, cashSum < 0 ? "CashSum" : "TransferSum", null, PaymentName(cashSum < 0 ? "CashSum" : "TransferSum", documentType) + " phải lớn hơn 0.", "error");

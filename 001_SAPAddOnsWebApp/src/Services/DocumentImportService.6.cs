@@ -83,8 +83,8 @@ public sealed partial class DocumentImportService
         // The first period whose FromDate to ToDate range, both ends inclusive, contains the date
         // is used. Periods with a missing bound never match.
         Dictionary<string, object?>? period = periods.FirstOrDefault(p =>
-            DateValue(p, "FromDate") is DateTime from && from <= date
-            && DateValue(p, "ToDate") is DateTime to && date <= to);
+            PeriodDate(p, "FromDate") is DateTime from && from <= date
+            && PeriodDate(p, "ToDate") is DateTime to && date <= to);
         if (period is null)
         {
             Check(row, field, null, label + " " + text + " chưa có kỳ kế toán trong SAP. Tạo kỳ trong SAP hoặc sửa ngày hạch toán.", "error");

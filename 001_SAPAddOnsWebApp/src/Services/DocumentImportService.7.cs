@@ -32,7 +32,7 @@ public sealed partial class DocumentImportService
         var saved = savedText == null ? null : JsonSerializer.Deserialize<SavedDocumentTemplate>(savedText);
         using var book = new XLWorkbook();
         var journal = MarketingDocumentTypes.IsJournal(request.DocumentType);
-        var systemColumns = DocumentWorkbook.SystemColumns.Select(s => new DocumentWorkbook.SheetColumn(s.Name, s.Label, "SYSTEM")).ToList();
+        var systemColumns = DocumentWorkbook.SystemColumns.Select(s => new DocumentWorkbook.SheetColumn(s.Field, s.Caption, "SYSTEM")).ToList();
         // Exactly one normalized sheet means the single-sheet layout; anything else is written as
         // a Header plus Lines pair.
         var sheets = Normalize(request); var layout = sheets.Count == 1 ? "SINGLE" : "HEADER_LINES";
@@ -60,6 +60,34 @@ public sealed partial class DocumentImportService
         }
         WriteSummary(book, job, request, results, failedOnly);
         WriteReimportGuide(book, layout, request.AsDraft);
+
+        // A row is written when its document has a result; with failedOnly, only documents that
+        // failed or were never sent.
+        bool IsVisibleRow(Dictionary<string, object?> row) =>
+            results.TryGetValue(ImportIdText(row), out var result) && (!failedOnly || result.Status is "FAILED" or "NOT_SENT");
+
+        // The data type comes from the saved template so dates and numbers keep their format; a
+        // line column is matched with or without the "DocumentLines[0]." prefix.
+        DocumentWorkbook.SheetColumn CopyColumn(DocumentGridColumn column) => new(column.Field, column.Label, column.Group,
+            saved?.Columns.FirstOrDefault(c => c.Path == column.Field || c.Path == "DocumentLines[0]." + column.Field)?.DataType ?? "");
+
+        // Rows skipped as already created keep the draft flag of the uploaded file; all other rows
+        // follow the current AsDraft choice.
+        string Status(DocumentImportResultRow result) =>
+            DocumentWorkbook.StatusText(result.Status, result.Status == "SKIPPED_CREATED" ? request.File?.IsDraft ?? false : request.AsDraft);
+
+        IReadOnlyDictionary<string, object?> SheetValues(Dictionary<string, object?> row)
+        {
+            var result = results[ImportIdText(row)];
+            return new Dictionary<string, object?>(row, row.Comparer)
+            {
+                [DocumentWorkbook.StatusField] = Status(result), [DocumentWorkbook.MessageField] = result.Error,
+                [DocumentWorkbook.DocNumField] = result.DocNum, [DocumentWorkbook.DocEntryField] = result.DocEntry,
+                [DocumentWorkbook.DraftEntryField] = result.DraftEntry, [DocumentWorkbook.DetailField] = result.Detail,
+            };
+        }
+
+        string RowStatus(Dictionary<string, object?> row) => Status(results[ImportIdText(row)]);
         DocumentWorkbook.WriteMarker(book, layout, request.DocumentType, key, job.Environment, job.Host, job.Company, true, request.AsDraft);
         DocumentWorkbook.Arrange(book, main);
         using var stream = new MemoryStream(); book.SaveAs(stream);
@@ -163,22 +191,22 @@ public sealed partial class DocumentImportService
         {
             // Rows without a code are ignored. The first row seen for a code sets the group's
             // name, category, account and active flag; later rows with that code only add rates.
-            var code = Text(row, "Code"); if (code.Length == 0) continue;
+            var code = ValueText(row, "Code"); if (code.Length == 0) continue;
             if (!groups.TryGetValue(code, out var group))
             {
                 // Service Layer enum names are mapped to the short I/O codes. Any other category
                 // text is kept as given.
-                var category = Text(row, "Category"); category = category switch { "bovcInputTax" => "I", "bovcOutputTax" => "O", _ => category };
+                var category = ValueText(row, "Category"); category = category switch { "bovcInputTax" => "I", "bovcOutputTax" => "O", _ => category };
                 // Account takes precedence, and TaxAccount is used only when Account is empty.
-                var account = Text(row, "Account"); var taxAccount = account is { Length: > 0 } ? account : Text(row, "TaxAccount");
+                var account = ValueText(row, "Account"); var taxAccount = account is { Length: > 0 } ? account : ValueText(row, "TaxAccount");
                 // The group is active unless Inactive is "tYES" or "Y".
-                group = new(code, Text(row, "Name"), category, Text(row, "Inactive") is not ("tYES" or "Y"), taxAccount, Number(row.GetValueOrDefault("GroupRate")), []);
+                group = new(code, ValueText(row, "Name"), category, ValueText(row, "Inactive") is not ("tYES" or "Y"), taxAccount, ParseNumber(row.GetValueOrDefault("GroupRate")), []);
                 groups[code] = group;
             }
             // A rate is added only when both a parseable date and a numeric rate are present.
             // Rates are not deduplicated, so the same date can appear more than once.
-            if (Day(Text(row, "EffectiveFrom")) is { } day && Number(row.GetValueOrDefault("Rate")) is { } rate) group.Rates.Add((day, rate));
-            var lines = Text(row, "VatGroups_Lines");
+            if (Day(ValueText(row, "EffectiveFrom")) is { } day && ParseNumber(row.GetValueOrDefault("Rate")) is { } rate) group.Rates.Add((day, rate));
+            var lines = ValueText(row, "VatGroups_Lines");
             // Length above 2 skips empty text and an empty array "[]" before any parsing is
             // attempted.
             if (lines is { Length: > 2 })
@@ -196,17 +224,9 @@ public sealed partial class DocumentImportService
         return groups;
     }
 
-    private static async Task<(string Currency, int? Decimals)> CompanyBasicsAsync(UdfSapService.UdfSapCompanySession session, Dictionary<string, object?> settings, CancellationToken cancellationToken)
-    {
-        var localCurrency = SettingString(settings, "LocalCurrency", "VND");
-        var decimalTotalLabel = SettingString(settings, "DecimalTotalLabel");
-        // A non-blank DecimalTotalLabel setting overrides the local currency, which falls back to
-        // "VND" when unset.
-        var currency = string.IsNullOrWhiteSpace(decimalTotalLabel)
-            ? localCurrency : decimalTotalLabel;
-        var type = await session.GetAsync<JsonElement>("FormattedSearchTypeGet", session.Host, "QRYLST_OADM_DecimalsSum", cancellationToken);
-        return (currency, DocumentTemplateService.DecimalsFromDouble(Value(type, "Length")?.ToObject<double?>(), true));
-    }
+    // Local currency and amount decimals of the company: the same read as ReadLocalCurrencyAsync.
+    private static Task<(string Currency, int? Decimals)> CompanyBasicsAsync(UdfSapService.UdfSapCompanySession session, Dictionary<string, object?>? settings, CancellationToken cancellationToken)
+        => ReadLocalCurrencyAsync(settings, session, cancellationToken);
 
     /// <summary>
     /// Missing decimals default to 2. Midpoints round away from zero, so 0.125 becomes 0.13 and

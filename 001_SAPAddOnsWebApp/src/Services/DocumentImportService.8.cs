@@ -171,11 +171,11 @@ public sealed partial class DocumentImportService
       try
       {
         if (MarketingDocumentTypes.IsPayment(request.DocumentType))
-          await PaymentMasterChecksAsync(request.Target, request.DocumentType, parsed, response, cancellationToken);
+          await PreviewPaymentsAsync(response, request.DocumentType, parsed, request.Target, cancellationToken);
         else if (MarketingDocumentTypes.IsJournal(request.DocumentType))
           await JournalMasterChecksAsync(request.Target, parsed, response, cancellationToken);
         else
-          await MasterDataChecksAsync(request.Target, request.DocumentType, parsed, response, cancellationToken);
+          await CheckDocumentAsync(parsed, request.DocumentType, request.Target, response, cancellationToken);
         response.SapChecked = true;
       }
       catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -213,9 +213,9 @@ public sealed partial class DocumentImportService
     response.Message = ready == 0
       ? "Không còn chứng từ nào cần import."
       : blocked > 0
-        ? "Có " + Plural(blocked, response.ErrorCount, "lỗi", "lỗi") + " cần sửa trước khi import."
+        ? "Có " + CountText(blocked, response.ErrorCount, "lỗi", "lỗi") + " cần sửa trước khi import."
         : advisory > 0
-          ? "Dữ liệu hợp lệ; " + Plural(advisory, response.WarningCount, "có cảnh báo", "cảnh báo")
+          ? "Dữ liệu hợp lệ; " + CountText(advisory, response.WarningCount, "có cảnh báo", "cảnh báo")
             + " nên xem lại."
           : "Dữ liệu hợp lệ, sẵn sàng import.";
     return response;

@@ -349,11 +349,4 @@ public sealed partial class DocumentImportService
     internal static TimeSpan ReconcileDelay { get; set; } = TimeSpan.FromSeconds(10);
 
     private sealed record SendOutcome(string Status, int StatusCode, string DocEntry, string DocNum, string Error, string Detail, string DraftEntry = "");
-
-    private sealed partial record PaymentSettings(
-        Dictionary<string, object> Settings,
-        List<Dictionary<string, object>> Periods,
-        Dictionary<string, object> FlowDefaults,
-        Dictionary<string, TaxGroup> TaxGroups,
-        string Note);
 }

@@ -28,7 +28,7 @@ public sealed partial class DocumentImportService(
         DocumentImportLoadResponse response = new() { Layout = "SP" };
         try
         {
-            SapConnectionSettings connection = ResolveConnection(request.Target);
+            SapConnectionSettings connection = _bootstrap.GetConnectionSettings(request.Target);
             StoredProcedureCall.Parsed call;
             // A malformed call is reported as the response message and is not executed.
             try { call = StoredProcedureCall.Parse(connection.DbType, request.StoredProcedureCall); }
@@ -378,8 +378,16 @@ public sealed partial class DocumentImportService(
         // Only sheet rows whose key, as produced by `text`, appears in results are written. Rows
         // with no result are left out of the workbook.
         List<IReadOnlyDictionary<string, object?>> rows = sheet.Rows
-            .Where(row => results.ContainsKey(text(new DocumentImportResultRow(string.Empty, string.Empty, string.Empty, (IReadOnlyDictionary<string, object?>)row))))
-            .Select(row => (IReadOnlyDictionary<string, object?>)row).ToList();
+            .Where(row => results.TryGetValue(DocEntryText(row), out DocumentImportResultRow? result) && (!failedOnly || result.Status is "FAILED" or "NOT_SENT"))
+            .Select(row =>
+            {
+                DocumentImportResultRow result = results[DocEntryText(row)];
+                return (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?>(row, StringComparer.Ordinal)
+                {
+                    ["__Status"] = text(result), ["__Message"] = result.Error, ["__DocNum"] = result.DocNum,
+                    ["__DocEntry"] = result.DocEntry, ["__DraftEntry"] = result.DraftEntry, ["__Detail"] = result.Detail,
+                };
+            }).ToList();
         using XLWorkbook book = new();
         // File columns in the SYSTEM group are dropped here, and the standard system columns are
         // appended once below, so they never appear twice.

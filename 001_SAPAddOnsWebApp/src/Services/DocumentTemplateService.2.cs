@@ -105,7 +105,7 @@ public sealed partial class DocumentTemplateService
         // Paths are compared ordinally, so duplicates differing only in case are both kept.
         if (request.Columns.Any(x => x is null) || request.Columns.Select(x=>x.Path).Distinct(StringComparer.Ordinal).Count() != request.Columns.Count)
             throw new ArgumentException("Danh sách field không hợp lệ hoặc bị trùng.");
-        var catalog = await LoadCatalogAsync(request, cancellationToken);
+        var catalog = await GetCatalogAsync(request, cancellationToken);
         // Only the first required field is enforced; the catalog marks at most one per document
         // type.
         var required = catalog.Fields.FirstOrDefault(f => f.Required);
@@ -171,9 +171,9 @@ public sealed partial class DocumentTemplateService
             ];
             // The balance column goes last so it follows all saved columns.
             if (journal) if (DocumentWorkbook.JournalBalanceColumn(columns) is { } balance) columns.Add(balance);
-            data = DocumentWorkbook.WriteSheet(wb, "Dữ liệu", columns, true, titles: titles);
+            data = DocumentWorkbook.WriteSheet(wb, "Dữ liệu", columns, true, [], bandTitles: titles);
             var samples = payment ? PaymentSampleRows(columns, lists, request.DocumentType) : accountPayment ? AccountPaymentSampleRows(columns, lists, request.DocumentType) : journal ? JournalSampleRows(columns, lists) : SampleRows(columns, lists);
-            var guide = DocumentWorkbook.WriteSheet(wb, "Ví dụ", columns, true, samples, titles: titles);
+            var guide = DocumentWorkbook.WriteSheet(wb, "Ví dụ", columns, true, samples, bandTitles: titles);
             // The data sheet gets balance formulas for 2000 rows; the sample sheet only for its
             // sample rows.
             if (journal) { DocumentWorkbook.WriteJournalBalance(data, columns,2000); DocumentWorkbook.WriteJournalBalance(guide, columns, samples.Count); }
@@ -189,10 +189,10 @@ public sealed partial class DocumentTemplateService
         }
         else
         {
-            data = DocumentWorkbook.WriteSheet(wb, "Header", [link, .. headerColumns]);
+            data = DocumentWorkbook.WriteSheet(wb, "Header", [link, .. headerColumns], false, []);
             var lines = saved.Columns.Where(c => c.Path.StartsWith("DocumentLines[0].", StringComparison.Ordinal))
                 .Select(c => new DocumentWorkbook.SheetColumn(c.Path, c.Label, "HEADER", c.DataType, null, lists.GetValueOrDefault(c.Path).Cells)).ToList();
-            DocumentWorkbook.WriteSheet(wb, "Lines", [link, .. lines]);
+            DocumentWorkbook.WriteSheet(wb, "Lines", [link, .. lines], false, []);
         }
 
         if (payment) WritePaymentGuide(wb, request.DocumentType); else if (accountPayment) WriteAccountPaymentGuide(wb, request.DocumentType); else if (journal) WriteJournalGuide(wb); else WriteGuide(wb, body);

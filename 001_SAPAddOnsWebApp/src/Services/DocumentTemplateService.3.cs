@@ -51,11 +51,12 @@ public sealed partial class DocumentTemplateService
     private static async Task<Dictionary<int, JournalDimension>?> ReadDimensionsAsync(
         UdfSapService.UdfSapCompanySession session, CancellationToken cancellationToken)
     {
-        var service = session.CreateServiceLayerClientForCurrentOperation();
         // The query asks only for code, name and active flag. Rows missing any of these fall back
         // to defaults below instead of failing.
-        await using var response = await service.GetStreamAsync("Dimensions", ["$select=DimensionCode,DimensionName,IsActive"], cancellationToken);
-        using var document = await JsonDocument.ParseAsync(response, cancellationToken: cancellationToken);
+        var response = await session.SendRequestAsync("Dimensions?$select=DimensionCode,DimensionName,IsActive", HttpMethod.Get, "", cancellationToken);
+        // An unreadable list gives null: the cost-center columns keep their generic names.
+        if (!response.Success) return null;
+        using var document = JsonDocument.Parse(response.ResponseBody);
         var result = new Dictionary<int, JournalDimension>();
         // A response without a "value" array yields an empty map, not null. ApplyDimensions then
         // marks every cost-center column unusable instead of adding the generic-name warning.
@@ -71,7 +72,7 @@ public sealed partial class DocumentTemplateService
             if (code is < 1 or > 5) continue;
             // A dimension counts as active only when IsActive is the JSON literal true. Any other
             // value or a missing property means inactive.
-            result[code] = new JournalDimension(
+            result[code] = new JournalDimension(code,
                 row.TryGetProperty("DimensionName", out var name) && name.ValueKind == JsonValueKind.String ? name.GetString()?.Trim() ?? "" : "",
                 row.TryGetProperty("IsActive", out var active) && active.ValueKind == JsonValueKind.True);
         }

@@ -128,7 +128,7 @@ public sealed partial class DocumentTemplateService
                     : (isInventory ? InventoryPresetFields : PresetFields);
         // Preset names missing from this connection's fields are dropped, so the preset never
         // lists a field the catalog lacks.
-        catalog.Preset = preset.Where(catalog.Fields.ContainsKey).ToList();
+        catalog.Preset = preset.Where(path => catalog.Fields.Any(field => field.Path == path)).ToList();
         catalog.Warnings.Add("Tên field là gợi ý theo SAP B1; bạn có thể sửa tên hiển thị cho quen với người dùng. SAP vẫn kiểm tra điều kiện nghiệp vụ khi import.");
         return catalog;
     }

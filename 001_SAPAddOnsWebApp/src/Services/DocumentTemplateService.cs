@@ -19,7 +19,6 @@ public sealed partial class DocumentTemplateService
     public const string JournalCodeField = "DocumentLines[0].ShortName";
 
     public const string PaymentCashFlowField = "CashFlowLineItemID";
-    public const string AccountPaymentCodeField = "DocumentLines[0].AccountCode";
     internal const string JournalCodeNote = "Chọn tài khoản chi tiết trong danh sách (\"mã – tên\") hoặc chỉ gõ mã tài khoản. Dòng công nợ thì gõ mã khách hàng / nhà cung cấp: tài khoản công nợ (Control Account) không có trong danh sách vì SAP chỉ cho ghi qua đối tác.";
 
     private static void WriteFieldGuide(XLWorkbook book, SavedDocumentTemplate saved, bool single, string documentType)

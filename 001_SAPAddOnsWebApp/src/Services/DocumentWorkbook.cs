@@ -386,7 +386,7 @@ public static class DocumentWorkbook
     bool Emphasis = false,
     bool Locked = false,
     bool OpenList = false
-  );
+  ) : DocumentGridColumn(Field, Label, Group);
 
   private static double NoteWidth(bool banded) => banded ? 56 : 84;
 

@@ -481,6 +481,11 @@ public sealed partial class ItemDefinition : MasterDefinition
     }
 
     /// <summary>
+    /// Cột giá hoặc cột tiền tệ của một bảng giá ("ItemPrice:n", "ItemPriceCurrency:n").
+    /// </summary>
+    public static bool IsPricePath(string path) => PriceListOf(path) is not null;
+
+    /// <summary>
     /// Manage Item by suy ra từ ManageBatchNumbers / ManageSerialNumbers: B nếu quản lý lô,
     /// S nếu quản lý serial, N nếu không.
     /// </summary>
@@ -603,7 +608,7 @@ public sealed partial class ItemDefinition : MasterDefinition
     /// <summary>
     /// The template always shows two example rows, numbered 1 and 2, with no warnings.
     /// </summary>
-    public override (int Number, string? Warning)[] ExampleRowsOf(MasterSheet sheet) =>
+    public override (int Number, string? Kind)[] ExampleRowsOf(MasterSheet sheet) =>
     [
         (1, null),
         (2, null)

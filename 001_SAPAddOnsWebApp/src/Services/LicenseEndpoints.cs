@@ -103,7 +103,7 @@ public static class LicenseEndpoints
                 ? ServerAnswer(await licence.ResetServerAsync(cancellationToken), licence)
                 : Locked(http)).AllowAnonymous();
 
-        app.MapPut("/api/license/network", (LicenseNetworkInput input, HttpContext http, LicenseService licence) =>
+        app.MapPut("/api/license/network", (LicenseNetworkSettings input, HttpContext http, LicenseService licence) =>
         {
             if (!Manage(http))
             {
@@ -126,7 +126,7 @@ public static class LicenseEndpoints
         }).AllowAnonymous();
 
         // Đúng kết nối dịch vụ thật sẽ dùng nhưng không ghi, để bấm thử mà không đẩy giá trị dở vào máy.
-        app.MapPost("/api/license/network/test", async (LicenseNetworkInput input, HttpContext http, LicenseService licence,
+        app.MapPost("/api/license/network/test", async (LicenseNetworkSettings input, HttpContext http, LicenseService licence,
             CancellationToken cancellationToken) =>
         {
             if (!Manage(http))
@@ -311,7 +311,7 @@ public static class LicenseEndpoints
     }
 
     // Đọc và kiểm trường mạng cho mọi lần gửi (lưu và thử đều cần, lỗi phải báo chung một chỗ).
-    private static (LicenseNetworkSettings? Settings, List<object> Fields) Read(LicenseNetworkInput? input, LicenseNetworkSettings saved)
+    private static (LicenseNetworkSettings? Settings, List<object> Fields) Read(LicenseNetworkSettings? input, LicenseNetworkSettings saved)
     {
         var fields = new List<object>();
         // Any mode other than "none" or "custom", including null or a typo, falls back to

@@ -8,12 +8,16 @@ public sealed record LicenseActivateInput(string? Code, bool? Replace);
 
 public sealed record LicenseImportInput(string? Text);
 
-public sealed record LicenseNetworkInput(
-	string? Mode,
-	string? Address,
-	string? Auth,
-	string? User,
-	string? Password);
+/// <summary>
+/// Proxy settings for calls to the license server: the form sends them and network.dat stores them.
+/// A field left out takes its default, so an empty object means the system proxy with no account.
+/// </summary>
+public sealed record LicenseNetworkSettings(
+	string? Mode = "system",
+	string? Address = "",
+	string? Auth = "none",
+	string? User = "",
+	string? Password = "");
 
 public sealed record LicenseServerInput(string? Url);
 

@@ -141,8 +141,8 @@ public sealed class LicenseService
         if (!result.Ok)
             return new Installed(null, result.Error switch
             {
-                LicenseVerifyError.Unknown => "untrusted",
-                LicenseVerifyError.NewerFormat => "newer",
+                LicenseVerifyError.UnknownKey => "untrusted",
+                LicenseVerifyError.NewerVersion => "newer",
                 _ => "broken",
             });
 
@@ -364,10 +364,10 @@ public sealed class LicenseService
             return LicenseResult.Refused("wrong_host", "Mở Verimport bằng cửa sổ Verimport (bản cá nhân) hoặc cài trên IIS theo hướng dẫn (bản dùng chung).");
         var verified = _verifier.Verify(read.License!);
         if (!verified.Ok)
-            return LicenseResult.Refused(verified.Error == LicenseVerifyError.Unknown ? "untrusted"
-                : verified.Error == LicenseVerifyError.NewerFormat ? "newer" : "file_broken",
-                verified.Error == LicenseVerifyError.Unknown ? "Bản Verimport này không kiểm được chữ ký của file giấy phép."
-                : verified.Error == LicenseVerifyError.NewerFormat ? "File giấy phép dùng định dạng mới hơn bản Verimport này." : "File giấy phép bị sửa hoặc không đầy đủ.");
+            return LicenseResult.Refused(verified.Error == LicenseVerifyError.UnknownKey ? "untrusted"
+                : verified.Error == LicenseVerifyError.NewerVersion ? "newer" : "file_broken",
+                verified.Error == LicenseVerifyError.UnknownKey ? "Bản Verimport này không kiểm được chữ ký của file giấy phép."
+                : verified.Error == LicenseVerifyError.NewerVersion ? "File giấy phép dùng định dạng mới hơn bản Verimport này." : "File giấy phép bị sửa hoặc không đầy đủ.");
         var licence = verified.Payload!;
         // The machine name is only read from the visible text to help explain a mismatch. The
         // check itself relies solely on the signed MachineKey.
@@ -555,7 +555,7 @@ public sealed class LicenseService
     /// thì không về được; đã là mặc định thì không có gì để làm.</summary>
     public async Task<LicenseServerChange> ResetServerAsync(CancellationToken cancellationToken)
     {
-        if (_client.SavedServerUrl is null) return LicenseServerChange.Done();
+        if (_client.SavedServerUrl is null) return LicenseServerChange.Done(null);
         if (_client.DefaultServerUrl.Length == 0) return LicenseServerChange.Invalid("Bản Verimport này không có địa chỉ máy chủ mặc định.");
 
         var proof = await ProveAsync(_client.DefaultServerUrl, cancellationToken);

@@ -1605,7 +1605,7 @@ public static class LotWorkbook
 
         public List<WarehouseOption> Warehouses { get; init; } = [];
 
-        public List<string> BinCodes { get; init; } = [];
+        public List<string> BinCodes { get; set; } = [];
 
         public List<ExtraColumn> Columns { get; init; } = [];
 

@@ -86,8 +86,8 @@ public abstract class MasterDefinition
     public abstract MasterSheet Main { get; }
     /// <summary>Detail sheets (currencies, contacts, …).</summary>
     public abstract IReadOnlyList<MasterSheet> ListSheets { get; }
-    /// <summary>Columns that are internal DocEntries: "server column" → (entity path, read property).</summary>
-    public abstract IReadOnlyDictionary<string, (string Entity, string Read)> InternalKeys { get; }
+    /// <summary>Internal row keys of the lists: collection → (key property, SQL column it is read from).</summary>
+    public abstract IReadOnlyDictionary<string, (string Property, string Column)> InternalKeys { get; }
     /// <summary>Views and tables queried for picking lists, in priority order.</summary>
     public abstract string[] UserTables { get; }
     /// <summary>The query behind the Properties tab.</summary>
@@ -115,7 +115,7 @@ public abstract class MasterDefinition
     /// <summary>The example title of a sheet.</summary>
     public abstract string ExampleTitle(MasterSheet sheet, MasterType type);
     /// <summary>Example rows per list sheet, in order.</summary>
-    public abstract (int Number, string Kind)[] ExampleRowsOf(MasterSheet sheet);
+    public abstract (int Number, string? Kind)[] ExampleRowsOf(MasterSheet sheet);
 
     /// <summary>Example values — the shape of every value nobody overrides.</summary>
     public abstract object? ExampleValue(MasterSheet sheet, string property, int number, string kind, MasterType type);

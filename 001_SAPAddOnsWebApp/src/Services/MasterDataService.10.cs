@@ -72,10 +72,10 @@ public sealed partial class MasterDataService
         // the retention window. The newest MaxJobs expired jobs are still kept. For example, with
         // MaxJobs = 20 and 25 expired jobs, only the 5 oldest are removed.
         var expired = _jobs.Values
-            .Where(j => (j.FinishedAt ?? j.StartedAt) < DateTimeOffset.UtcNow.AddSeconds(-JobRetentionSeconds))
+            .Where(j => (j.FinishedAt ?? j.StartedAt) < DateTimeOffset.UtcNow - JobLifetime)
             .OrderByDescending(j => j.FinishedAt)
             .ToList()
-            .Where((j, i) => i >= MaxJobs);
+            .Where((j, i) => i >= KeptJobs);
         foreach (var job in expired)
             _jobs.TryRemove(job.Id, out _);
     }

@@ -59,8 +59,8 @@ public sealed partial class MasterDataService
         // with the same name and would otherwise clash with it.
         workbook.Worksheets.FirstOrDefault(x => x.Name == ChangesSheet)?.Delete();
         var main = workbook.Worksheet(plan.File.Main.Name);
-        var statusCol = Column(main, StatusField, "Kết quả", 14);
-        var messageCol = Column(main, MessageField, "Thông báo", 70);
+        var statusCol = EnsureColumn(StatusField, "Kết quả", 14, main);
+        var messageCol = EnsureColumn(MessageField, "Thông báo", 70, main);
         var marked = new HashSet<(string Sheet, int Row, int Column)>();
         foreach (var (item, row) in rows)
         {
@@ -79,7 +79,7 @@ public sealed partial class MasterDataService
                 if (target == null) continue;
                 // An issue whose field has no header falls back to the ImportId column, and to
                 // column 1 when that is also missing, so the note always lands on its row.
-                var col = HeaderColumn(target, issue.Field) ?? HeaderColumn(target, "ImportId") ?? 1;
+                var col = FindColumn(target, issue.Field) ?? FindColumn(target, "ImportId") ?? 1;
                 var cell = target.Cell(issue.Row!.Value, col);
                 var error = issue.Severity == "error";
                 // An error always paints the cell. A warning paints it only if no error has marked

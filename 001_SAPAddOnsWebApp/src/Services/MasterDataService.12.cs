@@ -125,14 +125,14 @@ public sealed partial class MasterDataService
         return true;
     }
 
-    internal static string FieldText(Dictionary<string, object> row, string name)
+    internal static string Field(Dictionary<string, object> row, string name)
     {
         return Convert.ToString(CollectionExtensions.GetValueOrDefault<string, object>((IReadOnlyDictionary<string, object>)row, name), (IFormatProvider)CultureInfo.InvariantCulture)?.Trim() ?? "";
     }
 
-    internal static bool RowFlag(Dictionary<string, object> row, string name)
+    internal static bool Yes(Dictionary<string, object> row, string name)
     {
-        string text = FieldText(row, name);
+        string text = Field(row, name);
         // Both "tYES" and "Y" count as true; any other text, including lowercase or empty, is
         // false.
         if (!(text == "tYES"))
@@ -318,6 +318,15 @@ public sealed partial class MasterDataService
         public string Scope { get; set; } = "";
 
         public string ScopeText { get; set; } = "";
+
+        /// <summary>
+        /// The row is written: added, or edited under its code. Only these are checked for
+        /// look-alikes.
+        /// </summary>
+        public bool UpdateByCode => Kind is "add" or "edit";
+
+        /// <summary>One entry per list row an edit adds, naming the kind of row (e.g. "địa chỉ").</summary>
+        public List<string> AddedRows { get; } = new List<string>();
     }
 
     private sealed record FileObject(string ImportId, int Row, Dictionary<string, object> Values, Dictionary<string, List<(int Row, Dictionary<string, object> Values)>> Lists);

@@ -8,9 +8,9 @@ public sealed partial class MasterDataService
 {
     public sealed partial record Download
     {
-        public byte[] Content { get; init; }
-        public string Name { get; init; }
-        public string PreviewId { get; init; }
+        public byte[] Content { get; init; } = Content;
+        public string Name { get; init; } = Name;
+        public string PreviewId { get; init; } = PreviewId;
     }
 
     internal sealed class ParsedSheet
@@ -50,7 +50,7 @@ public sealed partial class MasterDataService
     private sealed class WriteJob
     {
         public required Plan Plan { get; init; }
-        public required List<(PlanItem Item, MasterJobRow Row)> Rows { get; init; }
+        public required List<(PlanItem Plan, MasterJobRow Row)> Rows { get; init; }
         public bool StopRequested { get; set; }
         /// <summary>
         /// Stays null while the job is still running.

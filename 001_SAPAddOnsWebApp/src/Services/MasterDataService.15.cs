@@ -11,7 +11,7 @@ public sealed partial class MasterDataService
     {
         public MasterDataService.OldDefault old;
 
-        public MasterDataService.tu outer;
+        public MasterDataService.BuildScope outer;
 
         internal bool IsOldSheet(MasterDataService.SheetLayout s)
         {
@@ -22,6 +22,23 @@ public sealed partial class MasterDataService
         {
             return MasterDataService.Shown(this.old.Keys[c.Field.Property], false, c, this.outer.plan);
         }
+    }
+
+    /// <summary>
+    /// What the scopes of one object's check share: the plan item being built, the partner type,
+    /// the plan, the definition and the object's current SAP record.
+    /// </summary>
+    private sealed class BuildScope
+    {
+        public MasterDataService.PlanItem item;
+
+        public MasterType type;
+
+        public MasterDataService.Plan plan;
+
+        public MasterDefinition definition;
+
+        public JsonElement current;
     }
 
     private sealed class OldRowScope
@@ -48,7 +65,7 @@ public sealed partial class MasterDataService
             return this.keyColumns.Select((MasterDataService.FileColumn c, int i) => new {
                 C = c,
                 I = i
-            }).All((a) => string.Equals(MasterDataService.Text(r.GetValueOrDefault<string, object>(a.C.Path)), this.shown[a.I], StringComparison.OrdinalIgnoreCase) || string.Equals(DocumentValueMapper.CodeOf(MasterDataService.Text(r.GetValueOrDefault<string, object>(a.C.Path)), (UdfMapping?)null), this.outer.old.Keys[a.C.Field.Property], StringComparison.OrdinalIgnoreCase));
+            }).All((a) => string.Equals(MasterDataService.Text(r.GetValueOrDefault<string, object>(a.C.Path)), this.shown[a.I], StringComparison.OrdinalIgnoreCase) || string.Equals(DocumentValueMapper.CodeOf(MasterDataService.Text(r.GetValueOrDefault<string, object>(a.C.Path)), null), this.outer.old.Keys[a.C.Field.Property], StringComparison.OrdinalIgnoreCase));
         }
     }
 
@@ -58,7 +75,7 @@ public sealed partial class MasterDataService
 
         public string sheetName;
 
-        public MasterDataService.tu outer;
+        public MasterDataService.BuildScope outer;
 
         public Func<string, string> labelOf;
 
@@ -69,12 +86,12 @@ public sealed partial class MasterDataService
             return s.Sheet == this.sheet;
         }
 
-        internal void AddError(MasterDataService.FileColumn column, string problem, ref MasterDataService.um scope)
+        internal void AddError(MasterDataService.FileColumn column, string problem, int row)
         {
-            MasterDataService.tu local = this.outer;
+            MasterDataService.BuildScope local = this.outer;
             var issues = local.item.Issues;
             // The error is tied to the row held in scope, the column and this sheet's collection.
-            var issue = MasterDataService.At("error", this.sheetName, scope.row, column, problem, this.sheet.Collection, true);
+            var issue = MasterDataService.At("error", this.sheetName, row, column, problem, this.sheet.Collection, true);
             issues.Add(issue);
         }
 
@@ -335,15 +352,15 @@ public sealed partial class MasterDataService
         /// </summary>
         internal (string, string, string, string) Existing(JsonElement o)
         {
-            string text = MasterDataService.bhw(o, this.definition.KeyProperty);
+            string text = MasterDataService.JsonString(o, this.definition.KeyProperty);
             string item = text ?? "";
-            string text2 = MasterDataService.bhw(o, this.definition.NameProperty);
+            string text2 = MasterDataService.JsonString(o, this.definition.NameProperty);
             string item2 = text2 ?? "";
             string item3;
             bool flag = this.property.Length != 0;
             if (flag)
             {
-                string text3 = MasterDataService.bhw(o, this.property);
+                string text3 = MasterDataService.JsonString(o, this.property);
                 item3 = (text3 ?? "");
             }
             else
@@ -415,14 +432,14 @@ public sealed partial class MasterDataService
 
         internal MasterDataService.SeriesRow ToSeries(Dictionary<string, object> r)
         {
-            bool flag = MasterDataService.bia(r, "IsManual") == "tYES";
-            int num = MasterDataService.bib(r, "NumSize");
+            bool flag = MasterDataService.RowString(r, "IsManual") == "tYES";
+            int num = MasterDataService.RowNumber(r, "NumSize");
             // A manual series has no generated number, so its preview is empty. Otherwise the
             // preview is prefix, next number and suffix, with the number left-padded with zeros to
             // NumSize when NumSize is positive: NumSize 5, NextNumber 42, prefix "IN" gives
             // "IN00042". A NumSize of zero or less leaves the number unpadded, and a number longer
             // than NumSize is never cut.
-            return new MasterDataService.SeriesRow(MasterDataService.bib(r, "Series"), MasterDataService.bia(r, "SeriesName"), MasterDataService.bia(r, "DocSubType"), MasterDataService.bia(r, "Locked") == "tYES", flag, flag ? "" : (MasterDataService.bia(r, "Prefix") + ((num > 0) ? MasterDataService.bib(r, "NextNumber").ToString(CultureInfo.InvariantCulture).PadLeft(num, '0') : MasterDataService.bib(r, "NextNumber").ToString(CultureInfo.InvariantCulture)) + MasterDataService.bia(r, "Suffix")), true, this.defaultBySubType);
+            return new MasterDataService.SeriesRow(MasterDataService.RowNumber(r, "Series"), MasterDataService.RowString(r, "SeriesName"), MasterDataService.RowString(r, "DocSubType"), MasterDataService.RowString(r, "Locked") == "tYES", flag, flag ? "" : (MasterDataService.RowString(r, "Prefix") + ((num > 0) ? MasterDataService.RowNumber(r, "NextNumber").ToString(CultureInfo.InvariantCulture).PadLeft(num, '0') : MasterDataService.RowNumber(r, "NextNumber").ToString(CultureInfo.InvariantCulture)) + MasterDataService.RowString(r, "Suffix")), true, this.defaultBySubType);
         }
     }
 
@@ -561,18 +578,18 @@ public sealed partial class MasterDataService
             // name and inactive flag come from the first row of each group.
             return (from g in (await this.RowsAsync("VatGroups")).Where(delegate(Dictionary<string, object> r)
                 {
-                    string text = MasterDataService.bie(r, "Category");
+                    string text = MasterDataService.RowValue(r, "Category");
                     // A row with no category is kept for both directions. Otherwise input groups
                     // accept "I" or "bovcInputTax" and output groups accept "O" or
                     // "bovcOutputTax", so either spelling of the category passes.
                     return text.Length == 0 || (input ? (text == "I" || text == "bovcInputTax") : (text == "O" || text == "bovcOutputTax"));
-                }).GroupBy((Dictionary<string, object> r) => MasterDataService.bie(r, "Code"))
-                select new MasterDataService.ListValue(g.Key, MasterDataService.bie(g.First<Dictionary<string, object>>(), "Name"), "", MasterDataService.bif(g.First<Dictionary<string, object>>(), "Inactive"))).ToList<MasterDataService.ListValue>();
+                }).GroupBy((Dictionary<string, object> r) => MasterDataService.RowValue(r, "Code"))
+                select new MasterDataService.ListValue(g.Key, MasterDataService.RowValue(g.First<Dictionary<string, object>>(), "Name"), "", MasterDataService.Yes(g.First<Dictionary<string, object>>(), "Inactive"))).ToList<MasterDataService.ListValue>();
         }
 
         internal bool IsGroupType(Dictionary<string, object> r)
         {
-            return MasterDataService.bie(r, "Type") == this.type.GroupType;
+            return MasterDataService.RowValue(r, "Type") == this.type.GroupType;
         }
     }
 }

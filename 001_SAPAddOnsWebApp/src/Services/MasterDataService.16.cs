@@ -12,8 +12,8 @@ namespace SAP_AddOns_WebApp.Services;
 public sealed partial class MasterDataService
 {
     /// <summary>Phân tích file nạp lên: cái gì đi vào SAP, tiến độ, trùng/khác/lỗi.</summary>
-    public async Task<(MasterCheckResult Summary, Plan? Plan)> AnalyzeAsync(
-        MasterOptions options, MasterDefinition definition, string fileName, byte[] content,
+    internal async Task<(MasterCheckResult Summary, Plan? Plan)> AnalyzeAsync(
+        MasterCheckOptions options, MasterDefinition definition, string fileName, byte[] content,
         Action<int, string> stage, CancellationToken cancellationToken = default)
     {
         var def = definition;
@@ -117,7 +117,7 @@ public sealed partial class MasterDataService
         // Dùng chung một kết nối cho mọi lần đọc SAP bên dưới.
         await using var session = _reads.Open(target);
 
-        var catalog = await FieldsAsync(def, target, session, reads: true, cancellationToken);
+        var catalog = await FieldsAsync(def, target, session, metadata: true, cancellationToken);
         summary.Notes.AddRange(catalog.Notes);
 
         var layout = new List<SheetLayout>();
@@ -173,7 +173,7 @@ public sealed partial class MasterDataService
         if (options.Mode != "edit" && options.Series >= 0)
             try
             {
-                var series = SeriesOf(await SeriesAsync(def, session, target, cancellationToken), type.Code).FirstOrDefault(s => s.Value == options.Series);
+                var series = SeriesOf(await SeriesAsync(def, session, target, cancellationToken), type.Code).FirstOrDefault(s => s.Series == options.Series);
                 if (series is null)
                 {
                     summary.FileErrors.Add($"Series đã chọn ở bước 1 không còn dùng được (đã khóa hoặc không phải series của {type.Noun}). Mở bước 1 chọn lại.");
@@ -306,7 +306,7 @@ public sealed partial class MasterDataService
             foreach (var item in dup.Skip(1))
                 // Cùng mã chỉ khác chữ HOA/thường cũng là trùng
                 item.Issues.Add(At("error", main.Name, item.Row, codeColumn, $"mã \"{item.Code}\" trùng với dòng {dup.First().Row} của file. Mỗi {type.Noun} chỉ một dòng.", null, true));
-        await CheckPartnerRefsAsync(plan, session, main.Name, summary.Notes, cancellationToken);
+        await CheckPartnerReferences(plan, session, cancellationToken, summary.Notes, main.Name);
         await WarnLookAlikesAsync(plan, session, main.Name, cancellationToken);
         if (definition is ItemDefinition)
             await CheckLockedFieldsAsync(plan, session, main.Name, summary.Notes, cancellationToken);

@@ -189,7 +189,7 @@ public sealed partial class MasterDataService
                 // with the same name is never taken as the one just added.
                 var known = plan.NameCodes.GetValueOrDefault(item.Name) ?? new HashSet<string>();
                 var codes = read.Objects
-                    .Select(o => o.TryGetProperty(definition.CodeField, out var value) ? value.GetString() ?? "" : "")
+                    .Select(o => o.TryGetProperty(definition.KeyProperty, out var value) ? value.GetString() ?? "" : "")
                     .Where(code => !known.Contains(code) && !claimed.Contains(code))
                     .ToList();
                 // Zero matches may mean the add was not saved or has not appeared yet. Several

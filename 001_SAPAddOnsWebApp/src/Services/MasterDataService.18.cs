@@ -47,7 +47,7 @@ public sealed partial class MasterDataService
                 try
                 {
                     var current = await SeriesAsync(definition, reads, target, CancellationToken.None);
-                    if (!SeriesOf(current, plan.Type.Code).Any(option => option.SeriesName == plan.Series))
+                    if (!SeriesOf(current, plan.Type.Code).Any(option => option.Series == plan.Series))
                         seriesProblem = $"Series đã chọn ở bước 1 không còn dùng được trong SAP (đã khóa sau lúc kiểm tra) nên chưa thêm {noun} mới nào. Mở bước 1 chọn series khác rồi tải file lên lại.";
                 }
                 catch (Exception exception)
@@ -63,10 +63,10 @@ public sealed partial class MasterDataService
                     // result, and updates in the same batch still go ahead.
                     lock (job.Gate)
                     {
-                        foreach (var row in job.Rows.Where(r => r.Plan.Kind == "add" && r.Record.Status == "PENDING"))
+                        foreach (var row in job.Rows.Where(r => r.Plan.Kind == "add" && r.Row.Status == "PENDING"))
                         {
-                            row.Record.Status = "FAILED";
-                            row.Record.Message = seriesProblem;
+                            row.Row.Status = "FAILED";
+                            row.Row.Message = seriesProblem;
                         }
                     }
                 }
@@ -78,7 +78,7 @@ public sealed partial class MasterDataService
             foreach (var candidate in job.Rows)
             {
                 var item = candidate.Plan;
-                var record = candidate.Record;
+                var record = candidate.Row;
                 // Claiming the row under the gate keeps a stop request and the status change
                 // consistent; a stop takes effect before the next row is sent, never in the middle
                 // of one.
@@ -126,7 +126,7 @@ public sealed partial class MasterDataService
                 {
                     lock (job.Gate)
                         job.Message = $"Mất phản hồi từ SAP: đang kiểm tra lại {noun} vừa gửi...";
-                    outcome = await ReconcileAsync(item, plan, reads, today, flags, outcome);
+                    outcome = await ReconcileLostResponse(flags, plan, item, reads, outcome, today);
                     lock (job.Gate)
                         job.Message = $"Đang ghi {noun}...";
                 }
@@ -167,10 +167,10 @@ public sealed partial class MasterDataService
             {
                 // Rows still PENDING here were never claimed, whether because of a stop or an
                 // early failure, so they are reported as not sent rather than left open.
-                foreach (var row in job.Rows.Where(r => r.Record.Status == "PENDING"))
+                foreach (var row in job.Rows.Where(r => r.Row.Status == "PENDING"))
                 {
-                    row.Record.Status = "NOT_SENT";
-                    row.Record.Message = $"Chưa ghi vì đã dừng trước khi đến {noun} này.";
+                    row.Row.Status = "NOT_SENT";
+                    row.Row.Message = $"Chưa ghi vì đã dừng trước khi đến {noun} này.";
                 }
 
                 job.Status = job.StopRequested ? "STOPPED" : "COMPLETED";
@@ -189,7 +189,7 @@ public sealed partial class MasterDataService
             }
         }
 
-        int Count(string status) => job.Rows.Count(r => r.Record.Status == status);
+        int Count(string status) => job.Rows.Count(r => r.Row.Status == status);
     }
 }
 

@@ -373,6 +373,7 @@ public sealed partial class MasterDataService
 					if (!adding)
 					{
 						item.Changes.Add(new MasterChange { Sheet = sheetName, Row = title, Action = "add", After = "thêm " + title + RowDetail(definition, sheet, mappedRow) });
+						item.AddedRows.Add(sheet.RowWord ?? sheet.Collection);
 					}
 					if (!addedRows.TryGetValue(sheet.Collection, out var added))
 					{
@@ -444,7 +445,7 @@ public sealed partial class MasterDataService
 			{
 				item.UndoLists[old.Sheet.Collection] = undoRows = new List<Dictionary<string, object?>>();
 			}
-			var shown = keyColumns.Select(c => Display(old.Row, c!, plan.Fields, plan.Lists, current)?.ToString() ?? "").ToList();
+			var shown = keyColumns.Select(c => Shown(old.Keys.GetValueOrDefault(c!.Field.Property), false, c, plan)).ToList();
 			var undoRow = undoRows.FirstOrDefault(r => keyColumns.Select((c, i) => string.Equals(r.GetValueOrDefault(c!.Path)?.ToString(), shown[i], StringComparison.OrdinalIgnoreCase)).All(x => x));
 			if (undoRow == null)
 			{

@@ -78,7 +78,7 @@ public sealed partial class MasterDataService
             // than failing every row.
             if (units != null && !units.Contains(unit))
             {
-                ListValue groupValue = plan.Lists.GetValueOrDefault("UoMGroups")?.FirstOrDefault(v => v.Value == group);
+                ListValue groupValue = plan.Lists.GetValueOrDefault("UoMGroups")?.FirstOrDefault(v => v.Id == group);
                 fail(Column(property), "đơn vị này không thuộc nhóm đơn vị tính " + (groupValue != null ? ListText(groupValue) : group) + " của mặt hàng. Chọn đơn vị trong nhóm.");
             }
         }
@@ -88,7 +88,7 @@ public sealed partial class MasterDataService
         // example, with Factor 0.9 a base price of 100 becomes 90.
         foreach (MasterPriceList list in changedPrices.Where(l => !l.Derived))
         {
-            foreach (MasterPriceList derived in plan.PriceLists.Where(l => l.Derived && l.BasePriceList == list.Number && !changedPrices.Any(c => c.Number == l.Number)))
+            foreach (MasterPriceList derived in plan.PriceLists.Where(l => l.Derived && l.Base == list.Number && !changedPrices.Any(c => c.Number == l.Number)))
             {
                 item.Changes.Add(new MasterChange
                 {
@@ -125,7 +125,7 @@ public sealed partial class MasterDataService
 
         FileColumn Column(string property) => mainColumns.FirstOrDefault(c => c.Path == property);
 
-        string Saved(string property) => SapValue(definition, current, definition.Main, property, current);
+        string Saved(string property) => SapValue(definition, current, definition.Main, definition.MainField(property), current);
 
         string Effective(string property, string fallback)
         {
@@ -194,7 +194,7 @@ public sealed partial class MasterDataService
 
         FileColumn Column(string property) => mainColumns.FirstOrDefault(c => c.Path == property);
 
-        string Saved(string property) => SapValue(definition, current, definition.Main, property, current);
+        string Saved(string property) => SapValue(definition, current, definition.Main, definition.MainField(property), current);
 
         string Wanted(string property)
         {
@@ -211,7 +211,7 @@ public sealed partial class MasterDataService
             {
                 return "";
             }
-            ListValue found = plan.Lists.GetValueOrDefault("Dimensions")?.FirstOrDefault(v => v.Value == value);
+            ListValue found = plan.Lists.GetValueOrDefault("Dimensions")?.FirstOrDefault(v => v.Id == value);
             return found != null ? ListText(found) : value;
         }
     }
@@ -403,6 +403,6 @@ public sealed partial class MasterDataService
         // The previous default's key fields are kept so undo can set it back as the default.
         oldDefaults.Add(new OldDefault(sheet, oldRow));
 
-        string Saved(string field) => SapValue(definition, current, definition.Main, field, current);
+        string Saved(string field) => SapValue(definition, current, definition.Main, definition.MainField(field), current);
     }
 }

@@ -36,7 +36,7 @@ public sealed partial class MasterDataService
 
         // The file's look-alike values, one per checked row.
         var lookColumn = property.Length == 0 ? null : columns.FirstOrDefault(c => c.Field.Property == property);
-        var nameColumn = columns.FirstOrDefault(c => c.Field.Kind == "text" && c.Field.Bind == "name");
+        var nameColumn = columns.FirstOrDefault(c => c.Field.Kind == MasterKind.Text && c.Field.Property == definition.NameProperty);
         var valueOf = new Dictionary<PlanItem, string>();
         if (lookColumn != null)
             foreach (var item in checkedItems)
@@ -51,14 +51,14 @@ public sealed partial class MasterDataService
             foreach (var chunk in valueOf.Values.Distinct(StringComparer.Ordinal).Chunk(ReadChunk))
                 found.AddRange((await reads.ReadMasterAsync(new MasterReadRequest(
                     definition.Entity, new MasterFilter { TaxIds = chunk.ToList() },
-                    MasterReadFields.Keys), cancellationToken)).Objects);
+                    MasterReadFields.Keys, [], MasterDataSql.MaxLimit), cancellationToken)).Objects);
 
             // Names of the rows that will be ADDED, for the reverse look. Same chunked read.
             foreach (var chunk in adds.Select(i => i.Name).Where(n => n.Length > 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase).Chunk(ReadChunk))
                 found.AddRange((await reads.ReadMasterAsync(new MasterReadRequest(
                     definition.Entity, new MasterFilter { Names = chunk.ToList() },
-                    MasterReadFields.Keys), cancellationToken)).Objects);
+                    MasterReadFields.Keys, [], MasterDataSql.MaxLimit), cancellationToken)).Objects);
 
             // This flag is set only after both reads have succeeded. On failure, NameCodes stays
             // incomplete and the flag stays false.
@@ -78,7 +78,7 @@ public sealed partial class MasterDataService
         // or a missing property becomes an empty string. Quotes are trimmed from the raw text, so
         // a numeric value compares as text.
         var existing = found.Select(m => (
-                Code: m.GetProperty(definition.Key).GetString() ?? "",
+                Code: m.GetProperty(definition.KeyProperty).GetString() ?? "",
                 TaxId: m.TryGetProperty(property, out var value) && value.ValueKind != JsonValueKind.Null
                     ? Convert.ToString(value.GetRawText().Trim('"'), CultureInfo.InvariantCulture)?.Trim() ?? "" : "",
                 Name: m.TryGetProperty(definition.NameProperty, out var nm) && nm.ValueKind != JsonValueKind.Null ? nm.GetString() ?? "" : ""))
@@ -177,7 +177,7 @@ public sealed partial class MasterDataService
                     "error", mainSheet, item.Row, field,
                     $"mặt hàng đã có giao dịch kho, SAP không cho đổi từ {Shown(pre, false, field, plan)} sang {Shown(post, false, field, plan)}. Để nguyên ô này như trong SAP" +
                     (field.Field.Property == "ManageItemBy" ? "; muốn quản lý theo lô / serial thì tạo mã mặt hàng mới." : "."),
-                    force: true));
+                    null, true));
     }
 
     public MasterDataService(DbConfigurationService storage, UdfSapService sap, SapReadService reads,
@@ -227,7 +227,7 @@ public sealed partial class MasterDataService
         {
             // Types that share a group type reuse a single group read.
             if (!groups.TryGetValue(type.GroupType, out var values))
-                groups[type.GroupType] = values = (await ListsAsync(reads, new(definition.GroupLookup), type, response.Notes, cancellationToken))
+                groups[type.GroupType] = values = (await ListsAsync(reads, [definition.GroupLookup], type, response.Notes, cancellationToken))
                     .GetValueOrDefault(definition.GroupLookup) ?? [];
             response.Types.Add(new()
             {
@@ -244,7 +244,7 @@ public sealed partial class MasterDataService
         if (definition is ItemDefinition)
             response.PriceLists = PriceListOptions(await PriceListsAsync(reads, response.Notes, cancellationToken));
         if (definition is CostCenterDefinition)
-            (_, response.MultipleDimensions) = await DimensionsAsync(reads, response.Notes, cancellationToken);
+            (_, response.MultipleDimensions) = await ReadDimensions(reads, cancellationToken, response.Notes);
         return response;
     }
 
@@ -309,21 +309,21 @@ public sealed partial class MasterDataService
         // carries a null Priced value rather than zero, so a failure is not mistaken for "no
         // prices".
         try { priced = (await reads.ReadAsync("MdPricedItems", new SapReadArgs(), cancellationToken)).Rows
-                .ToDictionary(r => Int(r, "Code"), r => Int(r, "Count")); }
+                .ToDictionary(r => RowInt(r, "Code"), r => RowInt(r, "Count")); }
         catch (Exception ex) when (!(ex is OperationCanceledException && cancellationToken.IsCancellationRequested)) { }
         return rows.Select(r =>
         {
-            var code = Int(r, "Code");
+            var code = RowInt(r, "Code");
             double factor, parsedFactor;
                 // When Factor is missing or does not parse with the invariant culture, it falls
                 // back to 1. For example, "0.5" parses to 0.5, while "" or "0,5" gives 1.
-                factor = double.TryParse(Text(r, "Factor"), NumberStyles.Float, CultureInfo.InvariantCulture, out parsedFactor) ? parsedFactor : 1;
-                var derivedFrom = Int(r, "Base");
+                factor = double.TryParse(RowText(r, "Factor"), NumberStyles.Float, CultureInfo.InvariantCulture, out parsedFactor) ? parsedFactor : 1;
+                var derivedFrom = RowInt(r, "Base");
             // A list with no base (Base 0) is recorded as based on itself, so its Base equals its
             // Number. For example, list 3 with Base 0 gets Base 3, while list 5 with Base 2 keeps
             // Base 2.
-            return new MasterPriceList(code, Text(r, "Name"), Text(r, "Currency"), Text(r, "Gross") is "tYES" or "Y", derivedFrom == 0 ? code : derivedFrom, factor,
-                Text(r, "Active") is not ("tNO" or "N"), priced == null ? null : priced.GetValueOrDefault(code));
+            return new MasterPriceList(code, RowText(r, "Name"), RowText(r, "Currency"), RowText(r, "Gross") is "tYES" or "Y", derivedFrom == 0 ? code : derivedFrom, factor,
+                RowText(r, "Active") is not ("tNO" or "N"), priced == null ? null : priced.GetValueOrDefault(code));
         }).Where(l => l.Number > 0).OrderBy(l => l.Number).ToList();
     }
 }

@@ -4,6 +4,7 @@ using System.Data;
 using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
+using System.Xml.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -121,7 +122,7 @@ public sealed partial class MasterDataService
                         // is cached too and is read again on every call until it expires.
                         var properties = MetadataCache.TryGetValue(cacheKey, out var cached)
                                        && DateTimeOffset.UtcNow - cached.At < MetadataLifetime
-                            ? cached.Metadata
+                            ? cached.Codes
                             : null;
                         if (properties is null)
                         {
@@ -160,7 +161,7 @@ public sealed partial class MasterDataService
         // nhiều chiều.
         if (definition is CostCenterDefinition)
         {
-            set.MultipleDimensions = (await DimensionsAsync(reads, set.Notes, cancellationToken)).Multiple;
+            set.MultipleDimensions = (await ReadDimensions(reads, cancellationToken, set.Notes)).Multiple;
             if (!set.MultipleDimensions) set.Unoffered.Add("InWhichDimension");
         }
 

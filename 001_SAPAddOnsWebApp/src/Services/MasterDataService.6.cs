@@ -154,9 +154,9 @@ public sealed partial class MasterDataService
                             return new ListValue(Field(r, "Code"), name, "", active is "tNO" or "N");
                         }).ToList(),
                     // Nhóm thuế (v2 #35): nhà cung cấp (S) dùng nhóm đầu vào, còn lại nhóm đầu ra.
-                    "VatGroups" => await VatGroupsAsync(reads, type.Code == "S", cancellationToken),
-                    "InputVatGroups" => await VatGroupsAsync(reads, true, cancellationToken),
-                    "OutputVatGroups" => await VatGroupsAsync(reads, false, cancellationToken),
+                    "VatGroups" => await new ReadScope { reads = reads, cancellationToken = cancellationToken }.VatGroupsAsync(type.Code == "S"),
+                    "InputVatGroups" => await new ReadScope { reads = reads, cancellationToken = cancellationToken }.VatGroupsAsync(true),
+                    "OutputVatGroups" => await new ReadScope { reads = reads, cancellationToken = cancellationToken }.VatGroupsAsync(false),
                     "ItemGroups" => (await reads.GetPagedAsync(new StiEntityQuery("MdItemGroups"), cancellationToken))
                         .Select(r => new ListValue(Field(r, "Code"), Field(r, "Name"), "", false)).ToList(),
                     "Warehouses" => (await reads.GetPagedAsync(new StiEntityQuery("MdWarehouses"), cancellationToken))
@@ -167,7 +167,7 @@ public sealed partial class MasterDataService
                         .Select(r => new ListValue(Field(r, "Code"), UnitName(Field(r, "Name"), Field(r, "Description")), "", false))
                         .Prepend(new ListValue("-1", "Manual", "", false)).ToList(),
                     // Đơn vị tính (v2 #12 hàng 43-44): nhãn như nhóm ĐVT, kèm "Manual".
-                    "UoMs" => (await reads.GetPagedAsync(new StiEntityQuery("MdUnitsOfMeasure"), cancellationToken))
+                    "UoMs" => (await reads.GetPagedAsync(new StiEntityQuery("MdUoMs"), cancellationToken))
                         .Where(r => Field(r, "Code") != "-1")
                         .Select(r => new ListValue(Field(r, "Code"), UnitName(Field(r, "Name"), Field(r, "Description")), "", false))
                         .Prepend(new ListValue("-1", "Manual", "", false)).ToList(),

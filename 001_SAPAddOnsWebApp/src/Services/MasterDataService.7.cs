@@ -124,7 +124,7 @@ public sealed partial class MasterDataService
             MasterReadResult counted = await reads.ReadMasterAsync(new MasterReadRequest(definition.Entity, filter, MasterReadFields.Keys, [], 20_000, true), cancellationToken);
             MasterCountResponse response = new() { Count = counted.Count, TooMany = counted.Count > 20_000, Limit = 20_000, Source = SapReadService.SourceName(counted.Source) };
             // Xuất theo giá không có danh sách nên không đếm danh sách nào.
-            List<string> lists = request.Columns == "prices" ? [] : [.. request.Lists.Where(l => definition.ListSheet(l)?.Right is MasterSheet.Right)];
+            List<string> lists = request.Columns == "prices" ? [] : [.. request.Lists.Where(l => definition.SheetOf(l) is { IsMain: false })];
             if (counted.Count > 0 && !response.TooMany && lists.Count > 0
                 && await reads.CountMasterListsAsync(new MasterReadRequest(definition.Entity, filter, MasterReadFields.Keys, lists, 20_000, false), cancellationToken) is { } counts)
             {
@@ -253,14 +253,14 @@ public sealed partial class MasterDataService
         foreach ((MasterSheet sheet, List<FileColumn> columns) in layout)
         {
             List<Dictionary<string, object?>> examples = rows[sheet] = [];
-            IEnumerable<(int Number, string Kind)> scenarios = definition.ExampleRowsOf(sheet);
-            foreach ((int number, string kind) in scenarios)
+            IEnumerable<(int Number, string? Kind)> scenarios = definition.ExampleRowsOf(sheet);
+            foreach ((int number, string? kind) in scenarios)
             {
                 // The example code is derived only when the layout has a column at
                 // BusinessPartnerDefinition.KeyProperty. Otherwise code stays null for every
                 // example value.
-                string? code = columns.FirstOrDefault(c => c.Path == BusinessPartnerDefinition.KeyProperty)?.Path is { } key
-                    ? DocumentValueMapper.CodeOf(MasterWriteScopes.Value(key, 0, null) ?? "", null) : null;
+                string? code = columns.FirstOrDefault(c => c.Path == definition.KeyProperty) is { } key
+                    ? Convert.ToString(definition.ExampleValue(key.Sheet, key.Field.Property, number, kind ?? "", type), CultureInfo.InvariantCulture) : null;
                 // ImportId is the scenario number, so the example rows on different sheets of one
                 // scenario share the same ImportId.
                 Dictionary<string, object?> row = new(StringComparer.Ordinal) { ["ImportId"] = number.ToString(CultureInfo.InvariantCulture) };

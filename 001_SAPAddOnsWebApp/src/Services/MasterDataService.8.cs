@@ -127,8 +127,8 @@ public sealed partial class MasterDataService
             preview.Sheets.Add(new MasterPreviewSheet
             {
                 Name = sheet.Name,
-                Columns = PreviewColumns(columns),
-                Rows = PreviewRows(sheetRows.Take(5), columns),
+                Columns = PreviewColumns(columns, fields, lists),
+                Rows = [.. sheetRows.Take(PreviewRows).Select(r => columns.Select(c => Shown(r.GetValueOrDefault(c.Path))).ToList())],
                 Total = sheetRows.Count,
             });
         }
@@ -141,7 +141,7 @@ public sealed partial class MasterDataService
                 Sections = layout.Select(setLayout => new MasterPreviewSection
                 {
                     Title = definition.ExampleTitle(setLayout.Sheet, type),
-                    Entries = definition.ExamplePreview(setLayout.Sheet, setLayout.Columns, examples, fields, lists),
+                    Entries = ExamplePreview(definition, setLayout.Columns, examples.GetValueOrDefault(setLayout.Sheet) ?? []),
                 })
                 .ToList(),
             });

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.Json;
 using ClosedXML.Excel;
 using SAP_AddOns_WebApp.Models;
-using SAP_AddOns_WebApp.Security;
 
 namespace SAP_AddOns_WebApp.Services;
 
@@ -71,7 +70,7 @@ public sealed partial class MasterDataService
                     offsets, Locked: span));
             }
             if (system && sheet.IsMain)
-                cols.AddRange(SystemColumns.Select(s => new DocumentWorkbook.SheetColumn(s.Path, s.Label, "SYSTEM", "Edm.String", null)));
+                cols.AddRange(SystemColumns.Select(s => new DocumentWorkbook.SheetColumn(s.Field, s.Label, "SYSTEM", "Edm.String", null)));
             var sheetRows = rows.GetValueOrDefault(sheet) ?? [];
             var created = DocumentWorkbook.WriteSheet(book, sheet.Name, cols, false,
                 sheetRows.Select(r => (IReadOnlyDictionary<string, object?>)r).ToList(),
@@ -143,7 +142,7 @@ public sealed partial class MasterDataService
         for (var i = 0; i < headings.Length; i++) ws.Cell(1, i + 1).Value = headings[i];
         var n = 2;
         foreach (var (sheet, columns) in layout)
-            foreach (var column in columns.Where(c => c.Field.Kind is MasterKind.Lookup or MasterKind.Choice))
+            foreach (var column in columns.Where(c => c.Field.Kind is MasterKind.Lookup or MasterKind.IntegerLookup))
             {
                 var values = ValuesOf(column.Field, column.Path, fields, lists);
                 if (values == null) continue;
@@ -184,7 +183,7 @@ public sealed partial class MasterDataService
             var marker = book.Worksheets.FirstOrDefault(s => s.Name == MarkerSheet);
             if (marker != null && marker.Cell(1, 1).GetString() == Marker)
             {
-                result.Info = new FileInfo(Big(2), Big(3), Big(4), Big(5), Big(6), Big(7), Big(8), Big(9));
+                result.Info = new FileInfo(MarkerText(2, marker), MarkerText(3, marker), MarkerText(4, marker), MarkerText(5, marker), MarkerText(6, marker), MarkerText(7, marker), MarkerText(8, marker), MarkerText(9, marker));
                 // An empty Entity in the marker does not block the import. Only a marker naming a
                 // different entity rejects the file. When that entity belongs to another known
                 // definition, the message names the screen to use.
@@ -349,7 +348,7 @@ public sealed partial class MasterDataService
         var writing = SapWriteActivity.Begin("Import " + job.Plan.Def.Noun);
         // The write runs in the background and is not awaited. The activity handle is disposed
         // inside the task, so it covers the whole write, not just this request.
-        _ = Task.Run(async () => { using var _ = writing; await RunJobAsync(job); });
+        _ = Task.Run(async () => { using var _ = writing; await WriteAsync(job); });
         return ToResponse(job, false);
     }
 

@@ -45,7 +45,7 @@ public sealed partial class MasterDataService
     private const int KeptPreviews = 20;
     private const int PreviewRows = 5;
 
-    private readonly ConcurrentDictionary<string, (MasterPreview, DateTimeOffset)> _previews = new();
+    private readonly ConcurrentDictionary<string, (MasterPreview Preview, DateTimeOffset KeptAt)> _previews = new();
 
     public const string ExampleSheet = "Ví dụ";
     private const string ExampleIntro = "Ví dụ cách điền (chỉ để xem; ứng dụng không đọc sheet này). Dữ liệu thật điền ở các sheet bên trái, từ dòng 3.";
@@ -133,7 +133,7 @@ public sealed partial class MasterDataService
         var token = run.Cancel.Token;
         try
         {
-            var (result, plan) = await CheckAsync(run.Definition, run.File, run.FileName, run.Options,
+            var (result, plan) = await AnalyzeAsync(run.Options, run.Definition, run.FileName, run.File,
                 (stage, label) => { lock (run.Gate) { run.Stage = stage; run.Stages[stage] = label; run.Message = label; } }, token);
             lock (run.Gate) { run.Result = result; run.Plan = plan; run.Status = "DONE"; run.Message = ""; }
         }
@@ -229,8 +229,6 @@ public sealed partial class MasterDataService
     };
 
     private static string Text(object? value) => DocumentWorkbook.Display(value).Trim();
-
-    private sealed record Mapped(string? Sap, bool Clear, string? Error, bool Warning, bool TrimDigits = false);
 
     private static Mapped Map(object? raw, FileColumn column, Plan plan,
         Dictionary<string, List<ListValue>> otherGroups, Dictionary<string, int> lengths, string context)
@@ -342,7 +340,7 @@ public sealed partial class MasterDataService
         bool byContext = field.Lookup is not null && plan.Def.ContextLookups.Contains(field.Lookup);
         // For context lookups, only entries whose Group equals the row's context are candidates. A
         // null context then matches only entries with a null Group.
-        var candidates = values.Where(v => !byContext || v.Group == context).ToList();
+        var candidates = values.Where(v => !byContext || v.Context == context).ToList();
         var picked = candidates.FirstOrDefault(v => string.Equals(ListText(v), text, StringComparison.OrdinalIgnoreCase));
         // The code is extracted from "code – name" text, which is split on the en dash with
         // spaces. The code lookup uses all values, but the pick is still limited to the

@@ -79,7 +79,7 @@ public static class MasterDataSql
         int fetch = request.Limit + 1;
         List<string> selected = headerColumns.Select(c => $"T0.\"{c}\"").ToList();
         string sql = $"SELECT {(hana ? "" : $"TOP {fetch} ")}{string.Join(", ", selected)}"
-                   + $"{(parameters ? "" : $", {SapDocumentSql.NullMask(selected, hana)} AS \"{SapDocumentSql.NullMaskAlias}\"")}"
+                   + $"{(parameters ? "" : $", {SapDocumentSql.NullMask(selected, hana)} AS \"{SapDocumentSql.NullMaskColumn}\"")}"
                    + $" FROM \"{table}\" T0 WHERE {where} ORDER BY T0.\"{key}\"{(hana ? $" LIMIT {fetch}" : "")}";
         List<Dictionary<string, object?>> all = await query(sql, values.ToList());
         if (!parameters) SapDocumentSql.ApplyNullMask(all, headerColumns);
@@ -106,7 +106,7 @@ public static class MasterDataSql
                     List<string> childColumns = chosenChild.Select(c => "L.\"" + c + "\"").ToList();
                     List<Dictionary<string, object?>> rows = await query(
                         "SELECT " + string.Join(", ", childColumns)
-                        + (parameters ? "" : $", {SapDocumentSql.NullMask(childColumns, hana)} AS \"{SapDocumentSql.NullMaskAlias}\"")
+                        + (parameters ? "" : $", {SapDocumentSql.NullMask(childColumns, hana)} AS \"{SapDocumentSql.NullMaskColumn}\"")
                         + $" FROM \"{sheet.Table}\" L WHERE L.\"{sheet.ParentColumn}\" IN ({inList}) ORDER BY {orderColumns}", values.ToList());
                     if (!parameters) SapDocumentSql.ApplyNullMask(rows, chosenChild);
                     Encrypted(rows, sheet.Table);

@@ -36,7 +36,7 @@ public sealed record MasterField(
     string? Lookup = null,
 
     /// <summary>Whether the Edit column carries a Reset button, i.e. whether its cell may be cleared.</summary>
-    bool Clearable = true,
+    bool Clearable = false,
 
     /// <summary>The column may not be blank when a row is <b>added</b>.</summary>
     bool RequiredOnAdd = false,
@@ -67,8 +67,53 @@ public sealed record MasterField(
     /// <summary>
     /// Blanking also clears the dated rows the column describes the state of.
     /// </summary>
-    bool ClearsDate = false)
+    bool ClearsDate = false,
+
+    // The names the definitions write some of the flags above under; each one only feeds the
+    // property it stands for.
+
+    /// <summary>Same as <see cref="Lookup"/>.</summary>
+    string? Ref = null,
+
+    /// <summary>Same as <see cref="RequiredOnAdd"/>.</summary>
+    bool Required = false,
+
+    /// <summary>Same as <see cref="Clearable"/>: the cell may be cleared with the clear marker.</summary>
+    bool ManualOnly = false,
+
+    /// <summary>Same as <see cref="Clearable"/>.</summary>
+    bool Optional = false,
+
+    /// <summary>Same as <see cref="Preset"/>: the column stands in the preset layout.</summary>
+    bool ManualDefault = false,
+
+    /// <summary>Same as <see cref="Preset"/>: one of the columns a new row is made from.</summary>
+    bool RequiredToCreate = false,
+
+    /// <summary>Same as <see cref="LabelVendor"/>.</summary>
+    string? LabelVariant = null,
+
+    /// <summary>Same as <see cref="ClearTo"/>.</summary>
+    string? Clear = null)
 {
+    /// <summary>SAP's own name for a lookup column, under either of its two names.</summary>
+    public string? Lookup { get; init; } = Lookup ?? Ref;
+
+    /// <summary>Whether the cell may be cleared with the clear marker.</summary>
+    public bool Clearable { get; init; } = Clearable || ManualOnly || Optional;
+
+    /// <summary>Whether the cell may not be blank when a row is added.</summary>
+    public bool RequiredOnAdd { get; init; } = RequiredOnAdd || Required;
+
+    /// <summary>Whether the column is part of the preset layout (the columns offered first).</summary>
+    public bool Preset { get; init; } = Preset || ManualDefault || RequiredToCreate;
+
+    /// <summary>The Vendor-card wording of the header.</summary>
+    public string? LabelVendor { get; init; } = LabelVendor ?? LabelVariant;
+
+    /// <summary>What clearing the cell writes instead of a blank.</summary>
+    public string? ClearTo { get; init; } = ClearTo ?? Clear;
+
     /// <summary>
     /// The header for the given card type: the Vendor wording for <c>"S"</c>, the Lead wording
     /// for <c>"L"</c>, each falling back to <see cref="Label"/>.
@@ -134,4 +179,10 @@ public sealed record MasterSheet(
     /// The path the panel reads a field from.
     /// </summary>
     public string Path(MasterField field) => IsMain ? field.Property : $"{Collection}.{field.Property}";
+
+    /// <summary>
+    /// The field holding SAP's line number (LinesNum), left of which a saved template stacks the
+    /// sheet's key columns; null when the sheet has none.
+    /// </summary>
+    public string? KeyContainer => Fields.FirstOrDefault(f => f.Property == "LinesNum")?.Property;
 }

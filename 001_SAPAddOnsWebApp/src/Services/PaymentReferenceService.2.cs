@@ -31,16 +31,16 @@ public sealed partial class PaymentReferenceService
         // branch filters, so the pickers keep offering choices outside the current selection.
         response.Partners = all.Where(static item => item.CardCode.Length > 0)
             .GroupBy(item => item.CardCode, StringComparer.OrdinalIgnoreCase)
-            .Select(group => new DocumentCopyOption(group.Key, NamedText(DocumentCopyWorkbook.SingleLine(group.First().CardName))))
+            .Select(group => new DocumentCopyOption { Code = group.Key, Name = NamedText(DocumentCopyWorkbook.SingleLine(group.First().CardName)) })
             .OrderBy(option => option.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
 
         var branches = all.Where(static item => item.Branch.HasValue).Select(static item => item.Branch!.Value).Distinct().Order().ToList();
         // Branch names are only read when some item has a branch; a missing name falls back to
         // "Chi nhánh" plus the id.
         var names = branches.Count == 0 ? [] : await BranchNamesAsync(filter.Target, cancellationToken);
-        response.Branches = branches.Select(branch => new DocumentCopyOption(
-            branch.ToString(CultureInfo.InvariantCulture),
-            names.GetValueOrDefault(branch, $"Chi nhánh {branch}"))).ToList();
+        response.Branches = branches.Select(branch => new DocumentCopyOption {
+            Code = branch.ToString(CultureInfo.InvariantCulture),
+            Name = names.GetValueOrDefault(branch, $"Chi nhánh {branch}") }).ToList();
 
         // Filtering happens in memory on the same read used for the download, so the preview
         // matches the file row for row.

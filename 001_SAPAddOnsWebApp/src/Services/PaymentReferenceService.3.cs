@@ -45,9 +45,9 @@ public sealed partial class PaymentReferenceService
         };
         // The Total and Balance columns are typed as numbers and the rest as text. All reference
         // columns are locked because they come from SAP.
-        columns.AddRange(RefColumns.Select(c => new DocumentWorkbook.SheetColumn(c.Path, c.Label, kind: "SOURCE", dataType: c.Path.EndsWith("Total", StringComparison.Ordinal) || c.Path.EndsWith("Balance", StringComparison.Ordinal) ? "Edm.Double" : "Edm.String",
-            note: c.Path.EndsWith("Balance", StringComparison.Ordinal) ? "Số còn nợ lúc tải file, theo loại tiền của chứng từ. Khi nạp file, ứng dụng đọc lại số còn nợ mới nhất từ SAP."
-                : c.Path.EndsWith("Total", StringComparison.Ordinal) ? "Theo loại tiền của chứng từ (cột Loại tiền)." : null, locked: true)));
+        columns.AddRange(RefColumns.Select(c => new DocumentWorkbook.SheetColumn(c.Path, c.Label, Group: "SOURCE", DataType: c.Path.EndsWith("Total", StringComparison.Ordinal) || c.Path.EndsWith("Balance", StringComparison.Ordinal) ? "Edm.Double" : "Edm.String",
+            Note: c.Path.EndsWith("Balance", StringComparison.Ordinal) ? "Số còn nợ lúc tải file, theo loại tiền của chứng từ. Khi nạp file, ứng dụng đọc lại số còn nợ mới nhất từ SAP."
+                : c.Path.EndsWith("Total", StringComparison.Ordinal) ? "Theo loại tiền của chứng từ (cột Loại tiền)." : null, Locked: true)));
         columns.Add(new DocumentWorkbook.SheetColumn(AmountField, "Số tiền cấn trừ", "LINE", "Edm.Double",
             "Điền sẵn bằng số còn nợ, theo loại tiền của chứng từ. Trả một phần thì sửa số; không cấn trừ dòng này thì để trống hoặc 0. Giảm trừ và số dư ngược chiều mang số âm, như cửa sổ phiếu của SAP.", null, true));
         foreach (var column in template.Columns)
@@ -64,17 +64,17 @@ public sealed partial class PaymentReferenceService
                 "Tỷ giá của phiếu ngoại tệ, điền ở dòng đầu của phiếu. Điền sẵn tỷ giá SAP của ngày hạch toán lúc tải file; đổi Posting Date thì sửa tỷ giá theo ngày mới, hoặc xóa trống để SAP dùng tỷ giá của ngày hạch toán. Phiếu tiền hạch toán bỏ qua cột này."));
         }
 
-        columns.Add(new DocumentWorkbook.SheetColumn(PaymentTotalField, "Tổng tiền phiếu", kind: "CALC", dataType: "Edm.Double",
+        columns.Add(new DocumentWorkbook.SheetColumn(PaymentTotalField, "Tổng tiền phiếu", Group: "CALC", DataType: "Edm.Double",
             "Excel tự tính: tổng Số tiền cấn trừ của các dòng cùng số phiếu. Đây là số tiền của phiếu; phải lớn hơn 0."));
         // Each hidden key column is named KeyPrefix plus a field from KeyFields, followed by the
         // signature column. The signature is checked against these keys on re-import.
-        columns.AddRange(KeyFields.Select(f => new DocumentWorkbook.SheetColumn(KeyPrefix + f, f, kind: "KEY")));
-        columns.Add(new DocumentWorkbook.SheetColumn(SignatureField, "Chữ ký", kind: "KEY"));
+        columns.AddRange(KeyFields.Select(f => new DocumentWorkbook.SheetColumn(KeyPrefix + f, f, Group: "KEY")));
+        columns.Add(new DocumentWorkbook.SheetColumn(SignatureField, "Chữ ký", Group: "KEY"));
         // Import-result columns are added only for result files, which are written back after an
         // import.
         if (result)
         {
-            columns.AddRange(DocumentWorkbook.SystemColumns.Select(s => new DocumentWorkbook.SheetColumn(s.Path, s.Label, kind: "SYSTEM")));
+            columns.AddRange(DocumentWorkbook.SystemColumns.Select(s => new DocumentWorkbook.SheetColumn(s.Field, s.Caption, Group: "SYSTEM")));
         }
         return columns;
     }
@@ -118,8 +118,8 @@ public sealed partial class PaymentReferenceService
             }
             groups.Add(group);
         }
-        var sheet = DocumentWorkbook.WriteSheet(book, "Dữ liệu", columns, sortRows: true, rows,
-            statuses, generatedSums: true, BandTitles(documentType), groups, AmountField);
+        var sheet = DocumentWorkbook.WriteSheet(book, "Dữ liệu", columns, banded: true, rows,
+            statuses, autoFilter: true, BandTitles(documentType), groups, AmountField);
         foreach (var ref0 in RefColumns)
         {
             var refCol = ref0.Path;
@@ -179,7 +179,7 @@ public sealed partial class PaymentReferenceService
 
         // Returns 0 when the path is not among the columns. Callers must only pass columns that
         // Columns() is sure to add for this workbook.
-        int ColumnIndex(string path) => columns.FindIndex(c => c.Path == path) + 1;
+        int ColumnIndex(string path) => columns.FindIndex(c => c.Field == path) + 1;
 
         string ColumnLetter(string path) => XLHelper.GetColumnLetterFromNumber(ColumnIndex(path));
     }

@@ -11,8 +11,4 @@ public sealed partial class PaymentReferenceService
     /// check that produced it.
     /// </summary>
     internal sealed record Marker(string DocumentType, string CompanyKey, bool IsResult, string Environment, string Host, string Company, bool IsDraft, string DownloadedAt);
-    /// <summary>
-    /// Items maps keys to open items; a key appearing twice cannot be stored.
-    /// </summary>
-    private sealed record StoredCheck(string Id, string CompanyKey, string DocumentType, PaymentReferenceCheckResponse Response, List<DocumentGridSheet> SourceSheets, Marker Marker, SavedDocumentTemplate Template, Dictionary<string, PaymentOpenItem> Items, DateTimeOffset CreatedAt);
 }

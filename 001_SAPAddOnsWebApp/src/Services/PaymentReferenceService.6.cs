@@ -9,7 +9,7 @@ namespace SAP_AddOns_WebApp.Services;
 public sealed partial class PaymentReferenceService
 {
     public async Task<PaymentReferenceCheckResponse> CheckAsync(
-        IFormFile file, PaymentReferenceFlow flow, CancellationToken cancellationToken = default)
+        IFormFile file, PaymentReferenceFilter flow, CancellationToken cancellationToken = default)
     {
         if (flow.Target == null) throw new ArgumentException("Chọn công ty trước.");
         if (!IsAllowed(flow.DocumentType)) throw new ArgumentException("Loại phiếu không hợp lệ.");
@@ -38,7 +38,7 @@ public sealed partial class PaymentReferenceService
         }
         var sheet = workbook.Worksheets.FirstOrDefault(s => s.Name == "Dữ liệu");
         if (sheet == null) { response.Message = "Không tìm thấy sheet \"Dữ liệu\". Tải file mới ở bước 2."; return response; }
-        ParsedFile parsed;
+        DocumentWorkbook.ParsedWorkbook parsed;
         // The reader's wording about document sequence numbers is renamed to this screen's column
         // name.
         try { parsed = DocumentWorkbook.ReadSingle(sheet); }
@@ -51,7 +51,7 @@ public sealed partial class PaymentReferenceService
             .GroupBy(c => c.Field).ToDictionary(g => g.Key, g => g.First().Label, StringComparer.OrdinalIgnoreCase);
         var types = Types(flow.DocumentType);
         var partner = PartnerWord(flow.DocumentType);
-        var parsedLines = new List<(ParsedDocument Document, List<DocumentIssue> Issues, List<UsedLine> Used, string Skip)>();
+        var parsedLines = new List<(DocumentWorkbook.ParsedDocument Document, List<DocumentIssue> Issues, List<UsedLine> Used, string Skip)>();
         var seen = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var document in parsed.Documents)
         {
@@ -299,7 +299,7 @@ public sealed partial class PaymentReferenceService
             payment.Lines = used.Select(line => new PaymentReferenceLine
             {
                 Kind = types.GetValueOrDefault(line.ObjType).Kind ?? "", Number = line.Number, Branch = line.Branch,
-                CardCode = line.CardCode, SumApplied = line.Amount, RemainingOpenBefore = line.BalanceAtDownload,
+                CardCode = line.CardCode, Amount = line.Amount, BalanceAtDownload = line.BalanceAtDownload,
             }).ToList();
             paymentsOut.Add(payment);
         }

@@ -43,7 +43,7 @@ public sealed partial class PaymentReferenceService
     public const int ItemLimit = 3000;
     public static bool IsAllowed(string documentType) => MarketingDocumentTypes.IsPartnerPayment(documentType);
     private static bool Incoming(string documentType) => documentType == "IncomingPayments";
-    private static Dictionary<int, (string, string)> Types(string documentType) =>
+    private static Dictionary<int, (string Kind, string HeaderType)> Types(string documentType) =>
         Incoming(documentType) ? CustomerTypes : SupplierTypes;
     public static string KeyOf(int objType, int docEntry, int line) => $"{objType}-{docEntry}-{line}";
     private static string PartnerWord(string documentType) => Incoming(documentType) ? "khách hàng" : "nhà cung cấp";

@@ -36,23 +36,28 @@ public sealed partial class SapApprovalService
     /// </summary>
     public async Task<DocumentApprovalNote> NoteAsync(UdfSapTargetRow target, string documentType, IReadOnlyList<DocumentApprovalDocument> documents, CancellationToken cancellationToken)
     {
-        var table = DocumentCopyWorkbook.TableName(documentType);
-        var objectType = (int)_sap.Definition(table).ObjectCode;
+        var objectType = MarketingDocumentTypes.ObjectNumbers.GetValueOrDefault(documentType);
         // An unmapped document type gives "", which no placeholder table matches. Every query with
         // a placeholder for such a type is therefore Maybe.
         var headerTable = HeaderTables.GetValueOrDefault(documentType, "");
 
-        var config = await _configurations.ReadServiceLayerAsync(cancellationToken);
-        var templates = config?.HasCredentials == true
-            ? await FromServiceLayerAsync(target, config.Url, config.Username, objectType, cancellationToken)
+        // The company's Service Layer connection with the signed-in user; a connection that cannot
+        // sign in (DI API, no password in this session) has no credentials here.
+        ServiceLayerConfiguration? config = null;
+        try { config = _configurations.ResolveServiceLayer(target); }
+        catch (InvalidOperationException) { }
+        var hasCredentials = config is { ConnectionMethod: "SERVICE_LAYER", HasPassword: true, Url.Length: > 0, UserName.Length: > 0 };
+        var templates = hasCredentials
+            ? await FromServiceLayerAsync(target, config!.Url!, config.UserName!, objectType, cancellationToken)
             : null;
+        await using var reads = _reads.Open(target);
         // This read is used only when Service Layer has no credentials configured. Service Layer
         // errors are thrown, not turned into a fallback.
-        templates ??= await FromReadLayerAsync(_reads, _reads.DefaultUser(), objectType, cancellationToken);
+        templates ??= await FromReadLayerAsync(reads, SapSessionContext.Current?.UserName ?? "", objectType, cancellationToken);
         // Without Service Layer credentials the connecting user is not known. The messages then
         // speak of whoever is logged into the SAP client, and a full match is reported as "maybe",
         // not "always".
-        var userUnknown = config?.HasCredentials != true;
+        var userUnknown = !hasCredentials;
 
         // At most MaxRuns queries are sent to SAP; anything beyond that, or a query that
         // fails, counts as unknown.
@@ -69,7 +74,7 @@ public sealed partial class SapApprovalService
             }
             try
             {
-                var rows = (await _reads.ReadSelectAsync(sql, cancellationToken)).Rows;
+                var rows = (await reads.ReadSelectAsync(sql, cancellationToken)).Rows;
                 // An empty result set returns "" rather than null, so it counts as None, not
                 // unknown.
                 return rows.Count != 0
@@ -328,7 +333,7 @@ public sealed partial class SapApprovalService
     /// </summary>
     private static async Task<List<Template>> FromReadLayerAsync(ISapReads session, string user, int objectType, CancellationToken cancellationToken)
     {
-        var read = await session.ReadAsync("ApprovalTemplates", SapReadArgs.List("users", [user]).With("types", [objectType.ToString(CultureInfo.InvariantCulture)]), cancellationToken);
+        var read = await session.ReadAsync("ApprovalTemplates", SapReadArgs.List("users", [user]).With("types", new List<string> { objectType.ToString(CultureInfo.InvariantCulture) }), cancellationToken);
         var templates = read.Rows;
         if (templates.Count == 0)
         {

@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using Microsoft.AspNetCore.Authorization;
 using SAP_AddOns_WebApp.Models;
 
 namespace SAP_AddOns_WebApp.Services;

@@ -123,7 +123,7 @@ public sealed class UdfSapService
         // A new field is checked in full before anything is sent to any company.
         if (operation == "add")
         {
-            var problems = UdfRules.Problems(table, alias, request.FieldDescription, type, subType, request.FieldLength, request.DefaultValue, values, request.LinkTable);
+            var problems = UdfRules.Problems(table, alias, request.FieldDescription, type, subType, request.FieldLength, request.DefaultValue, values, request.LinkTable, linkedUdo: "");
 
             if (problems.Count > 0)
             {

@@ -328,7 +328,7 @@ public sealed class UdoDataImportService
                         field.LinkedValues.Select(LinkedText).ToList());
                     if (range is not null)
                     {
-                        DocumentWorkbook.AddListRule(sheet.Range(2, columnNumber, _options.MaxRecords + 1, columnNumber), range, inCellDropdown: true);
+                        DocumentWorkbook.AddListRule(sheet.Range(2, columnNumber, _options.MaxRecords + 1, columnNumber), range, flagUnknown: true);
                         sheet.Column(columnNumber).Width = DocumentWorkbook.ListWidth(range, sheet.Column(columnNumber).Width);
                     }
                 }

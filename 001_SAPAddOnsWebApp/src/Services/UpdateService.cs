@@ -204,6 +204,30 @@ public sealed partial class UpdateService {
     }
 
     /// <summary>
+    /// Kiểm tra trước mỗi lệnh cập nhật (tải, nhận gói, cài, quay về): không có lệnh khác đang chạy, không có lần ghi vào
+    /// SAP đang chạy, và ổ đĩa của thư mục update còn đủ chỗ cho gói <paramref name="size"/> byte (gói, bản dỡ ra và
+    /// bản sao lưu). <c>null</c> khi được làm.
+    /// </summary>
+    UpdateNotice? Preflight(long size) {
+        // A job waiting in "ready" is the uploaded package itself; installing it is the next step,
+        // and a second upload reports it on its own.
+        if (_job is { Phase: not "ready" } running)
+            return new UpdateNotice("busy", "Máy đang làm một lệnh khác. Làm xong rồi kiểm tra lại.") { Version = running.Version };
+        if (UpdateGate.What is { } what)
+            return new UpdateNotice("busy", "Verimport đang " + what + ". Chờ xong rồi kiểm tra lại.");
+        var writing = SapWriteActivity.Current;
+        if (writing.Count > 0)
+            return new UpdateNotice("writing", "Đang có lần ghi vào SAP. Chờ lần ghi xong rồi cập nhật.") { Writing = writing.ToList() };
+        long need = size * 3 + 100L * 1024 * 1024;
+        long free;
+        try { free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(_updates))!).AvailableFreeSpace; }
+        catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException) { return null; }
+        return free < need
+            ? new UpdateNotice("space", "Ổ đĩa chứa thư mục cập nhật không đủ chỗ trống.") { Folder = _updates, Free = free, Need = need }
+            : null;
+    }
+
+    /// <summary>
     /// Tải bản máy chủ license đã báo về thư mục update, kiểm cỡ và SHA-256, dỡ gói và kiểm chữ ký rồi mới cài.
     /// Phần đang tải nằm trong file <c>.part</c> cạnh file đích.
     /// </summary>
@@ -333,9 +357,9 @@ public sealed partial class UpdateService {
                 }
             }
             var packageCheck = Unzip(zip, folder);
-            // Errors between BadSignature and LicenseMismatch, both ends excluded, are shown as
-            // read problems; everything else counts as a signature problem.
-            if (!packageCheck.Ok) return Fail(failed, new UpdateNotice(packageCheck.Error is > ReleaseVerifyError.BadSignature and < ReleaseVerifyError.LicenseMismatch ? "read" : "sig", UpdateText.Package(packageCheck)) { Detail = packageCheck.Detail });
+            // A zip that cannot be opened or is oversized is shown as a read problem; everything
+            // else counts as a signature problem.
+            if (!packageCheck.Ok) return Fail(failed, new UpdateNotice(packageCheck.Problem is PackageProblem.Unreadable or PackageProblem.TooLarge ? "read" : "sig", UpdateText.Package(packageCheck)) { Detail = packageCheck.Detail });
             var manifest = packageCheck.Manifest!;
             // An equal version is refused too; going back to an older version goes only through
             // Revert.
@@ -350,10 +374,10 @@ public sealed partial class UpdateService {
                 }
                 failed.Version = manifest.Version;
                 failed.Phase = "ready";
-                _zip = new ZipReady(folder, zip, manifest.Version, manifest.Date, size, fileName, NotesAfter(manifest, Version));
+                _zip = new ZipReady(manifest.Version, manifest.Date, size, fileName, zip, folder, NotesAfter(manifest, Version));
                 _notice = null;
             }
-            return (new ZipReady(folder, zip, manifest.Version, manifest.Date, size, fileName, NotesAfter(manifest, Version)), null);
+            return (new ZipReady(manifest.Version, manifest.Date, size, fileName, zip, folder, NotesAfter(manifest, Version)), null);
         } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException) {
             UpdateFiles.Delete(zip);
             UpdateFiles.Delete(folder);

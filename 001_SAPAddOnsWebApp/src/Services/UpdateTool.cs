@@ -86,7 +86,7 @@ public static class UpdateTool {
         try {
             PackageProblem opened = ReleasePackage.Extract(zip, folder);
             PackageCheck check = opened != PackageProblem.None
-                ? new PackageCheck(opened)
+                ? new PackageCheck(opened, "")
                 : ReleasePackage.Check(folder, Verifier(configuration));
             return check.Ok
                 ? new Answer(true, $"Gói Verimport {check.Manifest!.Version} đúng chữ ký (kid {check.Signed!.Kid}), đủ {check.Manifest.Files.Count} file.", check.Manifest.Version)
@@ -258,7 +258,7 @@ public static class UpdateTool {
             File.Copy(source, copy, true);
             PackageProblem opened = ReleasePackage.Extract(copy, folder2);
             if (opened != PackageProblem.None) {
-                throw new InvalidOperationException(UpdateText.Package(new PackageCheck(opened)));
+                throw new InvalidOperationException(UpdateText.Package(new PackageCheck(opened, "")));
             }
             PackageCheck check = ReleasePackage.Check(folder2, UpdateTool.Verifier(_configuration));
             if (!check.Ok) {
@@ -437,11 +437,11 @@ public static class UpdateTool {
 public static class UpdateText {
     public static string Package(PackageCheck check) => check.Problem switch {
         // Chữ ký dùng định dạng mới hơn bản này hiểu: nói rõ cần nâng bản này trước.
-        PackageProblem.Unsigned when check.VerifyError == ReleaseVerifyError.ReaderTooOld => "Gói dùng định dạng mới hơn bản Verimport này. Cập nhật lên bản trung gian trước, hoặc nâng cấp bằng file zip theo hướng dẫn.",
-        PackageProblem.Unsigned => "Không có chữ ký của nhà cung cấp trong gói (không phải gói Verimport, hoặc đã bị giải nén rồi nén lại).",
-        PackageProblem.NotZip => "File không đọc được như file zip (hỏng, chép chưa xong, hoặc không phải file zip).",
+        PackageProblem.NotOurs when check.VerifyError == ReleaseVerifyError.NewerFormat => "Gói dùng định dạng mới hơn bản Verimport này. Cập nhật lên bản trung gian trước, hoặc nâng cấp bằng file zip theo hướng dẫn.",
+        PackageProblem.NotOurs => "Không có chữ ký của nhà cung cấp trong gói (không phải gói Verimport, hoặc đã bị giải nén rồi nén lại).",
+        PackageProblem.Unreadable => "File không đọc được như file zip (hỏng, chép chưa xong, hoặc không phải file zip).",
         PackageProblem.TooLarge => "File zip lớn bất thường, không phải gói Verimport.",
-        PackageProblem.HashMismatch => "Có file trong gói không khớp chữ ký của nhà cung cấp (" + check.Detail + ").",
+        PackageProblem.Broken => "Có file trong gói không khớp chữ ký của nhà cung cấp (" + check.Detail + ").",
         _ => "",
     };
 }
