@@ -428,7 +428,7 @@ public partial class Program
             catch (Exception exception) when (exception is ArgumentException or InvalidOperationException
                                                   or HttpRequestException or TaskCanceledException)
             {
-                return LotErrorResult(exception, cancellationToken);
+                return SapRequestFailed(exception, cancellationToken);
             }
         }
 
@@ -445,7 +445,7 @@ public partial class Program
             catch (Exception exception) when (exception is ArgumentException or InvalidOperationException
                                                   or HttpRequestException or TaskCanceledException)
             {
-                return LotErrorResult(exception, cancellationToken);
+                return SapRequestFailed(exception, cancellationToken);
             }
         }
 
@@ -464,7 +464,7 @@ public partial class Program
             catch (Exception exception) when (exception is ArgumentException or InvalidOperationException
                                                   or HttpRequestException or TaskCanceledException)
             {
-                return LotErrorResult(exception, cancellationToken);
+                return SapRequestFailed(exception, cancellationToken);
             }
         }
 
@@ -583,7 +583,7 @@ public partial class Program
             {
                 // A null method defaults to "FEFO". An empty string is passed through as is. Only
                 // KeyNotFoundException, an unknown or expired checkId, is mapped to 404.
-                var file = await service.LotSuggestionsAsync(checkId, method ?? "FEFO", cancellationToken);
+                var file = await service.BuildLotSuggestionAsync(checkId, method ?? "FEFO", cancellationToken);
                 // Tuổi số lúc đọc tồn đi cùng file: đọc mới hay lấy ở cache.
                 http.Response.Headers["X-Stock-Read-At"] =
                     file.StockReadAt.ToUnixTimeMilliseconds().ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -4,8 +4,6 @@ using Microsoft.AspNetCore.Authorization;
 using SAP_AddOns_WebApp.Models;
 using SAP_AddOns_WebApp.Services;
 
-namespace SAP_AddOns_WebApp;
-
 public partial class Program
 {
     /// <summary>
@@ -127,7 +125,7 @@ public partial class Program
         if (blocked is not null)
             return blocked;
 
-        var (profile, fields) = ReadDatabaseRequest(request);
+        var (profile, fields) = ValidateDatabaseTest(request);
         if (fields.Count > 0)
             return Results.BadRequest(new { error = "fields", fields });
 
@@ -233,7 +231,7 @@ public partial class Program
         DbConfiguration? database = null;
         if (request.Database is not null)
         {
-            var (parsed, databaseFields) = ReadDatabaseRequest(request.Database);
+            var (parsed, databaseFields) = ValidateDatabaseTest(request.Database);
             // Database field errors are not listed one by one. The reply sends the user back to
             // step 1, where those fields live.
             if (databaseFields.Count > 0)

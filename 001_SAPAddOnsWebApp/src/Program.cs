@@ -14,6 +14,9 @@ using SAP_AddOns_WebApp.Services;
 
 public partial class Program
 {
+    // Chế độ mở bằng cửa sổ Verimport (null khi không bật); các handler của Program đọc nó.
+    private static LauncherMode? launcher;
+
     // File đơn có định dạng {status, body}. Cơ chế chạy trên thread STA riêng
     // để giữ COM thuần thread, chú thích xem DiApiWorker.cs.
     private static void Main(string[] args)
@@ -58,7 +61,7 @@ public partial class Program
             .PersistKeysToFileSystem(new DirectoryInfo(keysDir));
 
         if (OperatingSystem.IsWindows())
-            dataProtection.ProtectKeysWithDpapi(localMachine: iis);
+            dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: iis);
 
         if (iis)
         {
@@ -69,7 +72,7 @@ public partial class Program
             builder.Services.AddHostedService<SapWriteDrain>();
         }
 
-        var launcher = LauncherMode.Create(builder.Configuration,
+        launcher = LauncherMode.Create(builder.Configuration,
             Path.GetDirectoryName(settingsPath)!);
         if (launcher is not null)
         {
@@ -80,21 +83,21 @@ public partial class Program
         }
         builder.Services.TryAddSingleton(TimeProvider.System);
         builder.Services.AddSingleton<LicenseService>(sp => new LicenseService(
-            Path.GetDirectoryName(settingsPath)!,
-            sp.GetRequiredService<IHttpClientFactory>(),
-            sp.GetRequiredService<SapSessions>(),
+            sp.GetRequiredService<IConfiguration>(),
             sp.GetRequiredService<IHostEnvironment>(),
-            sp.GetRequiredService<ILogger<LicenseService>>(),
-            sp.GetService<TimeProvider>()));
+            Path.GetDirectoryName(settingsPath)!, launcher is not null,
+            sp.GetRequiredService<IDataProtectionProvider>(),
+            sp.GetRequiredService<TimeProvider>(),
+            sp.GetRequiredService<ILogger<LicenseService>>()));
         builder.Services.AddHostedService<LicenseCheckWorker>();
 
         builder.Services.AddSingleton<UpdateService>(sp => new UpdateService(
-            Path.GetDirectoryName(settingsPath)!,
             sp.GetRequiredService<IConfiguration>(),
-            sp.GetRequiredService<IHostEnvironment>(),
-            sp.GetRequiredService<IHttpClientFactory>(),
-            sp.GetRequiredService<ILoggerFactory>(),
-            sp.GetRequiredService<TimeProvider>()));
+            Path.GetDirectoryName(settingsPath)!, launcher is not null,
+            sp.GetRequiredService<LicenseService>(),
+            sp.GetRequiredService<SapSessions>(),
+            sp.GetRequiredService<IHostApplicationLifetime>(),
+            sp.GetRequiredService<ILogger<UpdateService>>()));
         builder.Services.AddHostedService<UpdateCheckWorker>();
 
         builder.Services.AddAuthentication("Cookies").AddCookie(options =>
@@ -122,6 +125,7 @@ public partial class Program
         builder.Services.AddSingleton<SapSessions>();
         builder.Services.AddSingleton<SapSignInService>();
         builder.Services.AddSingleton<SapClientSignIn>();
+        builder.Services.AddSingleton<IDataProtectionKeys, DataProtectionKeys>();
 
         builder.Services.Configure<UdfSapDefaults>(builder.Configuration.GetSection("Udfsap"));
         builder.Services.Configure<UdfImportOptions>(builder.Configuration.GetSection("UdfImport"));
@@ -152,79 +156,16 @@ public partial class Program
                 migratedFrom, Path.GetDirectoryName(settingsPath));
 
         app.Services.GetRequiredService<DbConfigurationService>().ServiceLayerOnly =
-            () => app.Services.GetRequiredService<LicenseService>().ApplyServiceLayerOnly;
+            () => app.Services.GetRequiredService<LicenseService>().Team;
 
         SapTransport.Logger = app.Services.GetRequiredService<ILoggerFactory>()
             .CreateLogger(typeof(SapTransport).FullName!);
-
-        if (launcher is not null)
-            app.Use(async (context, next) =>
-            {
-                var path = context.Request.Path;
-                var mode = context.RequestServices.GetRequiredService<LauncherMode>();
-                var token = mode.Token;
-                if (token is not null && !mode.SessionStarted)
-                {
-                    context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
-                    return;
-                }
-                if (token is not null && LauncherMode.SessionUnmanned.Matches(path) &&
-                    LauncherMode.Sessions(context.Request.Query) < LauncherMode.MaxSessions)
-                {
-                    context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
-                    return;
-                }
-                var launcherRoute = path.StartsWithSegments("/mo") ||
-                    path.StartsWithSegments("/api/launcher");
-                if (token is not null && !launcherRoute && SapAuthentication.LoginPath.Matches(path))
-                {
-                    context.Response.Redirect($"/mo?ap={token}");
-                    return;
-                }
-                if (token is null && (launcherRoute || path.StartsWithSegments("/api/auth/client-login")))
-                {
-                    context.Response.StatusCode = StatusCodes.Status404NotFound;
-                    return;
-                }
-                await next();
-            });
-
-        app.Use(async (context, next) =>
-        {
-            var path = context.Request.Path;
-            if (launcher is null || launcher.Token is null || launcher.SessionStarted ||
-                (!path.StartsWithSegments("/mo") && !path.StartsWithSegments("/api/launcher") &&
-                 !path.StartsWithSegments("/api/auth/client-login") &&
-                 !path.StartsWithSegments("/api/license") &&
-                 !path.StartsWithSegments("/api/update") &&
-                 !path.StartsWithSegments("/api/settings/db")))
-            {
-                await next();
-                return;
-            }
-            context.Response.ContentType = "text/html; charset=utf-8";
-            await context.Response.SendFileAsync(Path.Combine(
-                context.RequestServices.GetRequiredService<IHostEnvironment>().ContentRootPath,
-                "wwwroot", "mo.html"));
-        });
 
         // IIS: chặn lệnh ghi mới khi app đang dừng, chờ lệnh đang gửi SAP xong.
         if (iis)
         {
             var stopping = app.Lifetime.ApplicationStopping;
-            app.Use(async (context, next) =>
-            {
-                if (stopping.IsCancellationRequested &&
-                    HttpMethods.IsPost(context.Request.Method) &&
-                    WriteDrain.IsSapWrite(context.Request.Path))
-                {
-                    context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
-                    context.Response.ContentType = "application/json; charset=utf-8";
-                    await context.Response.WriteAsync(Json.Serialize(LauncherMode.StoppingBody()));
-                    return;
-                }
-                await next();
-            });
+            app.Use((context, next) => RejectWritesWhileStoppingAsync(stopping, context, next));
         }
 
         app.Use(async (context, next) =>
@@ -235,24 +176,22 @@ public partial class Program
                 return;
             }
 
-            var info = await context.RequestServices.GetRequiredService<LicenseService>().ReadAsync();
-            var configuration = context.RequestServices.GetRequiredService<DbConfigurationService>();
-            if (info.State == "Banned" ||
-                (info.State == "Expired" && LicenseGuard.Expired(context.Request, configuration.Load(), info, true)))
+            var info = context.RequestServices.GetRequiredService<LicenseService>().Status();
+            if (LicenseGuard.Expired(context.Request, info, true))
             {
                 if (context.Request.Path.StartsWithSegments("/api"))
                 {
                     context.Response.StatusCode = 423;
                     context.Response.ContentType = "application/json; charset=utf-8";
-                    await context.Response.WriteAsync(Json.Serialize(LicenseGuard.Payload(info)));
+                    await context.Response.WriteAsync(Json.Serialize(LicenseGate.Refusal(context.Request, info)));
                     return;
                 }
                 context.Response.Redirect("/license");
                 return;
             }
 
-            var up = await context.RequestServices.GetRequiredService<UpdateService>().ReadAsync();
-            if (up.State == "Staged")
+            var up = context.RequestServices.GetRequiredService<UpdateService>();
+            if (UpdateGate.What is not null)
             {
                 if (context.Request.Path.StartsWithSegments("/api"))
                 {
@@ -280,11 +219,12 @@ public partial class Program
         app.UseStaticFiles(frontendOptions);
 
         app.UseAuthentication();
+        app.Use(AttachSapSession);
 
         app.Use(async (context, next) =>
         {
             var path = context.Request.Path;
-            var customerToken = context.RequestServices.GetRequiredService<LicenseService>().CustomerToken;
+            var customerToken = context.RequestServices.GetRequiredService<LicenseService>().Status().Licence?.LicenseId ?? "";
             if (!path.StartsWithSegments(SapAuthentication.AdminPath) &&
                 !path.StartsWithSegments(SapAuthentication.AdminApi) &&
                 !path.StartsWithSegments("/api/users") &&
@@ -294,8 +234,8 @@ public partial class Program
                 await next();
                 return;
             }
-            var config = context.RequestServices.GetRequiredService<DbConfigurationService>().Load().Database;
-            if (!await new UserManager(config.ConnectionString(), config.DatabaseType).NeedsBootstrapAsync())
+            var config = context.RequestServices.GetRequiredService<DbConfigurationService>();
+            if (!await new UserManager(config).NeedsBootstrapAsync())
             {
                 await next();
                 return;
@@ -336,7 +276,7 @@ public partial class Program
         app.Use(async (context, next) =>
         {
             var path = context.Request.Path;
-            if (launcher is not null && launcher.Stopped &&
+            if (launcher is not null && app.Lifetime.ApplicationStopping.IsCancellationRequested &&
                 !path.StartsWithSegments("/api/launcher"))
             {
                 context.Response.Redirect("/mo");

@@ -50,7 +50,7 @@ public sealed class HanaCommand : DbCommand
         if (_connection == null) throw new InvalidOperationException("HanaCommand has no connection.");
         var sql = Positional(CommandText, out var positional);
         var call = Regex.Match(sql, @"^\s*CALL\s+(.+?)\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        if (call.Success) sql = "SELECT * FROM " + call.Groups[1].Value;
+        if (call.Success) sql = "SELECT * FROM " + HanaName(call.Groups[1].Value);
         var command = new NpgsqlCommand(sql, _connection.Inner) { CommandTimeout = CommandTimeout };
         if (DbTransaction is NpgsqlTransaction transaction) command.Transaction = transaction;
         foreach (HanaParameter parameter in _parameters)
@@ -61,6 +61,22 @@ public sealed class HanaCommand : DbCommand
                 : new NpgsqlParameter(parameter.ParameterName.TrimStart(':', '@'), value));
         }
         return command;
+    }
+
+    /// <summary>
+    /// The procedure name of a CALL as HANA reads it: unquoted parts are upper case (HANA folds
+    /// them up, PostgreSQL down), so they are quoted in upper case; quoted parts stay as written.
+    /// </summary>
+    internal static string HanaName(string call)
+    {
+        var open = call.IndexOf('(');
+        var name = open < 0 ? call : call[..open];
+        var parts = Regex.Matches(name, @"\s*(""(?:[^""]|"""")+""|[^."".\s]+)\s*(\.|$)");
+        if (parts.Count == 0 || string.Concat(parts.Select(p => p.Value)).Length != name.Length) return call;
+        var quoted = string.Join(".", parts.Select(p => p.Groups[1].Value.StartsWith('"')
+            ? p.Groups[1].Value
+            : "\"" + p.Groups[1].Value.ToUpperInvariant() + "\""));
+        return quoted + (open < 0 ? "" : call[open..]);
     }
 
     /// <summary>Numbers the "?" markers outside quoted text and identifiers.</summary>

@@ -41,14 +41,16 @@ public sealed class HanaConnection : DbConnection
                     break;
                 case "username": case "user id": case "uid": case "user": target.Username = value; break;
                 case "password": case "pwd": target.Password = value; break;
-                case "currentschema": target.SearchPath = value; break;
+                // Quoted: PostgreSQL folds an unquoted search_path entry to lower case, while a HANA
+                // schema name is used as written.
+                case "currentschema": target.SearchPath = "\"" + value.Replace("\"", "\"\"") + "\""; break;
                 case "databasename": case "database": target.Database = value; break;
                 case "connect timeout": case "connecttimeout": case "timeout":
                     if (int.TryParse(value, out var seconds)) target.Timeout = seconds; break;
             }
         }
         if (string.IsNullOrEmpty(target.Database))
-            target.Database = Environment.GetEnvironmentVariable("HANA_STANDIN_DATABASE") ?? "postgres";
+            target.Database = Environment.GetEnvironmentVariable("HANA_STANDIN_DATABASE") ?? "sapb1";
         return target.ConnectionString;
     }
 

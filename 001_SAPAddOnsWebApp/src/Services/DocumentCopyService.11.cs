@@ -93,7 +93,7 @@ public sealed partial class DocumentCopyService
     public async Task<DocumentTemplateCatalog> LoadTemplateCatalogAsync(DocumentCopyTemplateRequest request, CancellationToken cancellationToken)
     {
         Validate(request);
-        var loaded = await _templates.LoadCatalogAsync(new DocumentTemplateRequest
+        var loaded = await _templates.GetCatalogAsync(new DocumentTemplateRequest
             { DocumentType = request.SourceType, Target = request.Target }, cancellationToken);
         var catalog = new DocumentTemplateCatalog
         {

@@ -67,6 +67,13 @@ public sealed partial class DocumentCopyService
         public List<string> Locked { get; set; } = new();
         public Dictionary<string, string> NewDocument { get; set; } = new();
         public Dictionary<string, FlowRule> Flows { get; set; } = new();
+        /// <summary>The field that carries the link to the base document; it is locked in every flow.</summary>
+        public BaseDocumentRule BaseDocument { get; set; } = new();
+    }
+
+    private sealed class BaseDocumentRule
+    {
+        public string Path { get; set; } = "";
     }
 
     private sealed class FlowRule

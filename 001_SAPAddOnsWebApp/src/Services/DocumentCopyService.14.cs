@@ -6,9 +6,15 @@ public sealed partial class DocumentCopyService
 {
     private sealed partial record LotLine
     {
-        public string DocumentDate { get; init; } = "";
-        public IReadOnlyDictionary<string, object?> KeyValues { get; init; } = new Dictionary<string, object?>();
-        public string Display { get; init; } = "";
+        public string DocumentDate { get; init; } = DocumentDate ?? "";
+        public IReadOnlyDictionary<string, object?> KeyValues { get; init; } = KeyValues ?? new Dictionary<string, object?>();
+        public string Display { get; init; } = Display ?? "";
+
+        /// <summary>The line keeps its stock by lot, serial or bin, so the lot sheets hold rows for it.</summary>
+        public bool Stocked => Manage != "Không" || NeedsBins;
+
+        /// <summary>Rows can be filled in for the line: something is needed, and for serials a whole number.</summary>
+        public bool CanReceive => Need > 0 && (Manage != "Serial" || Same(Need, Math.Round(Need)));
     }
 
     private sealed record LotNeed(string Manage, string Item, string Warehouse, string Number, string Bin, double Quantity);

@@ -6,7 +6,7 @@ namespace SAP_AddOns_WebApp.Services;
 
 public sealed partial class DocumentCopyService
 {
-    private async Task<(byte[] Content, string FileName)> DownloadCopyAsync(DocumentCopyFilter filter, CancellationToken cancellationToken)
+    public async Task<(byte[] Content, string FileName)> DownloadCopyAsync(DocumentCopyFilter filter, CancellationToken cancellationToken)
     {
         RequireLotFlow(filter);
         if (filter.SourceType.Length == 0)

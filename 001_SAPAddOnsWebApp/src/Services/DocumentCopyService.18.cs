@@ -137,6 +137,29 @@ public sealed partial class DocumentCopyService
                     ? ($"Không thể chia lại vì dòng {display} không còn đủ tồn ở nguồn nhận hiện tại.", "error")
                     : ("Không thể chia lại vì một dòng liên quan không còn đủ tồn ở nguồn nhận hiện tại.", "error"));
         }
+        // A suggested row goes right after the last row of its line, so the rows of a line stay
+        // together; a line without rows gets it at the end of the sheet.
+        void AddSuggestion(List<LotWorkbook.Row> rows, LotWorkbook.Row row, string key)
+        {
+            var last = rows.FindLastIndex(r => String.Equals(r.Key, key, StringComparison.Ordinal));
+            rows.Insert(last < 0 ? rows.Count : last + 1, row);
+        }
+        // Writes the notes of each row of a sheet: its check problems that the filling did not
+        // settle, then the filling's own notes. Rows with an error note are marked red.
+        void FinishFillRows(List<LotWorkbook.Row> rows, string sheet)
+        {
+            foreach (var row in rows)
+            {
+                var shown = new List<(string Severity, string Text)>();
+                if (row.ExcelRow > 0 && data.RowIssues.TryGetValue(RowAt(sheet, row.ExcelRow), out var issues))
+                    shown.AddRange(issues.Where(i => !settled.TryGetValue(row, out var done) || !done.Contains(i.Kind)).Select(i => (i.Severity, i.Text)));
+                if (told.TryGetValue(row, out var notes)) shown.AddRange(notes.Select(n => (n.Tone, n.Note)));
+                if (shown.Count == 0) continue;
+                row.Problem = shown.Any(i => i.Severity == "error");
+                row.Note = string.Join(" ", shown.Where(i => i.Text.Length > 0).Distinct().Select(i =>
+                    (i.Severity == "warning" ? "Cảnh báo: " : "") + char.ToUpper(i.Text[0], Vietnamese) + i.Text[1..]));
+            }
+        }
         var today = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         foreach (var line in data.Lines.Where(l => !l.Stocked || l.CanReceive))
         {

@@ -269,6 +269,35 @@ public sealed partial class DocumentCopyService
         {
             Finish("FAILED", "Kiểm tra bị lỗi: " + SapReadQueries.Reason(ex) + " Thử nạp lại file; nếu vẫn lỗi, gửi file cho bộ phận hỗ trợ.", null);
         }
+
+        // Progress and outcome are written under the job's gate, so a poll never reads them half
+        // written. A new text replaces the stage's label (for example with the counts read).
+        void Step(int stage, string? text = null)
+        {
+            lock (job.Gate)
+            {
+                if (text is not null) job.Status.Stages[stage] = text;
+                job.Status.Stage = stage;
+                job.Status.StageText = job.Status.Stages[stage];
+            }
+        }
+
+        // Ends the run: DONE moves to the last stage; FAILED and CANCELLED keep the stage reached.
+        void Finish(string status, string message, DocumentCopyCheckResponse? result)
+        {
+            lock (job.Gate)
+            {
+                job.Status.Status = status;
+                job.Status.Message = message;
+                job.Status.Result = result;
+                if (status == "DONE")
+                {
+                    job.Status.Stage = job.Status.Stages.Count - 1;
+                    job.Status.StageText = job.Status.Stages[^1];
+                }
+                job.FinishedAt = DateTimeOffset.UtcNow;
+            }
+        }
     }
 
     /// <summary>Mẫu cho file lô: mẫu đã lưu hoặc mẫu xuất, thêm cột ngày chứng từ, kho, số lượng lần này và danh mục kho đọc từ SAP.</summary>

@@ -732,6 +732,68 @@ public sealed partial class DocumentCopyService
                     view.Error = true;
                 }
                 sink.Flush();
+
+                // Checks and notes used by the rows of this line: they read the line's item,
+                // warehouse, bins and need.
+                bool IsBatch(IReadOnlyDictionary<string, object?> stockRow, string batchNumber) =>
+                    Equals(stockRow, "ItemCode", item) && Equals(stockRow, "BatchNumber", batchNumber);
+
+                bool IsSerial(IReadOnlyDictionary<string, object?> stockRow, string serialNumber) =>
+                    Equals(stockRow, "ItemCode", item) && Equals(stockRow, "SerialNumber", serialNumber);
+
+                // Why a batch cannot be issued from this line's warehouse, or null when it can.
+                string? WhyBatch(string batchNumber, out string problemKind) =>
+                    IssueBatchProblem(_stock, item, warehouse, batchNumber, _lineOfItem, out problemKind);
+
+                // A bin cell must be filled exactly when the warehouse manages bins, and name a bin of
+                // that warehouse that is open for this direction (and, on a receipt, takes the item).
+                bool VerifyBin(string binCode, string at, string what)
+                {
+                    if (binCode.Length == 0)
+                    {
+                        if (!needsBins) return true;
+                        sink.Error("bin-empty", $"{at}: kho {warehouse} có quản lý vị trí, chưa có vị trí cho {what}. " + (_receipt ? "Điền vị trí nhận hàng." : "Điền vị trí đang chứa hàng (xem sheet Tồn kho tham khảo)."));
+                        return false;
+                    }
+                    if (!needsBins)
+                    {
+                        sink.Error("bin-unused", $"{at}: kho {warehouse} không quản lý vị trí; xóa ô Vị trí ({binCode}) của {what}.");
+                        return false;
+                    }
+                    if (!_stock.Bins.TryGetValue(binCode, out var found) || !Equals(found, "Warehouse", warehouse))
+                    {
+                        sink.Error("bin-unknown", $"{at}: vị trí {binCode} không có trong kho {warehouse}. Chọn vị trí trong danh sách.");
+                        return false;
+                    }
+                    if (LotStock.BlockedFor(found, _receipt) is { } blocked)
+                    {
+                        sink.Error("bin-blocked", $"{at}: vị trí {binCode} {blocked}. Chọn vị trí khác.");
+                        return false;
+                    }
+                    if (_receipt && _stock.ItemRestriction(found, item) is { } restriction)
+                    {
+                        sink.Error("bin-item", $"{at}: vị trí {binCode} {restriction}, không nhận mặt hàng {item}. Chọn vị trí khác.");
+                        return false;
+                    }
+                    return true;
+                }
+
+                // What a receipt puts into a bin, for the bin limit check after all lines.
+                void Note(string binCode, double amount, string batchNumber)
+                {
+                    if (binCode.Length == 0) return;
+                    if (!_incoming.TryGetValue(binCode, out var arriving)) _incoming[binCode] = arriving = new BinIncoming(document, line.LineNo, where);
+                    arriving.Quantity = Round(arriving.Quantity + amount);
+                    arriving.Items.Add(item);
+                    arriving.Groups.Add(_stock.ItemGroup(item));
+                    if (batchNumber.Length > 0) arriving.Batches.Add(item + "|" + batchNumber);
+                }
+
+                // On an issue, whether the stock usable by the document date covers the need.
+                string Feasibility() =>
+                    !_receipt && issuable + 1e-6 < need
+                        ? $"Tồn xuất được ở kho {warehouse} theo ngày chứng từ chỉ còn {Format(issuable, true)}, không đủ {Format(need, true)}: giảm SL lần này hoặc nhập thêm hàng."
+                        : "";
             }
         }
         // Bin limits are checked once for all lines, after every receipt's incoming quantities

@@ -52,6 +52,10 @@ public static class DocumentCopyWorkbook
     // Tên loại chứng từ, bỏ phần trong ngoặc của nhãn.
     public static string Name(string type) => MarketingDocumentTypes.Label(type).Split(" (")[0];
 
+    // Văn bản một dòng: xuống dòng, tab và khoảng trắng liền nhau gộp thành một dấu cách.
+    public static string SingleLine(string text) =>
+        string.Join(" ", (text ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+
     public static string Lower(string type)
     {
         var name = Name(type);

@@ -237,9 +237,9 @@ public sealed partial class PaymentReferenceService
         // drop out of the list.
         if (selected.Count == 0)
         {
-            throw new ArgumentException("Các chứng từ đã chọn không còn nợ trong SAP. Bấm Tìm lại để xem danh sách mới.");
+            throw new PaymentReferenceNotFoundException("Các chứng từ đã chọn không còn nợ trong SAP. Bấm Tìm lại để xem danh sách mới.");
         }
-        var template = await HeaderTemplateAsync(target, filter.DocumentType, needOpenLines: true, cancellationToken);
+        var template = await HeaderTemplateAsync(target, filter.DocumentType, refresh: true, cancellationToken);
         // The stamp uses local server time in invariant format, so it does not depend on the
         // request culture.
         var marker = new Marker(filter.DocumentType, DocumentCopyWorkbook.CompanyKey(target), false, target.Environment, target.HOST, target.Name, false, DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));

@@ -240,20 +240,16 @@ public sealed partial class PaymentReferenceService
             }
             else payload[transferHasField && !todayHasField ? "TransferSum" : "CashSum"] = sum;
 
-            // Amounts go to AmountToPayFC when the payment has one foreign currency, and to
-            // AmountToPay otherwise. Any object type other than invoice or purchase invoice is
-            // sent as a down payment.
+            // Amounts go to AppliedFC when the payment has one foreign currency, and to SumApplied
+            // otherwise. A journal entry line is named by DocLine, other documents by their
+            // installment, and each document carries its own invoice type (the form VerifyAsync
+            // reads back just before the payment is sent).
             payload["PaymentInvoices"] = new JsonArray(used.Select(line => (JsonNode)new JsonObject
             {
                 ["DocEntry"] = line.DocEntry,
-                ["LineNum"] = line.Line,
-                [foreign.Length > 0 ? "AmountToPayFC" : "AmountToPay"] = line.Amount,
-                ["InvoiceType"] = line.ObjType switch
-                {
-                    (int)SapObjectType.Invoice => "it_Invoice",
-                    (int)SapObjectType.PurchaseInvoice => "it_PurchaseInvoice",
-                    _ => "it_DownPayment",
-                },
+                [line.ObjType == 30 ? "DocLine" : "InstallmentId"] = line.Line,
+                [foreign.Length > 0 ? "AppliedFC" : "SumApplied"] = line.Amount,
+                ["InvoiceType"] = types.GetValueOrDefault(line.ObjType).HeaderType,
             }).ToArray());
 
             var row = new DocumentImportPayloadRow
