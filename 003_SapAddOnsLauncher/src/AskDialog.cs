@@ -27,6 +27,9 @@ namespace SapAddOnsLauncher
 
         private string _answer;
 
+        // Mono's Windows Forms lacks Control.LogicalToDeviceUnits; Dpi.Scale calls it on Windows.
+        new int LogicalToDeviceUnits(int value) { return Dpi.Scale(this, value); }
+
         private AskDialog(string title, string heading, string text,
                           (string Label, string Value)[] buttons, string cancelValue)
         {

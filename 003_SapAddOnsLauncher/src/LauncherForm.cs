@@ -56,7 +56,7 @@ namespace SapAddOnsLauncher
         }
 
         static bool HighContrast { get { return SystemInformation.HighContrast; } }
-        int Px(int value) { return LogicalToDeviceUnits(value); }
+        int Px(int value) { return Dpi.Scale(this, value); }
         bool Running { get { return _state == State.Running; } }
 
         void Begin()
@@ -614,11 +614,13 @@ namespace SapAddOnsLauncher
             base.OnFormClosed(e);
         }
 
-        protected override void OnDpiChanged(DpiChangedEventArgs e)
+        // WM_DPICHANGED: the base handling runs OnDpiChanged; Mono, which has neither, never sends it.
+        protected override void WndProc(ref Message m)
         {
-            base.OnDpiChanged(e);
+            base.WndProc(ref m);
             // Rebuilding after a DPI change gives every Px value again at the new scale.
-            Render();
+            if(m.Msg == 0x02E0)
+                Render();
         }
 
         /// <summary>
@@ -750,6 +752,8 @@ namespace SapAddOnsLauncher
             }
             Controls.Add(page);
             ResumeLayout(true);
+            // Mono's layout may leave a new AutoSize page at its default size; on Windows it already has this size.
+            page.Size = page.PreferredSize;
             Control target;
             // A disabled target keeps the default focus instead.
             if(_focus != null && focusable.TryGetValue(_focus, out target) && target.Enabled)
