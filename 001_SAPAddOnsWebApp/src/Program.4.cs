@@ -457,7 +457,7 @@ public partial class Program
         {
             try
             {
-                var (content, fileName) = await service.DownloadLotsAsync(request, cancellationToken);
+                var (content, fileName) = await service.DownloadCopyAsync(request, cancellationToken);
                 return Results.File(content,
                     "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", fileName);
             }

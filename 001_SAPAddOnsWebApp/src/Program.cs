@@ -297,9 +297,9 @@ public partial class Program
             await next();
         });
 
-        app.MapGet("/api/auth/me", (HttpContext context, DbConfigurationService configuration, LicenseService license, UpdateService update) => LicenseGuard.Locked(context.Request, configuration.Load(), license.ValidateSignature())
+        app.MapGet("/api/auth/me", (HttpContext context, DbConfigurationService configuration, LicenseService license, UpdateService update) => LicenseGuard.Locked(context.Request, license.Status())
             && context.User.Identity?.IsAuthenticated is not true
-                ? Results.Json(LicenseGuard.Detail(license.ValidateSignature()), statusCode: StatusCodes.Status403Forbidden)
+                ? Results.Json(LicenseGuard.Detail(license.Status()), statusCode: StatusCodes.Status403Forbidden)
                 : context.User.Identity?.IsAuthenticated is not true
                     ? Results.Ok(new { authenticated = false })
                     : Results.Ok(new
@@ -308,55 +308,52 @@ public partial class Program
                         username = context.User.Identity.Name,
                         company = context.User.FindFirstValue(SapSignInService.ClaimCompanyName) ??
                             "Gói không ràng buộc DB",
-                        sessionSlot = context.User.FindFirstValue(SapClientSignIn.ClaimClientSlot),
+                        sessionSlot = context.User.FindFirstValue(SapSessions.ClaimSession),
                         level = context.User.FindFirstValue(SapSignInService.ClaimLevel),
-                        routes = context.User.FindFirstValue(SapSignInService.ClaimRoutes),
-                        serviceLayer = configuration.Load().SapServiceLayer,
-                        serviceLayerOnly = license.ServiceLayerOnly,
-                        databaseBacked = configuration.Load().Active != DbConfigurationService.GoiPhanTich,
-                        update = new
-                        {
-                            available = update.ApplyAvailable,
-                            state = update.State,
-                            version = update.Version,
-                            blocked = update.Blocked,
-                            progress = update.Progress,
-                        },
+                        routes = SapAdmin.View(context, license, launcher is not null),
+                        serviceLayer = configuration.GetServiceLayers(),
+                        serviceLayerOnly = license.Team,
+                        databaseBacked = configuration.GetDatabases().Count > 0,
+                        update = update.Summary(),
                     })).AllowAnonymous();
 
         app.MapGet("/api/auth/companies", (HttpContext context, DbConfigurationService configuration) =>
-            LicenseGuard.Locked(context.Request, configuration.Load(), app.Services.GetRequiredService<LicenseService>().ValidateSignature())
-                ? Results.Json(LicenseGuard.Detail(app.Services.GetRequiredService<LicenseService>().ValidateSignature()), statusCode: StatusCodes.Status403Forbidden)
-                : Results.Ok()).AllowAnonymous();
+            LicenseGuard.Locked(context.Request, app.Services.GetRequiredService<LicenseService>().Status())
+                ? Results.Json(LicenseGuard.Detail(app.Services.GetRequiredService<LicenseService>().Status()), statusCode: StatusCodes.Status403Forbidden)
+                : Results.Ok(AppAuth.ServiceLayerConnections(configuration).Select(c => AppAuth.CompanyView(c, configuration.GetCompanyNames())))).AllowAnonymous();
 
         if (launcher is not null)
         {
-            app.MapGet("/mo", async (HttpContext context, string ap, string sap, string db) =>
+            // Link mở từ cửa sổ: /mo?t=&n=&s= ký "open", mỗi link dùng một lần.
+            app.MapGet("/mo", async (HttpContext context, string? t, string? n, string? s) =>
             {
-                var granted = context.RequestServices.GetRequiredService<SapSessions>().OpenAsync(
-                    launcher, context.Request, sap, db);
-                context.Response.ContentType = "text/html; charset=utf-8";
-                return await granted
-                    ? Results.File(Path.Combine(context.RequestServices.GetRequiredService<IHostEnvironment>().ContentRootPath, "wwwroot", "open.html"), "text/html; charset=utf-8")
-                    : Results.Content(await File.ReadAllTextAsync(Path.Combine(context.RequestServices.GetRequiredService<IHostEnvironment>().ContentRootPath, "wwwroot", "busy.html")),
-                        "text/html; charset=utf-8", statusCode: StatusCodes.Status503ServiceUnavailable);
+                var granted = launcher.Verify("open", t ?? "", n ?? "", s ?? "");
+                if (!granted)
+                    return app.Lifetime.ApplicationStopping.IsCancellationRequested
+                        ? Results.Content("Ứng dụng đang dừng. Mở lại từ cửa sổ.", "text/plain; charset=utf-8", statusCode: StatusCodes.Status503ServiceUnavailable)
+                        : Results.Redirect("/?mo=het-han");
+                // Phiên SAP đang có trong cookie thì giữ; chưa có danh tính cửa sổ thì cấp.
+                if (!AppAuth.FromWindow(context.User) || context.User.FindFirst(SapSessions.ClaimSession) is null)
+                    await AppAuth.SignInWindowAsync(context);
+                return Results.Redirect("/");
             }).AllowAnonymous();
+            // Cửa sổ hỏi (header X-Launcher-Auth ký "control") những gì còn đang ghi vào SAP.
             app.MapGet("/api/launcher/status", (HttpContext context) =>
             {
-                var (account, database) = launcher.Open(context.Request);
+                if (!launcher.VerifyHeader("control", context.Request.Headers["X-Launcher-Auth"]))
+                    return Results.Unauthorized();
                 return Results.Ok(new
                 {
-                    started = launcher.SessionStarted,
-                    stopped = launcher.Stopped,
-                    sessions = LauncherMode.Sessions(account) + LauncherMode.Sessions(database),
-                    maxSessions = LauncherMode.MaxSessions,
-                    account,
-                    database,
+                    stopped = app.Lifetime.ApplicationStopping.IsCancellationRequested,
+                    writing = SapWriteActivity.Current,
                 });
             }).AllowAnonymous();
+            // Dừng theo lệnh của cửa sổ; còn lần ghi vào SAP thì từ chối (409) kèm danh sách đang ghi.
             app.MapPost("/api/launcher/stop", (HttpContext context, IHostApplicationLifetime lifetime) =>
             {
-                var stop = launcher.Stop(context.Request);
+                if (!launcher.VerifyHeader("control", context.Request.Headers["X-Launcher-Auth"]))
+                    return Results.Unauthorized();
+                var stop = new { Allowed = SapWriteActivity.Current.Count == 0, Writing = SapWriteActivity.Current };
                 if (stop.Allowed) lifetime.StopApplication();
                 return Results.Json(stop, statusCode: stop.Allowed
                     ? StatusCodes.Status200OK
@@ -366,12 +363,7 @@ public partial class Program
 
         if (iis)
         {
-            app.MapGet("/api/iis/status", (HttpContext context) => Results.Json(
-                IisHosting.Status(Path.GetDirectoryName(AppDataLocation.SettingsPath(
-                        context.RequestServices.GetRequiredService<IConfiguration>(),
-                        context.RequestServices.GetRequiredService<IWebHostEnvironment>()))!, context.User,
-                    () => SapWritePause.NextQueuedAt() is not null)
-            )).AllowAnonymous();
+            app.MapGet("/api/iis/status", (HttpContext context) => GetRunningWrites(context)).AllowAnonymous();
         }
 
         app.MapPost("/api/auth/login", async (
@@ -384,18 +376,13 @@ public partial class Program
             SapReadService reads,
             CancellationToken cancellationToken) =>
         {
-            var config = configuration.Load();
-            if (license.ServiceLayerOnly)
-            {
-                config.Active = DbConfigurationService.GoiPhanTich;
-                config.SapServiceLayer = config.SapServiceLayer.Where(s => s.Enabled).Take(1).ToList();
-            }
-            var state = license.ValidateSignature();
-            if (LicenseGuard.Locked(context.Request, config, state))
+            var config = AppAuth.ServiceLayerConnections(configuration);
+            var state = license.Status();
+            if (LicenseGuard.Locked(context.Request, state))
                 return Results.Json(LicenseGuard.Detail(state), statusCode: StatusCodes.Status403Forbidden);
-            var owner = request?.Username?.Trim();
+            var owner = request?.UserName?.Trim();
             var password = request?.Password;
-            var companyId = request?.CompanyId?.Trim();
+            var companyId = request?.ConnectionId?.Trim();
             var captcha = request is { CaptchaId.Length: > 0 }
                 ? CaptchaGuard.Solve(context.RequestServices.GetRequiredService<IDataProtectionProvider>(),
                     request.CaptchaId, request.CaptchaAnswer) : CaptchaChallenge.None;
@@ -411,8 +398,11 @@ public partial class Program
                     statusCode: StatusCodes.Status401Unauthorized);
             if (captcha == CaptchaChallenge.Invalid && request is not null)
                 request.CaptchaId = null; // Challenge vỡ không được đẩy tới sign-in làm chết login lần sau.
-            var result = await signIn.AuthenticateAsync(request!, cancellationToken, LicenseGuard.Clamped(context.Request, config));
-            if (result.User is not { } directusUser || result.Principal is not { } principal)
+            var connection = config.FirstOrDefault(c => c.Id == companyId);
+            if (connection is null)
+                return Results.BadRequest(new { code = "company", title = "Kết nối này không còn trong danh sách", text = "Kết nối vừa bị đổi hoặc xóa ở Setting. Tải lại trang rồi chọn lại." });
+            var result = await signIn.TryAsync(connection, owner ?? "", password ?? "", cancellationToken);
+            if (!result.Ok)
             {
                 // Kẻ đoán user dính 429 riêng của nó, login user khác không chung khoá.
                 if (await LoginThrottle.RecordFailureAsync(
@@ -422,28 +412,26 @@ public partial class Program
                     return Results.Json(CaptchaGuard.Body(
                         context.RequestServices.GetRequiredService<IDataProtectionProvider>()),
                         statusCode: StatusCodes.Status401Unauthorized);
-                var level = await reads.InstallerLevelAsync(account: owner, cancellationToken: cancellationToken);
-                return Results.Json(new { detail = result.Error, level },
-                    statusCode: result.Status == StatusCodes.Status400BadRequest
-                        ? StatusCodes.Status403Forbidden : result.Status ?? 401);
+                return Results.Json(new { detail = result.Detail, code = result.Kind, title = result.Title, text = result.Text },
+                    statusCode: result.Kind == "login" ? StatusCodes.Status401Unauthorized : StatusCodes.Status400BadRequest);
             }
             await LoginThrottle.ResetAsync(
                 context.RequestServices.GetRequiredService<IDataProtectionKeys>().Protect,
                 context.Connection.RemoteIpAddress, context.Request.Headers.UserAgent.ToString(),
                 owner, companyId?.Length > 0);
-            await sessions.PrepareAsync(principal, request.Username.Trim(), request.Password,
-                result.CompanyDatabase!, result.CompanyName!, directusUser.Id, config.SapServiceLayer, cancellationToken);
-            await context.SignInAsync("Cookies", principal, new Microsoft.AspNetCore.Authentication.AuthenticationProperties
-            {
-                IsPersistent = true,
-                ExpiresUtc = DateTimeOffset.UtcNow.AddHours(8),
-            });
-            sessions.CompleteSignIn(principal.FindFirstValue(SapSessions.ClaimSession)!,
-                result.Level is not null && result.Level >= 2 && license.SlotLimit(2000) == 1);
+            // Tên công ty đọc được lúc đăng nhập thì lưu; trống thì giữ tên đã lưu trước đó.
+            configuration.SaveCompanyName(connection.Host, connection.SchemaName, result.CompanyName);
+            var companyName = configuration.GetCompanyNames().GetValueOrDefault((connection.Host.ToLowerInvariant(), connection.SchemaName.ToLowerInvariant())) ?? "";
+            sessions.Remove(context.User.FindFirstValue(SapSessions.ClaimSession));
+            var login = sessions.Create(owner!, password!, new SapLoginCompany(connection.Id, connection.Environment, connection.Host, connection.SchemaName, companyName, "SERVICE_LAYER"));
+            license.NoteCompany(connection.Host, connection.SchemaName);
+            if (license.Team)
+                await SapAdmin.ReadSuperuserAsync(login, reads, cancellationToken);
+            await AppAuth.SignInAsync(context, login, launcher is not null && AppAuth.FromWindow(context.User));
             return Results.Ok(new
             {
-                username = principal.Identity!.Name,
-                sessionSlot = principal.FindFirstValue(SapClientSignIn.ClaimClientSlot),
+                username = login.UserName,
+                sessionSlot = login.Id,
             });
         }).AllowAnonymous();
 
@@ -455,47 +443,57 @@ public partial class Program
             LicenseService license,
             CancellationToken cancellationToken) =>
         {
-            var config = configuration.Load();
             var key = context.RequestServices.GetRequiredService<IDataProtectionKeys>();
-            var slot = LauncherMode.Slot(context.Request);
-            if (slot is not null && sessions.Lookup(slot) is var owner)
+            var slot = context.User.FindFirstValue(SapSessions.ClaimSession);
+            if (slot is not null && sessions.Get(slot) is { } owner)
             {
-                if (owner is null)
-                    return Results.Json(new { detail = "No matching Slot record was located in the customer DB.",
-                        level = LicenseGuard.HypothesisLevels.First(level =>
-                            sessions.Snapshot().Any(e => e.Client && e.Level == level && !e.Invalidated && e.Expires > DateTime.UtcNow)) },
-                        statusCode: StatusCodes.Status400BadRequest);
-                if (owner.Level > SapClientSignIn.Level)
-                    return Results.Json(new { detail = SapAuthentication.Card400Detail, level = owner.Level },
+                // Phiên Service Layer đang có trên trình duyệt này có quyền cao hơn SAP đang mở.
+                if (owner.Company.Method != "CLIENT")
+                    return Results.Json(new { detail = SapAuthentication.Card400Detail, level = SapSignInService.LevelControl },
                         statusCode: StatusCodes.Status400BadRequest);
             }
             var accessError = await SignInAccess.CheckAsync(context.RequestServices.GetRequiredService<IDataProtectionKeys>().Protect,
                 context.Connection.RemoteIpAddress, context.Request.Headers.UserAgent.ToString(), slot);
             if (accessError is not null)
                 return accessError;
-            if (LauncherMode.Open(context.Request) is var account && account.Sessions > 0 &&
-                account.Prefix is null && account.Expires is null)
-                return Results.Json(LauncherMode.WindowRequired, statusCode: 423);
-            var lockedState = license.ValidateSignature();
-            if (LicenseGuard.Locked(context.Request, config, lockedState) || LicenseGuard.Expired(context.Request, config, lockedState))
+            if (!AppAuth.OnThisMachine(context, launcher is not null))
+                return Results.Json(new { detail = "SAP đang mở chỉ dùng được trên chính máy chạy Verimport." }, statusCode: StatusCodes.Status403Forbidden);
+            var lockedState = license.Status();
+            if (LicenseGuard.Locked(context.Request, lockedState) || LicenseGuard.Expired(context.Request, lockedState))
                 return Results.Json(LicenseGuard.Detail(lockedState), statusCode: StatusCodes.Status403Forbidden);
+            if (license.Team)
+                return Results.Json(new { detail = "SAP đang mở chỉ có ở bản cá nhân. Bản dùng chung đăng nhập qua Service Layer." }, statusCode: StatusCodes.Status403Forbidden);
 
-            var result = await signIn.AuthenticateAsync(cancellationToken);
-            if (result.Principal is null)
-                return Results.Json(new { detail = result.Error }, statusCode: result.Status ?? StatusCodes.Status503ServiceUnavailable);
-
-            await context.SignInAsync("Cookies", result.Principal, new Microsoft.AspNetCore.Authentication.AuthenticationProperties
+            var (open, failure) = await signIn.ReadAsync("", cancellationToken);
+            if (failure is not null)
+                return Results.Json(new { detail = failure.Detail, code = failure.Kind, title = failure.Title, text = failure.Text }, statusCode: StatusCodes.Status503ServiceUnavailable);
+            if (open.CompanyDb.Length == 0 || open.Server.Length == 0)
+                return Results.BadRequest(new { code = "refused", title = "Không đọc được SAP Business One đang mở", text = "SAP Business One không cho biết công ty hoặc máy chủ đang mở. Đăng nhập lại công ty trong SAP Business One rồi bấm lại." });
+            // Chỉ dùng kết nối SAP Client trùng đúng SAP đang mở (cả máy chủ); chưa có thì thêm "LOCAL", "LOCAL 2"...
+            var matched = configuration.GetServiceLayers(false).Where(AppAuth.IsClient).FirstOrDefault(c => SapClientSignIn.Mismatch(open, c) == null);
+            if (matched is null)
             {
-                IsPersistent = true,
-                ExpiresUtc = DateTimeOffset.UtcNow.AddHours(8),
-            });
+                var used = configuration.GetServiceLayers(false).Where(c => UdfCompanyService.NormalizeHost(c.Host) == UdfCompanyService.NormalizeHost(open.Server) && string.Equals(c.SchemaName, open.CompanyDb, StringComparison.OrdinalIgnoreCase)).Select(c => c.Environment).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var environment = "LOCAL";
+                for (var n = 2; used.Contains(environment); n++) environment = $"LOCAL {n}";
+                matched = configuration.AddServiceLayer(new ServiceLayerConfiguration
+                {
+                    ConnectionMethod = "DI_API", Environment = environment,
+                    Host = open.Server, SchemaName = open.CompanyDb,
+                    DiApi = new DiApiConfiguration { LoginMode = "SAP_CLIENT", DbServerType = 15 }
+                });
+            }
+            configuration.SaveCompanyName(matched.Host, matched.SchemaName, open.CompanyName);
+            sessions.Remove(slot);
+            var result = sessions.Create(open.UserName.Length > 0 ? open.UserName : "SAP đang mở", "", new SapLoginCompany(matched.Id, matched.Environment, matched.Host, matched.SchemaName, open.CompanyName, "CLIENT"));
+            license.NoteCompany(matched.Host, matched.SchemaName);
+            await AppAuth.SignInAsync(context, result, launcher is not null && AppAuth.FromWindow(context.User));
             await LoginThrottle.ResetAsync(key.Protect, context.Connection.RemoteIpAddress,
                 context.Request.Headers.UserAgent.ToString(), slot);
-            sessions.CompleteSignIn(result.Principal.FindFirstValue(SapSessions.ClaimSession)!);
             return Results.Ok(new
             {
-                username = result.Principal.Identity!.Name,
-                sessionSlot = result.Principal.FindFirstValue(SapClientSignIn.ClaimClientSlot),
+                username = result.UserName,
+                sessionSlot = result.Id,
             });
         }).AllowAnonymous();
 
@@ -509,33 +507,10 @@ public partial class Program
             SapReadService reads,
             CancellationToken cancellationToken) =>
         {
-            var config = configuration.Load();
-            if (license.ServiceLayerOnly)
-            {
-                config.Active = DbConfigurationService.GoiPhanTich;
-                config.SapServiceLayer = config.SapServiceLayer.Where(s => s.Enabled).Take(1).ToList();
-            }
-            var state = license.ValidateSignature();
-            if (LicenseGuard.Locked(context.Request, config, state))
+            var state = license.Status();
+            if (LicenseGuard.Locked(context.Request, state))
                 return Results.Json(LicenseGuard.Detail(state), statusCode: StatusCodes.Status403Forbidden);
-            var result = await signIn.AuthenticateAsync(request!, cancellationToken, LicenseGuard.Clamped(context.Request, config));
-            if (result.User is not { } directusUser || result.Principal is not { } principal)
-                return Results.Json(new { detail = result.Error }, statusCode: result.Status ?? StatusCodes.Status401Unauthorized);
-
-            await sessions.PrepareAsync(principal, request.Username.Trim(), request.Password,
-                result.CompanyDatabase!, result.CompanyName!, directusUser.Id, config.SapServiceLayer, cancellationToken);
-            await context.SignInAsync("Cookies", principal, new Microsoft.AspNetCore.Authentication.AuthenticationProperties
-            {
-                IsPersistent = true,
-                ExpiresUtc = DateTimeOffset.UtcNow.AddHours(8),
-            });
-            sessions.CompleteSignIn(principal.FindFirstValue(SapSessions.ClaimSession)!);
-            return Results.Ok(new
-            {
-                sapUsername = principal.Identity!.Name,
-                company = result.CompanyName,
-                companyDatabase = result.CompanyDatabase,
-            });
+            return await SetupConnectionAsync(request, context, configuration, signIn, sessions, license, reads, cancellationToken);
         }).AllowAnonymous();
 
         app.MapPost("/api/auth/setup/database", async (
@@ -545,11 +520,7 @@ public partial class Program
             DbConnectionTestService tests,
             CancellationToken cancellationToken) =>
         {
-            var body = await tests.SetupDatabaseAsync(request, context.Request, cancellationToken);
-            if (body.Value is IDictionary<string, object?> d &&
-                d.TryGetValue("connected", out _) && request.SetActive == true)
-                config.Save(config.Load(), request);
-            return body;
+            return await TestSetupDatabaseAsync(request, context, config, tests, cancellationToken);
         }).AllowAnonymous();
         app.MapPost("/api/auth/setup/server", (
             SetupServerRequest request,
@@ -559,72 +530,65 @@ public partial class Program
             SapSessions sessions,
             LicenseService license,
             SapReadService reads,
-            CancellationToken cancellationToken) => ReadCheckAsync(request, context, license, configuration, signIn, sessions, reads, cancellationToken)).AllowAnonymous();
+            CancellationToken cancellationToken) => SetupServerAsync(request, context, configuration, signIn, sessions, license, reads, cancellationToken)).AllowAnonymous();
 
         app.MapPost("/api/auth/logout", async (HttpContext context, SapSessions sessions) =>
         {
-            sessions.CloseCurrent(context.User.FindFirstValue(SapSessions.ClaimSession));
-            await context.SignOutAsync("Cookies");
-            return Results.NoContent();
+            return await SignOutAsync(context, sessions);
         }).AllowAnonymous();
         LicenseEndpoints.MapLicenseApi(app, launcher is not null);
         UpdateEndpoints.MapUpdateApi(app, launcher is not null);
-        app.MapGet("/api/settings/db", (DbConfigurationService configuration) => Results.Ok(configuration.Get()));
+        app.MapGet("/api/settings/db", (DbConfigurationService configuration) => GetDatabases(configuration));
         app.MapPost("/api/settings/db/test", (DbConfiguration settings, DbConnectionTestService tests, CancellationToken cancellationToken) =>
-            tests.TestAsync(settings, cancellationToken));
-        app.MapPut("/api/settings/db", (List<DbConfiguration> settings, DbConfigurationService configuration) => Results.Ok(configuration.Save(settings)));
-        app.MapGet("/api/settings/sap/runtime", (SapConnectionTestService tests) => Results.Ok(tests.RuntimeStatus()));
+            TestDatabaseAsync(settings, tests, cancellationToken));
+        app.MapPut("/api/settings/db", (List<DbConfiguration> settings, DbConfigurationService configuration) => SaveDatabases(settings, configuration));
+        app.MapGet("/api/settings/sap/runtime", (SapConnectionTestService tests) => DetectSap(tests));
         app.MapPost("/api/settings/sap/test", (ServiceLayerConfiguration settings, SapConnectionTestService tests, CancellationToken t) =>
             tests.TestAsync(settings, t));
         app.MapPost("/api/settings/sap/read-check", (UdfSapTargetRow target, SapReadService reads, CancellationToken cancellationToken) =>
-            reads.ReadCheckAsync(target, cancellationToken));
+            CheckSapReadAsync(target, reads, cancellationToken));
         app.MapPost("/api/settings/sap/test-account", (ServerSetting.TestRequest req, HttpContext context,
             LicenseService license, SapSignInService signIn, CancellationToken cancellationToken) =>
-            Server(new SetupServerRequest
-            {
-                DatabaseId = req.DatabaseId,
-                ServiceLayerBaseUrl = req.BaseUrl, CompanyDatabase = req.CompanyDatabase,
-                Username = req.Username, Password = req.Password, Language = req.Language,
-            }, context, license, signIn, cancellationToken));
+            TestServerAsync(req, context, license, signIn, cancellationToken));
         app.MapPost("/api/settings/sap/read-check-account", (
             ServerSetting.ReadCheckRequest req, HttpContext context, LicenseService license,
             DbConfigurationService configuration, SapSignInService signIn, SapSessions sessions,
-            SapReadService reads, CancellationToken cancellationToken) => ReadCheckAsync(new SetupServerRequest
-            {
-                DatabaseId = req.DatabaseId,
-                ServiceLayerBaseUrl = req.BaseUrl, CompanyDatabase = req.CompanyDatabase,
-                Username = req.Username, Password = req.Password, Language = req.Language,
-                Query = new SapReadQuery { RowCode = req.RowCode, Key = req.Key },
-            }, context, license, configuration, signIn, sessions, reads, cancellationToken));
+            SapReadService reads, CancellationToken cancellationToken) => ReadCheckAsync(req, context, license, configuration, signIn, sessions, reads, cancellationToken));
         app.MapGet("/api/settings/service-layer", (DbConfigurationService configuration) => Results.Ok(configuration.GetServiceLayers()));
-        app.MapPut("/api/settings/service-layer", (List<ServiceLayerConfiguration> settings, DbConfigurationService configuration, LicenseService license) => Results.Ok(configuration.SaveServiceLayers(settings, license.SlotLimit(settings.Count))));
+        app.MapPut("/api/settings/service-layer", (List<ServiceLayerConfiguration> settings, DbConfigurationService configuration, LicenseService license) =>
+        {
+            try { configuration.SaveServiceLayers(settings); return Results.Ok(configuration.GetServiceLayers()); }
+            catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+        });
         app.MapPost("/api/settings/service-layer/discover", (CompanyDiscoveryRequest request, CompanyDiscoveryService discovery, CancellationToken cancellationToken) => discovery.DiscoverAsync(request, cancellationToken));
 
         app.MapGet("/api/udfsap/options", (IOptions<UdfSapDefaults> options, UdfSapBootstrapService bootstrap, DbConfigurationService config) =>
-            Results.Ok(new
+            Results.Ok(new UdfSapBootstrapResponse
             {
-                companyCode = options.Value.CompanyCode,
-                environment = options.Value.Environment,
-                version = options.Value.Version,
-                maxConcurrency = options.Value.MaxConcurrency,
-                ensureUserObjectsAvailable = options.Value.EnsureUserObjectsAvailable,
-                maxPayloadMb = options.Value.MaxPayloadMb,
-                maxCompanyListMb = options.Value.MaxCompanyListMb,
-                companyListCacheMinutes = options.Value.CompanyListCacheMinutes,
-                lookupCacheMinutes = options.Value.LookupCacheMinutes,
-                templates = bootstrap.Templates(),
+                FieldTypes = options.Value.GetFieldTypes(false),
+                NewTableTypes = options.Value.GetFieldTypes(true),
+                FieldSubTypes = options.Value.FieldSubTypes,
+                TableScopes = options.Value.TableScopes,
+                TargetRows = config.GetTargets(),
+                LinkTables = options.Value.LinkTables,
+                Message = "Options loaded.",
+                BootstrapDefaults = bootstrap.GetBootstrapDefaults(),
             }));
         app.MapGet("/api/udfsap/companies", (UdfCompanyService companies, CancellationToken cancellationToken) =>
             companies.GetCompaniesAsync(cancellationToken));
         app.MapPost("/api/udfsap/lists", (SapLookupRequest request, UdfLookupService lookups, CancellationToken cancellationToken) =>
-            lookups.GetListsAsync(request, cancellationToken));
+            lookups.UserTablesAsync(request.Target, cancellationToken));
         app.MapPost("/api/udfsap/field", (SapLookupRequest request, UdfLookupService lookups, CancellationToken cancellationToken) =>
-            lookups.GetFieldAsync(request, cancellationToken));
-        app.MapPost("/api/udfsap/execute", (UdfSapExecutionRequest request, UdfSapService sapService, CancellationToken cancellationToken) =>
-            sapService.ExecuteAsync(request, cancellationToken));
+            lookups.FieldAsync(request, cancellationToken));
+        app.MapPost("/api/udfsap/execute", async (UdfSapExecutionRequest request, UdfSapService sapService, CancellationToken cancellationToken) =>
+        {
+            // Ghi vào SAP: cửa sổ / IIS chờ lần ghi này xong mới dừng.
+            using var writing = SapWriteActivity.Begin("UDFSAP");
+            return await sapService.ExecuteAsync(request, cancellationToken);
+        });
 
         app.MapGet("/api/udfs/import/template", (UdfImportService importService) =>
-            Results.File(importService.BuildImportTemplate(),
+            Results.File(importService.CreateTemplateWorkbook(),
                 "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
                 "UDF_Import_Template.xlsx"));
 
@@ -635,134 +599,141 @@ public partial class Program
                 return Results.BadRequest(new { detail = "The request must use multipart/form-data." });
 
             var form = await request.ReadFormAsync(cancellationToken);
-            var companyCode = form["companyCode"].ToString();
-            var companyDatabase = form["companyDatabase"].ToString();
-            var username = form["sapUsername"].FirstOrDefault()
-                ?? user.FindFirstValue(UdfSapService.ClaimUsername)
-                ?? string.Empty;
-            var password = form["sapPassword"].FirstOrDefault()
-                ?? user.FindFirstValue(UdfSapService.ClaimPassword)
-                ?? LoginPasswordGrant.Password.Read(user, request.Headers["X-Import-Password"].ToString(), username);
-            var environment = form["environment"].ToString();
-            var version = form["version"].ToString();
-            var primaryKeyMode = form["primaryKeyMode"].ToString();
             var file = form.Files.GetFile("file");
-            var sheetNames = form["sheetNames"].Select(value => value!).ToList();
 
             if (file is null)
                 return Results.BadRequest(new { detail = "Import file is required." });
 
-            var userErrors = importService.ValidateSapCredentials(username, password);
-            if (userErrors.Count > 0)
-                return Results.BadRequest(new { detail = "SAP connection error", errors = userErrors });
-
+            // Công ty và mã dự án gửi kèm dạng JSON trong trường "request"; user SAP lấy từ phiên đăng nhập.
+            var requestJson = form["request"].ToString();
             try
             {
-                using var stream = file.OpenReadStream();
-                return Results.Ok(importService.Validate(
-                    companyCode, companyDatabase, username, password, environment, version, stream, sheetNames, primaryKeyMode,
-                    verifySapTarget: new UdfImportOptions { ValidationMode = ImportValidationMode.Full, VerifySapTarget = true }));
+                var validate = string.IsNullOrWhiteSpace(requestJson) ? new UdfImportValidateRequest()
+                    : JsonSerializer.Deserialize<UdfImportValidateRequest>(requestJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new UdfImportValidateRequest();
+                return Results.Ok(await importService.ValidateAsync(file, validate, user.Identity?.Name ?? "unknown", cancellationToken));
             }
             catch (UdfImportValidationException ex)
             {
                 return Results.BadRequest(new { detail = ex.Message, errors = ex.Errors });
             }
+            catch (JsonException ex)
+            {
+                return Results.BadRequest(new { detail = ex.Message });
+            }
         });
 
         app.MapPost("/api/udfs/import/jobs", (UdfImportStartRequest request, UdfImportService importService) =>
         {
-            var userErrors = importService.ValidateSapCredentials(request.SapUsername, request.SapPassword);
-            if (userErrors.Count > 0)
-                return Results.BadRequest(new { detail = "SAP connection error", errors = userErrors });
-
-            return Results.Ok(importService.StartReview(request));
+            return Results.Ok(importService.StartJob(request));
         });
 
         app.MapGet("/api/udfs/import/jobs/{jobId}", (string jobId, UdfImportService importService) =>
         {
-            var status = importService.GetStatus(jobId);
+            var status = importService.GetJob(jobId);
             return status is null ? Results.NotFound() : Results.Ok(status);
         });
 
         app.MapGet("/api/udfs/import/jobs/{jobId}/detail", (string jobId, UdfImportService importService) =>
         {
-            var detail = importService.GetDetail(jobId);
+            var detail = importService.GetJobDetail(jobId);
             return detail is null ? Results.NotFound() : Results.Ok(detail);
         });
 
         app.MapGet("/api/udfs/import/jobs/{jobId}/rows", (string jobId, UdfImportService importService) =>
         {
-            var data = importService.GetRows(jobId);
+            var data = importService.GetJob(jobId).Rows;
             return data is null ? Results.NotFound() : Results.Ok(data);
         });
 
         app.MapPost("/api/udfs/import/jobs/{jobId}/stop", (string jobId, UdfImportService importService) =>
-            importService.StopReview(jobId) ? Results.Ok() : Results.NotFound());
+            Results.Ok(importService.StopJob(jobId)));
 
         app.MapGet("/api/udfs/import/jobs/{jobId}/result", (string jobId, UdfImportService importService) =>
         {
-            var result = importService.GetResult(jobId);
-            return result is null ? Results.NotFound() : Results.Ok(result);
+            try { return DownloadWorkbook(importService.CreateResultWorkbook(jobId), "UDF_Import_Result.xlsx"); }
+            catch (InvalidOperationException ex) { return Results.NotFound(new { detail = ex.Message }); }
         });
 
+        // Loại dữ liệu chủ theo đoạn đường dẫn; loại không có là lỗi đối số (400).
+        MasterDefinition Kind(string kind) => MasterDefinition.ByRoute(kind) ?? throw new ArgumentException("Màn hình dữ liệu chủ không có.");
         app.MapPost("/api/master-data/{kind}/context", async (
             string kind, MasterRequest request, MasterDataService masterData, CancellationToken cancellationToken) =>
         {
-            try { return Results.Ok(await masterData.ContextAsync(kind, request, cancellationToken)); }
+            try { return Results.Ok(await masterData.ContextAsync(Kind(kind), request, cancellationToken)); }
             catch (Exception ex) when (ex is ArgumentException or FormatException) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapPost("/api/master-data/{kind}/template/catalog", async (
             string kind, MasterRequest request, MasterDataService masterData, CancellationToken cancellationToken) =>
         {
-            try { return Results.Ok(await masterData.TemplateCatalogAsync(kind, request, cancellationToken)); }
+            try { return Results.Ok(await masterData.CatalogAsync(Kind(kind), request, cancellationToken)); }
             catch (Exception ex) when (ex is ArgumentException or FormatException) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapPut("/api/master-data/{kind}/template", (
             string kind, MasterTemplateSaveRequest request, MasterDataService masterData) =>
         {
-            try { return Results.Ok(masterData.SaveTemplates(kind, request)); }
+            try { return Results.Ok(masterData.Save(Kind(kind), request)); }
             catch (Exception ex) when (ex is ArgumentException or FormatException) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapPost("/api/master-data/{kind}/count", async (
             string kind, MasterDownloadRequest request, MasterDataService masterData, CancellationToken cancellationToken) =>
         {
-            try { return Results.Ok(await masterData.CountAsync(kind, request, cancellationToken)); }
+            try { return Results.Ok(await masterData.CountAsync(Kind(kind), request, cancellationToken)); }
             catch (Exception ex) when (ex is ArgumentException or FormatException) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapPost("/api/master-data/{kind}/download", async (
             string kind, MasterDownloadRequest request, MasterDataService masterData,
             HttpResponse response, CancellationToken cancellationToken) =>
         {
-            try { return await masterData.DownloadAsync(kind, request, response.WriteAsync, cancellationToken); }
+            try
+            {
+                var file = await masterData.DownloadAsync(Kind(kind), request, cancellationToken);
+                // Mã bản xem trước đi trong header, để xem trước bằng preview/{id}.
+                response.Headers["X-Preview-Id"] = file.PreviewId;
+                return DownloadWorkbook(file.Content, file.Name);
+            }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
             catch (FormatException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapGet("/api/master-data/{kind}/preview/{id}", (string kind, string id, MasterDataService masterData) =>
-            masterData.Preview(kind, id) is { } preview ? Results.Ok(preview) : Results.NotFound());
-        app.MapPost("/api/master-data/{kind}/check", (string kind, HttpRequest request,
+            masterData.GetPreview(id) is { } preview ? Results.Ok(preview) : Results.NotFound());
+        app.MapPost("/api/master-data/{kind}/check", async (string kind, HttpRequest request,
                 MasterDataService masterData, CancellationToken cancellationToken) =>
-            masterData.StartCheck(kind, request, cancellationToken));
+        {
+            // Kiểm tra file điền chạy nền: đọc hết file khi yêu cầu còn sống, lựa chọn bước 1 ở trường "options".
+            if (!request.HasFormContentType || await request.ReadFormAsync(cancellationToken) is not { } form || form.Files.GetFile("file") is not { } file)
+                return Results.BadRequest(new { error = "Chọn file Excel." });
+            try
+            {
+                var options = JsonSerializer.Deserialize<MasterCheckOptions>(form["options"].ToString(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+                    ?? throw new ArgumentException("Thiếu lựa chọn của bước 1.");
+                using var stream = new MemoryStream();
+                await file.CopyToAsync(stream, cancellationToken);
+                return Results.Ok(masterData.StartCheck(Kind(kind), stream.ToArray(), Path.GetFileName(file.FileName), options));
+            }
+            catch (JsonException) { return Results.BadRequest(new { error = "Thiếu lựa chọn của bước 1." }); }
+            catch (Exception ex) when (ex is ArgumentException or FormatException) { return Results.BadRequest(new { error = ex.Message }); }
+        });
         app.MapGet("/api/master-data/{kind}/check/{id}", (string kind, string id, MasterDataService masterData) =>
-            masterData.CheckSnapshot(kind, id) is { } snapshot ? Results.Ok(snapshot) : Results.NotFound());
+            masterData.GetCheck(id) is { } snapshot ? Results.Ok(snapshot) : Results.NotFound());
         app.MapGet("/api/master-data/{kind}/check/{id}/file", (string kind, string id, MasterDataService masterData) =>
-            masterData.CheckFile(kind, id) is { } file ? Results.File(file.Path, file.ContentType, file.FileName) : Results.NotFound());
+            masterData.CheckFile(id) is { } file ? DownloadWorkbook(file.Content, file.FileName) : Results.NotFound());
         app.MapPost("/api/master-data/{kind}/check/{id}/cancel", (string kind, string id, MasterDataService masterData) =>
-            masterData.CancelCheck(kind, id) ? Results.Ok() : Results.NotFound());
+            masterData.CancelCheck(id) is { } status ? Results.Ok(status) : Results.NotFound());
         app.MapPost("/api/master-data/{kind}/jobs", (string kind, MasterJobStartRequest request, MasterDataService masterData) =>
-            masterData.StartJob(kind, request));
+            masterData.StartJob(request));
         app.MapGet("/api/master-data/{kind}/jobs/{id}", (string kind, string id, bool? withDetail, MasterDataService masterData) =>
-            masterData.JobSnapshot(kind, id, withDetail ?? false) is { } snapshot ? Results.Ok(snapshot) : Results.NotFound());
+            masterData.GetJob(id, withDetail ?? false) is { } snapshot ? Results.Ok(snapshot) : Results.NotFound());
         app.MapPost("/api/master-data/{kind}/jobs/{id}/stop", (string kind, string id, MasterDataService masterData) =>
-            masterData.StopJob(kind, id) ? Results.Ok() : Results.NotFound());
+            masterData.StopJob(id) is { } job ? Results.Ok(job) : Results.NotFound());
         app.MapGet("/api/master-data/{kind}/jobs/{id}/result", (string kind, string id, MasterDataService masterData) =>
-            masterData.JobResult(kind, id) is { } result ? Results.Ok(result) : Results.NotFound());
+            masterData.ResultFile(id) is { } result ? DownloadWorkbook(result.Content, result.FileName) : Results.NotFound());
         app.MapGet("/api/master-data/{kind}/jobs/{id}/undo", (string kind, string id, MasterDataService masterData) =>
-            masterData.UndoFile(kind, id) is { } file ? Results.File(file.Path, file.ContentType, file.FileName) : Results.NotFound());
+            masterData.UndoFile(id) is { } file ? DownloadWorkbook(file.Content, file.FileName) : Results.NotFound());
 
         app.MapPost("/api/documents/import/template/catalog", async (
             DocumentTemplateRequest request, DocumentTemplateService templates, CancellationToken cancellationToken) =>
         {
-            try { return Results.Ok(await templates.CatalogAsync(request, cancellationToken)); }
+            try { return Results.Ok(await templates.GetCatalogAsync(request, cancellationToken)); }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapPut("/api/documents/import/template", async (
@@ -774,37 +745,29 @@ public partial class Program
         app.MapPost("/api/documents/import/template/download", async (
             DocumentTemplateRequest request, DocumentTemplateService templates, CancellationToken cancellationToken) =>
         {
-            try { return Results.File(await templates.WorkbookAsync(request, cancellationToken),
+            try { return Results.File(await templates.DownloadAsync(request, cancellationToken),
                 "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "Import_Document.xlsx"); }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapPost("/api/documents/import/load-sp", async (DocumentImportSpRequest request, DocumentImportService imports, CancellationToken cancellationToken) =>
         {
-            try { return Results.Ok(await imports.LoadSpAsync(request, cancellationToken)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+            try { return Results.Ok(await imports.LoadFromStoredProcedureAsync(request, cancellationToken)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapPost("/api/documents/import/preview", async (HttpRequest request, DocumentImportService imports, CancellationToken cancellationToken) =>
         {
             if (!request.HasFormContentType || await request.ReadFormAsync(cancellationToken) is not { } form || form.Files.GetFile("file") is not { } file) return Results.BadRequest(new { error = "Choose a file to preview." });
-            try { using var stream = file.OpenReadStream(); return Results.Ok(await imports.PreviewAsync(form["request"].ToString(), stream, form["file"].ToString(), form["sheetName"].ToString(), cancellationToken)); }
+            try { return Results.Ok(await imports.LoadFromExcelAsync(file, form["dataMode"].ToString(), cancellationToken)); }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapPost("/api/documents/import/template/saved-list", (DocumentTemplateRequest request, DocumentTemplateService templates) =>
         {
-            try { return Results.Ok(templates.SavedList(request)); }
+            try { return Results.Ok(templates.ListSaved(request.Target)); }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
-        app.MapPost("/api/documents/approval-note", async (DocumentApprovalRequest request, SapApprovalService approvals, CancellationToken cancellationToken) =>
-        {
-            var approve = request?.Approve == true;
-            var result = await approvals.RecordApprovalAsync(request!, approve, cancellationToken);
-            return result.Ok
-                ? Results.Ok(new { detail = approve ? "Approval recorded for the External ID(s)." :
-                    "Cancellation recorded for the External ID(s).", result.Updated })
-                : result.Status == 0
-                    ? Results.Json(new { detail = result.Error }, statusCode: StatusCodes.Status503ServiceUnavailable)
-                    : Results.Json(new { detail = result.Error, notFound = result.NotFound },
-                        statusCode: result.Status is >= 400 and < 500 ? result.Status : StatusCodes.Status502BadGateway);
-        });
+        // Các handler chứng từ (Program.DocumentEndpoints) không giữ trạng thái: một bản dùng chung.
+        var documents = new DocumentEndpoints();
+        app.MapPost("/api/documents/approval-note", (DocumentApprovalRequest request, SapApprovalService approvals, CancellationToken cancellationToken) =>
+            documents.NoteApprovalAsync(request, approvals, cancellationToken));
         // Document: Validate Trước vẽ preview — dòng lỗi đỏ hiện trước nút Download.
         app.MapPost("/api/documents/import/validate", async (DocumentImportValidateRequest request, DocumentImportService imports, CancellationToken cancellationToken) =>
         {
@@ -813,38 +776,23 @@ public partial class Program
         });
         app.MapPost("/api/documents/import/jobs", (DocumentImportExecuteRequest request, DocumentImportService imports) =>
         {
-            try { return Results.Ok(imports.Start(request)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+            try { return documents.StartImport(request, imports); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
-        app.MapGet("/api/documents/import/jobs/{jobId}", (string jobId, bool? freeSlot, DocumentImportService imports) =>
-            imports.Progress(jobId, freeSlot ?? false) is { } progress ? Results.Ok(progress) : Results.NotFound());
+        app.MapGet("/api/documents/import/jobs/{jobId}", (string jobId, bool? full, DocumentImportService imports) =>
+            documents.GetImportJob(jobId, full, imports));
         app.MapPost("/api/documents/import/jobs/{jobId}/stop", (string jobId, DocumentImportService imports) =>
-            imports.Stop(jobId) ? Results.Ok() : Results.NotFound());
-        app.MapGet("/api/documents/import/jobs/{jobId}/result", (string jobId, bool? freeSlot, DocumentImportService imports) =>
-            imports.Result(jobId, freeSlot ?? false) is { } result ? Results.Ok(result) : Results.NotFound());
+            documents.StopImportJob(jobId, imports));
+        app.MapGet("/api/documents/import/jobs/{jobId}/result", (string jobId, bool? failedOnly, DocumentImportService imports) =>
+            documents.DownloadImportResult(jobId, failedOnly, imports));
 
-        app.MapPost("/api/documents/copy/options", async (DocumentCopyFilter filter, DocumentCopyService copies, CancellationToken cancellationToken) =>
-        {
-            try { return Results.Ok(await copies.IndexedOptionsAsync(cancellationToken)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        });
-        app.MapPost("/api/documents/copy/open", async (DocumentCopyFilter filter, DocumentCopyService copies, CancellationToken cancellationToken) =>
-        {
-            try { return Results.File(await copies.WorkbookAsync(filter, cancellationToken), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "Copy_Document.xlsx"); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        });
-        app.MapPost("/api/documents/copy/download", async (DocumentCopyFilter filter, DocumentCopyService copies, CancellationToken cancellationToken) =>
-        {
-            try { return Results.File(await copies.WorkbookAsync(filter, cancellationToken), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "Copy_Document.xlsx"); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        });
-        app.MapPost("/api/documents/copy/check", async (HttpRequest request, DocumentCopyService copies, CancellationToken cancellationToken) =>
-        {
-            if (!request.HasFormContentType || await request.ReadFormAsync(cancellationToken) is not { } form || form.Files.GetFile("file") is not { } file)
-                return Results.BadRequest(new { error = "Choose a workbook to check." });
-            try
-            {
-                using var stream = file.OpenReadStream();
-                return Results.Ok(await copies.CheckWorkbookAsync(form["request"].ToString(), stream, form["file"].ToString(), cancellationToken));
-            }
-            catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        });
+        app.MapPost("/api/documents/copy/options", (DocumentCopyFilter filter, DocumentCopyService copies, CancellationToken cancellationToken) =>
+            documents.LoadCopyOptionsAsync(filter, copies, cancellationToken));
+        app.MapPost("/api/documents/copy/open", (DocumentCopyFilter filter, DocumentCopyService copies, CancellationToken cancellationToken) =>
+            documents.FindOpenCopyAsync(filter, copies, cancellationToken));
+        app.MapPost("/api/documents/copy/download", (DocumentCopyFilter filter, DocumentCopyService copies, CancellationToken cancellationToken) =>
+            documents.DownloadCopyAsync(filter, copies, cancellationToken));
+        app.MapPost("/api/documents/copy/check", (HttpRequest request, DocumentCopyService copies, CancellationToken cancellationToken) =>
+            documents.CheckCopyAsync(request, copies, cancellationToken));
         app.MapPost("/api/documents/copy/jobs", async (DocumentCopyStartRequest request, DocumentCopyService copies, CancellationToken cancellationToken) =>
         {
             try { return Results.Ok(await copies.StartAsync(request, cancellationToken)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
@@ -853,31 +801,20 @@ public partial class Program
         app.MapPost("/api/payments/reference/open", async (PaymentReferenceFilter filter,
             PaymentReferenceService references, CancellationToken cancellationToken) =>
         {
-            try { return Results.File(await references.WorkbookAsync(filter, cancellationToken), PaymentReferenceService.WorkbookContentType, PaymentReferenceService.WorkbookFileName, enableRangeProcessing: true); }
+            try { return Results.Ok(await references.FindAsync(filter, cancellationToken)); }
             catch (PaymentReferenceNotFoundException ex) { return Results.NotFound(new { notFound = true, error = ex.Message }); }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapPost("/api/payments/reference/download", async (PaymentReferenceFilter filter,
             PaymentReferenceService references, CancellationToken cancellationToken) =>
         {
-            try { return Results.File(await references.WorkbookAsync(filter, cancellationToken), PaymentReferenceService.WorkbookContentType, PaymentReferenceService.WorkbookFileName, enableRangeProcessing: true); }
+            try { var (content, fileName) = await references.DownloadAsync(filter, cancellationToken); return Results.File(content, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", fileName, enableRangeProcessing: true); }
             catch (PaymentReferenceNotFoundException ex) { return Results.NotFound(new { notFound = true, error = ex.Message }); }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
-        app.MapPost("/api/payments/reference/check", async (HttpRequest request,
+        app.MapPost("/api/payments/reference/check", (HttpRequest request,
             PaymentReferenceService references, CancellationToken cancellationToken) =>
-        {
-            if (!request.HasFormContentType || await request.ReadFormAsync(cancellationToken) is not { } form ||
-                form.Files.GetFile("file") is not { } file)
-                return Results.BadRequest(new { error = "Choose a workbook to check." });
-            try
-            {
-                using var stream = file.OpenReadStream();
-                return Results.Ok(await references.CheckWorkbookAsync(form["request"].ToString(),
-                    stream, form["file"].ToString(), cancellationToken));
-            }
-            catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        });
+            documents.CheckPaymentsAsync(request, references, cancellationToken));
         app.MapPost("/api/payments/reference/jobs", (PaymentReferenceStartRequest request,
             PaymentReferenceService references) =>
         {
@@ -890,50 +827,34 @@ public partial class Program
         {
             try { return Results.Ok(await copies.LotReadinessAsync(filter, cancellationToken)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
-        app.MapPost("/api/documents/lots/open", async (DocumentCopyFilter filter, DocumentCopyService copies, CancellationToken cancellationToken) =>
-        {
-            try { return Results.File(await copies.LotWorkbookAsync(filter, cancellationToken), DocumentCopyService.WorkbookType, DocumentCopyService.LotFileName); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        });
-        app.MapPost("/api/documents/lots/download", async (DocumentCopyFilter filter, DocumentCopyService copies, CancellationToken cancellationToken) =>
-        {
-            try { return Results.File(await copies.LotWorkbookAsync(filter, cancellationToken), DocumentCopyService.WorkbookType, DocumentCopyService.LotFileName); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        });
+        app.MapPost("/api/documents/lots/open", (DocumentCopyFilter filter, DocumentCopyService copies, CancellationToken cancellationToken) =>
+            documents.FindLotOpenAsync(filter, copies, cancellationToken));
+        app.MapPost("/api/documents/lots/download", (DocumentCopyFilter filter, DocumentCopyService copies, CancellationToken cancellationToken) =>
+            documents.DownloadLotsAsync(filter, copies, cancellationToken));
         app.MapPost("/api/documents/lots/columns/read", (LotColumnsRequest request, DocumentCopyService copies) =>
-        {
-            try { return Results.Ok(copies.LotColumns(request)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        });
+            documents.GetLotColumns(request, copies));
         app.MapPut("/api/documents/lots/columns", (LotColumnsRequest request, DocumentCopyService copies) =>
         {
             try { return Results.Ok(copies.SaveLotColumns(request)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
-        app.MapPost("/api/documents/lots/check", async (HttpRequest request, DocumentCopyService copies, CancellationToken cancellationToken) =>
-        {
-            if (!request.HasFormContentType || await request.ReadFormAsync(cancellationToken) is not { } form || form.Files.GetFile("file") is not { } file)
-                return Results.BadRequest(new { error = "Choose a workbook to check." });
-            try { using var stream = file.OpenReadStream(); return Results.Ok(await copies.CheckLotAsync(form["request"].ToString(), stream, cancellationToken)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        }).WithMetadata(new RequestSizeLimitAttribute(200_000_000L))
+        app.MapPost("/api/documents/lots/check", (HttpRequest request, DocumentCopyService copies, CancellationToken cancellationToken) =>
+            documents.StartLotCheckAsync(request, copies, cancellationToken)).WithMetadata(new RequestSizeLimitAttribute(200_000_000L))
             .WithMetadata(new RequestFormLimitsAttribute { MultipartBodyLengthLimit = 200_000_000L });
         app.MapGet("/api/documents/lots/check/{checkId}", (string checkId, DocumentCopyService copies) =>
-            copies.LotCheck(checkId) is { } check ? Results.Ok(check) : Results.NotFound());
+            documents.GetLotCheck(checkId, copies));
         app.MapPost("/api/documents/lots/check/{checkId}/cancel", (string checkId, DocumentCopyService copies) =>
-            copies.CancelLotCheck(checkId) ? Results.Ok() : Results.NotFound());
-        app.MapGet("/api/documents/lots/check/{checkId}/suggested", async (
-            string checkId, string query, HttpContext context, DocumentCopyService copies, CancellationToken cancellationToken) =>
-        {
-            context.Request.Query.TryGetValue("maxResults", out var values);
-            string? raw = values.Count == 0 ? null : string.Join(',', values);
-            if (!int.TryParse(raw, out var maxResults)) return Results.BadRequest(new { error = "maxResults must be an integer." });
-            try { return Results.Ok(await copies.LotSuggestedItemsAsync(checkId, query, maxResults, cancellationToken)); }
-            catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-        });
+            documents.CancelLotCheck(checkId, copies));
+        app.MapGet("/api/documents/lots/check/{checkId}/suggested", (
+            string checkId, string? method, HttpContext context, DocumentCopyService copies, CancellationToken cancellationToken) =>
+            documents.DownloadLotSuggestionsAsync(checkId, method, context, copies, cancellationToken));
         app.MapPost("/api/documents/lots/jobs", async (DocumentCopyStartRequest request, DocumentCopyService copies, CancellationToken cancellationToken) =>
         {
-            try { return Results.Ok(await copies.StartLotAsync(request, cancellationToken)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+            try { return Results.Ok(await copies.StartLotsAsync(request, cancellationToken)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
 
         app.MapPost("/api/documents/copy/template/catalog", async (DocumentCopyTemplateRequest request, DocumentCopyService copies, CancellationToken cancellationToken) =>
         {
-            try { return Results.Ok(await copies.TemplateCatalogAsync(request, cancellationToken)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+            try { return Results.Ok(await copies.LoadTemplateCatalogAsync(request, cancellationToken)); } catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         });
         app.MapPut("/api/documents/copy/template", async (DocumentCopyTemplateRequest request, DocumentCopyService copies, CancellationToken cancellationToken) =>
         {
@@ -941,10 +862,10 @@ public partial class Program
         });
 
         app.MapPost("/api/udo-import/objects", (SapLookupRequest request, UdfLookupService lookups, CancellationToken cancellationToken) =>
-            lookups.GetUserTablesAsync(request, cancellationToken));
+            lookups.ObjectsAsync(request.Target, cancellationToken));
         app.MapPost("/api/udo-import/metadata", async (UdoMetadataRequest request, UdoDataImportService udoImports, CancellationToken cancellationToken) =>
         {
-            try { return Results.Ok(await udoImports.ReadMetadataAsync(request, cancellationToken)); }
+            try { return Results.Ok(await udoImports.LoadMetadataAsync(request, cancellationToken)); }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
             catch (UdoImportException ex) { return Results.Json(new { error = ex.Message }, statusCode: ex.StatusCode); }
         });
@@ -953,10 +874,10 @@ public partial class Program
         {
             try
             {
-                var metadata = await udoImports.ReadMetadataAsync(request, cancellationToken);
-                return Results.File(udoImports.BuildTemplate(metadata.FieldMappings),
+                var (content, fileName) = await udoImports.CreateTemplateWorkbookAsync(request, cancellationToken);
+                return Results.File(content,
                     "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
-                    $"UDT_Import_{metadata.SafeObjectCode}_Template.xlsx");
+                    fileName);
             }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
             catch (UdoImportException ex) { return Results.Json(new { error = ex.Message }, statusCode: ex.StatusCode); }
@@ -968,27 +889,32 @@ public partial class Program
                 return Results.BadRequest(new { error = "File nhập UDT là bắt buộc." });
             try
             {
-                using var stream = file.OpenReadStream();
-                return Results.Ok(await udoImports.ValidateAsync(form["request"].ToString(), stream, cancellationToken));
+                // Đối tượng UDO / UDT gửi kèm dạng JSON trong trường "request"; trống thì là yêu cầu rỗng.
+                var json = form["request"].ToString();
+                var metadata = (string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<UdoMetadataRequest>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })) ?? new UdoMetadataRequest();
+                return Results.Ok(await udoImports.ValidateAsync(file, metadata, cancellationToken));
             }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
             catch (UdoImportException ex) { return Results.Json(new { error = ex.Message }, statusCode: ex.StatusCode); }
         });
         app.MapPost("/api/udo-import/jobs", (UdoImportStartRequest request, UdoDataImportService udoImports) =>
         {
-            try { return Results.Ok(udoImports.Start(request)); }
+            try { return Results.Ok(udoImports.StartJob(request)); }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
             catch (UdoImportException ex) { return Results.Json(new { error = ex.Message }, statusCode: ex.StatusCode); }
         });
         app.MapGet("/api/udo-import/jobs/{jobId}", (string jobId, UdoDataImportService udoImports) =>
-            udoImports.Progress(jobId) is { } progress ? Results.Ok(progress) : Results.NotFound());
+            udoImports.GetJob(jobId) is { } progress ? Results.Ok(progress) : Results.NotFound());
         app.MapPost("/api/udo-import/jobs/{jobId}/retry", (string jobId, UdoDataImportService udoImports) =>
         {
-            try { return Results.Ok(udoImports.Retry(jobId)); }
+            try { return Results.Ok(udoImports.RetryFailed(jobId)); }
             catch (KeyNotFoundException) { return Results.NotFound(); }
         });
-        app.MapGet("/api/udo-import/jobs/{jobId}/result", (string jobId, bool log, UdoDataImportService udoImports) =>
-            udoImports.Result(jobId, log) is { } result ? Results.Ok(result) : Results.NotFound());
+        app.MapGet("/api/udo-import/jobs/{jobId}/result", (string jobId, bool failedOnly, UdoDataImportService udoImports) =>
+        {
+            try { return DownloadWorkbook(udoImports.CreateResultWorkbook(jobId, failedOnly), failedOnly ? "UDO_Import_Failed_Only.xlsx" : "UDO_Import_Result.xlsx"); }
+            catch (InvalidOperationException ex) { return Results.NotFound(new { error = ex.Message }); }
+        });
 
         app.MapFallbackToFile("index.html", frontendOptions);
 

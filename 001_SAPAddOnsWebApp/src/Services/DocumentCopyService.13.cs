@@ -10,7 +10,7 @@ public sealed partial class DocumentCopyService
     private sealed record Query(DateTime From, DateTime To, List<int> Numbers, string Card, int? SalesPerson, int? Branch);
     private sealed record OpenData(List<JsonElement> Documents, int ServiceDocuments, bool TooMany, Dictionary<int, string> SeriesNames);
 
-    private sealed class LotStock
+    internal sealed class LotStock
     {
         public Dictionary<string, Dictionary<string, object?>> Items { get; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, Dictionary<string, object?>> Warehouses { get; } = new(StringComparer.OrdinalIgnoreCase);
@@ -127,7 +127,7 @@ public sealed partial class DocumentCopyService
     /// Running totals of quantity already taken, so that several lines drawing on the same batch,
     /// serial or bin are checked against what is left rather than against the full stock.
     /// </summary>
-    private sealed class LotUsage
+    internal sealed class LotUsage
     {
         // A missing key means zero; the caller does not need to pre-initialise one.
         public double this[string key] => _used.GetValueOrDefault(key);
@@ -143,7 +143,7 @@ public sealed partial class DocumentCopyService
         private readonly Dictionary<string, double> _used = new(StringComparer.OrdinalIgnoreCase);
     }
 
-    private sealed record Suggestion(string Number, string Bin, double Quantity);
+    internal sealed record Suggestion(string Number, string Bin, double Quantity);
 
     private sealed class LotCheckJob
     {

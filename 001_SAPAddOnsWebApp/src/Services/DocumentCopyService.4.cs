@@ -246,7 +246,7 @@ public sealed partial class DocumentCopyService
         Str(row, "ItemCode").Equals(item, StringComparison.OrdinalIgnoreCase) &&
         Str(row, "WarehouseCode").Equals(warehouse, StringComparison.OrdinalIgnoreCase);
 
-    static List<Suggestion> SuggestIssue(LotStock stock, string method, string item, string warehouse, double need,
+    internal static List<Suggestion> SuggestIssue(LotStock stock, string method, string item, string warehouse, double need,
         string documentDate, LotUsage usage)
     {
         var suggestions = new List<Suggestion>();
@@ -362,8 +362,8 @@ public sealed partial class DocumentCopyService
 
         List<Dictionary<string, object>> Ordered(IEnumerable<Dictionary<string, object>> rows, string key) =>
             (fifo
-                ? rows.Where(r => Str(r, key).Length > 0).OrderByDescending(r => Str(r, key), StringComparer.OrdinalIgnoreCase)
-                : rows.OrderBy(r => Str(r, key), StringComparer.OrdinalIgnoreCase))
-            .ToList();
+                ? rows.Where(r => Str(r, key).Length > 0).OrderBy(r => Str(r, "AdmissionDate").Length == 0).ThenBy(r => Str(r, "AdmissionDate"), StringComparer.Ordinal)
+                : rows.OrderBy(r => Str(r, "ExpiryDate").Length == 0).ThenBy(r => Str(r, "ExpiryDate"), StringComparer.Ordinal).ThenBy(r => Str(r, "AdmissionDate"), StringComparer.Ordinal))
+            .ThenBy(r => Str(r, key), StringComparer.OrdinalIgnoreCase).ToList();
     }
 }

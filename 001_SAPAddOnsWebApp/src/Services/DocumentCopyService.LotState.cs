@@ -50,7 +50,7 @@ public sealed partial class DocumentCopyService
         {
             var written = main == LotWorkbook.SerialField
                 ? row.Text(main).Length > 0
-                : row.Values.Keys.Any(k => !k.StartsWith("Lot.", StringComparison.Ordinal) && row.Text(k).Length > 0);
+                : row.Values.Keys.Any(k => !k.StartsWith("Lot.", StringComparison.Ordinal) && !k.StartsWith("__", StringComparison.Ordinal) && row.Text(k).Length > 0);
             if (!written) continue;
             var key = row.Key;
             var at = RowAt(sheet, row.ExcelRow);

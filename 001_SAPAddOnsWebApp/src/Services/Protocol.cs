@@ -3,7 +3,12 @@ namespace SAP_AddOns_WebApp.Services;
 /// <summary>
 /// Body of a sign-in against one configured connection.
 /// </summary>
-public sealed record SapSignInRequest(string ConnectionId, string UserName, string Password);
+public sealed record SapSignInRequest(string ConnectionId, string UserName, string Password)
+{
+    /// <summary>Câu xác nhận đang trả lời (mã do CaptchaGuard cấp), khi đã đăng nhập sai nhiều lần.</summary>
+    public string? CaptchaId { get; set; }
+    public string? CaptchaAnswer { get; set; }
+}
 
 /// <summary>
 /// Body for configuring a Service Layer connection.

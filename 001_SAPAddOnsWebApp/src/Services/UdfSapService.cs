@@ -361,7 +361,7 @@ public sealed class UdfSapService
     /// What an Update may change: only what the form holds and what differs from SAP. Notes name what the
     /// form could not change; a refusal names why the update is not sent.
     /// </summary>
-    private static (Dictionary<string, object?> Patch, List<string> Notes, string? Refusal) UpdatePayload(
+    internal static (Dictionary<string, object?> Patch, List<string> Notes, string? Refusal) UpdatePayload(
         UdfSapExecutionRequest request, JsonElement current, string type, string subType, List<(string Value, string Description)> values)
     {
         var patch = new Dictionary<string, object?>(StringComparer.Ordinal);
