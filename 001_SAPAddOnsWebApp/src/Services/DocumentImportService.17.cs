@@ -68,6 +68,8 @@ public sealed partial class DocumentImportService
             }
 
             response.Layout = info.Layout;
+            response.File = info;
+            response.SourceSheets = parsed.SourceSheets;
             response.Columns = parsed.SourceSheets.SelectMany(s => s.Columns).Select(c => c.Field)
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var labels = parsed.SourceSheets.SelectMany(s => s.Columns)

@@ -191,7 +191,7 @@ public sealed partial class DocumentTemplateService
         {
             data = DocumentWorkbook.WriteSheet(wb, "Header", [link, .. headerColumns], false, []);
             var lines = saved.Columns.Where(c => c.Path.StartsWith("DocumentLines[0].", StringComparison.Ordinal))
-                .Select(c => new DocumentWorkbook.SheetColumn(c.Path, c.Label, "HEADER", c.DataType, null, lists.GetValueOrDefault(c.Path).Cells)).ToList();
+                .Select(c => new DocumentWorkbook.SheetColumn(c.Path["DocumentLines[0].".Length..], c.Label, "HEADER", c.DataType, null, lists.GetValueOrDefault(c.Path).Cells)).ToList();
             DocumentWorkbook.WriteSheet(wb, "Lines", [link, .. lines], false, []);
         }
 

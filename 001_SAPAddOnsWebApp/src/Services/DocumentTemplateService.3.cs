@@ -70,11 +70,11 @@ public sealed partial class DocumentTemplateService
             // Only codes 1–5 match the five cost-center columns. If a code appears twice, the
             // later row overwrites the earlier one.
             if (code is < 1 or > 5) continue;
-            // A dimension counts as active only when IsActive is the JSON literal true. Any other
+            // A dimension counts as active only when IsActive is "tYES" (BoYesNoEnum). Any other
             // value or a missing property means inactive.
             result[code] = new JournalDimension(code,
                 row.TryGetProperty("DimensionName", out var name) && name.ValueKind == JsonValueKind.String ? name.GetString()?.Trim() ?? "" : "",
-                row.TryGetProperty("IsActive", out var active) && active.ValueKind == JsonValueKind.True);
+                row.TryGetProperty("IsActive", out var active) && active.ValueKind == JsonValueKind.String && active.GetString() == "tYES");
         }
         return result;
     }

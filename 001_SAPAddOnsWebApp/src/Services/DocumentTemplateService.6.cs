@@ -44,9 +44,9 @@ public sealed partial class DocumentTemplateService
         // type name and so no header properties.
         var entityType = (metadata.Descendants().FirstOrDefault(p => p.Name.LocalName == "EntitySet" && p.Attribute("Name")?.Value == entity) ?? throw new InvalidOperationException("Kết nối SAP đã chọn không cung cấp metadata cho loại chứng từ này.")).Attribute("EntityType")?.Value ?? "";
         var header = Properties(metadata, entityType.Split('.').Last()).ToList();
-        var navigation = header.FirstOrDefault(p => p.Name.LocalName == "NavigationProperty");
-        // The first navigation property is taken as the lines collection; "Collection(NS.Type)"
-        // becomes "Type". With no navigation property the name is empty.
+        var navigation = header.FirstOrDefault(p => (string?)p.Attribute("Name") == MarketingDocumentTypes.LinesCollection(request.DocumentType));
+        // The lines property (DocumentLines, JournalEntryLines or PaymentAccounts) names the lines type;
+        // "Collection(NS.Type)" becomes "Type". With no such property the name is empty.
         var linesType = ((string?)navigation?.Attribute("Type") ?? "").Replace("Collection(", "").TrimEnd(')').Split('.').Last();
         var descriptions = new Dictionary<string, string>();
         try

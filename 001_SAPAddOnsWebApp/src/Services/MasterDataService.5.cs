@@ -339,9 +339,10 @@ public sealed partial class MasterDataService
         var xml = System.Xml.Linq.XDocument.Parse(response.ResponseBody);
         var entity = xml.Descendants().FirstOrDefault(x => x.Name.LocalName == "EntityContainer");
         if (entity is null) return null;
-        // This takes the unqualified type name after the last dot. An EntitySet-less container
-        // therefore yields "", and the main set of names comes out empty.
-        var schema = ((string?)entity.Attribute("EntityType") ?? "").Split('.')[^1];
+        // This takes the unqualified type name after the last dot of the EntitySet named
+        // definition.Entity. A container without that set yields "", and the main set of names comes out empty.
+        var schema = ((string?)entity.Elements().FirstOrDefault(x => x.Name.LocalName == "EntitySet"
+            && (string?)x.Attribute("Name") == definition.Entity)?.Attribute("EntityType") ?? "").Split('.')[^1];
 
         IEnumerable<System.Xml.Linq.XElement> Properties(string name) => xml.Descendants()
             .Where(x => x.Name.LocalName is "EntityType" or "ComplexType"

@@ -84,7 +84,7 @@ public sealed class UdfSapService
                 return Refuse(response, $"Loại bảng \"{request.FieldType}\" không có trong SAP.");
             }
 
-            var payload = JsonSerializer.Serialize(new { Name = tableName, Description = request.FieldName.Trim(), TableType = tableType }, JsonOptions);
+            var payload = JsonSerializer.Serialize(new { TableName = tableName, TableDescription = request.FieldName.Trim(), TableType = tableType }, JsonOptions);
 
             foreach (var target in chosen)
             {
