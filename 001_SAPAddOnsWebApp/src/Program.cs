@@ -916,7 +916,8 @@ public partial class Program
             catch (InvalidOperationException ex) { return Results.NotFound(new { error = ex.Message }); }
         });
 
-        app.MapFallbackToFile("index.html", frontendOptions);
+        // The page itself holds no data (its API calls are guarded); /login and /license must reach it signed out.
+        app.MapFallbackToFile("index.html", frontendOptions).AllowAnonymous();
 
         app.Run();
     }
