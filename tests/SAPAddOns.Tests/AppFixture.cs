@@ -1,0 +1,179 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.AspNetCore.Routing.Template;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace SAPAddOns.Tests;
+
+/// <summary>The stand-ins the jobs reach: the Service Layer / licence server program (started here) and the
+/// company database on PostgreSQL (started by .ci/run with stubs/db/start.sh).</summary>
+public sealed class StandIns : IAsyncLifetime
+{
+    public static readonly string Root = FindRoot();
+    public const string Company = "SBODEMOVN";
+    public const string OtherCompany = "SBODEMOUS";
+    public const string SapUser = "manager";
+    public const string SapPassword = "1234";
+    public const string DatabaseServer = "127.0.0.1:5432";
+    public const string DatabaseUser = "postgres";
+    public const string DatabasePassword = "postgres";
+
+    private Process? _serviceLayer;
+    public int Port { get; } = FreePort();
+    public string ServiceLayerUrl => $"http://127.0.0.1:{Port}/b1s/v1/";
+    public string LicenseUrl => $"http://127.0.0.1:{Port}/license/";
+
+    private static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "SAPAddOns.slnx"))) dir = dir.Parent;
+        return dir?.FullName ?? throw new InvalidOperationException("SAPAddOns.slnx not found above the test folder.");
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public async Task InitializeAsync()
+    {
+        var dll = Path.Combine(Root, "stubs", "ServiceLayer", "bin", "Debug", "net10.0", "ServiceLayer.dll");
+        _serviceLayer = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{Port}")
+        {
+            WorkingDirectory = Path.GetDirectoryName(dll)!, RedirectStandardOutput = true, RedirectStandardError = true,
+        })!;
+        _serviceLayer.OutputDataReceived += (_, _) => { };
+        _serviceLayer.ErrorDataReceived += (_, _) => { };
+        _serviceLayer.BeginOutputReadLine();
+        _serviceLayer.BeginErrorReadLine();
+        using var http = new HttpClient();
+        for (var i = 0; i < 100; i++)
+        {
+            try { if ((await http.GetAsync(LicenseUrl + "api/v1/health")).IsSuccessStatusCode) return; }
+            catch (HttpRequestException) { }
+            await Task.Delay(200);
+        }
+        throw new InvalidOperationException("The Service Layer stand-in did not start.");
+    }
+
+    public Task DisposeAsync()
+    {
+        try { _serviceLayer?.Kill(true); } catch (InvalidOperationException) { }
+        return Task.CompletedTask;
+    }
+}
+
+[CollectionDefinition("stand-ins")]
+public sealed class StandInsCollection : ICollectionFixture<StandIns>;
+
+/// <summary>The app that Program builds, over a new data folder, pointed at the stand-ins.</summary>
+public sealed class App : WebApplicationFactory<Program>
+{
+    public string DataDirectory { get; } = Directory.CreateTempSubdirectory("sapaddons-").FullName;
+    private readonly Dictionary<string, string?> _settings;
+
+    public App(StandIns standIns, params (string Key, string Value)[] settings)
+    {
+        _settings = new() { ["Settings:DataDirectory"] = DataDirectory, ["License:ServerUrl"] = standIns.LicenseUrl };
+        foreach (var (key, value) in settings) _settings[key] = value;
+    }
+
+    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
+    {
+        foreach (var (key, value) in _settings) builder.UseSetting(key, value);
+        // The test server's requests carry no peer address; here they come from this machine, as a
+        // browser on the same machine does.
+        builder.ConfigureServices(services => services.AddSingleton<Microsoft.AspNetCore.Hosting.IStartupFilter, FromThisMachine>());
+    }
+
+    private sealed class FromThisMachine : Microsoft.AspNetCore.Hosting.IStartupFilter
+    {
+        public Action<Microsoft.AspNetCore.Builder.IApplicationBuilder> Configure(Action<Microsoft.AspNetCore.Builder.IApplicationBuilder> next) => app =>
+        {
+            app.Use(nextMiddleware => context => { context.Connection.RemoteIpAddress ??= IPAddress.Loopback; return nextMiddleware(context); });
+            next(app);
+        };
+    }
+
+    public sealed record Answer(int Status, string Body, IHeaderDictionary Headers)
+    {
+        public JsonElement Json => JsonDocument.Parse(Body).RootElement;
+    }
+
+    /// <summary>
+    /// Calls a route's own handler (its endpoint's RequestDelegate) from this machine, behind the
+    /// licence gate: the middleware that guards it is not run, the signed-in user (the cookie of an
+    /// earlier answer) is read by the app's own cookie scheme and session store.
+    /// </summary>
+    public async Task<Answer> CallAsync(string method, string pathAndQuery, object? body = null, string? cookie = null)
+    {
+        using var scope = Services.CreateScope();
+        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        var split = pathAndQuery.Split('?', 2);
+        context.Request.Method = method;
+        context.Request.Path = split[0];
+        if (split.Length > 1) context.Request.QueryString = new QueryString("?" + split[1]);
+        context.Request.Host = new HostString("localhost");
+        context.Request.Scheme = "http";
+        context.Connection.RemoteIpAddress = IPAddress.Loopback;
+        if (body is not null)
+        {
+            HttpContent content = body as HttpContent ?? new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+            context.Request.ContentType = content.Headers.ContentType!.ToString();
+            var bytes = await content.ReadAsByteArrayAsync();
+            context.Request.Body = new MemoryStream(bytes);
+            context.Request.ContentLength = bytes.Length;
+        }
+        if (cookie is not null)
+        {
+            context.Request.Headers.Cookie = cookie;
+            var auth = await context.AuthenticateAsync("Cookies");
+            if (auth.Succeeded) context.User = auth.Principal!;
+        }
+        var response = new MemoryStream();
+        context.Response.Body = response;
+
+        var endpoint = Match(scope.ServiceProvider, context) ?? throw new InvalidOperationException($"No route for {method} {pathAndQuery}");
+        await Program.AttachSapSession(context, () => endpoint.RequestDelegate!(context));
+        return new Answer(context.Response.StatusCode, Encoding.UTF8.GetString(response.ToArray()), context.Response.Headers);
+    }
+
+    private static RouteEndpoint? Match(IServiceProvider services, HttpContext context)
+    {
+        var candidates = services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
+            .Where(e => e.Metadata.GetMetadata<Microsoft.AspNetCore.Routing.HttpMethodMetadata>()?.HttpMethods
+                .Contains(context.Request.Method, StringComparer.OrdinalIgnoreCase) == true)
+            .OrderBy(e => e.RoutePattern.Parameters.Count);
+        foreach (var endpoint in candidates)
+        {
+            var values = new RouteValueDictionary();
+            var matcher = new TemplateMatcher(TemplateParser.Parse(endpoint.RoutePattern.RawText!.TrimStart('/')), new RouteValueDictionary());
+            if (!matcher.TryMatch(context.Request.Path, values)) continue;
+            context.Request.RouteValues = values;
+            return endpoint;
+        }
+        return null;
+    }
+
+    /// <summary>The cookie an answer set (name=value), for the next call.</summary>
+    public static string? CookieOf(Answer answer) =>
+        answer.Headers.SetCookie.Select(c => c?.Split(';')[0]).FirstOrDefault(c => c is not null && !c.EndsWith('='));
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        try { Directory.Delete(DataDirectory, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
