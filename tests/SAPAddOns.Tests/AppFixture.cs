@@ -135,6 +135,7 @@ public sealed class App : WebApplicationFactory<Program>
             var bytes = await content.ReadAsByteArrayAsync();
             context.Request.Body = new MemoryStream(bytes);
             context.Request.ContentLength = bytes.Length;
+            context.Features.Set<Microsoft.AspNetCore.Http.Features.IHttpRequestBodyDetectionFeature>(new WithBody());
         }
         if (cookie is not null)
         {
@@ -148,6 +149,11 @@ public sealed class App : WebApplicationFactory<Program>
         var endpoint = Match(scope.ServiceProvider, context) ?? throw new InvalidOperationException($"No route for {method} {pathAndQuery}");
         await Program.AttachSapSession(context, () => endpoint.RequestDelegate!(context));
         return new Answer(context.Response.StatusCode, Encoding.UTF8.GetString(response.ToArray()), context.Response.Headers);
+    }
+
+    private sealed class WithBody : Microsoft.AspNetCore.Http.Features.IHttpRequestBodyDetectionFeature
+    {
+        public bool CanHaveBody => true;
     }
 
     private static RouteEndpoint? Match(IServiceProvider services, HttpContext context)

@@ -1,0 +1,118 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using SAP_AddOns_WebApp.Services;
+using SAP_AddOns_License;
+using Xunit;
+
+namespace SAPAddOns.Tests;
+
+/// <summary>Issue 6: the back end started by the launcher (Launcher:Enabled, the launcher's shared key in the
+/// data folder): the signed /mo link, the stop the launcher asks for, and the licence host it reports.</summary>
+[Collection("stand-ins")]
+public class LauncherModeTests(StandIns standIns)
+{
+    /// <summary>The app Program builds in launcher mode, with the launcher's key written first (as the launcher does).</summary>
+    private sealed class Launched
+    {
+        public readonly App App;
+        public readonly HttpClient Client;
+        private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
+
+        public Launched(StandIns standIns)
+        {
+            App = new App(standIns, ("Launcher:Enabled", "true"));
+            File.WriteAllText(Path.Combine(App.DataDirectory, LauncherMode.KeyFile), Convert.ToBase64String(_key));
+            Client = App.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = false });
+        }
+
+        /// <summary>The launcher's signature: HMAC-SHA256 of "purpose|time|nonce", Base64url without padding (WebAppHost.Sign).</summary>
+        public (string T, string N, string S) Sign(string purpose)
+        {
+            var t = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+            var n = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+            var s = Convert.ToBase64String(HMACSHA256.HashData(_key, Encoding.UTF8.GetBytes($"{purpose}|{t}|{n}")))
+                .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            return (t, n, s);
+        }
+
+        public string Link() { var (t, n, s) = Sign("open"); return $"/mo?t={t}&n={n}&s={s}"; }
+
+        public Task<HttpResponseMessage> StopAsync()
+        {
+            var (t, n, s) = Sign("control");
+            var request = new HttpRequestMessage(HttpMethod.Post, "/api/launcher/stop");
+            request.Headers.Add("X-Launcher-Auth", $"{t}.{n}.{s}");
+            return Client.SendAsync(request);
+        }
+    }
+
+    private static string? Cookie(HttpResponseMessage answer) =>
+        answer.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies.First().Split(';')[0] : null;
+
+    [Fact]
+    public async Task SignedLink_OpensASessionOnce_AndAReplayIsRefused()
+    {
+        var launched = new Launched(standIns);
+        using var app = launched.App;
+        var link = launched.Link();
+
+        var opened = await launched.Client.GetAsync(link);
+        Assert.Equal(HttpStatusCode.Redirect, opened.StatusCode);
+        Assert.Equal("/", opened.Headers.Location?.OriginalString);
+        var me = new HttpRequestMessage(HttpMethod.Get, "/api/auth/me");
+        me.Headers.Add("Cookie", Cookie(opened) ?? throw new Xunit.Sdk.XunitException("/mo set no cookie"));
+        var who = JsonDocument.Parse(await (await launched.Client.SendAsync(me)).Content.ReadAsStringAsync()).RootElement;
+        Assert.True(who.GetProperty("authenticated").GetBoolean());
+        Assert.True(who.GetProperty("routes").GetProperty("machine").GetBoolean());
+
+        var replay = await launched.Client.GetAsync(link);
+        Assert.Equal("/?mo=het-han", replay.Headers.Location?.OriginalString);
+        Assert.Null(Cookie(replay));
+    }
+
+    [Fact]
+    public async Task Stop_IsRefusedWhileWritingToSap_AndAllowedOtherwise()
+    {
+        var launched = new Launched(standIns);
+        using var app = launched.App;
+
+        using (SapWriteActivity.Begin("Import chứng từ · SBODEMOVN (test)"))
+        {
+            var refused = await launched.StopAsync();
+            Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
+            var body = JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement;
+            Assert.Contains("Import chứng từ · SBODEMOVN (test)", body.GetProperty("writing").EnumerateArray().Select(x => x.GetString()));
+            Assert.False(app.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
+        }
+
+        var unsigned = await launched.Client.PostAsync("/api/launcher/stop", null);
+        Assert.Equal(HttpStatusCode.Unauthorized, unsigned.StatusCode);
+        var stopped = await launched.StopAsync();
+        Assert.Equal(HttpStatusCode.OK, stopped.StatusCode);
+        Assert.True(app.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
+    }
+
+    [Fact]
+    public async Task Activate_IsRefusedForThePlainStart_AndAskedOfTheLicenceServerUnderTheLauncher()
+    {
+        using (var plain = new App(standIns))
+        {
+            var refused = await plain.CreateClient().PostAsJsonAsync("/api/license/activate", new { code = LicenseCode.Generate() });
+            Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
+            Assert.Equal("wrong_host", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        }
+
+        var launched = new Launched(standIns);
+        using var app = launched.App;
+        var activate = new HttpRequestMessage(HttpMethod.Post, "/api/license/activate") { Content = JsonContent.Create(new { code = LicenseCode.Generate() }) };
+        activate.Headers.Add("Cookie", Cookie(await launched.Client.GetAsync(launched.Link())));
+        var asked = await launched.Client.SendAsync(activate);
+        Assert.Equal("code_not_found", (await asked.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+    }
+}
