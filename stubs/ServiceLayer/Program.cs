@@ -1,5 +1,5 @@
 // Stand-in for the Service Layer (the ERP's OData service under /b1s/v1/) and for the licence and update server
-// (/license/api/v1/), for running the back end where neither exists. Service Layer: POST Login / Logout
+// (/license/api/v1/, and /api/v1/ at the root), for running the back end where neither exists. Service Layer: POST Login / Logout
 // with the B1SESSION cookie, GET $metadata, entity sets with $select / $filter / $orderby / $top / $skip,
 // paging by odata.nextLink (20 rows, or Prefer: odata.maxpagesize), /$count, GET / PATCH / DELETE by key,
 // POST creates, and the actions the back end posts; each company is held in memory from Data/seed.json.
@@ -71,6 +71,9 @@ public static partial class Program
             log.LogInformation("POST /license/api/v1/{Operation} refused", operation);
             return result;
         });
+        // An address the user sets for the licence server is a server root (no path): the same answers stand at /api/v1/.
+        app.MapGet("/api/v1/health", () => Results.Text("ok", "text/plain"));
+        app.MapPost("/api/v1/{**operation}", (HttpContext http, string operation) => LicenceAsync(http, operation));
         foreach (var company in companies.Values)
             log.LogInformation("Company {Company}: users {Users}", company.Name, string.Join(", ", company.Logins.Keys));
         app.Run();
