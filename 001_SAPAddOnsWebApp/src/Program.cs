@@ -720,7 +720,10 @@ public partial class Program
         app.MapPost("/api/master-data/{kind}/check/{id}/cancel", (string kind, string id, MasterDataService masterData) =>
             masterData.CancelCheck(id) is { } status ? Results.Ok(status) : Results.NotFound());
         app.MapPost("/api/master-data/{kind}/jobs", (string kind, MasterJobStartRequest request, MasterDataService masterData) =>
-            masterData.StartJob(request));
+        {
+            try { return Results.Ok(masterData.StartJob(request)); }
+            catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+        });
         app.MapGet("/api/master-data/{kind}/jobs/{id}", (string kind, string id, bool? withDetail, MasterDataService masterData) =>
             masterData.GetJob(id, withDetail ?? false) is { } snapshot ? Results.Ok(snapshot) : Results.NotFound());
         app.MapPost("/api/master-data/{kind}/jobs/{id}/stop", (string kind, string id, MasterDataService masterData) =>

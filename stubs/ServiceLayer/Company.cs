@@ -3,7 +3,7 @@
 // on what is written (properties and their types, references to other sets, keys), the numbering it
 // does (DocEntry, DocNum, JdtNum, FieldID, line numbers), and what a document, payment or journal entry
 // does to the others (open quantities of base documents, paid amounts, batches and serials, approval
-// drafts). Actions: CompanyService_GetAdminInfo, SBOBobService_GetCurrencyRate, JournalVouchersService_Add.
+// drafts); a new cost center gets the distribution rule of its own code. Actions: CompanyService_GetAdminInfo, SBOBobService_GetCurrencyRate, JournalVouchersService_Add.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -213,6 +213,17 @@ public sealed class Company
                 else created = Insert(set, Master(set.Type.Name, obj, null));
                 break;
         }
+        // A new cost center comes with the direct distribution rule of its own code (100 % to it), as the service makes one.
+        if (set.Type.Name == "ProfitCenter" && Row("DistributionRules", "FactorCode", J.Str(created["CenterCode"])) is null)
+            Create("DistributionRules", new JsonObject
+            {
+                ["FactorCode"] = J.Str(created["CenterCode"]), ["FactorDescription"] = J.Str(created["CenterName"]),
+                ["InWhichDimension"] = created["InWhichDimension"]?.DeepClone(), ["TotalFactor"] = 100, ["Direct"] = "tYES", ["Active"] = "tYES",
+                ["DistributionRuleLines"] = new JsonArray(new JsonObject
+                {
+                    ["CenterCode"] = J.Str(created["CenterCode"]), ["TotalInCenter"] = 100, ["EffectiveFrom"] = created["EffectiveFrom"]?.DeepClone(),
+                }),
+            }, user, seeding);
         if (set.Type.Name is "UserFieldMD" or "UserTablesMD" or "UserObjectsMD") _view = null;
         return created;
     }

@@ -155,6 +155,11 @@ CREATE TABLE "UFD1" ("TableID" varchar(20), "FieldID" integer, "IndexID" integer
 CREATE TABLE "OUTB" ("TableName" varchar(19) PRIMARY KEY, "Descr" varchar(30), "ObjectType" integer DEFAULT 0, "Archivable" varchar(1) DEFAULT 'N');
 CREATE TABLE "OUDO" ("Code" varchar(20) PRIMARY KEY, "Name" varchar(100), "TableName" varchar(20), "TYPE" varchar(1), "LogTable" varchar(20));
 CREATE TABLE "@VN_REGION" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100));
+-- The user tables and the UDO that the Service Layer stand-in holds (stubs/ServiceLayer/Data/seed.json).
+CREATE TABLE "@SAP_NOTE" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "U_Text" varchar(100));
+CREATE TABLE "@SAP_SEQ" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100));
+CREATE TABLE "@SAP_PROJ" ("Code" varchar(50) PRIMARY KEY, "Name" varchar(100), "DocEntry" integer, "U_Owner" varchar(50), "U_Budget" numeric(19,6));
+CREATE TABLE "@SAP_PROJL" ("Code" varchar(50), "LineId" integer, "U_Task" varchar(50), "U_Hours" integer, PRIMARY KEY ("Code", "LineId"));
 
 -- ---------------------------------------------------------------- approval
 CREATE TABLE "OWTM" ("WtmCode" integer PRIMARY KEY, "Name" varchar(50), "Remarks" varchar(254), "Conds" varchar(1) DEFAULT 'N', "Active" varchar(1) DEFAULT 'Y');
@@ -501,6 +506,17 @@ INSERT INTO "CUFD" ("TableID", "FieldID", "AliasID", "Descr", "TypeID", "EditTyp
     ('INV1', 0, 'Note', 'Ghi chú dòng', 'A', '', 100, 100, 'N', NULL, NULL, NULL);
 INSERT INTO "UFD1" ("TableID", "FieldID", "IndexID", "FldValue", "Descr") VALUES
     ('OITM', 0, 0, 'VN', 'Việt Nam'), ('OITM', 0, 1, 'CN', 'Trung Quốc'), ('OITM', 0, 2, 'JP', 'Nhật Bản');
+INSERT INTO "OUTB" ("TableName", "Descr", "ObjectType") VALUES
+    ('SAP_NOTE', 'Ghi chú giao hàng', 0), ('SAP_SEQ', 'Số thứ tự tự tăng', 5), ('SAP_PROJ', 'Dự án nội bộ', 1), ('SAP_PROJL', 'Công việc của dự án', 2);
+INSERT INTO "OUDO" ("Code", "Name", "TableName", "TYPE", "LogTable") VALUES ('SAP_PROJ', 'Dự án nội bộ', 'SAP_PROJ', '1', 'ASAP_PROJ');
+INSERT INTO "CUFD" ("TableID", "FieldID", "AliasID", "Descr", "TypeID", "EditType", "SizeID", "EditSize", "NotNull", "Dflt", "RTable", "RelUDO") VALUES
+    ('@SAP_NOTE', 0, 'Text', 'Nội dung', 'A', '', 100, 100, 'N', NULL, NULL, NULL),
+    ('@SAP_PROJ', 0, 'Owner', 'Người phụ trách', 'A', '', 50, 50, 'N', NULL, NULL, NULL),
+    ('@SAP_PROJ', 1, 'Budget', 'Ngân sách', 'B', 'S', 0, 0, 'N', NULL, NULL, NULL),
+    ('@SAP_PROJL', 0, 'Task', 'Công việc', 'A', '', 50, 50, 'Y', 'Chưa đặt tên', NULL, NULL),
+    ('@SAP_PROJL', 1, 'Hours', 'Số giờ', 'N', '', 11, 11, 'N', NULL, NULL, NULL);
+INSERT INTO "@SAP_NOTE" ("Code", "Name", "U_Text") VALUES ('N001', 'Giao buổi sáng', 'Giao hàng trước 10 giờ');
+INSERT INTO "@SAP_SEQ" ("Code", "Name") VALUES ('1', 'Dòng đầu tiên');
 
 INSERT INTO "OUQR" ("IntrnalKey", "QCategory", "QName", "QString") VALUES
     (1, -1, 'Đơn hàng trên 50 triệu', 'SELECT DISTINCT ''TRUE'' FROM DUMMY WHERE $[ORDR.DocTotal] > 50000000');
@@ -807,6 +823,62 @@ INSERT INTO "OBTF" ("BatchNum", "TransId", "RefDate", "DueDate", "Memo", "Ref1",
     (1, 1, '2026-12-01', '2026-12-01', 'Phân bổ chi phí tháng 11', 'JV-2611', 15000000, 'O', '2026-12-01'),
     (1, 2, '2026-12-01', '2026-12-01', 'Phân bổ chi phí tháng 11', 'JV-2611', 8000000, 'O', '2026-12-01'),
     (2, 3, '2026-12-10', '2026-12-10', 'Trích trước lương tháng 12', 'JV-2612', 120000000, 'O', '2026-12-10');
+
+-- Rows the Service Layer stand-in holds under the same keys (stubs/ServiceLayer/Data/seed.json, SBODEMOVN):
+-- sales orders 5-7 and A/R invoices 5-6 (the orders and invoices before them there mirror 3-4 here), a
+-- batch with the nearest expiry in bin 01-B-01 and two free serials in bin 01-A-02.
+INSERT INTO "ORDR" ("DocEntry", "DocNum", "Series", "DocStatus", "DocDate", "DocDueDate", "TaxDate", "CardCode", "CardName", "NumAtCard",
+    "DocCur", "DocRate", "DocTotal", "DocTotalFC", "VatSum", "SlpCode", "BPLId", "BPLName", "OwnerCode", "GroupNum", "CntctCode", "Comments",
+    "ShipToCode", "PayToCode", "Address", "Address2", "JrnlMemo", "Project", "CreateDate", "UpdateDate", "UserSign") VALUES
+    (5, 5, 15, 'O', '2026-12-11', '2026-12-21', '2026-12-11', 'C0001', 'Công ty TNHH Minh An', 'PO-MA-2605', 'VND', 1, 495000, 0, 45000, 1, 2,
+        'Chi nhánh Hà Nội', 1, 2, 1, NULL, 'Trụ sở', 'Trụ sở', '45 Lê Lợi, Quận 1', '45 Lê Lợi, Quận 1',
+        'Đơn bán hàng - C0001', NULL, '2026-12-11', '2026-12-11', 3),
+    (6, 6, 15, 'O', '2026-12-11', '2026-12-21', '2026-12-11', 'C0002', 'Công ty CP Sao Mai', 'SM-812', 'VND', 1, 528000, 0, 48000, 2, 2,
+        'Chi nhánh Hà Nội', 2, 3, 3, NULL, 'Trụ sở', 'Trụ sở', '8 Trần Hưng Đạo, Hoàn Kiếm', '8 Trần Hưng Đạo, Hoàn Kiếm',
+        'Đơn bán hàng - C0002', NULL, '2026-12-11', '2026-12-11', 3),
+    (7, 7, 15, 'O', '2026-12-12', '2026-12-22', '2026-12-12', 'C0001', 'Công ty TNHH Minh An', 'PO-MA-2607', 'VND', 1, 4596000, 0, 396000, 1, 1,
+        'Trụ sở Hồ Chí Minh', 1, 2, 1, 'Giao kèm máy khoan', 'Kho Thủ Đức', 'Trụ sở', '45 Lê Lợi, Quận 1', '120 Xa lộ Hà Nội, TP. Thủ Đức',
+        'Đơn bán hàng - C0001', NULL, '2026-12-12', '2026-12-12', 3);
+INSERT INTO "RDR1" ("DocEntry", "LineNum", "VisOrder", "LineStatus", "ItemCode", "Dscription", "Quantity", "OpenQty", "PriceBefDi", "Price",
+    "WhsCode", "unitMsr", "UomCode", "UomEntry", "NumPerMsr", "VatGroup", "VatPrcnt", "ShipDate", "OcrCode", "OcrCode2", "AcctCode", "SlpCode",
+    "PriceAfVAT", "Currency", "Rate", "LineTotal", "TotalFrgn", "Project", "FreeTxt") VALUES
+    (5, 0, 0, 'O', 'A0001', 'Bút bi xanh', 30, 30, 5000, 5000, '02', 'Cái', 'CAI', 1, 1, 'S10', 10, '2026-12-21', 'KD', 'MB', '511100', 1,
+        5500, 'VND', 0, 150000, 0, NULL, NULL),
+    (5, 1, 1, 'O', 'A0002', 'Giấy A4 70gsm', 5, 5, 60000, 60000, '02', 'Ram', 'RAM', 3, 1, 'S10', 10, '2026-12-21', 'KD', 'MB', '511100', 1,
+        66000, 'VND', 0, 300000, 0, NULL, NULL),
+    (6, 0, 0, 'O', 'A0002', 'Giấy A4 70gsm', 8, 8, 60000, 60000, '02', 'Ram', 'RAM', 3, 1, 'S10', 10, '2026-12-21', 'KD', 'MB', '511100', 2,
+        66000, 'VND', 0, 480000, 0, NULL, NULL),
+    (7, 0, 0, 'O', 'B0001', 'Sữa tươi hộp 1L', 40, 40, 30000, 30000, '01', 'Hộp', 'HOP', 2, 1, 'S8', 8, '2026-12-22', 'KD', 'MN', '511100', 1,
+        32400, 'VND', 0, 1200000, 0, NULL, NULL),
+    (7, 1, 1, 'O', 'S0001', 'Máy khoan cầm tay 500W', 2, 2, 1500000, 1500000, '01', 'Cái', 'CAI', 1, 1, 'S10', 10, '2026-12-22', 'KD', 'MN', '511100', 1,
+        1650000, 'VND', 0, 3000000, 0, NULL, NULL);
+INSERT INTO "OINV" ("DocEntry", "DocNum", "Series", "DocStatus", "DocDate", "DocDueDate", "TaxDate", "CardCode", "CardName", "NumAtCard",
+    "DocCur", "DocRate", "DocTotal", "DocTotalFC", "VatSum", "PaidToDate", "PaidFC", "SlpCode", "BPLId", "GroupNum", "CntctCode", "Comments",
+    "JrnlMemo", "CtlAccount", "Ref2", "CreateDate", "UpdateDate", "UserSign", "U_Note") VALUES
+    (5, 5, 10, 'O', '2026-12-05', '2027-01-04', '2026-12-05', 'C0001', 'Công ty TNHH Minh An', 'PO-MA-2598', 'VND', 1, 1650000, 0, 150000, 0, 0,
+        1, 1, 2, 1, NULL, 'Hóa đơn bán hàng - C0001', '131100', 'HD0000105', '2026-12-05', '2026-12-05', 2, NULL),
+    (6, 6, 10, 'O', '2026-12-07', '2027-01-06', '2026-12-07', 'C0002', 'Công ty CP Sao Mai', 'SM-805', 'VND', 1, 3300000, 0, 300000, 0, 0,
+        2, 2, 3, 3, 'Thanh toán 2 đợt', 'Hóa đơn bán hàng - C0002', '131100', 'HD0000106', '2026-12-07', '2026-12-07', 2, NULL);
+INSERT INTO "INV1" ("DocEntry", "LineNum", "VisOrder", "LineStatus", "ItemCode", "Dscription", "Quantity", "OpenQty", "PriceBefDi", "Price",
+    "WhsCode", "unitMsr", "UomCode", "UomEntry", "VatGroup", "VatPrcnt", "OcrCode", "AcctCode", "SlpCode", "PriceAfVAT", "Currency", "Rate",
+    "LineTotal", "TotalFrgn", "U_Note") VALUES
+    (5, 0, 0, 'O', 'A0001', 'Bút bi xanh', 300, 300, 5000, 5000, '01', 'Cái', 'CAI', 1, 'S10', 10, 'KD', '511100', 1, 5500, 'VND', 0, 1500000, 0, NULL),
+    (6, 0, 0, 'O', 'A0002', 'Giấy A4 70gsm', 50, 50, 60000, 60000, '02', 'Ram', 'RAM', 3, 'S10', 10, 'KD', '511100', 2, 66000, 'VND', 0, 3000000, 0, NULL);
+INSERT INTO "INV6" ("DocEntry", "InstlmntID", "DueDate", "InstPrcnt", "InsTotal", "InsTotalFC", "PaidToDate", "PaidFC", "Status") VALUES
+    (5, 1, '2027-01-04', 100, 1650000, 0, 0, 0, 'O'),
+    (6, 1, '2026-12-21', 50, 1650000, 0, 0, 0, 'O'),
+    (6, 2, '2027-01-06', 50, 1650000, 0, 0, 0, 'O');
+INSERT INTO "OBTN" ("AbsEntry", "ItemCode", "SysNumber", "DistNumber", "MnfSerial", "LotNumber", "ExpDate", "MnfDate", "InDate", "Status", "ItemName") VALUES
+    (5, 'B0001', 5, 'LOT2026-012', 'MF-0630', NULL, '2026-12-30', '2026-06-30', '2026-12-01', '0', 'Sữa tươi hộp 1L');
+INSERT INTO "OBTQ" ("AbsEntry", "ItemCode", "SysNumber", "WhsCode", "Quantity", "CommitQty", "MdAbsEntry") VALUES (6, 'B0001', 5, '01', 60, 0, 5);
+INSERT INTO "OBBQ" ("AbsEntry", "ItemCode", "BinAbs", "SnBMDAbs", "WhsCode", "OnHandQty") VALUES (5, 'B0001', 4, 5, '01', 60);
+INSERT INTO "OSRN" ("AbsEntry", "ItemCode", "SysNumber", "DistNumber", "MnfSerial", "ExpDate", "MnfDate", "InDate", "Status", "ItemName") VALUES
+    (6, 'S0001', 6, 'SN-0006', 'MK26-1006', NULL, '2026-11-01', '2026-12-01', '0', 'Máy khoan cầm tay 500W'),
+    (7, 'S0001', 7, 'SN-0007', 'MK26-1007', NULL, '2026-11-01', '2026-12-01', '0', 'Máy khoan cầm tay 500W');
+INSERT INTO "OSRQ" ("AbsEntry", "ItemCode", "SysNumber", "WhsCode", "Quantity", "CommitQty", "MdAbsEntry") VALUES
+    (6, 'S0001', 6, '01', 1, 0, 6), (7, 'S0001', 7, '01', 1, 0, 7);
+INSERT INTO "OSBQ" ("AbsEntry", "ItemCode", "BinAbs", "SnBMDAbs", "WhsCode", "OnHandQty") VALUES
+    (4, 'S0001', 3, 6, '01', 1), (5, 'S0001', 3, 7, '01', 1);
 
 -- ---------------------------------------------------------------- stored procedure for the SP import
 -- HANA: CALL "SBODEMOVN"."SP_IMPORT_DOCUMENT"('C0001', 0). One row per open sales order of the

@@ -107,7 +107,7 @@ public sealed class App : WebApplicationFactory<Program>
         };
     }
 
-    public sealed record Answer(int Status, string Body, IHeaderDictionary Headers)
+    public sealed record Answer(int Status, string Body, IHeaderDictionary Headers, byte[]? Bytes = null)
     {
         public JsonElement Json => JsonDocument.Parse(Body).RootElement;
     }
@@ -148,7 +148,7 @@ public sealed class App : WebApplicationFactory<Program>
 
         var endpoint = Match(scope.ServiceProvider, context) ?? throw new InvalidOperationException($"No route for {method} {pathAndQuery}");
         await Program.AttachSapSession(context, () => endpoint.RequestDelegate!(context));
-        return new Answer(context.Response.StatusCode, Encoding.UTF8.GetString(response.ToArray()), context.Response.Headers);
+        return new Answer(context.Response.StatusCode, Encoding.UTF8.GetString(response.ToArray()), context.Response.Headers, response.ToArray());
     }
 
     private sealed class WithBody : Microsoft.AspNetCore.Http.Features.IHttpRequestBodyDetectionFeature
@@ -161,7 +161,7 @@ public sealed class App : WebApplicationFactory<Program>
         var candidates = services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
             .Where(e => e.Metadata.GetMetadata<Microsoft.AspNetCore.Routing.HttpMethodMetadata>()?.HttpMethods
                 .Contains(context.Request.Method, StringComparer.OrdinalIgnoreCase) == true)
-            .OrderBy(e => e.RoutePattern.Parameters.Count);
+            .OrderBy(e => e.RoutePattern.Parameters.Any(p => p.IsCatchAll)).ThenBy(e => e.RoutePattern.Parameters.Count);
         foreach (var endpoint in candidates)
         {
             var values = new RouteValueDictionary();

@@ -100,13 +100,13 @@ public sealed partial class DocumentCopyService
             Saved = SavedTemplate(request.Target, request.SourceType),
             Warnings = loaded.Warnings,
         };
-        // Fixed fields come first so that, in SaveTemplateAsync's dictionary, a loaded field with
-        // the same path would make ToDictionary throw on the duplicate key. Loaded fields are
+        // Fixed fields come first; a loaded field with the same path is left out, so each path
+        // stands once (SaveTemplateAsync's dictionary is keyed by path). Loaded fields are
         // always added with Required = false.
         catalog.Fields.AddRange(FixedFields);
         var targets = DocumentCopyFlows.Targets
             .Where(f => f.Value.Contains(request.SourceType)).Select(f => f.Key).ToList();
-        foreach (var field in loaded.Fields.Where(f => f.Scope is "Header" or "Lines"))
+        foreach (var field in loaded.Fields.Where(f => f.Scope is "Header" or "Lines" && FixedFields.All(x => x.Path != f.Path)))
         {
             // Every flow that can start from this source type is checked. The field is locked for
             // all of them when it is one of the NoSourceFixed paths or the base-document path, and

@@ -296,6 +296,7 @@ public sealed partial class PaymentReferenceService
             {
                 Kind = types.GetValueOrDefault(line.ObjType).Kind ?? "", Number = line.Number, Branch = line.Branch,
                 CardCode = line.CardCode, Amount = line.Amount, BalanceAtDownload = line.BalanceAtDownload,
+                DocDate = line.Date, ExcelRow = line.ExcelRow, BalanceNow = now.TryGetValue(line.Key, out var live) ? Due(live) : null,
             }).ToList();
             paymentsOut.Add(payment);
         }
