@@ -14,7 +14,7 @@ using SAP_AddOns_WebApp.Services;
 
 public partial class Program
 {
-    // Chế độ mở bằng cửa sổ Verimport (null khi không bật); các handler của Program đọc nó.
+    // Chế độ mở bằng cửa sổ SAP AddOns (null khi không bật); các handler của Program đọc nó.
     private static LauncherMode? launcher;
 
     // File đơn có định dạng {status, body}. Cơ chế chạy trên thread STA riêng
@@ -457,7 +457,7 @@ public partial class Program
             if (accessError is not null)
                 return accessError;
             if (!AppAuth.OnThisMachine(context, launcher is not null))
-                return Results.Json(new { detail = "SAP đang mở chỉ dùng được trên chính máy chạy Verimport." }, statusCode: StatusCodes.Status403Forbidden);
+                return Results.Json(new { detail = "SAP đang mở chỉ dùng được trên chính máy chạy SAP AddOns." }, statusCode: StatusCodes.Status403Forbidden);
             var lockedState = license.Status();
             if (LicenseGuard.Locked(context.Request, lockedState) || LicenseGuard.Expired(context.Request, lockedState))
                 return Results.Json(LicenseGuard.Detail(lockedState), statusCode: StatusCodes.Status403Forbidden);

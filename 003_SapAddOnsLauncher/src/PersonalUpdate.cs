@@ -486,7 +486,7 @@ namespace SapAddOnsLauncher
                 if (running == 0)
                     return null;
                 if (DateTime.UtcNow >= until)
-                    return "Verimport vẫn đang chạy từ " + _paths.AppFolder + " (" + running + " tiến trình). Đóng hẳn rồi thử lại.";
+                    return "SAP AddOns vẫn đang chạy từ " + _paths.AppFolder + " (" + running + " tiến trình). Đóng hẳn rồi thử lại.";
                 Thread.Sleep(1000);
             }
         }

@@ -1,14 +1,18 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using ClosedXML.Excel;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Routing.Template;
 using Microsoft.Extensions.DependencyInjection;
+using SAP_AddOns_WebApp.Services;
 using Xunit;
 
 namespace SAPAddOns.Tests;
@@ -68,6 +72,17 @@ public sealed class StandIns : IAsyncLifetime
         throw new InvalidOperationException("The Service Layer stand-in did not start.");
     }
 
+    /// <summary>Reads one entity from the Service Layer stand-in (the demo company), as a job left it.</summary>
+    public async Task<JsonElement> ReadServiceLayerAsync(string path)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(ServiceLayerUrl) };
+        var login = new StringContent(JsonSerializer.Serialize(new { CompanyDB = Company, UserName = SapUser, Password = SapPassword }), Encoding.UTF8, "application/json");
+        (await http.PostAsync("Login", login)).EnsureSuccessStatusCode();
+        var answer = await http.GetAsync(path);
+        Assert.True(answer.IsSuccessStatusCode, path);
+        return JsonDocument.Parse(await answer.Content.ReadAsStringAsync()).RootElement;
+    }
+
     public Task DisposeAsync()
     {
         try { _serviceLayer?.Kill(true); } catch (InvalidOperationException) { }
@@ -107,9 +122,10 @@ public sealed class App : WebApplicationFactory<Program>
         };
     }
 
-    public sealed record Answer(int Status, string Body, IHeaderDictionary Headers, byte[]? Bytes = null)
+    public sealed record Answer(int Status, string Body, IHeaderDictionary Headers, byte[] Bytes)
     {
         public JsonElement Json => JsonDocument.Parse(Body).RootElement;
+        public XLWorkbook Workbook => Workbooks.Open(Bytes);
     }
 
     /// <summary>
@@ -177,9 +193,111 @@ public sealed class App : WebApplicationFactory<Program>
     public static string? CookieOf(Answer answer) =>
         answer.Headers.SetCookie.Select(c => c?.Split(';')[0]).FirstOrDefault(c => c is not null && !c.EndsWith('='));
 
+    /// <summary>
+    /// First-run setup through the W1 routes: the HANA profile of the company database (none when <paramref name="database"/>
+    /// is false), one Service Layer connection per company at <paramref name="serviceLayerUrl"/>, the demo company entered.
+    /// Answers the setup route's answer (its cookie is signed in to the demo company).
+    /// </summary>
+    public async Task<Answer> SetupAsync(string serviceLayerUrl, string environment = "DEV", bool database = true)
+    {
+        var profile = database ? new SetupDatabaseRequest("HANA", StandIns.DatabaseServer, StandIns.DatabaseUser, StandIns.DatabasePassword, false) : null;
+        if (profile is not null)
+        {
+            var found = await CallAsync("POST", "/api/auth/setup/database", profile);
+            Assert.True(found.Json.GetProperty("ok").GetBoolean(), found.Body);
+        }
+        var setup = await CallAsync("POST", "/api/auth/setup/server", new SetupServerRequest(profile!, [StandIns.Company, StandIns.OtherCompany],
+            serviceLayerUrl, false, environment, StandIns.Company, StandIns.SapUser, StandIns.SapPassword));
+        Assert.True(setup.Status == 200, setup.Body);
+        return setup;
+    }
+
+    /// <summary>POST /api/auth/login to a saved connection as the stand-in's SAP user; answers the signed-in cookie.</summary>
+    public async Task<string> SignInAsync(string connectionId, string? cookie = null)
+    {
+        var login = await CallAsync("POST", "/api/auth/login", new SapSignInRequest(connectionId, StandIns.SapUser, StandIns.SapPassword), cookie);
+        Assert.True(login.Status == 200, login.Body);
+        return CookieOf(login)!;
+    }
+
+    /// <summary>Reads a job's (or a check's) state until its status is none of <paramref name="running"/> (RUNNING when
+    /// none is named); answers that state.</summary>
+    public async Task<JsonElement> WaitAsync(string path, string? cookie, params string[] running)
+    {
+        if (running.Length == 0) running = ["RUNNING"];
+        for (var i = 0; i < 300; i++)
+        {
+            var answer = await CallAsync("GET", path, null, cookie);
+            Assert.True(answer.Status == 200, answer.Body);
+            if (!running.Contains(answer.Json.GetProperty("status").GetString())) return answer.Json;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException(path);
+    }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
         try { Directory.Delete(DataDirectory, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
+
+/// <summary>The app Program builds in launcher mode, with the launcher's key written first (as the launcher does).</summary>
+public sealed class Launched
+{
+    public readonly App App;
+    public readonly HttpClient Client;
+    private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
+
+    public Launched(StandIns standIns, params (string Key, string Value)[] settings)
+    {
+        App = new App(standIns, [("Launcher:Enabled", "true"), .. settings]);
+        File.WriteAllText(Path.Combine(App.DataDirectory, LauncherMode.KeyFile), Convert.ToBase64String(_key));
+        Client = App.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = false });
+    }
+
+    /// <summary>The launcher's signature: HMAC-SHA256 of "purpose|time|nonce", Base64url without padding (WebAppHost.Sign).</summary>
+    public (string T, string N, string S) Sign(string purpose)
+    {
+        var t = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+        var n = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+        var s = Convert.ToBase64String(HMACSHA256.HashData(_key, Encoding.UTF8.GetBytes($"{purpose}|{t}|{n}")))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return (t, n, s);
+    }
+
+    public string Link() { var (t, n, s) = Sign("open"); return $"/mo?t={t}&n={n}&s={s}"; }
+
+    public Task<HttpResponseMessage> StopAsync()
+    {
+        var (t, n, s) = Sign("control");
+        var request = new HttpRequestMessage(HttpMethod.Post, "/api/launcher/stop");
+        request.Headers.Add("X-Launcher-Auth", $"{t}.{n}.{s}");
+        return Client.SendAsync(request);
+    }
+}
+
+/// <summary>Workbooks as the routes take and give them: bytes in and out, fields named in row 1, uploaded as a form.</summary>
+public static class Workbooks
+{
+    public static XLWorkbook Open(byte[] bytes) => new(new MemoryStream(bytes));
+
+    public static byte[] Save(XLWorkbook book)
+    {
+        var stream = new MemoryStream(); // ClosedXML reads the last saved stream again on the next save: it stays open
+        book.SaveAs(stream);
+        return stream.ToArray();
+    }
+
+    /// <summary>The column of the field named in row 1 (0 where the sheet has none).</summary>
+    public static int Column(IXLWorksheet sheet, string field) =>
+        sheet.Row(1).CellsUsed().FirstOrDefault(c => c.GetString() == field)?.Address.ColumnNumber ?? 0;
+
+    /// <summary>A workbook posted as a form: the file, and the request as JSON in the part the route reads.</summary>
+    public static MultipartFormDataContent Upload(byte[] workbook, string fileName, string part, object request)
+    {
+        var file = new ByteArrayContent(workbook);
+        file.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
+        return new MultipartFormDataContent { { file, "file", fileName }, { new StringContent(JsonSerializer.Serialize(request)), part } };
     }
 }

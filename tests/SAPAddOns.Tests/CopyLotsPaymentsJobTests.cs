@@ -1,13 +1,8 @@
 using System.Text.Json;
 using ClosedXML.Excel;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.AspNetCore.Routing.Template;
-using Microsoft.Extensions.DependencyInjection;
 using SAP_AddOns_WebApp.Services;
 using Xunit;
+using static SAPAddOns.Tests.Workbooks;
 
 namespace SAPAddOns.Tests;
 
@@ -25,64 +20,24 @@ public class CopyLotsPaymentsJobTests(StandIns standIns)
 
     private async Task<string> SignInAsync(App app)
     {
-        var database = new { DbType = "HANA", Host = StandIns.DatabaseServer, UserName = StandIns.DatabaseUser, Password = StandIns.DatabasePassword, TrustServerCertificate = false };
-        Assert.True((await app.CallAsync("POST", "/api/auth/setup/database", database)).Json.GetProperty("ok").GetBoolean());
-        var setup = await app.CallAsync("POST", "/api/auth/setup/server", new
-        {
-            Database = database, Companies = new[] { StandIns.Company, StandIns.OtherCompany }, Url = standIns.ServiceLayerUrl,
-            TrustServerCertificate = false, Environment = "DEV", Enter = StandIns.Company, UserName = StandIns.SapUser, Password = StandIns.SapPassword,
-        });
-        Assert.Equal(200, setup.Status);
-        var login = await app.CallAsync("POST", "/api/auth/login", new
-        {
-            ConnectionId = setup.Json.GetProperty("company").GetProperty("id").GetString(), UserName = StandIns.SapUser, Password = StandIns.SapPassword,
-        }, App.CookieOf(setup));
-        Assert.Equal(200, login.Status);
-        return App.CookieOf(login)!;
+        var setup = await app.SetupAsync(standIns.ServiceLayerUrl);
+        return await app.SignInAsync(setup.Json.GetProperty("company").GetProperty("id").GetString()!, App.CookieOf(setup));
     }
 
-    /// <summary>A file route's answer as bytes (App.CallAsync keeps answers as text): the route's own handler, called as CallAsync calls it.</summary>
+    /// <summary>A file route's answer: a workbook.</summary>
     private static async Task<byte[]> FileAsync(App app, string method, string path, object? body, string cookie)
     {
-        using var scope = app.Services.CreateScope();
-        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        var split = path.Split('?', 2);
-        (context.Request.Method, context.Request.Path, context.Request.Host) = (method, split[0], new HostString("localhost"));
-        if (split.Length > 1) context.Request.QueryString = new QueryString("?" + split[1]);
-        context.Connection.RemoteIpAddress = System.Net.IPAddress.Loopback;
-        if (body is not null)
-        {
-            (context.Request.ContentType, context.Request.Body) = ("application/json", new MemoryStream(JsonSerializer.SerializeToUtf8Bytes(body)));
-            context.Features.Set<IHttpRequestBodyDetectionFeature>(new WithBody());
-        }
-        context.Request.Headers.Cookie = cookie;
-        context.User = (await context.AuthenticateAsync("Cookies")).Principal!;
-        using var response = new MemoryStream();
-        context.Response.Body = response;
-        var endpoint = scope.ServiceProvider.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
-            .Where(e => e.Metadata.GetMetadata<HttpMethodMetadata>()?.HttpMethods.Contains(method) == true)
-            .OrderBy(e => e.RoutePattern.Parameters.Count)
-            .First(e => new TemplateMatcher(TemplateParser.Parse(e.RoutePattern.RawText!.TrimStart('/')), []).TryMatch(context.Request.Path, context.Request.RouteValues));
-        await Program.AttachSapSession(context, () => endpoint.RequestDelegate!(context));
-        Assert.Equal(200, context.Response.StatusCode);
-        return response.ToArray();
+        var answer = await app.CallAsync(method, path, body, cookie);
+        Assert.Equal(200, answer.Status);
+        return answer.Bytes;
     }
 
-    private sealed class WithBody : IHttpRequestBodyDetectionFeature
-    {
-        public bool CanHaveBody => true;
-    }
-
-    private static MultipartFormDataContent Form(byte[] workbook, object flow) => new()
-    {
-        { new ByteArrayContent(workbook), "file", "book.xlsx" },
-        { new StringContent(JsonSerializer.Serialize(flow)), "flow" },
-    };
+    private static MultipartFormDataContent Form(byte[] workbook, object flow) => Upload(workbook, "book.xlsx", "flow", flow);
 
     /// <summary>The data rows of a sheet (fields in row 1, data from row 4) with their Excel row.</summary>
     private static List<(int Row, Dictionary<string, string> Cells)> Rows(byte[] workbook, string sheetName)
     {
-        using var book = new XLWorkbook(new MemoryStream(workbook));
+        using var book = Open(workbook);
         var sheet = book.Worksheet(sheetName);
         var fields = sheet.Row(1).CellsUsed().ToDictionary(c => c.Address.ColumnNumber, c => c.GetString());
         return sheet.RowsUsed().Where(r => r.RowNumber() >= 4 && r.Cell(1).GetFormattedString().Length > 0)
@@ -92,36 +47,16 @@ public class CopyLotsPaymentsJobTests(StandIns standIns)
     /// <summary>The workbook with cells of a sheet changed: (field of row 1, Excel row, value).</summary>
     private static byte[] Edit(byte[] workbook, string sheetName, params (string Field, int Row, XLCellValue Value)[] cells)
     {
-        using var book = new XLWorkbook(new MemoryStream(workbook));
+        using var book = Open(workbook);
         var sheet = book.Worksheet(sheetName);
         foreach (var (field, row, value) in cells)
-            sheet.Cell(row, sheet.Row(1).CellsUsed().First(c => c.GetString() == field).Address.ColumnNumber).Value = value;
-        using var stream = new MemoryStream();
-        book.SaveAs(stream);
-        return stream.ToArray();
-    }
-
-    private static async Task<JsonElement> FinishedAsync(App app, string path, string cookie)
-    {
-        for (var i = 0; ; i++)
-        {
-            var status = (await app.CallAsync("GET", path, null, cookie)).Json;
-            if (status.GetProperty("status").GetString() != "RUNNING" || i == 100) return status;
-            await Task.Delay(100);
-        }
+            sheet.Cell(row, Column(sheet, field)).Value = value;
+        return Save(book);
     }
 
     private static string[] Errors(JsonElement checkResult) => [.. checkResult.GetProperty("rows").EnumerateArray()
         .SelectMany(r => r.GetProperty("issues").EnumerateArray()).Where(i => i.GetProperty("severity").GetString() == "error")
         .Select(i => i.GetProperty("message").GetString()!)];
-
-    /// <summary>A row as the Service Layer stand-in holds it now.</summary>
-    private async Task<JsonElement> ServiceLayerAsync(string path)
-    {
-        using var http = new HttpClient(new HttpClientHandler { CookieContainer = new() }) { BaseAddress = new Uri(standIns.ServiceLayerUrl) };
-        (await http.PostAsync("Login", new StringContent(JsonSerializer.Serialize(new { CompanyDB = StandIns.Company, UserName = StandIns.SapUser, Password = StandIns.SapPassword })))).EnsureSuccessStatusCode();
-        return JsonDocument.Parse(await http.GetStringAsync(path)).RootElement;
-    }
 
     // ---------- W7 ----------
 
@@ -160,16 +95,16 @@ public class CopyLotsPaymentsJobTests(StandIns standIns)
         var check = (await app.CallAsync("POST", "/api/documents/copy/check", Form(fixedBook, flow), cookie)).Json;
         Assert.Empty(Errors(check));
         var started = await app.CallAsync("POST", "/api/documents/copy/jobs", new { Target, CheckId = check.GetProperty("checkId").GetString(), FileName = "copy.xlsx" }, cookie);
-        var job = await FinishedAsync(app, $"/api/documents/import/jobs/{started.Json.GetProperty("jobId").GetString()}", cookie);
+        var job = await app.WaitAsync($"/api/documents/import/jobs/{started.Json.GetProperty("jobId").GetString()}", cookie);
         Assert.Equal(2, job.GetProperty("created").GetInt32());
 
         var invoices = job.GetProperty("results").EnumerateArray().ToDictionary(r => r.GetProperty("importId").GetString()!, r => r.GetProperty("docEntry").GetString());
-        var fromFive = await ServiceLayerAsync($"Invoices({invoices["5"]})");
+        var fromFive = await standIns.ReadServiceLayerAsync($"Invoices({invoices["5"]})");
         Assert.Equal([(17, 5, 0, 30d), (17, 5, 1, 4d)], fromFive.GetProperty("DocumentLines").EnumerateArray()
             .Select(l => (l.GetProperty("BaseType").GetInt32(), l.GetProperty("BaseEntry").GetInt32(), l.GetProperty("BaseLine").GetInt32(), l.GetProperty("Quantity").GetDouble())));
-        Assert.Equal("SM-812/HD", (await ServiceLayerAsync($"Invoices({invoices["6"]})")).GetProperty("NumAtCard").GetString());
-        Assert.Equal(1, (await ServiceLayerAsync("Orders(5)")).GetProperty("DocumentLines")[1].GetProperty("RemainingOpenQuantity").GetDouble());
-        Assert.Equal("bost_Close", (await ServiceLayerAsync("Orders(6)")).GetProperty("DocumentStatus").GetString());
+        Assert.Equal("SM-812/HD", (await standIns.ReadServiceLayerAsync($"Invoices({invoices["6"]})")).GetProperty("NumAtCard").GetString());
+        Assert.Equal(1, (await standIns.ReadServiceLayerAsync("Orders(5)")).GetProperty("DocumentLines")[1].GetProperty("RemainingOpenQuantity").GetDouble());
+        Assert.Equal("bost_Close", (await standIns.ReadServiceLayerAsync("Orders(6)")).GetProperty("DocumentStatus").GetString());
     }
 
     // ---------- W8 ----------
@@ -196,7 +131,7 @@ public class CopyLotsPaymentsJobTests(StandIns standIns)
         async Task<JsonElement> CheckAsync(byte[] workbook)
         {
             var started = (await app.CallAsync("POST", "/api/documents/lots/check", Form(workbook, flow), cookie)).Json;
-            var done = await FinishedAsync(app, $"/api/documents/lots/check/{started.GetProperty("checkId").GetString()}", cookie);
+            var done = await app.WaitAsync($"/api/documents/lots/check/{started.GetProperty("checkId").GetString()}", cookie);
             Assert.Equal("DONE", done.GetProperty("status").GetString());
             return done;
         }
@@ -220,16 +155,16 @@ public class CopyLotsPaymentsJobTests(StandIns standIns)
         var good = await CheckAsync(fefo);
         Assert.Empty(Errors(good.GetProperty("result")));
         var started = await app.CallAsync("POST", "/api/documents/lots/jobs", new { Target, CheckId = good.GetProperty("checkId").GetString(), FileName = "lots.xlsx" }, cookie);
-        var job = await FinishedAsync(app, $"/api/documents/import/jobs/{started.Json.GetProperty("jobId").GetString()}", cookie);
+        var job = await app.WaitAsync($"/api/documents/import/jobs/{started.Json.GetProperty("jobId").GetString()}", cookie);
         Assert.Equal(1, job.GetProperty("created").GetInt32());
 
-        var delivery = await ServiceLayerAsync($"DeliveryNotes({job.GetProperty("results")[0].GetProperty("docEntry").GetString()})");
+        var delivery = await standIns.ReadServiceLayerAsync($"DeliveryNotes({job.GetProperty("results")[0].GetProperty("docEntry").GetString()})");
         var lines = delivery.GetProperty("DocumentLines");
         Assert.Equal((7, 0, "LOT2026-012", 4), (lines[0].GetProperty("BaseEntry").GetInt32(), lines[0].GetProperty("BaseLine").GetInt32(),
             lines[0].GetProperty("BatchNumbers")[0].GetProperty("BatchNumber").GetString(), lines[0].GetProperty("DocumentLinesBinAllocations")[0].GetProperty("BinAbsEntry").GetInt32()));
         Assert.Equal(["SN-0006", "SN-0007"], lines[1].GetProperty("SerialNumbers").EnumerateArray().Select(n => n.GetProperty("InternalSerialNumber").GetString()));
         Assert.All(lines[1].GetProperty("DocumentLinesBinAllocations").EnumerateArray(), b => Assert.Equal(3, b.GetProperty("BinAbsEntry").GetInt32()));
-        Assert.Equal("bost_Close", (await ServiceLayerAsync("Orders(7)")).GetProperty("DocumentStatus").GetString());
+        Assert.Equal("bost_Close", (await standIns.ReadServiceLayerAsync("Orders(7)")).GetProperty("DocumentStatus").GetString());
     }
 
     // ---------- W9 ----------
@@ -268,15 +203,15 @@ public class CopyLotsPaymentsJobTests(StandIns standIns)
         Assert.Equal(1650000, payments["C0002"].GetProperty("lines")[0].GetProperty("balanceNow").GetDouble());
 
         var started = await app.CallAsync("POST", "/api/payments/reference/jobs", new { Target, CheckId = check.GetProperty("checkId").GetString(), FileName = "pay.xlsx" }, cookie);
-        var job = await FinishedAsync(app, $"/api/documents/import/jobs/{started.Json.GetProperty("jobId").GetString()}", cookie);
+        var job = await app.WaitAsync($"/api/documents/import/jobs/{started.Json.GetProperty("jobId").GetString()}", cookie);
         Assert.Equal(2, job.GetProperty("created").GetInt32());
 
-        var part = await ServiceLayerAsync($"IncomingPayments({job.GetProperty("results").EnumerateArray().Single(r => r.GetProperty("importId").GetString() == "PT-0002").GetProperty("docEntry").GetString()})");
+        var part = await standIns.ReadServiceLayerAsync($"IncomingPayments({job.GetProperty("results").EnumerateArray().Single(r => r.GetProperty("importId").GetString() == "PT-0002").GetProperty("docEntry").GetString()})");
         Assert.Equal(("C0002", 1000000d, "112100", 6, 1), (part.GetProperty("CardCode").GetString(), part.GetProperty("TransferSum").GetDouble(), part.GetProperty("TransferAccount").GetString(),
             part.GetProperty("PaymentInvoices")[0].GetProperty("DocEntry").GetInt32(), part.GetProperty("PaymentInvoices")[0].GetProperty("InstallmentId").GetInt32()));
-        var full = await ServiceLayerAsync("Invoices(5)");
+        var full = await standIns.ReadServiceLayerAsync("Invoices(5)");
         Assert.Equal(("bost_Close", 1650000d), (full.GetProperty("DocumentStatus").GetString(), full.GetProperty("PaidToDate").GetDouble()));
-        var partly = await ServiceLayerAsync("Invoices(6)");
+        var partly = await standIns.ReadServiceLayerAsync("Invoices(6)");
         Assert.Equal(("bost_Open", 1000000d), (partly.GetProperty("DocumentStatus").GetString(), partly.GetProperty("PaidToDate").GetDouble()));
     }
 

@@ -1,17 +1,11 @@
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using ClosedXML.Excel;
-using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.AspNetCore.Routing.Template;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Xunit;
+using static SAPAddOns.Tests.Workbooks;
 
 namespace SAPAddOns.Tests;
 
@@ -28,10 +22,10 @@ public class DocumentImportJobTests(StandIns standIns)
     public async Task SalesOrdersFromExcel_CheckedThenImported_ThenAsDrafts_WithResultAndApprovalNote()
     {
         using var app = new App(standIns);
-        var cookie = await SignInAsync(app, standIns.ServiceLayerUrl);
+        var cookie = App.CookieOf(await app.SetupAsync(standIns.ServiceLayerUrl))!;
 
         // Catalog from $metadata with the company's user fields; save, download, list.
-        var catalog = await CallAsync(app, "POST", "/api/documents/import/template/catalog", new { Target, DocumentType = "Orders" }, cookie);
+        var catalog = await app.CallAsync("POST", "/api/documents/import/template/catalog", new { Target, DocumentType = "Orders" }, cookie);
         var fields = catalog.Json.GetProperty("fields").EnumerateArray().ToDictionary(f => f.GetProperty("path").GetString()!);
         Assert.Equal("Kênh bán", fields["U_Channel"].GetProperty("label").GetString());
         Assert.True(fields["DocumentLines[0].U_LineNote"].GetProperty("selectable").GetBoolean());
@@ -39,18 +33,18 @@ public class DocumentImportJobTests(StandIns standIns)
         string[] paths = ["CardCode", "DocDate", "NumAtCard", "U_Channel", "DocumentLines[0].ItemCode", "DocumentLines[0].Quantity",
             "DocumentLines[0].UnitPrice", "DocumentLines[0].WarehouseCode", "DocumentLines[0].U_LineNote"];
         var template = await TemplateAsync(app, cookie, "Orders", paths);
-        var saved = await CallAsync(app, "POST", "/api/documents/import/template/saved-list", new { Target }, cookie);
+        var saved = await app.CallAsync("POST", "/api/documents/import/template/saved-list", new { Target }, cookie);
         Assert.Equal(paths, Assert.Single(saved.Json.EnumerateArray(), t => t.GetProperty("documentType").GetString() == "Orders")
             .GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("path").GetString()));
 
         // Rows from the demo company's stored procedure; a call outside the allowed shape is refused.
-        var fromProcedure = await CallAsync(app, "POST", "/api/documents/import/load-sp",
+        var fromProcedure = await app.CallAsync("POST", "/api/documents/import/load-sp",
             new { Target, StoredProcedureCall = "CALL \"SBODEMOVN\".\"SP_IMPORT_DOCUMENT\"('C0001', 1)" }, cookie);
         Assert.True(fromProcedure.Json.GetProperty("success").GetBoolean());
         var first = Assert.Single(fromProcedure.Json.GetProperty("rows").EnumerateArray());
         Assert.Equal("SO-1", first.GetProperty("importId").GetString());
         Assert.Contains("\"CardCode\":\"C0001\"", first.GetProperty("payload").GetString());
-        var refused = await CallAsync(app, "POST", "/api/documents/import/load-sp",
+        var refused = await app.CallAsync("POST", "/api/documents/import/load-sp",
             new { Target, StoredProcedureCall = "CALL \"SBODEMOVN\".\"SP_IMPORT_DOCUMENT\"('', 0); DROP TABLE \"OITM\"" }, cookie);
         Assert.False(refused.Json.GetProperty("success").GetBoolean());
         Assert.Contains("Chỉ chấp nhận một lệnh CALL", refused.Json.GetProperty("message").GetString());
@@ -70,30 +64,29 @@ public class DocumentImportJobTests(StandIns standIns)
         Assert.Contains($"\"DocDate\":\"{Today}\"", so1);
         Assert.Equal(2, JsonDocument.Parse(so1).RootElement.GetProperty("DocumentLines").GetArrayLength());
 
-        var check = await CallAsync(app, "POST", "/api/documents/import/validate", new { Target, DocumentType = "Orders", Rows = preview.Json.GetProperty("rows") }, cookie);
+        var check = await app.CallAsync("POST", "/api/documents/import/validate", new { Target, DocumentType = "Orders", Rows = preview.Json.GetProperty("rows") }, cookie);
         Assert.False(check.Json.GetProperty("success").GetBoolean());
         var rows = check.Json.GetProperty("rows").EnumerateArray().ToList();
         Assert.Equal(["CardCode", "ItemCode"], rows[2].GetProperty("issues").EnumerateArray()
             .Where(i => i.GetProperty("severity").GetString() == "error").Select(i => i.GetProperty("field").GetString()));
         Assert.All(new[] { rows[0], rows[1], rows[3] }, r => Assert.Equal("", r.GetProperty("error").GetString()));
         var ready = rows.Where(r => r.GetProperty("error").GetString() == "").ToList();
-        Assert.Equal(400, (await CallAsync(app, "POST", "/api/documents/import/jobs", new { Target, DocumentType = "Orders", Rows = rows }, cookie)).Status);
+        Assert.Equal(400, (await app.CallAsync("POST", "/api/documents/import/jobs", new { Target, DocumentType = "Orders", Rows = rows }, cookie)).Status);
 
         // Posted: SO-1 and SO-2 created, SO-4 refused by SAP; the result workbook holds each DocEntry or error.
         var (jobId, job) = await ImportAsync(app, cookie, "Orders", preview, ready);
         Assert.Equal("COMPLETED", job.GetProperty("status").GetString());
         var results = job.GetProperty("results").EnumerateArray().ToDictionary(r => r.GetProperty("importId").GetString()!);
         Assert.Equal(["CREATED", "CREATED", "FAILED"], results.Values.Select(r => r.GetProperty("status").GetString()));
-        var order = await SapGetAsync($"Orders({results["SO-1"].GetProperty("docEntry").GetString()})");
+        var order = await standIns.ReadServiceLayerAsync($"Orders({results["SO-1"].GetProperty("docEntry").GetString()})");
         Assert.Equal("Online", order.GetProperty("U_Channel").GetString());
         Assert.Equal("Xanh", order.GetProperty("DocumentLines")[0].GetProperty("U_LineNote").GetString());
-        var result = await CallAsync(app, "GET", $"/api/documents/import/jobs/{jobId}/result", null, cookie);
-        using (var book = new XLWorkbook(new MemoryStream(result.Bytes)))
+        var result = await app.CallAsync("GET", $"/api/documents/import/jobs/{jobId}/result", null, cookie);
+        using (var book = result.Workbook)
         {
             var sheet = book.Worksheet("Dữ liệu");
-            var column = sheet.Row(1).CellsUsed().ToDictionary(c => c.GetString(), c => c.Address.ColumnNumber);
-            var written = sheet.RowsUsed().Skip(3).Select(r => (Id: r.Cell(column["ImportId"]).GetString(),
-                Entry: r.Cell(column["__DocEntry"]).GetString(), Message: r.Cell(column["__Message"]).GetString())).ToList();
+            var written = sheet.RowsUsed().Skip(3).Select(r => (Id: r.Cell(Column(sheet, "ImportId")).GetString(),
+                Entry: r.Cell(Column(sheet, "__DocEntry")).GetString(), Message: r.Cell(Column(sheet, "__Message")).GetString())).ToList();
             Assert.Equal(results["SO-2"].GetProperty("docEntry").GetString(), written.First(w => w.Id == "SO-2").Entry);
             Assert.Contains("Inactive", written.Single(w => w.Id == "SO-4").Message);
         }
@@ -102,19 +95,19 @@ public class DocumentImportJobTests(StandIns standIns)
         var (_, drafts) = await ImportAsync(app, cookie, "Orders", preview, ready, asDraft: true);
         var draft = drafts.GetProperty("results")[0];
         Assert.Equal("CREATED", draft.GetProperty("status").GetString());
-        Assert.Equal("oOrders", (await SapGetAsync($"Drafts({draft.GetProperty("docEntry").GetString()})")).GetProperty("DocObjectCode").GetString());
+        Assert.Equal("oOrders", (await standIns.ReadServiceLayerAsync($"Drafts({draft.GetProperty("docEntry").GetString()})")).GetProperty("DocObjectCode").GetString());
 
         // A run stopped at once sends nothing after the document in hand.
         var many = Enumerable.Range(1, 10).Select(n => new { ImportId = $"SO-1.{n}", Payload = so1 });
-        var started = await CallAsync(app, "POST", "/api/documents/import/jobs", new { Target, DocumentType = "Orders", Rows = many, AsDraft = true }, cookie);
+        var started = await app.CallAsync("POST", "/api/documents/import/jobs", new { Target, DocumentType = "Orders", Rows = many, AsDraft = true }, cookie);
         var stopId = started.Json.GetProperty("jobId").GetString();
-        Assert.True((await CallAsync(app, "POST", $"/api/documents/import/jobs/{stopId}/stop", null, cookie)).Json.GetProperty("stopRequested").GetBoolean());
-        var stopped = await WaitAsync(app, cookie, stopId!);
+        Assert.True((await app.CallAsync("POST", $"/api/documents/import/jobs/{stopId}/stop", null, cookie)).Json.GetProperty("stopRequested").GetBoolean());
+        var stopped = await app.WaitAsync($"/api/documents/import/jobs/{stopId}", cookie);
         Assert.Equal("STOPPED", stopped.GetProperty("status").GetString());
         Assert.True(stopped.GetProperty("notSent").GetInt32() > 0);
 
         // Approval note: the company's sales-order template has terms, so these orders may need approval.
-        var note = await CallAsync(app, "POST", "/api/documents/approval-note", new { Target, DocumentType = "Orders",
+        var note = await app.CallAsync("POST", "/api/documents/approval-note", new { Target, DocumentType = "Orders",
             Documents = ready.Take(2).Select(r => new { ImportId = r.GetProperty("importId").GetString(), Payload = r.GetProperty("payload").GetString() }) }, cookie);
         Assert.Equal("maybe", note.Json.GetProperty("level").GetString());
         Assert.Equal(2, note.Json.GetProperty("maybe").GetInt32());
@@ -125,7 +118,7 @@ public class DocumentImportJobTests(StandIns standIns)
     public async Task IncomingPaymentAndJournalEntry_TakeTheSamePath_AndAClosedPostingPeriodIsRefused()
     {
         using var app = new App(standIns);
-        var cookie = await SignInAsync(app, standIns.ServiceLayerUrl);
+        var cookie = App.CookieOf(await app.SetupAsync(standIns.ServiceLayerUrl))!;
 
         var template = await TemplateAsync(app, cookie, "IncomingPayments", ["CardCode", "DocDate", "CashAccount", "CashSum", "CounterReference", "BPLID"]);
         var preview = await PreviewAsync(app, cookie, template, "IncomingPayments",
@@ -133,11 +126,11 @@ public class DocumentImportJobTests(StandIns standIns)
             new() { ["ImportId"] = "PT-1", ["CardCode"] = "C001", ["DocDate"] = Today, ["CashAccount"] = "1111", ["CashSum"] = 250000, ["CounterReference"] = "W6-PT-1", ["BPLID"] = 1 },
             new() { ["ImportId"] = "PT-2", ["CardCode"] = "C002", ["DocDate"] = "2025-06-10", ["CashAccount"] = "1111", ["CashSum"] = 100000, ["BPLID"] = 1 },
         ]);
-        var check = await CallAsync(app, "POST", "/api/documents/import/validate", new { Target, DocumentType = "IncomingPayments", Rows = preview.Json.GetProperty("rows") }, cookie);
+        var check = await app.CallAsync("POST", "/api/documents/import/validate", new { Target, DocumentType = "IncomingPayments", Rows = preview.Json.GetProperty("rows") }, cookie);
         var rows = check.Json.GetProperty("rows").EnumerateArray().ToList();
         Assert.Equal("", rows[0].GetProperty("error").GetString());
         Assert.Contains("Kỳ kế toán 2025-06", rows[1].GetProperty("error").GetString());
-        var refused = await CallAsync(app, "POST", "/api/documents/import/jobs", new { Target, DocumentType = "IncomingPayments", Rows = rows }, cookie);
+        var refused = await app.CallAsync("POST", "/api/documents/import/jobs", new { Target, DocumentType = "IncomingPayments", Rows = rows }, cookie);
         Assert.Equal(400, refused.Status);
         var (_, payment) = await ImportAsync(app, cookie, "IncomingPayments", preview, rows.Take(1));
         Assert.Equal("CREATED", payment.GetProperty("results")[0].GetProperty("status").GetString());
@@ -152,13 +145,13 @@ public class DocumentImportJobTests(StandIns standIns)
         // A Service Layer address whose answer to a new journal entry is lost after the entry is made.
         await using var proxy = await LosingProxyAsync("JournalEntries");
         using var app = new App(standIns);
-        var cookie = await SignInAsync(app, proxy.Urls.First() + "/b1s/v1/");
+        var cookie = App.CookieOf(await app.SetupAsync(proxy.Urls.First() + "/b1s/v1/"))!;
 
         var (_, job) = await JournalAsync(app, cookie, "W6-LOST-" + Guid.NewGuid().ToString("N")[..6]);
         var entry = job.GetProperty("results")[0];
         Assert.Equal("CREATED", entry.GetProperty("status").GetString());
         Assert.Contains("đối soát", entry.GetProperty("detail").GetString());
-        Assert.Equal(entry.GetProperty("docNum").GetString(), (await SapGetAsync($"JournalEntries({entry.GetProperty("docEntry").GetString()})")).GetProperty("Number").ToString());
+        Assert.Equal(entry.GetProperty("docNum").GetString(), (await standIns.ReadServiceLayerAsync($"JournalEntries({entry.GetProperty("docEntry").GetString()})")).GetProperty("Number").ToString());
     }
 
     // ---------------------------------------------------------------- the job's steps
@@ -172,7 +165,7 @@ public class DocumentImportJobTests(StandIns standIns)
             new() { ["ImportId"] = "BT-1", ["ReferenceDate"] = Today, ["Memo"] = "Chi phí văn phòng", ["Reference"] = reference, ["DocumentLines[0].ShortName"] = "642", ["DocumentLines[0].Debit"] = 300000 },
             new() { ["ImportId"] = "BT-1", ["DocumentLines[0].ShortName"] = "1111", ["DocumentLines[0].Credit"] = 300000 },
         ]);
-        var check = await CallAsync(app, "POST", "/api/documents/import/validate", new { Target, DocumentType = "JournalEntries", Rows = preview.Json.GetProperty("rows") }, cookie);
+        var check = await app.CallAsync("POST", "/api/documents/import/validate", new { Target, DocumentType = "JournalEntries", Rows = preview.Json.GetProperty("rows") }, cookie);
         Assert.True(check.Json.GetProperty("success").GetBoolean());
         return await ImportAsync(app, cookie, "JournalEntries", preview, check.Json.GetProperty("rows").EnumerateArray());
     }
@@ -180,134 +173,38 @@ public class DocumentImportJobTests(StandIns standIns)
     /// <summary>Saves the template of these columns and downloads its workbook.</summary>
     private static async Task<byte[]> TemplateAsync(App app, string cookie, string type, string[] paths)
     {
-        var save = await CallAsync(app, "PUT", "/api/documents/import/template", new { Target, DocumentType = type, Columns = paths.Select(p => new { Path = p }) }, cookie);
+        var save = await app.CallAsync("PUT", "/api/documents/import/template", new { Target, DocumentType = type, Columns = paths.Select(p => new { Path = p }) }, cookie);
         Assert.Equal(200, save.Status);
-        var download = await CallAsync(app, "POST", "/api/documents/import/template/download", new { Target, DocumentType = type }, cookie);
+        var download = await app.CallAsync("POST", "/api/documents/import/template/download", new { Target, DocumentType = type }, cookie);
         Assert.Equal(200, download.Status);
         return download.Bytes;
     }
 
     /// <summary>The template filled with these rows (each value under its field's column, from the first data row), previewed.</summary>
-    private static async Task<Answer> PreviewAsync(App app, string cookie, byte[] template, string type, List<Dictionary<string, object>> rows)
+    private static async Task<App.Answer> PreviewAsync(App app, string cookie, byte[] template, string type, List<Dictionary<string, object>> rows)
     {
-        using var book = new XLWorkbook(new MemoryStream(template));
+        using var book = Open(template);
         var sheet = book.Worksheet("Dữ liệu");
-        var columns = sheet.Row(1).CellsUsed().ToDictionary(c => c.GetString(), c => c.Address.ColumnNumber);
         for (var i = 0; i < rows.Count; i++)
             foreach (var (field, value) in rows[i])
-                sheet.Cell(4 + i, columns[field]).Value = XLCellValue.FromObject(value);
-        using var stream = new MemoryStream();
-        book.SaveAs(stream);
-        var form = new MultipartFormDataContent { { new ByteArrayContent(stream.ToArray()), "file", type + ".xlsx" }, { new StringContent("GRID"), "dataMode" } };
-        var preview = await CallAsync(app, "POST", "/api/documents/import/preview", form, cookie);
+                sheet.Cell(4 + i, Column(sheet, field)).Value = XLCellValue.FromObject(value);
+        var form = new MultipartFormDataContent { { new ByteArrayContent(Save(book)), "file", type + ".xlsx" }, { new StringContent("GRID"), "dataMode" } };
+        var preview = await app.CallAsync("POST", "/api/documents/import/preview", form, cookie);
         Assert.True(preview.Json.GetProperty("success").GetBoolean(), preview.Body);
         return preview;
     }
 
     /// <summary>Starts the import job of these checked rows and follows it to its end.</summary>
-    private static async Task<(string JobId, JsonElement Job)> ImportAsync(App app, string cookie, string type, Answer preview, IEnumerable<JsonElement> rows, bool asDraft = false)
+    private static async Task<(string JobId, JsonElement Job)> ImportAsync(App app, string cookie, string type, App.Answer preview, IEnumerable<JsonElement> rows, bool asDraft = false)
     {
-        var start = await CallAsync(app, "POST", "/api/documents/import/jobs", new { Target, DocumentType = type, Rows = rows, AsDraft = asDraft,
+        var start = await app.CallAsync("POST", "/api/documents/import/jobs", new { Target, DocumentType = type, Rows = rows, AsDraft = asDraft,
             File = preview.Json.GetProperty("file"), SourceSheets = preview.Json.GetProperty("sourceSheets"), FileName = type + ".xlsx", Layout = "SINGLE" }, cookie);
         Assert.Equal(200, start.Status);
         var id = start.Json.GetProperty("jobId").GetString()!;
-        return (id, await WaitAsync(app, cookie, id));
+        return (id, await app.WaitAsync($"/api/documents/import/jobs/{id}", cookie));
     }
 
-    private static async Task<JsonElement> WaitAsync(App app, string cookie, string jobId)
-    {
-        for (var i = 0; i < 300; i++)
-        {
-            var job = await CallAsync(app, "GET", $"/api/documents/import/jobs/{jobId}", null, cookie);
-            if (job.Json.GetProperty("status").GetString() != "RUNNING") return job.Json;
-            await Task.Delay(50);
-        }
-        throw new TimeoutException("The import job did not finish.");
-    }
-
-    // ---------------------------------------------------------------- sign-in, calls, the stand-in
-
-    /// <summary>First-run setup (W1): the HANA database profile, one Service Layer connection per company, signed in to the demo company.</summary>
-    private static async Task<string> SignInAsync(App app, string serviceLayerUrl)
-    {
-        var database = new { DbType = "HANA", Host = StandIns.DatabaseServer, UserName = StandIns.DatabaseUser, Password = StandIns.DatabasePassword };
-        Assert.True((await CallAsync(app, "POST", "/api/auth/setup/database", database)).Json.GetProperty("ok").GetBoolean());
-        var setup = await CallAsync(app, "POST", "/api/auth/setup/server", new
-        {
-            Database = database, Companies = new[] { StandIns.Company, StandIns.OtherCompany }, Url = serviceLayerUrl,
-            Environment = "DEV", Enter = StandIns.Company, UserName = StandIns.SapUser, Password = StandIns.SapPassword,
-        });
-        Assert.Equal(200, setup.Status);
-        return setup.Headers.SetCookie.Select(c => c?.Split(';')[0]).First(c => c is not null && !c.EndsWith('='))!;
-    }
-
-    private sealed record Answer(int Status, byte[] Bytes, IHeaderDictionary Headers)
-    {
-        public string Body => Encoding.UTF8.GetString(Bytes);
-        public JsonElement Json => JsonDocument.Parse(Bytes).RootElement;
-    }
-
-    /// <summary>As App.CallAsync (a route's own RequestDelegate, behind the licence gate, as the cookie's user), with the
-    /// request marked as able to carry a body — minimal APIs bind a JSON body only then — and the answer kept as bytes
-    /// (workbooks).</summary>
-    private static async Task<Answer> CallAsync(App app, string method, string pathAndQuery, object? body = null, string? cookie = null)
-    {
-        using var scope = app.Services.CreateScope();
-        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        context.Features.Set<IHttpRequestBodyDetectionFeature>(new BodyDetection(body is not null));
-        var split = pathAndQuery.Split('?', 2);
-        context.Request.Method = method;
-        context.Request.Path = split[0];
-        if (split.Length > 1) context.Request.QueryString = new QueryString("?" + split[1]);
-        context.Request.Host = new HostString("localhost");
-        context.Request.Scheme = "http";
-        context.Connection.RemoteIpAddress = IPAddress.Loopback;
-        if (body is not null)
-        {
-            var content = body as HttpContent ?? new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-            context.Request.ContentType = content.Headers.ContentType!.ToString();
-            var bytes = await content.ReadAsByteArrayAsync();
-            context.Request.Body = new MemoryStream(bytes);
-            context.Request.ContentLength = bytes.Length;
-        }
-        if (cookie is not null)
-        {
-            context.Request.Headers.Cookie = cookie;
-            var auth = await context.AuthenticateAsync("Cookies");
-            if (auth.Succeeded) context.User = auth.Principal!;
-        }
-        var response = new MemoryStream();
-        context.Response.Body = response;
-        var endpoint = scope.ServiceProvider.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
-            .Where(e => e.Metadata.GetMetadata<HttpMethodMetadata>()?.HttpMethods.Contains(method, StringComparer.OrdinalIgnoreCase) == true)
-            .OrderBy(e => e.RoutePattern.Parameters.Count)
-            .FirstOrDefault(e =>
-            {
-                var values = new RouteValueDictionary();
-                if (!new TemplateMatcher(TemplateParser.Parse(e.RoutePattern.RawText!.TrimStart('/')), new RouteValueDictionary()).TryMatch(context.Request.Path, values)) return false;
-                context.Request.RouteValues = values;
-                return true;
-            }) ?? throw new InvalidOperationException($"No route for {method} {pathAndQuery}");
-        await Program.AttachSapSession(context, () => endpoint.RequestDelegate!(context));
-        return new Answer(context.Response.StatusCode, response.ToArray(), context.Response.Headers);
-    }
-
-    private sealed class BodyDetection(bool canHaveBody) : IHttpRequestBodyDetectionFeature
-    {
-        public bool CanHaveBody => canHaveBody;
-    }
-
-    /// <summary>Reads one entity from the Service Layer stand-in (the demo company), as the import left it.</summary>
-    private async Task<JsonElement> SapGetAsync(string path)
-    {
-        using var http = new HttpClient { BaseAddress = new Uri(standIns.ServiceLayerUrl) };
-        (await http.PostAsync("Login", JsonContent(new { CompanyDB = StandIns.Company, UserName = StandIns.SapUser, Password = StandIns.SapPassword }))).EnsureSuccessStatusCode();
-        var answer = await http.GetAsync(path);
-        Assert.True(answer.IsSuccessStatusCode, path);
-        return JsonDocument.Parse(await answer.Content.ReadAsStringAsync()).RootElement;
-    }
-
-    private static StringContent JsonContent(object body) => new(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+    // ---------------------------------------------------------------- the stand-in
 
     /// <summary>A Service Layer address in front of the stand-in that hands every call on, but drops the connection
     /// instead of answering a POST to <paramref name="lostSet"/> (after the stand-in has made the entity).</summary>

@@ -101,9 +101,7 @@ public class JobRulesTests
         contacts.Cell(1, 1).Value = "ImportId"; contacts.Cell(1, 2).Value = "ContactEmployees.Name";
         contacts.Cell(3, 1).Value = 1; contacts.Cell(3, 2).Value = "Anh Ba";
         contacts.Cell(4, 1).Value = 9; contacts.Cell(4, 2).Value = "Chị Tư";
-        using var stream = new MemoryStream();
-        book.SaveAs(stream);
-        var content = stream.ToArray();
+        var content = Workbooks.Save(book);
 
         var parsed = MasterDataService.Parse(BusinessPartnerDefinition.Instance, new MemoryStream(content));
         Assert.Empty(parsed.Errors);
@@ -182,13 +180,6 @@ public class JobRulesTests
 
     // ---------- 4. copy flows ----------
 
-    private static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir!.FullName, "001_SAPAddOnsWebApp"))) dir = dir.Parent;
-        return dir.FullName;
-    }
-
     [Fact]
     public void CopyFlows_AllowedAndRefused_AndRulesFileNamesOnlyAllowedFlows()
     {
@@ -199,7 +190,7 @@ public class JobRulesTests
         Assert.False(DocumentCopyFlows.MovesStock("DeliveryNotes", "Invoices"));
         Assert.True(DocumentCopyFlows.MovesStock("Orders", "Invoices"));
 
-        var path = Path.Combine(RepoRoot(), "001_SAPAddOnsWebApp", "Config", "CopyFlowRules.json");
+        var path = Path.Combine(StandIns.Root, "001_SAPAddOnsWebApp", "Config", "CopyFlowRules.json");
         using var rules = JsonDocument.Parse(File.ReadAllText(path), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
         var configured = rules.RootElement.GetProperty("Flows").EnumerateObject().Select(p => p.Name).Order().ToList();
         var allowed = DocumentCopyFlows.Targets.SelectMany(t => t.Value.Select(s => s + ">" + t.Key)).Order().ToList();
@@ -230,7 +221,7 @@ public class JobRulesTests
     public async Task CopyCheck_OverOpenQuantity_ChangedSourceColumn_AndEditedLink_AreReported()
     {
         var protection = new EphemeralDataProtectionProvider();
-        var service = new DocumentCopyService(null!, null!, null!, null!, protection, new ContentRoot(Path.Combine(RepoRoot(), "001_SAPAddOnsWebApp")), null!);
+        var service = new DocumentCopyService(null!, null!, null!, null!, protection, new ContentRoot(Path.Combine(StandIns.Root, "001_SAPAddOnsWebApp")), null!);
         var signer = protection.CreateProtector("SAPAddOns.CopyImport.RowLink.v1");
         var marker = new DocumentCopyWorkbook.MarkerInfo("Quotations", "Orders", "key", new DocumentFileInfo(), "2026-03-01", [], []);
         using var source = JsonDocument.Parse("""

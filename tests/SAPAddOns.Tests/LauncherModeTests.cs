@@ -1,9 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using SAP_AddOns_WebApp.Services;
@@ -17,41 +14,6 @@ namespace SAPAddOns.Tests;
 [Collection("stand-ins")]
 public class LauncherModeTests(StandIns standIns)
 {
-    /// <summary>The app Program builds in launcher mode, with the launcher's key written first (as the launcher does).</summary>
-    private sealed class Launched
-    {
-        public readonly App App;
-        public readonly HttpClient Client;
-        private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
-
-        public Launched(StandIns standIns)
-        {
-            App = new App(standIns, ("Launcher:Enabled", "true"));
-            File.WriteAllText(Path.Combine(App.DataDirectory, LauncherMode.KeyFile), Convert.ToBase64String(_key));
-            Client = App.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = false });
-        }
-
-        /// <summary>The launcher's signature: HMAC-SHA256 of "purpose|time|nonce", Base64url without padding (WebAppHost.Sign).</summary>
-        public (string T, string N, string S) Sign(string purpose)
-        {
-            var t = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
-            var n = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
-            var s = Convert.ToBase64String(HMACSHA256.HashData(_key, Encoding.UTF8.GetBytes($"{purpose}|{t}|{n}")))
-                .TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            return (t, n, s);
-        }
-
-        public string Link() { var (t, n, s) = Sign("open"); return $"/mo?t={t}&n={n}&s={s}"; }
-
-        public Task<HttpResponseMessage> StopAsync()
-        {
-            var (t, n, s) = Sign("control");
-            var request = new HttpRequestMessage(HttpMethod.Post, "/api/launcher/stop");
-            request.Headers.Add("X-Launcher-Auth", $"{t}.{n}.{s}");
-            return Client.SendAsync(request);
-        }
-    }
-
     private static string? Cookie(HttpResponseMessage answer) =>
         answer.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies.First().Split(';')[0] : null;
 

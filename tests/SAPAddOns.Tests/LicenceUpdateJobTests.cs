@@ -22,6 +22,8 @@ namespace SAPAddOns.Tests;
 [Collection("stand-ins")]
 public class LicenceUpdateJobTests(StandIns standIns)
 {
+    private const string RootFolder = ReleasePackage.RootFolder;
+
     private static readonly string WebAppDll =
         Path.Combine(StandIns.Root, "001_SAPAddOnsWebApp", "bin", "Debug", "net10.0", "SAP-AddOns-WebApp.dll");
 
@@ -29,15 +31,14 @@ public class LicenceUpdateJobTests(StandIns standIns)
     public async Task W11_LicenceRoutes_AnswerForNoLicence_UnderTheLauncherAndAsAPlainProgram()
     {
         // Host "window": started as the launcher starts it (its key in the data folder, Launcher:Enabled, its pid).
-        using (var app = new App(standIns, ("Launcher:Enabled", "true"), ("Launcher:ParentPid", Environment.ProcessId.ToString())))
+        var launched = new Launched(standIns, ("Launcher:ParentPid", Environment.ProcessId.ToString()));
+        using (var app = launched.App)
         {
-            var key = RandomNumberGenerator.GetBytes(32);
-            File.WriteAllText(Path.Combine(app.DataDirectory, LauncherMode.KeyFile), Convert.ToBase64String(key));
-            using var client = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = false });
+            using var client = launched.Client;
             var outside = await SendAsync(client, "GET", "/api/license");
             Assert.Equal(403, outside.Status);
-            Assert.Equal("Mở Verimport từ cửa sổ Verimport.", outside.Json.GetProperty("message").GetString());
-            var cookie = App.CookieOf(await SendAsync(client, "GET", "/mo?" + OpenLink(key)));
+            Assert.Contains("từ cửa sổ", outside.Json.GetProperty("message").GetString());
+            var cookie = App.CookieOf(await SendAsync(client, "GET", launched.Link()));
             Assert.NotNull(cookie);
             await LicenceRoutesAsync(app, client, cookie, "window");
         }
@@ -117,10 +118,10 @@ public class LicenceUpdateJobTests(StandIns standIns)
         var notZip = await app.CallAsync("POST", "/api/update/zip?name=a.zip", new ByteArrayContent("không phải zip"u8.ToArray())
         { Headers = { ContentType = new MediaTypeHeaderValue("application/zip") } });
         Assert.Equal((400, "read"), Notice(notZip));
-        var form = new MultipartFormDataContent { { new ByteArrayContent(Zip(("Verimport/a.txt", "a"))), "file", "Verimport-9.9.9.zip" } };
+        var form = new MultipartFormDataContent { { new ByteArrayContent(Zip((RootFolder + "/a.txt", "a"))), "file", "release-9.9.9.zip" } };
         var unsigned = await app.CallAsync("POST", "/api/update/zip", form);
         Assert.Equal((400, "sig"), Notice(unsigned));
-        Assert.Equal("Không có Verimport/release.json", unsigned.Json.GetProperty("notice").GetProperty("detail").GetString());
+        Assert.Equal("Không có " + RootFolder + "/release.json", unsigned.Json.GetProperty("notice").GetProperty("detail").GetString());
 
         Assert.Equal((409, "no_zip"), Notice(await app.CallAsync("POST", "/api/update/install")));
         Assert.Equal((409, "no_offer"), Notice(await app.CallAsync("POST", "/api/update/download")));
@@ -138,7 +139,7 @@ public class LicenceUpdateJobTests(StandIns standIns)
 
             var unsignedText = UpdateText.Package(new PackageCheck(PackageProblem.NotOurs, ""));
             var zip = Path.Combine(dir, "goi.zip");
-            File.WriteAllBytes(zip, Zip(("Verimport/app/a.txt", "a")));
+            File.WriteAllBytes(zip, Zip((RootFolder + "/app/a.txt", "a")));
             (exit, answer) = await CapNhatAsync("kiem-zip", "--zip", zip);
             Assert.Equal((1, false, unsignedText), (exit, answer.GetProperty("ok").GetBoolean(), answer.GetProperty("message").GetString()));
             ZipFile.ExtractToDirectory(zip, Path.Combine(dir, "goi"));
@@ -226,9 +227,9 @@ public class LicenceUpdateJobTests(StandIns standIns)
         var tampered = new SignedRelease(UpdateKeys.Production.Keys.First(),
             Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(manifest, LicenseJson.Options)),
             Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(64)));
-        var zip = Zip(("Verimport/app/a.txt", "a"), ("Verimport/release.json", ReleaseSigner.ToJson(tampered)));
+        var zip = Zip((RootFolder + "/app/a.txt", "a"), (RootFolder + "/release.json", ReleaseSigner.ToJson(tampered)));
 
-        var form = new MultipartFormDataContent { { new ByteArrayContent(zip), "file", "Verimport-99.0.0.zip" } };
+        var form = new MultipartFormDataContent { { new ByteArrayContent(zip), "file", "release-99.0.0.zip" } };
         var refused = await app.CallAsync("POST", "/api/update/zip", form);
         Assert.Equal((400, "sig"), Notice(refused));
         Assert.Equal("Chữ ký: " + ReleaseVerifyError.BadSignature, refused.Json.GetProperty("notice").GetProperty("detail").GetString());
@@ -244,22 +245,13 @@ public class LicenceUpdateJobTests(StandIns standIns)
         using var response = await client.SendAsync(request);
         var headers = new HeaderDictionary();
         foreach (var (name, values) in response.Headers) headers[name] = values.ToArray();
-        return new App.Answer((int)response.StatusCode, await response.Content.ReadAsStringAsync(), headers);
+        var bytes = await response.Content.ReadAsByteArrayAsync();
+        return new App.Answer((int)response.StatusCode, Encoding.UTF8.GetString(bytes), headers, bytes);
     }
 
     private static (int, string?) Refusal(App.Answer answer) => (answer.Status, answer.Json.GetProperty("error").GetString());
 
     private static (int, string?) Notice(App.Answer answer) => (answer.Status, answer.Json.GetProperty("notice").GetProperty("kind").GetString());
-
-    /// <summary>The launcher's signed open link: HMAC-SHA256 of "open|time|nonce" with its key, Base64url.</summary>
-    private static string OpenLink(byte[] key)
-    {
-        var t = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
-        var n = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
-        var s = Convert.ToBase64String(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes($"open|{t}|{n}")))
-            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        return $"t={t}&n={n}&s={s}";
-    }
 
     /// <summary>A licence file in the right frame whose signer this program does not know (no key is made).</summary>
     private static string UntrustedLicenceFile()

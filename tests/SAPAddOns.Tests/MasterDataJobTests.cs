@@ -1,15 +1,7 @@
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json;
 using ClosedXML.Excel;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.AspNetCore.Routing.Template;
-using Microsoft.Extensions.DependencyInjection;
-using SAP_AddOns_WebApp.Services;
 using Xunit;
+using static SAPAddOns.Tests.Workbooks;
 
 namespace SAPAddOns.Tests;
 
@@ -22,83 +14,14 @@ public class MasterDataJobTests(StandIns standIns)
 {
     private const string Environment = "TEST";
 
-    private sealed record Answer(int Status, byte[] Bytes, IHeaderDictionary Headers)
-    {
-        public string Body => Encoding.UTF8.GetString(Bytes);
-        public JsonElement Json => JsonDocument.Parse(Bytes).RootElement;
-        public string? Cookie => Headers.SetCookie.Select(c => c?.Split(';')[0]).FirstOrDefault(c => c is not null && !c.EndsWith('='));
-    }
-
-    private sealed class BodyDetection(bool canHaveBody) : IHttpRequestBodyDetectionFeature
-    {
-        public bool CanHaveBody => canHaveBody;
-    }
-
-    /// <summary>
-    /// As App.CallAsync (a route's own handler, from this machine, behind the licence gate, as the user of the cookie),
-    /// with the request marked as able to carry a body (minimal APIs bind no JSON body without
-    /// IHttpRequestBodyDetectionFeature) and the answer kept as bytes (workbooks).
-    /// </summary>
-    private static async Task<Answer> CallAsync(App app, string method, string pathAndQuery, object? body = null, string? cookie = null)
-    {
-        using var scope = app.Services.CreateScope();
-        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        context.Features.Set<IHttpRequestBodyDetectionFeature>(new BodyDetection(body is not null));
-        var split = pathAndQuery.Split('?', 2);
-        context.Request.Method = method;
-        context.Request.Path = split[0];
-        if (split.Length > 1) context.Request.QueryString = new QueryString("?" + split[1]);
-        context.Request.Host = new HostString("localhost");
-        context.Request.Scheme = "http";
-        context.Connection.RemoteIpAddress = System.Net.IPAddress.Loopback;
-        if (body is not null)
-        {
-            HttpContent content = body as HttpContent ?? new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-            context.Request.ContentType = content.Headers.ContentType!.ToString();
-            var bytes = await content.ReadAsByteArrayAsync();
-            context.Request.Body = new MemoryStream(bytes);
-            context.Request.ContentLength = bytes.Length;
-        }
-        if (cookie is not null)
-        {
-            context.Request.Headers.Cookie = cookie;
-            var auth = await context.AuthenticateAsync("Cookies");
-            if (auth.Succeeded) context.User = auth.Principal!;
-        }
-        var response = new MemoryStream();
-        context.Response.Body = response;
-        var endpoint = scope.ServiceProvider.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
-            .Where(e => e.Metadata.GetMetadata<HttpMethodMetadata>()?.HttpMethods.Contains(method, StringComparer.OrdinalIgnoreCase) == true)
-            .OrderBy(e => e.RoutePattern.Parameters.Any(p => p.IsCatchAll)).ThenBy(e => e.RoutePattern.Parameters.Count)
-            .FirstOrDefault(e =>
-            {
-                var values = new RouteValueDictionary();
-                if (!new TemplateMatcher(TemplateParser.Parse(e.RoutePattern.RawText!.TrimStart('/')), new RouteValueDictionary()).TryMatch(context.Request.Path, values)) return false;
-                context.Request.RouteValues = values;
-                return true;
-            }) ?? throw new InvalidOperationException($"No route for {method} {pathAndQuery}");
-        await Program.AttachSapSession(context, () => endpoint.RequestDelegate!(context));
-        return new Answer(context.Response.StatusCode, response.ToArray(), context.Response.Headers);
-    }
-
     /// <summary>First-run setup through the W1 routes, then the sign-in; answers the cookie and the company target.</summary>
     private async Task<(string Cookie, object Target)> SignInAsync(App app, bool database)
     {
-        var profile = database ? new SetupDatabaseRequest("HANA", StandIns.DatabaseServer, StandIns.DatabaseUser, StandIns.DatabasePassword, false) : null;
-        if (profile is not null)
-        {
-            var found = await CallAsync(app, "POST", "/api/auth/setup/database", profile);
-            Assert.True(found.Json.GetProperty("ok").GetBoolean(), found.Body);
-        }
-        var setup = await CallAsync(app, "POST", "/api/auth/setup/server", new SetupServerRequest(profile,
-            [StandIns.Company, StandIns.OtherCompany], standIns.ServiceLayerUrl, false, Environment, StandIns.Company, StandIns.SapUser, StandIns.SapPassword));
-        Assert.True(setup.Status == 200, setup.Body);
-        var companies = await CallAsync(app, "GET", "/api/auth/companies");
+        await app.SetupAsync(standIns.ServiceLayerUrl, Environment, database);
+        var companies = await app.CallAsync("GET", "/api/auth/companies");
         var connection = companies.Json.EnumerateArray().First(c => c.GetProperty("company").GetString() == StandIns.Company);
-        var login = await CallAsync(app, "POST", "/api/auth/login",
-            new SapSignInRequest(connection.GetProperty("id").GetString()!, StandIns.SapUser, StandIns.SapPassword));
-        Assert.True(login.Status == 200, login.Body);
-        return (login.Cookie!, new { Name = StandIns.Company, HOST = connection.GetProperty("enterprise").GetString(), Environment });
+        var cookie = await app.SignInAsync(connection.GetProperty("id").GetString()!);
+        return (cookie, new { Name = StandIns.Company, HOST = connection.GetProperty("enterprise").GetString(), Environment });
     }
 
     /// <summary>
@@ -136,18 +59,6 @@ public class MasterDataJobTests(StandIns standIns)
         "T" + stamp, [("", "CenterName", "Cost center mới " + stamp), ("", "InWhichDimension", "1 – Phòng ban"), ("", "EffectiveFrom", "2026-01-01"), ("", "Active", "Yes")],
         ("EffectiveFrom", "31/02/2026"));
 
-    private static int Column(IXLWorksheet sheet, string path) =>
-        sheet.Row(1).CellsUsed().FirstOrDefault(c => c.GetString() == path)?.Address.ColumnNumber ?? 0;
-
-    private static XLWorkbook Book(byte[] bytes) => new(new MemoryStream(bytes));
-
-    private static byte[] Bytes(XLWorkbook book)
-    {
-        using var stream = new MemoryStream();
-        book.SaveAs(stream);
-        return stream.ToArray();
-    }
-
     /// <summary>The values of a sheet's data rows (from row 3), by path.</summary>
     private static List<Dictionary<string, string>> Rows(IXLWorksheet sheet)
     {
@@ -163,7 +74,7 @@ public class MasterDataJobTests(StandIns standIns)
     /// </summary>
     private static byte[] Fill(byte[] export, Walk walk, bool mistake)
     {
-        using var book = Book(export);
+        using var book = Open(export);
         var main = book.Worksheet(1);
         var keep = Enumerable.Range(3, main.LastRowUsed()!.RowNumber() - 2).First(r => main.Cell(r, Column(main, walk.Key)).GetString() == walk.Code);
         var idColumn = Column(main, "ImportId");
@@ -189,33 +100,16 @@ public class MasterDataJobTests(StandIns standIns)
             Add(book.Worksheet(group.Key), group.Select(c => (c.Path, c.Value)), "90");
         if (mistake)
             Add(main, [(walk.Key, walk.NewCode + "X"), (walk.Name, "Dòng có lỗi"), walk.Mistake], "91");
-        return Bytes(book);
+        return Save(book);
     }
 
-    private static MultipartFormDataContent Form(byte[] workbook, object options)
-    {
-        var file = new ByteArrayContent(workbook);
-        file.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
-        return new MultipartFormDataContent { { file, "file", "filled.xlsx" }, { new StringContent(JsonSerializer.Serialize(options)), "options" } };
-    }
-
-    private static async Task<JsonElement> WaitAsync(App app, string path, string cookie)
-    {
-        for (var i = 0; i < 300; i++)
-        {
-            var answer = await CallAsync(app, "GET", path, null, cookie);
-            Assert.True(answer.Status == 200, answer.Body);
-            if (answer.Json.GetProperty("status").GetString() != "RUNNING") return answer.Json;
-            await Task.Delay(100);
-        }
-        throw new TimeoutException(path);
-    }
+    private static MultipartFormDataContent Form(byte[] workbook, object options) => Upload(workbook, "filled.xlsx", "options", options);
 
     private static async Task<JsonElement> CheckAsync(App app, Walk walk, object target, string cookie, byte[] workbook, string mode)
     {
-        var started = await CallAsync(app, "POST", $"/api/master-data/{walk.Kind}/check", Form(workbook, new { Target = target, Mode = mode }), cookie);
+        var started = await app.CallAsync("POST", $"/api/master-data/{walk.Kind}/check", Form(workbook, new { Target = target, Mode = mode }), cookie);
         Assert.True(started.Status == 200, started.Body);
-        var done = await WaitAsync(app, $"/api/master-data/{walk.Kind}/check/{started.Json.GetProperty("checkId").GetString()}", cookie);
+        var done = await app.WaitAsync($"/api/master-data/{walk.Kind}/check/{started.Json.GetProperty("checkId").GetString()}", cookie);
         Assert.True(done.GetProperty("status").GetString() == "DONE", done.ToString());
         return done;
     }
@@ -225,18 +119,18 @@ public class MasterDataJobTests(StandIns standIns)
 
     private static async Task<JsonElement> ImportAsync(App app, Walk walk, string cookie, JsonElement check)
     {
-        var started = await CallAsync(app, "POST", $"/api/master-data/{walk.Kind}/jobs", new { CheckId = check.GetProperty("checkId").GetString() }, cookie);
+        var started = await app.CallAsync("POST", $"/api/master-data/{walk.Kind}/jobs", new { CheckId = check.GetProperty("checkId").GetString() }, cookie);
         Assert.True(started.Status == 200, started.Body);
-        return await WaitAsync(app, $"/api/master-data/{walk.Kind}/jobs/{started.Json.GetProperty("jobId").GetString()}?withDetail=true", cookie);
+        return await app.WaitAsync($"/api/master-data/{walk.Kind}/jobs/{started.Json.GetProperty("jobId").GetString()}?withDetail=true", cookie);
     }
 
     /// <summary>The company's rows of the given codes, downloaded through the program's own route.</summary>
     private static async Task<List<Dictionary<string, string>>> ExportAsync(App app, Walk walk, object target, string cookie, params string[] codes)
     {
-        var download = await CallAsync(app, "POST", $"/api/master-data/{walk.Kind}/download",
+        var download = await app.CallAsync("POST", $"/api/master-data/{walk.Kind}/download",
             new { Target = target, Mode = "upsert", Source = "export", walk.Lists, walk.PriceLists, Filter = new { Codes = codes } }, cookie);
         Assert.True(download.Status == 200, download.Body);
-        using var book = Book(download.Bytes);
+        using var book = download.Workbook;
         return book.Worksheets.Where(s => s.Visibility == XLWorksheetVisibility.Visible && (Column(s, "ImportId") > 0 || Column(s, walk.Key) > 0))
             .SelectMany(s => Rows(s).Select(r => { r["__sheet"] = s.Name; return r; })).ToList();
     }
@@ -263,32 +157,32 @@ public class MasterDataJobTests(StandIns standIns)
         foreach (var walk in new[] { Items(database, stamp), Partners(database, stamp), CostCenters(database, stamp) })
         {
             var route = "/api/master-data/" + walk.Kind;
-            var context = await CallAsync(app, "POST", route + "/context", new { Target = target }, cookie);
+            var context = await app.CallAsync("POST", route + "/context", new { Target = target }, cookie);
             Assert.True(context.Status == 200, context.Body);
             Assert.NotEmpty(context.Json.GetProperty("types").EnumerateArray());
 
-            var catalog = await CallAsync(app, "POST", route + "/template/catalog", new { Target = target }, cookie);
+            var catalog = await app.CallAsync("POST", route + "/template/catalog", new { Target = target }, cookie);
             Assert.True(catalog.Status == 200, catalog.Body);
             Assert.Contains(catalog.Json.GetProperty("fields").EnumerateArray(), f => f.GetProperty("path").GetString() == walk.ExtraColumn);
             var columns = catalog.Json.GetProperty("preset").EnumerateArray().Select(p => p.GetString()!).Append(walk.ExtraColumn).ToList();
-            var saved = await CallAsync(app, "PUT", route + "/template", new { Target = target, Columns = columns.Select(c => new { Path = c, Label = "" }) }, cookie);
+            var saved = await app.CallAsync("PUT", route + "/template", new { Target = target, Columns = columns.Select(c => new { Path = c, Label = "" }) }, cookie);
             Assert.True(saved.Status == 200, saved.Body);
             Assert.Contains(saved.Json.EnumerateArray(), c => c.GetProperty("path").GetString() == walk.ExtraColumn);
-            catalog = await CallAsync(app, "POST", route + "/template/catalog", new { Target = target }, cookie);
+            catalog = await app.CallAsync("POST", route + "/template/catalog", new { Target = target }, cookie);
             Assert.Equal(JsonValueKind.Array, catalog.Json.GetProperty("saved").ValueKind);
 
-            var count = await CallAsync(app, "POST", route + "/count", new { Target = target, Mode = "upsert", Source = "export", walk.Lists }, cookie);
+            var count = await app.CallAsync("POST", route + "/count", new { Target = target, Mode = "upsert", Source = "export", walk.Lists }, cookie);
             Assert.True(count.Status == 200, count.Body);
             Assert.True(count.Json.GetProperty("count").GetInt32() > 0, count.Body);
 
-            var download = await CallAsync(app, "POST", route + "/download", new { Target = target, Mode = "upsert", Source = "export", walk.Lists, walk.PriceLists }, cookie);
+            var download = await app.CallAsync("POST", route + "/download", new { Target = target, Mode = "upsert", Source = "export", walk.Lists, walk.PriceLists }, cookie);
             Assert.True(download.Status == 200, download.Body);
-            using (var book = Book(download.Bytes))
+            using (var book = download.Workbook)
             {
                 Assert.True(Column(book.Worksheet(1), walk.ExtraColumn) > 0);
                 Assert.Contains(Rows(book.Worksheet(1)), r => r[walk.Key] == walk.Code);
             }
-            var preview = await CallAsync(app, "GET", $"{route}/preview/{download.Headers["X-Preview-Id"]}", null, cookie);
+            var preview = await app.CallAsync("GET", $"{route}/preview/{download.Headers["X-Preview-Id"]}", null, cookie);
             Assert.True(preview.Status == 200, preview.Body);
             Assert.Contains(preview.Json.GetProperty("sheets")[0].GetProperty("rows").EnumerateArray(), r => r.EnumerateArray().Any(c => c.GetString() == walk.Code));
             var before = (await ExportAsync(reader, walk, readerTarget, readerCookie, walk.Code)).ToList();
@@ -305,17 +199,17 @@ public class MasterDataJobTests(StandIns standIns)
             Assert.Equal("error", mistake.GetProperty("kind").GetString());
             Assert.Contains(mistake.GetProperty("issues").EnumerateArray(), i => i.GetProperty("field").GetString() == walk.Mistake.Path);
             var checkId = check.GetProperty("checkId").GetString();
-            var checkFile = await CallAsync(app, "GET", $"{route}/check/{checkId}/file", null, cookie);
+            var checkFile = await app.CallAsync("GET", $"{route}/check/{checkId}/file", null, cookie);
             Assert.True(checkFile.Status == 200, checkFile.Body);
-            using (var book = Book(checkFile.Bytes))
+            using (var book = checkFile.Workbook)
                 Assert.Contains(Rows(book.Worksheet(1)), r => r.GetValueOrDefault("__Status") == "Lỗi");
-            var refused = await CallAsync(app, "POST", route + "/jobs", new { CheckId = checkId }, cookie);
+            var refused = await app.CallAsync("POST", route + "/jobs", new { CheckId = checkId }, cookie);
             Assert.Equal(400, refused.Status);
 
-            var again = await CallAsync(app, "POST", route + "/check", Form(Fill(download.Bytes, walk, mistake: false), new { Target = target, Mode = "upsert" }), cookie);
-            var cancel = await CallAsync(app, "POST", $"{route}/check/{again.Json.GetProperty("checkId").GetString()}/cancel", null, cookie);
+            var again = await app.CallAsync("POST", route + "/check", Form(Fill(download.Bytes, walk, mistake: false), new { Target = target, Mode = "upsert" }), cookie);
+            var cancel = await app.CallAsync("POST", $"{route}/check/{again.Json.GetProperty("checkId").GetString()}/cancel", null, cookie);
             Assert.True(cancel.Status == 200, cancel.Body);
-            Assert.Contains((await WaitAsync(app, $"{route}/check/{again.Json.GetProperty("checkId").GetString()}", cookie)).GetProperty("status").GetString(), new[] { "CANCELLED", "DONE" });
+            Assert.Contains((await app.WaitAsync($"{route}/check/{again.Json.GetProperty("checkId").GetString()}", cookie)).GetProperty("status").GetString(), new[] { "CANCELLED", "DONE" });
 
             // The file mended: the import adds the new row and writes the edit.
             check = await CheckAsync(app, walk, target, cookie, Fill(download.Bytes, walk, mistake: false), "upsert");
@@ -323,11 +217,11 @@ public class MasterDataJobTests(StandIns standIns)
             var job = await ImportAsync(app, walk, cookie, check);
             Assert.True(job.GetProperty("status").GetString() == "COMPLETED" && job.GetProperty("created").GetInt32() == 1 && job.GetProperty("updated").GetInt32() == 1, job.ToString());
             var jobId = job.GetProperty("jobId").GetString();
-            var stop = await CallAsync(app, "POST", $"{route}/jobs/{jobId}/stop", null, cookie);
+            var stop = await app.CallAsync("POST", $"{route}/jobs/{jobId}/stop", null, cookie);
             Assert.True(stop.Status == 200 && stop.Json.GetProperty("status").GetString() == "COMPLETED", stop.Body);
-            var resultFile = await CallAsync(app, "GET", $"{route}/jobs/{jobId}/result", null, cookie);
+            var resultFile = await app.CallAsync("GET", $"{route}/jobs/{jobId}/result", null, cookie);
             Assert.True(resultFile.Status == 200, resultFile.Body);
-            using (var book = Book(resultFile.Bytes))
+            using (var book = resultFile.Workbook)
                 Assert.Equal(["Đã sửa", "Đã thêm"], Rows(book.Worksheet(1)).Select(r => r["__Status"]).Order());
             var after = await ExportAsync(reader, walk, readerTarget, readerCookie, walk.Code, walk.NewCode);
             foreach (var (sheet, path, value) in walk.Edit)
@@ -335,7 +229,7 @@ public class MasterDataJobTests(StandIns standIns)
             Assert.Contains(after, r => r.GetValueOrDefault(walk.Key) == walk.NewCode);
 
             // The undo workbook holds the values before the edit; imported again, it restores them.
-            var undo = await CallAsync(app, "GET", $"{route}/jobs/{jobId}/undo", null, cookie);
+            var undo = await app.CallAsync("GET", $"{route}/jobs/{jobId}/undo", null, cookie);
             Assert.True(undo.Status == 200, undo.Body);
             var restore = await CheckAsync(reader, walk, readerTarget, readerCookie, undo.Bytes, "edit");
             Assert.Equal("edit", Row(restore, walk.Code).GetProperty("kind").GetString());
@@ -358,7 +252,7 @@ public class MasterDataJobTests(StandIns standIns)
         var (cookie, target) = await SignInAsync(app, false);
         var stamp = Random.Shared.Next(100000, 999999).ToString(System.Globalization.CultureInfo.InvariantCulture);
         Walk Edit(string name) => new("items", "ItemCode", "ItemName", [], [], "", "U1", [("", "ItemName", name)], "", [], ("", ""));
-        var download = await CallAsync(app, "POST", "/api/master-data/items/download", new { Target = target, Mode = "edit", Source = "export", Filter = new { Codes = new[] { "U1" } } }, cookie);
+        var download = await app.CallAsync("POST", "/api/master-data/items/download", new { Target = target, Mode = "edit", Source = "export", Filter = new { Codes = new[] { "U1" } } }, cookie);
         Assert.True(download.Status == 200, download.Body);
 
         var first = await CheckAsync(app, Edit("Giấy lần một " + stamp), target, cookie, Fill(download.Bytes, Edit("Giấy lần một " + stamp), false), "edit");
@@ -374,7 +268,7 @@ public class MasterDataJobTests(StandIns standIns)
         Assert.Contains("sau lúc kiểm tra", row.GetProperty("message").GetString());
         Assert.Equal("Giấy lần hai " + stamp, (await ExportAsync(app, Edit(""), target, cookie, "U1")).Single()["ItemName"]);
 
-        var undo = await CallAsync(app, "GET", $"/api/master-data/items/jobs/{written.GetProperty("jobId").GetString()}/undo", null, cookie);
+        var undo = await app.CallAsync("GET", $"/api/master-data/items/jobs/{written.GetProperty("jobId").GetString()}/undo", null, cookie);
         await ImportAsync(app, Edit(""), cookie, await CheckAsync(app, Edit(""), target, cookie, undo.Bytes, "edit"));
         Assert.Equal("Giấy A4 (cái / hộp 12)", (await ExportAsync(app, Edit(""), target, cookie, "U1")).Single()["ItemName"]);
     }

@@ -13,8 +13,6 @@ public class SignInSettingsTests(StandIns standIns)
 {
     private const string Environment = "TEST";
 
-    private static SetupDatabaseRequest Hana => new("HANA", StandIns.DatabaseServer, StandIns.DatabaseUser, StandIns.DatabasePassword, false);
-
     /// <summary>PUT /api/settings/db with the HANA profile of the company database stand-in; answers its Id.</summary>
     private static async Task<string> SaveProfileAsync(App app)
     {
@@ -32,22 +30,11 @@ public class SignInSettingsTests(StandIns standIns)
         Url = standIns.ServiceLayerUrl.TrimEnd('/'), UserName = StandIns.SapUser, Password = StandIns.SapPassword,
     };
 
-    private static async Task<string> SignInAsync(App app, string connectionId)
-    {
-        var login = await app.CallAsync("POST", "/api/auth/login", new SapSignInRequest(connectionId, StandIns.SapUser, StandIns.SapPassword));
-        Assert.True(login.Status == 200, login.Body);
-        return App.CookieOf(login)!;
-    }
-
     [Fact]
     public async Task W1_FirstRunSetup_ThenSignIn_WrongPasswordRefusedWithSapsMessage_AndSignOutEndsTheSession()
     {
         using var app = new App(standIns);
-        var found = await app.CallAsync("POST", "/api/auth/setup/database", Hana);
-        Assert.True(found.Json.GetProperty("ok").GetBoolean(), found.Body);
-        var setup = await app.CallAsync("POST", "/api/auth/setup/server", new SetupServerRequest(Hana, [StandIns.Company, StandIns.OtherCompany],
-            standIns.ServiceLayerUrl.TrimEnd('/'), false, Environment, StandIns.Company, StandIns.SapUser, StandIns.SapPassword));
-        Assert.True(setup.Status == 200, setup.Body);
+        await app.SetupAsync(standIns.ServiceLayerUrl.TrimEnd('/'), Environment);
         // One connection per company, the URL normalised and no SAP user or password kept in the settings file.
         Assert.All(app.Services.GetRequiredService<DbConfigurationService>().GetServiceLayers(true),
             c => Assert.Equal((standIns.ServiceLayerUrl, "", ""), (c.Url, c.UserName, c.Password)));
@@ -60,7 +47,7 @@ public class SignInSettingsTests(StandIns standIns)
         Assert.Equal("login", wrong.Json.GetProperty("code").GetString());
         Assert.Contains("wrong user name or password", wrong.Json.GetProperty("detail").GetString());
 
-        var cookie = await SignInAsync(app, us);
+        var cookie = await app.SignInAsync(us);
         var me = (await app.CallAsync("GET", "/api/auth/me", cookie: cookie)).Json;
         Assert.True(me.GetProperty("authenticated").GetBoolean());
         Assert.Equal("Demo Trading Inc.", me.GetProperty("company").GetString());
@@ -95,7 +82,7 @@ public class SignInSettingsTests(StandIns standIns)
             (r.GetProperty("url").GetString(), r.GetProperty("dbConfigurationId").GetString(), r.GetProperty("userName").GetString(), r.GetProperty("hasPassword").GetBoolean())));
 
         // Signed in to one of them, the read-check tries each read source of that company.
-        var cookie = await SignInAsync(app, rows[0].GetProperty("id").GetString()!);
+        var cookie = await app.SignInAsync(rows[0].GetProperty("id").GetString()!);
         var check = await app.CallAsync("POST", "/api/settings/sap/read-check",
             new UdfSapTargetRow { Environment = Environment, HOST = StandIns.DatabaseServer, Name = StandIns.Company }, cookie);
         Assert.Equal(["Kết nối DB:ok", "Service Layer:ok", "DI API:skipped"],

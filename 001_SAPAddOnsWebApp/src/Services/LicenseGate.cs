@@ -12,7 +12,7 @@ public static class LicenseGate
     /// <summary>
     /// Những đường dẫn vẫn mở khi chưa có license dùng được: chính màn License, cập nhật (license định dạng mới cần
     /// bản mới), phiên bản đang chạy, đăng nhập / đăng xuất (superuser SAP của bản dùng chung cần đăng nhập để vào
-    /// màn License) và lệnh điều khiển của cửa sổ Verimport.
+    /// màn License) và lệnh điều khiển của cửa sổ SAP AddOns.
     /// </summary>
     private static readonly string[] Open =
     [
@@ -90,22 +90,22 @@ public static class LicenseGate
     private static string ProblemTitle(string? problem) => problem switch
     {
         "untrusted" => "License trên máy không kiểm được chữ ký",
-        "newer" => "License dùng định dạng mới hơn bản Verimport này",
+        "newer" => "License dùng định dạng mới hơn bản SAP AddOns này",
         "broken" => "File license trên máy bị hỏng",
         "foreign" => "License trên máy là của máy khác",
         "old" => "License trên máy cũ hơn license đã dùng",
         "host" => "License không dùng được với cách chạy này",
-        _ => "Verimport chưa kích hoạt trên máy này",
+        _ => "SAP AddOns chưa kích hoạt trên máy này",
     };
 
     private static string ProblemText(string? problem) => problem switch
     {
-        "untrusted" => "Bản Verimport này không kiểm được chữ ký của license. Tải bản Verimport mới nhất rồi kích hoạt lại.",
-        "newer" => "Cập nhật Verimport lên bản mới rồi mở lại.",
+        "untrusted" => "Bản SAP AddOns này không kiểm được chữ ký của license. Tải bản SAP AddOns mới nhất rồi kích hoạt lại.",
+        "newer" => "Cập nhật SAP AddOns lên bản mới rồi mở lại.",
         "broken" => "File license bị sửa hoặc không đầy đủ. Kích hoạt lại trên màn License.",
         "foreign" => "Kích hoạt lại trên màn License cho đúng máy này.",
         "old" => "Kích hoạt lại hoặc bấm Kiểm tra lại trên màn License để lấy license mới nhất.",
-        "host" => "Mở Verimport bằng cửa sổ Verimport (bản cá nhân) hoặc cài trên IIS theo hướng dẫn (bản dùng chung).",
-        _ => "Kích hoạt Verimport trên màn License.",
+        "host" => "Mở SAP AddOns bằng cửa sổ SAP AddOns (bản cá nhân) hoặc cài trên IIS theo hướng dẫn (bản dùng chung).",
+        _ => "Kích hoạt SAP AddOns trên màn License.",
     };
 }

@@ -15,7 +15,7 @@ public static class UpdateEndpoints
     /// </summary>
     public static void MapUpdateApi(this WebApplication app, bool launcher)
     {
-        // Trình cập nhật (IIS) và cửa sổ Verimport hỏi bản đang chạy, chưa đăng nhập.
+        // Trình cập nhật (IIS) và cửa sổ SAP AddOns hỏi bản đang chạy, chưa đăng nhập.
         app.MapGet("/api/app/version", (UpdateService updates) => Results.Ok(new { version = updates.Version }))
             .AllowAnonymous();
 
@@ -80,14 +80,14 @@ public static class UpdateEndpoints
             return Results.Ok(new { ok = true, status = updates.View(true) });
         }).AllowAnonymous();
 
-        // Cài gói đã tải lên: giao cho cửa sổ Verimport (bản cá nhân) hoặc tác vụ trên máy chủ (IIS).
+        // Cài gói đã tải lên: giao cho cửa sổ SAP AddOns (bản cá nhân) hoặc tác vụ trên máy chủ (IIS).
         app.MapPost("/api/update/install", (HttpContext http, UpdateService updates) =>
             Manage(http) ? Started(updates.Start(true, Port(http), By(http)), updates) : Locked(http)).AllowAnonymous();
 
         app.MapPost("/api/update/revert", (HttpContext http, UpdateService updates) =>
             Manage(http) ? Started(updates.Revert(Port(http), By(http)), updates) : Locked(http)).AllowAnonymous();
 
-        // Trên chính máy chạy Verimport, hoặc superuser SAP đang đăng nhập của bản dùng chung.
+        // Trên chính máy chạy SAP AddOns, hoặc superuser SAP đang đăng nhập của bản dùng chung.
         bool Manage(HttpContext http)
         {
             if (AppAuth.OnThisMachine(http, launcher)) return true;
@@ -102,10 +102,10 @@ public static class UpdateEndpoints
             {
                 error = team ? "admin" : null,
                 message = launcher
-                    ? "Mở Verimport từ cửa sổ Verimport."
+                    ? "Mở SAP AddOns từ cửa sổ SAP AddOns."
                     : team
                         ? "Cập nhật chỉ dành cho superuser SAP của công ty đang đăng nhập, hoặc làm trên chính máy chủ."
-                        : "Cập nhật chỉ làm được trên chính máy chạy Verimport."
+                        : "Cập nhật chỉ làm được trên chính máy chạy SAP AddOns."
             }, statusCode: 403);
         }
     }

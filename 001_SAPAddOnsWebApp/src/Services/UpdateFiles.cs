@@ -18,7 +18,7 @@ public static class UpdateFiles {
     /// <summary>
     /// Những mục trong thư mục dữ liệu không phải dữ liệu cài đặt nên không sao lưu và không bị khôi phục đè: bản sao
     /// lưu, gói cập nhật, nhật ký, giấy phép (khôi phục bản cũ sẽ mang giấy phép cũ về), khóa bảo vệ dữ liệu và khóa
-    /// của cửa sổ Verimport.
+    /// của cửa sổ SAP AddOns.
     /// </summary>
     static readonly string[] NotData = ["backups", "updates", "logs", "license", "keys", LauncherMode.KeyFile];
 
@@ -110,11 +110,11 @@ public static class UpdateFiles {
             <head>
             <meta charset="utf-8">
             <meta http-equiv="refresh" content="10">
-            <title>Verimport đang chuyển sang bản {{v}}</title>
+            <title>SAP AddOns đang chuyển sang bản {{v}}</title>
             <style>body{font-family:Segoe UI,Arial,sans-serif;margin:4rem auto;max-width:36rem;color:#1f2937}</style>
             </head>
             <body>
-            <h1>Verimport đang chuyển sang bản {{v}}</h1>
+            <h1>SAP AddOns đang chuyển sang bản {{v}}</h1>
             <p>Máy chủ đang thay chương trình, thường mất 1–3 phút. Trang tự tải lại khi xong; không cần làm gì thêm.</p>
             </body>
             </html>

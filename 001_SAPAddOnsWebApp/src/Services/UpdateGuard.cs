@@ -15,7 +15,7 @@ public static class UpdateGuard
             error = "updating",
             what,
             version = updates.Version,
-            message = "Verimport đang " + what + ", chưa gửi gì vào SAP. Thử lại sau ít phút.",
+            message = "SAP AddOns đang " + what + ", chưa gửi gì vào SAP. Thử lại sau ít phút.",
         };
     }
 }

@@ -214,7 +214,7 @@ public sealed partial class UpdateService {
         if (_job is { Phase: not "ready" } running)
             return new UpdateNotice("busy", "Máy đang làm một lệnh khác. Làm xong rồi kiểm tra lại.") { Version = running.Version };
         if (UpdateGate.What is { } what)
-            return new UpdateNotice("busy", "Verimport đang " + what + ". Chờ xong rồi kiểm tra lại.");
+            return new UpdateNotice("busy", "SAP AddOns đang " + what + ". Chờ xong rồi kiểm tra lại.");
         var writing = SapWriteActivity.Current;
         if (writing.Count > 0)
             return new UpdateNotice("writing", "Đang có lần ghi vào SAP. Chờ lần ghi xong rồi cập nhật.") { Writing = writing.ToList() };
