@@ -88,17 +88,7 @@ public sealed partial class DocumentImportService
         };
         if (string.Equals(dataMode, "JSON", StringComparison.OrdinalIgnoreCase))
         {
-            var text = (Convert.ToString(values.GetValueOrDefault("Payload"), CultureInfo.InvariantCulture) ?? "").Trim();
-            try
-            {
-                using var document = JsonDocument.Parse(text.Length > 0 ? text : "{}");
-                if (document.RootElement.ValueKind == JsonValueKind.Object) row.Payload = document.RootElement.GetRawText();
-                else Check(row, "Payload", null, "Cột Payload không phải một đối tượng JSON.");
-            }
-            catch (JsonException exception)
-            {
-                Check(row, "Payload", null, "Cột Payload không phải JSON hợp lệ: " + exception.Message);
-            }
+            ReadPayload(row, (Convert.ToString(values.GetValueOrDefault("Payload"), CultureInfo.InvariantCulture) ?? "").Trim());
             row.Error = ErrorText(row.Issues);
             return row;
         }
@@ -130,5 +120,20 @@ public sealed partial class DocumentImportService
         if (lines.Count > 0) payload["DocumentLines"] = new JsonArray(lines.Values.Select(l => (JsonNode)l).ToArray());
         row.Payload = payload.ToJsonString();
         return row;
+    }
+
+    /// <summary>Cột Payload (chế độ JSON): một đối tượng JSON, giữ nguyên văn bản; khác đi thì ghi lỗi cho dòng.</summary>
+    private static void ReadPayload(DocumentImportPayloadRow row, string text)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(text.Length > 0 ? text : "{}");
+            if (document.RootElement.ValueKind == JsonValueKind.Object) row.Payload = document.RootElement.GetRawText();
+            else Check(row, "Payload", null, "Cột Payload không phải một đối tượng JSON.");
+        }
+        catch (JsonException exception)
+        {
+            Check(row, "Payload", null, "Cột Payload không phải JSON hợp lệ: " + exception.Message);
+        }
     }
 }

@@ -105,17 +105,7 @@ public sealed partial class DocumentImportService
 
                 if (json)
                 {
-                    var text = DocumentWorkbook.Display(document.Header.GetValueOrDefault("Payload")).Trim();
-                    try
-                    {
-                        using var payload = JsonDocument.Parse(text.Length > 0 ? text : "{}");
-                        if (payload.RootElement.ValueKind == JsonValueKind.Object) row.Payload = payload.RootElement.GetRawText();
-                        else Check(row, "Payload", null, "Cột Payload không phải một đối tượng JSON.");
-                    }
-                    catch (JsonException exception)
-                    {
-                        Check(row, "Payload", null, "Cột Payload không phải JSON hợp lệ: " + exception.Message);
-                    }
+                    ReadPayload(row, DocumentWorkbook.Display(document.Header.GetValueOrDefault("Payload")).Trim());
                 }
                 else
                 {

@@ -9,30 +9,7 @@ public sealed partial class DocumentTemplateService
     private const string Line = "DocumentLines[0].";
 
     /// <summary>Bảng header của từng loại chứng từ; các khóa là mọi loại chứng từ template hỗ trợ.</summary>
-    private static readonly IReadOnlyDictionary<string, string> Tables = new Dictionary<string, string>(StringComparer.Ordinal)
-    {
-        ["Invoices"] = "OINV",
-        ["CreditNotes"] = "ORIN",
-        ["DeliveryNotes"] = "ODLN",
-        ["Returns"] = "ORDN",
-        ["Orders"] = "ORDR",
-        ["Quotations"] = "OQUT",
-        ["DownPayments"] = "ODPI",
-        ["PurchaseInvoices"] = "OPCH",
-        ["PurchaseCreditNotes"] = "ORPC",
-        ["PurchaseOrders"] = "OPOR",
-        ["PurchaseQuotations"] = "OPQT",
-        ["PurchaseDownPayments"] = "ODPO",
-        ["PurchaseDeliveryNotes"] = "OPDN",
-        ["PurchaseReturns"] = "ORPD",
-        ["InventoryGenExits"] = "OIGE",
-        ["InventoryGenEntries"] = "OIGN",
-        ["IncomingPayments"] = "ORCT",
-        ["VendorPayments"] = "OVPM",
-        ["IncomingPaymentsAccount"] = "ORCT",
-        ["VendorPaymentsAccount"] = "OVPM",
-        ["JournalEntries"] = "OJDT",
-    };
+    private static readonly IReadOnlyDictionary<string, string> Tables = SapApprovalService.HeaderTables;
 
     /// <summary>
     /// Bảng dòng: dòng tài khoản của phiếu theo tài khoản nằm ở bảng số 4 (RCT4, VPM4); các loại

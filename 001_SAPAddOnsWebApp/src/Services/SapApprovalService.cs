@@ -462,7 +462,7 @@ public sealed partial class SapApprovalService
         ["atdtGoodsIssue"] = 60,
     };
 
-    private static readonly Dictionary<string, string> HeaderTables = new(StringComparer.Ordinal)
+    internal static readonly Dictionary<string, string> HeaderTables = new(StringComparer.Ordinal)
     {
         ["Invoices"] = "OINV",
         ["CreditNotes"] = "ORIN",
