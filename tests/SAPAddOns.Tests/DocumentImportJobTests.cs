@@ -98,7 +98,7 @@ public class DocumentImportJobTests(StandIns standIns)
         Assert.Equal("oOrders", (await standIns.ReadServiceLayerAsync($"Drafts({draft.GetProperty("docEntry").GetString()})")).GetProperty("DocObjectCode").GetString());
 
         // A run stopped at once sends nothing after the document in hand.
-        var many = Enumerable.Range(1, 10).Select(n => new { ImportId = $"SO-1.{n}", Payload = so1 });
+        var many = Enumerable.Range(1, 40).Select(n => new { ImportId = $"SO-1.{n}", Payload = so1 });
         var started = await app.CallAsync("POST", "/api/documents/import/jobs", new { Target, DocumentType = "Orders", Rows = many, AsDraft = true }, cookie);
         var stopId = started.Json.GetProperty("jobId").GetString();
         Assert.True((await app.CallAsync("POST", $"/api/documents/import/jobs/{stopId}/stop", null, cookie)).Json.GetProperty("stopRequested").GetBoolean());
