@@ -289,14 +289,6 @@ public sealed partial class DocumentTemplateService
                 row++;
             }
         }
-        if (row == 2) sheet.Cell(2, 1).Value = "Các cột của template không có danh sách cần tra cứu.";
-        // Codes stay text, so "001" keeps its leading zeros.
-        sheet.Column(4).Style.NumberFormat.Format = "@";
-        sheet.Row(1).Style.Font.Bold = true;
-        sheet.SheetView.FreezeRows(1);
-        sheet.Columns().Width = 24;
-        sheet.Column(3).Width = 45;
-        sheet.Column(5).Width = 45;
-        sheet.Range(1, 1, Math.Max(2, row - 1), headings.Length).SetAutoFilter();
+        MasterDataService.FinishReferenceSheet(sheet, row, headings.Length, "Các cột của template không có danh sách cần tra cứu.");
     }
 }

@@ -155,7 +155,13 @@ public sealed partial class MasterDataService
                     n++;
                 }
             }
-        if (n == 2) ws.Cell(2, 1).Value = "Các cột của file không có danh mục cần tra cứu.";
+        FinishReferenceSheet(ws, n, headings.Length, "Các cột của file không có danh mục cần tra cứu.");
+    }
+
+    /// <summary>Closes a reference sheet whose rows end before row <paramref name="n"/>: placeholder, formats, filter.</summary>
+    internal static void FinishReferenceSheet(IXLWorksheet ws, int n, int columns, string empty)
+    {
+        if (n == 2) ws.Cell(2, 1).Value = empty;
         // The code column is formatted as text, so codes such as "001" keep their leading zeros.
         ws.Column(4).Style.NumberFormat.Format = "@";
         ws.Row(1).Style.Font.Bold = true;
@@ -165,7 +171,7 @@ public sealed partial class MasterDataService
         ws.Column(5).Width = 45;
         // The filter range spans at least two rows, so it stays valid when only the placeholder
         // row exists.
-        ws.Range(1, 1, Math.Max(2, n - 1), headings.Length).SetAutoFilter();
+        ws.Range(1, 1, Math.Max(2, n - 1), columns).SetAutoFilter();
     }
 
     internal static ParsedFile Parse(MasterDefinition definition, Stream stream)
