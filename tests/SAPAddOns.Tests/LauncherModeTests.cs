@@ -43,6 +43,8 @@ public class LauncherModeTests(StandIns standIns)
     {
         var launched = new Launched(standIns);
         using var app = launched.App;
+        // Read before the stop: once the host stops, Program's run ends and its services are disposed.
+        var stopping = app.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
 
         using (SapWriteActivity.Begin("Import chứng từ · SBODEMOVN (test)"))
         {
@@ -50,14 +52,14 @@ public class LauncherModeTests(StandIns standIns)
             Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
             var body = JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement;
             Assert.Contains("Import chứng từ · SBODEMOVN (test)", body.GetProperty("writing").EnumerateArray().Select(x => x.GetString()));
-            Assert.False(app.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
+            Assert.False(stopping.IsCancellationRequested);
         }
 
         var unsigned = await launched.Client.PostAsync("/api/launcher/stop", null);
         Assert.Equal(HttpStatusCode.Unauthorized, unsigned.StatusCode);
         var stopped = await launched.StopAsync();
         Assert.Equal(HttpStatusCode.OK, stopped.StatusCode);
-        Assert.True(app.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
+        Assert.True(stopping.IsCancellationRequested);
     }
 
     [Fact]
