@@ -24,7 +24,7 @@ public sealed class SapClientSignIn(ILogger<SapClientSignIn> logger)
     public async Task<(SapClientOpen Open, SapSignInResult? Failure)> ReadAsync(string uiConnectionString, CancellationToken cancellationToken)
     {
         if (!OperatingSystem.IsWindows())
-            return (Nothing, Fail("windows", "SAP đang mở chỉ dùng được trên Windows",
+            return (Nothing, SapSignInService.Fail("windows", "SAP đang mở chỉ dùng được trên Windows",
                 "Máy chạy ứng dụng không phải Windows nên không đọc được SAP Business One đang mở. Đăng nhập bằng Service Layer.", ""));
 
         var connection = new ServiceLayerConfiguration
@@ -38,7 +38,7 @@ public sealed class SapClientSignIn(ILogger<SapClientSignIn> logger)
             using var response = await client.GetAsync("ClientInfo", cancellationToken);
             var body = await response.Content.ReadAsStringAsync(cancellationToken);
             if (!response.IsSuccessStatusCode)
-                return (Nothing, Fail("refused", "Không đọc được SAP Business One đang mở",
+                return (Nothing, SapSignInService.Fail("refused", "Không đọc được SAP Business One đang mở",
                     "Mở SAP Business One trên máy này, đăng nhập công ty rồi bấm lại.", SapSignInService.SapMessage(body) ?? body));
             using var document = JsonDocument.Parse(body);
             string Text(string name) => document.RootElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
@@ -49,7 +49,7 @@ public sealed class SapClientSignIn(ILogger<SapClientSignIn> logger)
                                    || ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)
         {
             logger.LogWarning("Không đọc được SAP Business One đang mở: {Reason}", ex.Message);
-            return (Nothing, Fail("unreachable", "Không đọc được SAP Business One đang mở",
+            return (Nothing, SapSignInService.Fail("unreachable", "Không đọc được SAP Business One đang mở",
                 "Kiểm tra SAP Business One đang mở và ứng dụng chạy cùng phiên Windows, cùng mức quyền.", ex.Message));
         }
     }
@@ -66,7 +66,4 @@ public sealed class SapClientSignIn(ILogger<SapClientSignIn> logger)
             return $"SAP đang mở công ty {open.CompanyDb}, kết nối này là công ty {connection.SchemaName}.";
         return null;
     }
-
-    private static SapSignInResult Fail(string kind, string title, string text, string detail)
-        => new(false, kind, title, text, detail, "");
 }

@@ -107,7 +107,7 @@ public sealed class SapSignInService(ILogger<SapSignInService> logger)
         }
     }
 
-    private static SapSignInResult Fail(string kind, string title, string text, string detail)
+    internal static SapSignInResult Fail(string kind, string title, string text, string detail)
         => new(false, kind, title, text, detail, "");
 
     private static SapSignInResult Unreachable(ServiceLayerConfiguration connection, string detail)
@@ -161,7 +161,7 @@ public sealed class SapSignInService(ILogger<SapSignInService> logger)
         }
     }
 
-    private static string Short(string body)
+    internal static string Short(string body)
     {
         var text = (body ?? "").Trim();
         return text.Length <= 500 ? text : text[..500];

@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace SAP_AddOns_WebApp.Services;
 
 /// <summary>
@@ -50,10 +48,10 @@ public sealed class UdfLinkedLists(ISapReads reads)
             var result = await reads.ReadAsync("MdUserFieldLinks", SapReadArgs.List("tables", wanted), cancellationToken);
             foreach (var row in result.Rows)
             {
-                var table = Text(row, "TableName");
-                var name = Text(row, "Name");
-                var linkedTable = Text(row, "LinkedTable").TrimStart('@');
-                var linkedUdo = Text(row, "LinkedUDO");
+                var table = UdfLookupService.Text(row, "TableName");
+                var name = UdfLookupService.Text(row, "Name");
+                var linkedTable = UdfLookupService.Text(row, "LinkedTable").TrimStart('@');
+                var linkedUdo = UdfLookupService.Text(row, "LinkedUDO");
                 // Only fields that link somewhere get an entry; a field may link a table or a UDO.
                 if (table.Length == 0 || name.Length == 0 || (linkedTable.Length == 0 && linkedUdo.Length == 0))
                     continue;
@@ -100,7 +98,7 @@ public sealed class UdfLinkedLists(ISapReads reads)
             // Blank codes are dropped and a code read twice is kept once, in the order read.
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             List<(string Code, string Description)> values = [.. result.Rows
-                .Select(r => (Code: Text(r, "Code"), Description: Text(r, "Name")))
+                .Select(r => (Code: UdfLookupService.Text(r, "Code"), Description: UdfLookupService.Text(r, "Name")))
                 .Where(v => v.Code.Length > 0 && seen.Add(v.Code))];
             return values.Count == 0
                 ? new Rows(values, $"Cột {label}: {link.Target} chưa có mã nào; nhập tự do, SAP kiểm tra khi ghi.", false)
@@ -121,17 +119,10 @@ public sealed class UdfLinkedLists(ISapReads reads)
         var tables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var row in result.Rows)
         {
-            var code = Text(row, "Code");
+            var code = UdfLookupService.Text(row, "Code");
             if (code.Length > 0)
-                tables[code] = Text(row, "TableName").TrimStart('@');
+                tables[code] = UdfLookupService.Text(row, "TableName").TrimStart('@');
         }
         return _udoTables = tables;
     }
-
-    /// <summary>
-    /// A missing column or null value gives an empty string; numbers format with the invariant
-    /// culture.
-    /// </summary>
-    private static string Text(Dictionary<string, object?> row, string name) =>
-        row.TryGetValue(name, out var value) ? Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim() ?? "" : "";
 }

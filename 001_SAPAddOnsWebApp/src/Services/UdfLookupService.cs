@@ -198,6 +198,6 @@ public sealed class UdfLookupService(SapReadService reads)
     /// A missing column or null value gives an empty string, so callers never see null; numbers
     /// format with the invariant culture.
     /// </summary>
-    private static string Text(Dictionary<string, object?> row, string name) =>
+    internal static string Text(Dictionary<string, object?> row, string name) =>
         row.TryGetValue(name, out var value) ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)?.Trim() ?? "" : "";
 }
