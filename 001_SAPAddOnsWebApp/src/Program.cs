@@ -473,7 +473,7 @@ public partial class Program
             var matched = configuration.GetServiceLayers(false).Where(AppAuth.IsClient).FirstOrDefault(c => SapClientSignIn.Mismatch(open, c) == null);
             if (matched is null)
             {
-                var used = configuration.GetServiceLayers(false).Where(c => UdfCompanyService.NormalizeHost(c.Host) == UdfCompanyService.NormalizeHost(open.Server) && string.Equals(c.SchemaName, open.CompanyDb, StringComparison.OrdinalIgnoreCase)).Select(c => c.Environment).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var used = configuration.GetServiceLayers(false).Where(c => SapClientSignIn.Mismatch(open, c) == null).Select(c => c.Environment).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 var environment = "LOCAL";
                 for (var n = 2; used.Contains(environment); n++) environment = $"LOCAL {n}";
                 matched = configuration.AddServiceLayer(new ServiceLayerConfiguration

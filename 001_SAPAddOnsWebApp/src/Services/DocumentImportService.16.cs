@@ -98,13 +98,7 @@ public sealed partial class DocumentImportService
         foreach (var (column, value) in values)
         {
             if (value is null || column.Equals("ImportId", StringComparison.OrdinalIgnoreCase) || DocumentWorkbook.IsSystemField(column)) continue;
-            JsonNode? node = value switch
-            {
-                DateTime date => JsonValue.Create(date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
-                decimal number => JsonValue.Create((double)number),
-                string text => JsonValue.Create(text.Trim()),
-                _ => JsonSerializer.SerializeToNode(value),
-            };
+            var node = ExcelNode(value);
             var match = LinePathPattern.Match(column);
             if (match.Success)
             {

@@ -28,7 +28,7 @@ public static class LicenseGate
     {
         if (!request.Path.StartsWithSegments("/api")) return null;
         if (Open.Any(path => request.Path.StartsWithSegments(path))) return null;
-        if (status.Kind == "active" && status.Licence is not null && status.Evaluation is { Blocked: false }) return null;
+        if (Usable(status)) return null;
 
         var blocked = status.Evaluation is { Blocked: true } evaluation ? Reason(evaluation.Block) : null;
         return new
@@ -41,6 +41,10 @@ public static class LicenseGate
             message = blocked is null ? ProblemText(status.Problem) : BlockText(status),
         };
     }
+
+    /// <summary>License đang dùng được: "active", kiểm được và không bị chặn.</summary>
+    public static bool Usable(LicenseStatus status)
+        => status.Kind == "active" && status.Licence is not null && status.Evaluation is { Blocked: false };
 
     /// <summary>Mã lý do chặn cho giao diện; <c>null</c> khi không chặn.</summary>
     public static string? Reason(LicenseBlock block) => block switch

@@ -8,15 +8,12 @@ namespace SAP_AddOns_WebApp.Middleware;
 /// </summary>
 public static class LicenseGuard
 {
-    private static bool Usable(LicenseStatus status)
-        => status.Kind == "active" && status.Licence is not null && status.Evaluation is { Blocked: false };
-
     /// <summary>
     /// Đăng nhập bị khoá: license không dùng được và yêu cầu đến từ máy khác (bản dùng chung). Trên chính máy
     /// chạy ứng dụng thì không khoá, để còn mở được màn License.
     /// </summary>
     public static bool Locked(HttpRequest request, LicenseStatus status)
-        => !Usable(status) && !LauncherMode.IsLocalRequest(request.HttpContext);
+        => !LicenseGate.Usable(status) && !LauncherMode.IsLocalRequest(request.HttpContext);
 
     /// <summary>
     /// License không cho yêu cầu này đi tiếp: lệnh /api theo <see cref="LicenseGate.Refusal"/>; với
@@ -25,7 +22,7 @@ public static class LicenseGuard
     public static bool Expired(HttpRequest request, LicenseStatus status, bool pages = false)
         => request.Path.StartsWithSegments("/api")
             ? LicenseGate.Refusal(request, status) is not null
-            : pages && !Usable(status) && !SapAuthentication.LoginPath.Matches(request.Path);
+            : pages && !LicenseGate.Usable(status) && !SapAuthentication.LoginPath.Matches(request.Path);
 
     /// <summary>Thân câu trả lời 403 khi đăng nhập bị khoá theo license.</summary>
     public static object Detail(LicenseStatus status)
