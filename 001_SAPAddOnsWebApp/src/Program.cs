@@ -883,6 +883,7 @@ public partial class Program
                     fileName);
             }
             catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
+            catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
             catch (UdoImportException ex) { return Results.Json(new { error = ex.Message }, statusCode: ex.StatusCode); }
         });
         app.MapPost("/api/udo-import/validate", async (HttpRequest request, UdoDataImportService udoImports, CancellationToken cancellationToken) =>

@@ -885,10 +885,14 @@ public sealed class Company
             if (J.Str(document["CardCode"]) != cardCode) throw Fail.Invalid($"Invoice line {i + 1}: {target}({J.Str(line["DocEntry"])}) belongs to another business partner.");
             if (J.Str(document["DocumentStatus"]) != "bost_Open") throw Fail.Invalid($"Invoice line {i + 1}: {target}({J.Str(line["DocEntry"])}) is already closed.");
             var open = (J.Num(document["DocTotal"]) ?? 0) - (J.Num(document["PaidToDate"]) ?? 0);
-            var amount = J.Num(line["SumApplied"]) ?? open;
+            // A document in a foreign currency is held in its own currency, so it is paid by AppliedFC; a credit
+            // note may come with the sign of its balance, and its type gives the sign.
+            var applies = J.Str(document["DocCurrency"]) != Local && !J.Empty(line["AppliedFC"]) ? "AppliedFC" : "SumApplied";
+            var credit = target.Contains("CreditNote", StringComparison.Ordinal);
+            var amount = J.Num(line[applies]) is { } given ? (credit ? Math.Abs(given) : given) : open;
             if (amount > open + 0.005m) throw Fail.Invalid($"Invoice line {i + 1}: {amount} is more than the open amount {open} of {target}({J.Str(line["DocEntry"])}).");
-            line["SumApplied"] = amount;
-            applied += target.Contains("CreditNote", StringComparison.Ordinal) ? -amount : amount;
+            if (J.Empty(line[applies])) line[applies] = amount;
+            applied += credit ? -amount : amount;
             settles.Add((document, amount));
         }
         if (J.Str(obj["DocCurrency"]) == Local && applied > total + 0.005m)

@@ -825,8 +825,9 @@ INSERT INTO "OBTF" ("BatchNum", "TransId", "RefDate", "DueDate", "Memo", "Ref1",
     (2, 3, '2026-12-10', '2026-12-10', 'Trích trước lương tháng 12', 'JV-2612', 120000000, 'O', '2026-12-10');
 
 -- Rows the Service Layer stand-in holds under the same keys (stubs/ServiceLayer/Data/seed.json, SBODEMOVN):
--- sales orders 5-7 and A/R invoices 5-6 (the orders and invoices before them there mirror 3-4 here), a
--- batch with the nearest expiry in bin 01-B-01 and two free serials in bin 01-A-02.
+-- sales orders 5-7 and A/R invoices 5-6 (the orders before them there mirror 3-4 here; its A/R invoices 1-4,
+-- credit note, down payment, A/P invoices and journal entries 1-2 mirror those above), a batch with the
+-- nearest expiry in bin 01-B-01 and two free serials in bin 01-A-02.
 INSERT INTO "ORDR" ("DocEntry", "DocNum", "Series", "DocStatus", "DocDate", "DocDueDate", "TaxDate", "CardCode", "CardName", "NumAtCard",
     "DocCur", "DocRate", "DocTotal", "DocTotalFC", "VatSum", "SlpCode", "BPLId", "BPLName", "OwnerCode", "GroupNum", "CntctCode", "Comments",
     "ShipToCode", "PayToCode", "Address", "Address2", "JrnlMemo", "Project", "CreateDate", "UpdateDate", "UserSign") VALUES

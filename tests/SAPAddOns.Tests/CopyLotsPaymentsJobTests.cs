@@ -215,6 +215,50 @@ public class CopyLotsPaymentsJobTests(StandIns standIns)
         Assert.Equal(("bost_Open", 1000000d), (partly.GetProperty("DocumentStatus").GetString(), partly.GetProperty("PaidToDate").GetDouble()));
     }
 
+    /// <summary>Downloads the open items of these keys, fills the cash account (and the cells given), checks and posts
+    /// the file; gives the job.</summary>
+    private static async Task<JsonElement> PayAsync(App app, string cookie, string documentType, string[] keys, params (string Field, string Key, XLCellValue Value)[] cells)
+    {
+        var filter = new { DocumentType = documentType, Target, FromDate = "2026-11-01", ToDate = "2026-12-31" };
+        var workbook = await FileAsync(app, "POST", "/api/payments/reference/download", new { filter.DocumentType, Target, filter.FromDate, filter.ToDate, Keys = keys }, cookie);
+        var rows = Rows(workbook, "Dữ liệu").ToDictionary(r => r.Cells["DocumentLines[0].Key.ObjType"] + "-" + r.Cells["DocumentLines[0].Key.DocEntry"], r => r.Row);
+        var filled = Edit(workbook, "Dữ liệu", [.. rows.Values.Select(r => ("CashAccount", r, (XLCellValue)"111100")), .. cells.Select(c => (c.Field, rows[c.Key], c.Value))]);
+        var check = (await app.CallAsync("POST", "/api/payments/reference/check", Form(filled, filter), cookie)).Json;
+        Assert.Empty(Errors(check));
+        var started = await app.CallAsync("POST", "/api/payments/reference/jobs", new { Target, CheckId = check.GetProperty("checkId").GetString(), FileName = "pay.xlsx" }, cookie);
+        return await app.WaitAsync($"/api/documents/import/jobs/{started.Json.GetProperty("jobId").GetString()}", cookie);
+    }
+
+    private static async Task<(string, double)> PaidAsync(StandIns standIns, string entity)
+    {
+        var document = await standIns.ReadServiceLayerAsync(entity);
+        return (document.GetProperty("DocumentStatus").GetString()!, document.GetProperty("PaidToDate").GetDouble());
+    }
+
+    [Fact]
+    public async Task W9_VendorInvoiceAndJournalLine_PostedAsOneOutgoingPayment()
+    {
+        using var app = new App(standIns);
+        var job = await PayAsync(app, await SignInAsync(app), "VendorPayments", ["18-1-1", "30-2-1"]);
+        Assert.Equal(1, job.GetProperty("created").GetInt32());
+        var payment = await standIns.ReadServiceLayerAsync($"VendorPayments({job.GetProperty("results")[0].GetProperty("docEntry").GetString()})");
+        Assert.Equal(("V0001", 34200000d), (payment.GetProperty("CardCode").GetString(), payment.GetProperty("CashSum").GetDouble()));
+        Assert.Equal(["it_PurchaseInvoice", "it_JournalEntry"], payment.GetProperty("PaymentInvoices").EnumerateArray().Select(l => l.GetProperty("InvoiceType").GetString()));
+        Assert.Equal(("bost_Close", 33000000d), await PaidAsync(standIns, "PurchaseInvoices(1)"));
+    }
+
+    [Fact]
+    public async Task W9_CreditNoteNetsTheInvoice_ForeignInvoicePaidInPartInItsCurrency()
+    {
+        using var app = new App(standIns);
+        const string amount = "DocumentLines[0].SumApplied";
+        var job = await PayAsync(app, await SignInAsync(app), "IncomingPayments", ["13-1-1", "14-1-1", "13-3-1"], (amount, "13-3", 200));
+        Assert.Equal(2, job.GetProperty("created").GetInt32());
+        Assert.Equal(("bost_Close", 2200000d), await PaidAsync(standIns, "Invoices(1)"));
+        Assert.Equal(("bost_Close", 220000d), await PaidAsync(standIns, "CreditNotes(1)"));
+        Assert.Equal(("bost_Open", 200d), await PaidAsync(standIns, "Invoices(3)"));
+    }
+
     // ---------- rules the lot job rests on ----------
 
     [Fact]

@@ -200,6 +200,9 @@ public class UdfUdoJobTests(StandIns standIns)
         Assert.Equal(["@SAP_PROJ", "@SAP_PROJL"], Texts(udo.GetProperty("sheets"), "tableName"));
         Assert.Equal(["U_Task", "U_Hours"], Texts(udo.GetProperty("sheets")[1].GetProperty("fields"), "propertyName"));
 
+        var missing = await app.CallAsync("POST", "/api/udo-import/template", form with { UdoCode = "NOPE" }, s.Cookie);
+        Assert.Equal(400, missing.Status);
+        Assert.Contains("NOPE", missing.Json.GetProperty("error").GetString());
         var template = await app.CallAsync("POST", "/api/udo-import/template", form, s.Cookie);
         Assert.Equal(200, template.Status);
         using var book = template.Workbook;
