@@ -276,15 +276,21 @@ public sealed partial class DocumentImportService(
             string filter = $"DocEntry gt {lastEntry} and CardCode eq '{Text(json.RootElement, "CardCode").Replace("'", "''")}'"
                 + (draftCode is null ? "" : " and DocObjectCode eq '" + draftCode + "'");
             string time = DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture);
+            string reference = Text(json.RootElement, "NumAtCard"), date = Text(json.RootElement, "DocDate");
+            int? lines = json.RootElement.TryGetProperty("DocumentLines", out JsonElement payloadLines) && payloadLines.ValueKind == JsonValueKind.Array ? payloadLines.GetArrayLength() : null;
             string? next = entity + "?$filter=" + Uri.EscapeDataString(filter);
             for (int page = 0; page < 10 && next is { Length: > 0 }; page += 1)
             {
                 using JsonDocument probe = await GetJsonAsync(client, session, configured.Environment, next);
-                // Unlike FindCopiedAsync, the first document returned for this card after the
-                // baseline is taken as ours, with no line matching. Any other create for the same
-                // card in that window would also confirm it.
+                // Unlike FindCopiedAsync, there is no base-line link to match, so a document for
+                // this card after the baseline counts as ours only when its NumAtCard, DocDate and
+                // line count match the payload.
                 foreach (JsonElement created in probe.RootElement.GetProperty("value").EnumerateArray())
                 {
+                    if (reference.Length > 0 && Text(created, "NumAtCard") != reference) { continue; }
+                    if (date.Length >= 10 && !Text(created, "DocDate").StartsWith(date[..10], StringComparison.Ordinal)) { continue; }
+                    if (lines is not null && !(created.TryGetProperty("DocumentLines", out JsonElement createdLines)
+                        && createdLines.ValueKind == JsonValueKind.Array && createdLines.GetArrayLength() == lines)) { continue; }
                     return (client, session, outcome with { Status = "CREATED", DocEntry = Text(created, "DocEntry"), DocNum = Text(created, "DocNum"), Error = "", Detail = $"Đã xác nhận bằng đối soát lúc {time}: SAP đã tạo chứng từ. {outcome.Detail}" });
                 }
                 next = probe.RootElement.TryGetProperty("odata.nextLink", out JsonElement nextLink)
