@@ -120,7 +120,7 @@ public sealed class DocumentValueMapper
         // Issues report line fields without the "DocumentLines[0]." prefix, while lookups still
         // use the full path.
         var field = path.StartsWith("DocumentLines[0].", StringComparison.Ordinal) ? path["DocumentLines[0].".Length..] : path;
-        var dataType = _dataTypes.GetValueOrDefault(path, "");
+        var dataType = _dataTypes.GetValueOrDefault(path) ?? "";
 
         if (EnumOptions(path, dataType) is { } options)
         {
