@@ -333,24 +333,28 @@ public sealed partial class MasterDataService
         // A job is linked to a plan by reference. A second start for the same check returns the
         // job that is already running. Once that job has finished, the plan cannot be written
         // again, so a re-upload is needed.
-        var existing = _jobs.Values.FirstOrDefault(j => ReferenceEquals(j.Plan, plan));
-        if (existing != null)
+        WriteJob job;
+        lock (plan)
         {
-            if (existing.Status == "RUNNING") return ToResponse(existing, false);
-            throw new ArgumentException("Kết quả kiểm tra này đã được ghi. Tải file lên lại để kiểm tra với dữ liệu SAP hiện tại (" + plan.Def.Noun + " đã ghi sẽ được bỏ qua).");
-        }
-        var job = new WriteJob
-        {
-            Plan = plan,
-            Rows = plan.Items.Select(i => (i, new MasterJobRow
+            var existing = _jobs.Values.FirstOrDefault(j => ReferenceEquals(j.Plan, plan));
+            if (existing != null)
             {
-                ImportId = i.ImportId, RowNumber = i.Row, Kind = i.Kind, Code = i.Code, Name = i.Name,
-                Scope = i.ScopeText,
-                Status = i.Kind is "add" or "edit" ? "PENDING" : "",
-                Message = i.Kind == "same" ? "Không đổi so với SAP: không ghi." : i.Skip,
-            })).ToList(),
-        };
-        _jobs[job.Id] = job;
+                if (existing.Status == "RUNNING") return ToResponse(existing, false);
+                throw new ArgumentException("Kết quả kiểm tra này đã được ghi. Tải file lên lại để kiểm tra với dữ liệu SAP hiện tại (" + plan.Def.Noun + " đã ghi sẽ được bỏ qua).");
+            }
+            job = new WriteJob
+            {
+                Plan = plan,
+                Rows = plan.Items.Select(i => (i, new MasterJobRow
+                {
+                    ImportId = i.ImportId, RowNumber = i.Row, Kind = i.Kind, Code = i.Code, Name = i.Name,
+                    Scope = i.ScopeText,
+                    Status = i.Kind is "add" or "edit" ? "PENDING" : "",
+                    Message = i.Kind == "same" ? "Không đổi so với SAP: không ghi." : i.Skip,
+                })).ToList(),
+            };
+            _jobs[job.Id] = job;
+        }
         var writing = SapWriteActivity.Begin("Import " + job.Plan.Def.Noun);
         // The write runs in the background and is not awaited. The activity handle is disposed
         // inside the task, so it covers the whole write, not just this request.
