@@ -186,7 +186,7 @@ public static class MasterDataSql
     static string Literal(object? value, bool hana) => value switch
     {
         int number => number.ToString(CultureInfo.InvariantCulture),
-        string text => "'" + text.Replace("'", "''", StringComparison.Ordinal) + "'",
+        string text => (hana ? "'" : "N'") + text.Replace("'", "''", StringComparison.Ordinal) + "'",
         DateTime date => "'" + date.ToString(hana ? "yyyy-MM-dd" : "yyyyMMdd", CultureInfo.InvariantCulture) + "'",
         _ => throw new ArgumentException("Kiểu giá trị không hỗ trợ.")
     };
