@@ -106,12 +106,14 @@ public class DocumentImportJobTests(StandIns standIns)
         Assert.Equal("STOPPED", stopped.GetProperty("status").GetString());
         Assert.True(stopped.GetProperty("notSent").GetInt32() > 0);
 
-        // Approval note: the company's sales-order template has terms, so these orders may need approval.
+        // Approval note: the company's sales-order template has terms, so these orders may need approval;
+        // a template whose users do not include the connecting user does not count.
         var note = await app.CallAsync("POST", "/api/documents/approval-note", new { Target, DocumentType = "Orders",
             Documents = ready.Take(2).Select(r => new { ImportId = r.GetProperty("importId").GetString(), Payload = r.GetProperty("payload").GetString() }) }, cookie);
         Assert.Equal("maybe", note.Json.GetProperty("level").GetString());
         Assert.Equal(2, note.Json.GetProperty("maybe").GetInt32());
         Assert.Contains("Duyệt đơn bán hàng lớn", note.Json.GetProperty("message").GetString());
+        Assert.DoesNotContain("Duyệt đơn bán hàng của kho", note.Json.GetProperty("message").GetString());
     }
 
     [Fact]

@@ -418,6 +418,10 @@ public sealed partial class SapApprovalService
                 }
                 var forUser = key is not null
                     && template.GetProperty("ApprovalTemplateUsers").EnumerateArray().Any(u => u.GetProperty("UserID").GetInt32() == key);
+                if (!forUser)
+                {
+                    continue;
+                }
                 templates.Add(new Template(
                     template.GetProperty("Code").GetInt32(),
                     template.GetProperty("Name").GetString() ?? "",
