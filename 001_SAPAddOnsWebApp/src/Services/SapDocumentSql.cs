@@ -217,9 +217,12 @@ public static class SapDocumentSql
             ApplyNullMask(headers, headerNames);
         }
         bool more = headers.Count > request.Limit;
-        // When more is true, headers are returned without reading any lines and every
-        // DocumentLines array is empty. Partner lookups never read lines either.
-        if (request.Fields == SapDocumentFields.Partners || more)
+        if (more)
+        {
+            headers.RemoveRange(request.Limit, headers.Count - request.Limit);
+        }
+        // Partner lookups never read lines.
+        if (request.Fields == SapDocumentFields.Partners)
         {
             return (headers.Select(h => Document(h, [])).ToList(), more);
         }
@@ -251,7 +254,7 @@ public static class SapDocumentSql
             .GroupBy(l => Convert.ToInt32(l["DocEntry"], CultureInfo.InvariantCulture))
             .ToDictionary(g => g.Key, g => g.ToList());
         return (headers.Select(h => Document(h,
-            byEntry.GetValueOrDefault(Convert.ToInt32(h["DocEntry"], CultureInfo.InvariantCulture)) ?? [])).ToList(), false);
+            byEntry.GetValueOrDefault(Convert.ToInt32(h["DocEntry"], CultureInfo.InvariantCulture)) ?? [])).ToList(), more);
     }
 
     // One '1'/'0' flag per selected expression, so NULLs survive a read without parameters.
