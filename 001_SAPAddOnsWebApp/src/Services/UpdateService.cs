@@ -333,10 +333,11 @@ public sealed partial class UpdateService {
         var wrong = Preflight(size);
         if (wrong != null) return (null, wrong);
 
-        var zip = Path.Combine(_updates, UploadName + ".zip");
-        // Each upload unpacks into its own GUID-named folder, so a concurrent upload cannot unpack
-        // over this one.
-        var folder = Path.Combine(_updates, UploadName + "-" + Guid.NewGuid().ToString("N"));
+        var id = Guid.NewGuid().ToString("N");
+        var zip = Path.Combine(_updates, UploadName + "-" + id + ".zip");
+        // Each upload saves and unpacks into its own GUID-named zip and folder, so a concurrent
+        // upload cannot overwrite this one.
+        var folder = Path.Combine(_updates, UploadName + "-" + id);
         // This placeholder job marks the upload as in progress; the version stays "?" until the
         // manifest has been read.
         var failed = new Job("upload", "?", size);
@@ -369,7 +370,7 @@ public sealed partial class UpdateService {
                 // If another command replaced the job while this upload was being read, this
                 // upload is dropped so it cannot overwrite the other command's state.
                 if (!ReferenceEquals(stored, failed)) {
-                    UpdateFiles.Delete(folder);
+                    Cleanup();
                     return (null, stored is { Phase: "ready" } other ? new UpdateNotice("busy", "Đã có gói cập nhật sẵn sàng cho bản " + other.Version + ". Khởi động để máy chủ dùng bản đó, không thì loại bỏ rồi tải lại gói cần thiết.") : new UpdateNotice("busy", "Máy đang làm một lệnh khác. Làm xong rồi kiểm tra lại."));
                 }
                 failed.Version = manifest.Version;
