@@ -38,8 +38,11 @@ namespace SapAddOnsLauncher
                 any.Stop();
             }
 
-            // This overwrites the whole file, so the port line is the only one left in it.
-            File.WriteAllText(paths.SettingsPath, "port=" + c.Port + Environment.NewLine);
+            // Other lines in the file are kept; any old port line is replaced by the new one.
+            string[] lines = File.Exists(paths.SettingsPath) ? File.ReadAllLines(paths.SettingsPath) : new string[0];
+            File.WriteAllLines(paths.SettingsPath,
+                lines.Where(l => !l.StartsWith("port=", StringComparison.OrdinalIgnoreCase))
+                     .Concat(new[] { "port=" + c.Port }));
             return c;
         }
 
