@@ -167,7 +167,7 @@ public sealed partial class DocumentImportService
                 {
                     voucherList = await VoucherTakesListAsync(client, session, configured.Environment);
                     if (configured.ConnectionMethod != "DI_API")
-                        lastVoucher = await CountReBalanceIncomingPaymentsAsync(target);
+                        lastVoucher = await LastJournalVoucherAsync(target);
                 }
             }
             int? lastEntry = null;

@@ -178,7 +178,7 @@ namespace SAP_AddOns_WebApp.Services
         /// <summary>Reads the BatchNum of the last journal voucher (0 when there is none).
         /// null = no read service or the LastJournalVoucher read failed, so the dialog
         /// falls back to the manual-confirm panel.</summary>
-        public async Task<int?> CountReBalanceIncomingPaymentsAsync(UdfSapTargetRow? target, CancellationToken cancellationToken = default)
+        public async Task<int?> LastJournalVoucherAsync(UdfSapTargetRow? target, CancellationToken cancellationToken = default)
         {
             // Without a read service the result is null, not 0, so callers can tell "unknown" from
             // "no journal yet".
