@@ -153,11 +153,11 @@ public sealed partial class MasterDataService
         return rows.Count(((PlanItem Item, MasterJobRow Row) r) => r.Row.Status == status);
     }
 
-    internal static int? FindColumn(ClosedXML.Excel.IXLWorksheet sheet, string path)
+    internal static int? FindColumn(IXLWorksheet sheet, string path)
     {
         // Row 1 holds the field paths that identify columns; headers are trimmed before the exact,
         // case-sensitive comparison, and the first match wins.
-        return (from c in ((IXLRangeBase)sheet.Row(1)).CellsUsed()
+        return (from c in sheet.Row(1).CellsUsed()
                 where c.GetString().Trim() == path
                 select c).FirstOrDefault()?.Address.ColumnNumber;
     }
@@ -172,12 +172,12 @@ public sealed partial class MasterDataService
 
         // A new column goes right after the last used cell in row 1, or into column 1 on an empty
         // sheet; row 1 gets the field path used for lookup and row 2 the bold label.
-        int num = (((IXLRangeBase)main.Row(1)).LastCellUsed()?.Address.ColumnNumber ?? 0) + 1;
-        main.Cell(1, num).Value = field;
-        main.Cell(2, num).Value = label;
-        main.Cell(2, num).Style.Font.Bold = true;
-        main.Column(num).Width = width;
-        return num;
+        int column = (main.Row(1).LastCellUsed()?.Address.ColumnNumber ?? 0) + 1;
+        main.Cell(1, column).Value = field;
+        main.Cell(2, column).Value = label;
+        main.Cell(2, column).Style.Font.Bold = true;
+        main.Column(column).Width = width;
+        return column;
     }
 
     private sealed class CheckRun
