@@ -124,36 +124,14 @@ public sealed partial class MasterDataService
 
         internal string TextOf(string k)
         {
-            MasterDataService.Mapped o;
-            bool flag = !this.mappedRow.TryGetValue(k, out o);
-            string result;
-            if (flag)
-            {
-                result = "";
-            }
-            else
-            {
-                result = o.Value ?? "";
-            }
-            return result;
+            return this.mappedRow.TryGetValue(k, out MasterDataService.Mapped o) ? o.Value ?? "" : "";
         }
 
         internal bool IsBlank(string k)
         {
-            MasterDataService.Mapped o;
-            bool flag = this.mappedRow.TryGetValue(k, out o);
-            bool result;
-            if (flag)
-            {
-                // A mapped property whose value is null or empty counts as blank, the same as an
-                // unmapped one.
-                result = (o.Value ?? "").Length == 0;
-            }
-            else
-            {
-                result = true;
-            }
-            return result;
+            // A mapped property whose value is null or empty counts as blank, the same as an
+            // unmapped one.
+            return !this.mappedRow.TryGetValue(k, out MasterDataService.Mapped o) || (o.Value ?? "").Length == 0;
         }
 
         internal string ValueOf(string p)
@@ -209,21 +187,12 @@ public sealed partial class MasterDataService
 
         internal string Pick(string property, string whenNew)
         {
-            MasterDataService.Mapped winner;
             // A value that failed mapping counts as absent. A new record then takes the caller's
             // default, and an existing record keeps its current value rather than the rejected
             // one.
-            bool flag = !this.values.TryGetValue(property, out winner) || winner.Problem != null;
-            string result;
-            if (flag)
-            {
-                result = (this.adding ? whenNew : MasterDataService.SapValue(this.definition, this.current, this.definition.Main, this.definition.MainField(property), this.current));
-            }
-            else
-            {
-                result = winner.Value;
-            }
-            return result;
+            return !this.values.TryGetValue(property, out MasterDataService.Mapped winner) || winner.Problem != null
+                ? (this.adding ? whenNew : MasterDataService.SapValue(this.definition, this.current, this.definition.Main, this.definition.MainField(property), this.current))
+                : winner.Value;
         }
 
         internal bool Changes(string property, string value)
@@ -333,17 +302,9 @@ public sealed partial class MasterDataService
             JsonElement c = default;
             // Scope is the dimension number for centers only. Every other type, and any center
             // without a numeric dimension, gets the empty scope, so all of those share one scope.
-            bool flag = !this.centers || !o.TryGetProperty("InWhichDimension", out c) || c.ValueKind != JsonValueKind.Number;
-            string result;
-            if (flag)
-            {
-                result = "";
-            }
-            else
-            {
-                result = c.GetInt64().ToString(CultureInfo.InvariantCulture);
-            }
-            return result;
+            return !this.centers || !o.TryGetProperty("InWhichDimension", out c) || c.ValueKind != JsonValueKind.Number
+                ? ""
+                : c.GetInt64().ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -352,22 +313,10 @@ public sealed partial class MasterDataService
         /// </summary>
         internal (string, string, string, string) Existing(JsonElement o)
         {
-            string text = MasterDataService.JsonString(o, this.definition.KeyProperty);
-            string item = text ?? "";
-            string text2 = MasterDataService.JsonString(o, this.definition.NameProperty);
-            string item2 = text2 ?? "";
-            string item3;
-            bool flag = this.property.Length != 0;
-            if (flag)
-            {
-                string text3 = MasterDataService.JsonString(o, this.property);
-                item3 = (text3 ?? "");
-            }
-            else
-            {
-                item3 = "";
-            }
-            return (item, item2, item3, this.ScopeOf(o));
+            string key = MasterDataService.JsonString(o, this.definition.KeyProperty) ?? "";
+            string name = MasterDataService.JsonString(o, this.definition.NameProperty) ?? "";
+            string value = this.property.Length != 0 ? MasterDataService.JsonString(o, this.property) ?? "" : "";
+            return (key, name, value, this.ScopeOf(o));
         }
     }
 
@@ -411,8 +360,7 @@ public sealed partial class MasterDataService
 
         internal bool ValueRepeated(MasterDataService.PlanItem o)
         {
-            bool flag = !ReferenceEquals(o, this.itemScope.item);
-            if (flag)
+            if (!ReferenceEquals(o, this.itemScope.item))
             {
                 // Items with no entry in valueOf have no value to compare and never count as
                 // repeats.
@@ -432,14 +380,14 @@ public sealed partial class MasterDataService
 
         internal MasterDataService.SeriesRow ToSeries(Dictionary<string, object> r)
         {
-            bool flag = MasterDataService.RowString(r, "IsManual") == "tYES";
-            int num = MasterDataService.RowNumber(r, "NumSize");
+            bool manual = MasterDataService.RowString(r, "IsManual") == "tYES";
+            int size = MasterDataService.RowNumber(r, "NumSize");
             // A manual series has no generated number, so its preview is empty. Otherwise the
             // preview is prefix, next number and suffix, with the number left-padded with zeros to
             // NumSize when NumSize is positive: NumSize 5, NextNumber 42, prefix "IN" gives
             // "IN00042". A NumSize of zero or less leaves the number unpadded, and a number longer
             // than NumSize is never cut.
-            return new MasterDataService.SeriesRow(MasterDataService.RowNumber(r, "Series"), MasterDataService.RowString(r, "SeriesName"), MasterDataService.RowString(r, "DocSubType"), MasterDataService.RowString(r, "Locked") == "tYES", flag, flag ? "" : (MasterDataService.RowString(r, "Prefix") + ((num > 0) ? MasterDataService.RowNumber(r, "NextNumber").ToString(CultureInfo.InvariantCulture).PadLeft(num, '0') : MasterDataService.RowNumber(r, "NextNumber").ToString(CultureInfo.InvariantCulture)) + MasterDataService.RowString(r, "Suffix")), true, this.defaultBySubType);
+            return new MasterDataService.SeriesRow(MasterDataService.RowNumber(r, "Series"), MasterDataService.RowString(r, "SeriesName"), MasterDataService.RowString(r, "DocSubType"), MasterDataService.RowString(r, "Locked") == "tYES", manual, manual ? "" : (MasterDataService.RowString(r, "Prefix") + ((size > 0) ? MasterDataService.RowNumber(r, "NextNumber").ToString(CultureInfo.InvariantCulture).PadLeft(size, '0') : MasterDataService.RowNumber(r, "NextNumber").ToString(CultureInfo.InvariantCulture)) + MasterDataService.RowString(r, "Suffix")), true, this.defaultBySubType);
         }
     }
 
