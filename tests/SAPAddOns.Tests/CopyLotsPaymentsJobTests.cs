@@ -7,7 +7,7 @@ using static SAPAddOns.Tests.Workbooks;
 namespace SAPAddOns.Tests;
 
 /// <summary>
-/// Issue 11: W7 document copy, W8 lots, W9 payment reference, from the back end's start behind the licence gate,
+/// Jobs W7 document copy, W8 lots, W9 payment reference, from the back end's start behind the licence gate,
 /// signed in with a HANA database profile (company DB on PostgreSQL) and the Service Layer stand-in. Documents are
 /// read from the database and written through the Service Layer; both seeds hold orders 5-7 and invoices 5-6.
 /// </summary>

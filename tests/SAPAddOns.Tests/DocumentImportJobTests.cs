@@ -9,7 +9,7 @@ using static SAPAddOns.Tests.Workbooks;
 
 namespace SAPAddOns.Tests;
 
-/// <summary>Issue 10 (job W6): documents imported from Excel — template, stored procedure, preview, check,
+/// <summary>Job W6: documents imported from Excel — template, stored procedure, preview, check,
 /// import job (or drafts), stop, result workbook, approval note — signed in against the Service Layer stand-in
 /// with the HANA (PostgreSQL) database profile, each route called behind the licence gate.</summary>
 [Collection("stand-ins")]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SAPAddOns.Tests;
 
-/// <summary>Issue 6: the back end started by the launcher (Launcher:Enabled, the launcher's shared key in the
+/// <summary>The back end started by the launcher (Launcher:Enabled, the launcher's shared key in the
 /// data folder): the signed /mo link, the stop the launcher asks for, and the licence host it reports.</summary>
 [Collection("stand-ins")]
 public class LauncherModeTests(StandIns standIns)

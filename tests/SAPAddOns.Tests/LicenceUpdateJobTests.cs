@@ -17,7 +17,7 @@ using Xunit;
 
 namespace SAPAddOns.Tests;
 
-/// <summary>Issue 12: jobs W11 (licence), W12 (update, --cap-nhat) and W13 (--di-worker) on a machine with no
+/// <summary>Jobs W11 (licence), W12 (update, --cap-nhat) and W13 (--di-worker) on a machine with no
 /// licence, and the rules they rest on. No key is made, trusted or installed.</summary>
 [Collection("stand-ins")]
 public class LicenceUpdateJobTests(StandIns standIns)

@@ -6,7 +6,7 @@ using static SAPAddOns.Tests.Workbooks;
 namespace SAPAddOns.Tests;
 
 /// <summary>
-/// Issue 9: job W5, master data (items, business partners, cost centers), from the app Program builds, behind the licence
+/// Job W5, master data (items, business partners, cost centers), from the app Program builds, behind the licence
 /// gate, signed in against the Service Layer stand-in, with and without the HANA database profile.
 /// </summary>
 [Collection("stand-ins")]

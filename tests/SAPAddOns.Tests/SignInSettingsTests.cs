@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SAPAddOns.Tests;
 
-/// <summary>Issue 7: jobs W1 (sign-in, first-run setup, sign-out) and W2 (connection settings) through the stand-ins.</summary>
+/// <summary>Jobs W1 (sign-in, first-run setup, sign-out) and W2 (connection settings) through the stand-ins.</summary>
 [Collection("stand-ins")]
 public class SignInSettingsTests(StandIns standIns)
 {

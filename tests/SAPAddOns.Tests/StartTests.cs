@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SAPAddOns.Tests;
 
-/// <summary>Issue 6: the back end that Program builds starts, and the licence view answers with no licence.</summary>
+/// <summary>The back end that Program builds starts, and the licence view answers with no licence.</summary>
 [Collection("stand-ins")]
 public class StartTests(StandIns standIns)
 {

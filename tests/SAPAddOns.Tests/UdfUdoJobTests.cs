@@ -6,7 +6,7 @@ using static SAPAddOns.Tests.Workbooks;
 namespace SAPAddOns.Tests;
 
 /// <summary>
-/// Issue 8: jobs W3 (user-defined fields in several companies), W4 (user-defined fields from Excel) and
+/// Jobs W3 (user-defined fields in several companies), W4 (user-defined fields from Excel) and
 /// W10 (user table / UDO data from Excel), from the app Program builds, behind the licence gate, signed
 /// in against the Service Layer stand-in.
 /// </summary>
