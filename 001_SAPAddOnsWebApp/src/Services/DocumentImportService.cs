@@ -75,7 +75,7 @@ public sealed partial class DocumentImportService(
     private const string JournalVoucherMarker = "Journal Voucher";
     private const string CashFlowField = "CashFlowLineItemID";
 
-    // Service Layer reads only; mutating requests stay with SAP.SendAsync (rule 6.10).
+    // Service Layer reads only; mutating requests stay with SAP.SendAsync.
     private static async Task<JsonDocument> GetJsonAsync(HttpClient client, string session, string environment, string endpoint)
     {
         using HttpRequestMessage message = new(HttpMethod.Get, endpoint);
@@ -107,7 +107,7 @@ public sealed partial class DocumentImportService(
             // line-count test below is skipped rather than requiring drafts with zero lines.
             int? lines = root.TryGetProperty("DocumentLines", out JsonElement draftLines) && draftLines.ValueKind == JsonValueKind.Array ? draftLines.GetArrayLength() : null;
             // Pending drafts are visible only to their owner, so a duplicate by another
-            // account is invisible here and remains SAP's pending-draft rule (rule 6.15).
+            // account is invisible here and remains SAP's pending-draft rule.
             // claimed drafts include others that may be identical: never pick one.
             string filter = $"DocEntry gt {lastDraft} and DocObjectCode eq '{MarketingDocumentTypes.ObjectCodes[documentType]}'"
                 + (card.Length > 0 ? " and CardCode eq '" + card.Replace("'", "''") + "'" : "");
@@ -149,7 +149,7 @@ public sealed partial class DocumentImportService(
                     Detail = "SAP lưu chứng từ thành nháp chờ duyệt (Service Layer trả: " + outcome.Detail + ")" };
             }
             // Several identical unapproved drafts: we cannot tell which one is this document,
-            // so reported as uncertain (rules 12.9, 12.11).
+            // so reported as uncertain.
             if (matches.Count > 1)
             {
                 return outcome with { Status = "UNKNOWN", Error = $"SAP có {matches.Count} nháp chờ duyệt giống chứng từ này (số nháp {string.Join(", ", matches)}) nên chưa xác định được nháp nào là của chứng từ này. Kiểm tra trong SAP trước khi import lại." };
@@ -174,7 +174,7 @@ public sealed partial class DocumentImportService(
     // odata.nextLink.
     private static async Task<(string DocEntry, string DocNum)?> FindCopiedAsync(HttpClient client, string session, string environment, string entity, string? draftCode, int after, string cardCode, int baseType, int baseEntry)
     {
-        // Scope by object code too, otherwise an A/R invoice's new entry can exceed a Marketing Document's old cursor (rule 6.12.14).
+        // Scope by object code too, otherwise an A/R invoice's new entry can exceed a Marketing Document's old cursor.
         string filter = $"DocEntry gt {after} and CardCode eq '{cardCode.Replace("'", "''")}'"
             + (draftCode is null ? "" : " and DocObjectCode eq '" + draftCode + "'");
         string? next = entity + "?$filter=" + Uri.EscapeDataString(filter);
