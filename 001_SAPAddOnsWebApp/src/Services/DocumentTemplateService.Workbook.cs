@@ -176,7 +176,7 @@ public sealed partial class DocumentTemplateService
             var guide = DocumentWorkbook.WriteSheet(wb, "Ví dụ", columns, true, samples, bandTitles: titles);
             // The data sheet gets balance formulas for 2000 rows; the sample sheet only for its
             // sample rows.
-            if (journal) { DocumentWorkbook.WriteJournalBalance(data, columns,2000); DocumentWorkbook.WriteJournalBalance(guide, columns, samples.Count); }
+            if (journal) { DocumentWorkbook.WriteJournalBalance(data, columns, DocumentWorkbook.JournalFormulaRows); DocumentWorkbook.WriteJournalBalance(guide, columns, samples.Count); }
             // The note sits one row below the last sample, with sample rows assumed to start after
             // row 4.
             var note = guide.Cell(4 + samples.Count + 1, 1);

@@ -102,8 +102,8 @@ public sealed partial class MasterDataService
         if (objects.Count == 0 && summary.FileErrors.Count == 0)
             summary.FileErrors.Add($"Sheet {main.Name} chưa có {noun} nào. Điền từ dòng 3 rồi tải lên lại.");
         // Too many objects is a file error, so the whole file is rejected before any SAP read.
-        if (objects.Count > 20000)
-            summary.FileErrors.Add($"File có {objects.Count:N0} {noun}, quá {20000:N0} {noun} mỗi lần. Tách thành nhiều file.");
+        if (objects.Count > FileLimit)
+            summary.FileErrors.Add($"File có {objects.Count:N0} {noun}, quá {FileLimit:N0} {noun} mỗi lần. Tách thành nhiều file.");
         // Every file-level error stops here, before a connection is opened. In that case Plan is
         // null.
         if (summary.FileErrors.Count > 0)

@@ -121,12 +121,12 @@ public sealed partial class MasterDataService
             MasterFilter filter = ExportFilter(definition, request, type);
             // The count reads keys only, with the same 20,000 cap used for the download. When
             // Count is above the cap, TooMany is set and the per-list counts are skipped.
-            MasterReadResult counted = await reads.ReadMasterAsync(new MasterReadRequest(definition.Entity, filter, MasterReadFields.Keys, [], 20_000, true), cancellationToken);
-            MasterCountResponse response = new() { Count = counted.Count, TooMany = counted.Count > 20_000, Limit = 20_000, Source = SapReadService.SourceName(counted.Source) };
+            MasterReadResult counted = await reads.ReadMasterAsync(new MasterReadRequest(definition.Entity, filter, MasterReadFields.Keys, [], ExportLimit, true), cancellationToken);
+            MasterCountResponse response = new() { Count = counted.Count, TooMany = counted.Count > ExportLimit, Limit = ExportLimit, Source = SapReadService.SourceName(counted.Source) };
             // Xuất theo giá không có danh sách nên không đếm danh sách nào.
             List<string> lists = request.Columns == "prices" ? [] : [.. request.Lists.Where(l => definition.SheetOf(l) is { IsMain: false })];
             if (counted.Count > 0 && !response.TooMany && lists.Count > 0
-                && await reads.CountMasterListsAsync(new MasterReadRequest(definition.Entity, filter, MasterReadFields.Keys, lists, 20_000, false), cancellationToken) is { } counts)
+                && await reads.CountMasterListsAsync(new MasterReadRequest(definition.Entity, filter, MasterReadFields.Keys, lists, ExportLimit, false), cancellationToken) is { } counts)
             {
                 // A list missing from the returned counts is shown as 0 rather than being left
                 // out.
@@ -211,12 +211,12 @@ public sealed partial class MasterDataService
             {
                 MasterFilter filter = ExportFilter(definition, request, type);
                 MasterReadResult collected = await reads.ReadMasterAsync(new MasterReadRequest(definition.Entity, filter, MasterReadFields.Full,
-                    ReadLists(layout), 20_000, false, ServiceLayerSelect(definition, layout)), cancellationToken);
+                    ReadLists(layout), ExportLimit, false, ServiceLayerSelect(definition, layout)), cancellationToken);
                 // This check runs before the empty check, so an over-limit filter reports "too
                 // many" rather than "none".
                 if (collected.TooMany)
                 {
-                    throw new ArgumentException($"Có hơn {20_000:N0} {type.Noun} khớp điều kiện lọc. Lọc thêm (nhóm, khoảng mã…) rồi tải lại.");
+                    throw new ArgumentException($"Có hơn {ExportLimit:N0} {type.Noun} khớp điều kiện lọc. Lọc thêm (nhóm, khoảng mã…) rồi tải lại.");
                 }
                 if (collected.Objects.Count == 0)
                 {
