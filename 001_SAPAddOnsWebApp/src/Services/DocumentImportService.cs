@@ -104,8 +104,8 @@ public sealed partial class DocumentImportService(
             JsonElement root = json.RootElement;
             string card = Text(root, "CardCode"), reference = Text(root, "NumAtCard"), date = Text(root, "DocDate");
             // This is null when the payload has no DocumentLines array. In that case the
-            // line-count test below is skipped rather than requiring drafts with zero lines.
-            int? lines = root.TryGetProperty("DocumentLines", out JsonElement draftLines) && draftLines.ValueKind == JsonValueKind.Array ? draftLines.GetArrayLength() : null;
+            // line-count test is skipped rather than requiring drafts with zero lines.
+            int? lines = LineCount(root);
             // Pending drafts are visible only to their owner, so a duplicate by another
             // account is invisible here and remains SAP's pending-draft rule.
             // claimed drafts include others that may be identical: never pick one.
@@ -124,13 +124,7 @@ public sealed partial class DocumentImportService(
                     string entry = DocumentCopyService.Text(draft, "DocEntry");
                     if (claimed.Contains(entry)) { continue; }
                     if (DocumentCopyService.Text(draft, "AuthorizationStatus") != "dasPending") { continue; }
-                    if (reference.Length > 0 && DocumentCopyService.Text(draft, "NumAtCard") != reference) { continue; }
-                    // Only the first 10 characters of DocDate are compared, the yyyy-MM-dd part. A
-                    // draft whose DocDate carries a time still matches a payload date such as
-                    // "2024-03-01".
-                    if (date.Length >= 10 && !DocumentCopyService.Text(draft, "DocDate").StartsWith(date[..10], StringComparison.Ordinal)) { continue; }
-                    if (lines is not null && !(draft.TryGetProperty("DocumentLines", out JsonElement draftLineSet)
-                        && draftLineSet.ValueKind == JsonValueKind.Array && draftLineSet.GetArrayLength() == lines)) { continue; }
+                    if (!SameDocument(draft, reference, date, lines)) { continue; }
                     matches.Add(entry);
                 }
                 // A next link is followed only while it still points at Drafts. Any other link, or
@@ -277,7 +271,7 @@ public sealed partial class DocumentImportService(
                 + (draftCode is null ? "" : " and DocObjectCode eq '" + draftCode + "'");
             string time = DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture);
             string reference = Text(json.RootElement, "NumAtCard"), date = Text(json.RootElement, "DocDate");
-            int? lines = json.RootElement.TryGetProperty("DocumentLines", out JsonElement payloadLines) && payloadLines.ValueKind == JsonValueKind.Array ? payloadLines.GetArrayLength() : null;
+            int? lines = LineCount(json.RootElement);
             string? next = entity + "?$filter=" + Uri.EscapeDataString(filter);
             for (int page = 0; page < 10 && next is { Length: > 0 }; page += 1)
             {
@@ -287,10 +281,7 @@ public sealed partial class DocumentImportService(
                 // line count match the payload.
                 foreach (JsonElement created in probe.RootElement.GetProperty("value").EnumerateArray())
                 {
-                    if (reference.Length > 0 && Text(created, "NumAtCard") != reference) { continue; }
-                    if (date.Length >= 10 && !Text(created, "DocDate").StartsWith(date[..10], StringComparison.Ordinal)) { continue; }
-                    if (lines is not null && !(created.TryGetProperty("DocumentLines", out JsonElement createdLines)
-                        && createdLines.ValueKind == JsonValueKind.Array && createdLines.GetArrayLength() == lines)) { continue; }
+                    if (!SameDocument(created, reference, date, lines)) { continue; }
                     return (client, session, outcome with { Status = "CREATED", DocEntry = Text(created, "DocEntry"), DocNum = Text(created, "DocNum"), Error = "", Detail = $"Đã xác nhận bằng đối soát lúc {time}: SAP đã tạo chứng từ. {outcome.Detail}" });
                 }
                 next = probe.RootElement.TryGetProperty("odata.nextLink", out JsonElement nextLink)
@@ -307,6 +298,19 @@ public sealed partial class DocumentImportService(
             return (client, session, outcome with { Detail = outcome.Detail + " | Chưa đối soát được: " + Flatten(exception) });
         }
     }
+
+    // The DocumentLines count, or null when there is no DocumentLines array.
+    private static int? LineCount(JsonElement document) =>
+        document.TryGetProperty("DocumentLines", out JsonElement lines) && lines.ValueKind == JsonValueKind.Array ? lines.GetArrayLength() : null;
+
+    // A document read back after a lost response is the payload's when its NumAtCard, DocDate and
+    // line count match; a part the payload lacks is not compared. Only the first 10 characters of
+    // DocDate are compared, the yyyy-MM-dd part, so a DocDate carrying a time still matches a
+    // payload date such as "2024-03-01".
+    private static bool SameDocument(JsonElement found, string reference, string date, int? lines) =>
+        (reference.Length == 0 || Text(found, "NumAtCard") == reference)
+        && (date.Length < 10 || Text(found, "DocDate").StartsWith(date[..10], StringComparison.Ordinal))
+        && (lines is null || LineCount(found) == lines);
 
     // The source row can disappear between preview and create (another user fully converted
     // it). A missing or closed source must never become a credit note.
