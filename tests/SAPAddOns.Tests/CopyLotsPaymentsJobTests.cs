@@ -94,7 +94,11 @@ public class CopyLotsPaymentsJobTests(StandIns standIns)
         var fixedBook = Edit(workbook, "Dữ liệu", ("DocumentLines[0].Quantity", paper, 4), ("NumAtCard", second, "SM-812/HD"));
         var check = (await app.CallAsync("POST", "/api/documents/copy/check", Form(fixedBook, flow), cookie)).Json;
         Assert.Empty(Errors(check));
-        var started = await app.CallAsync("POST", "/api/documents/copy/jobs", new { Target, CheckId = check.GetProperty("checkId").GetString(), FileName = "copy.xlsx" }, cookie);
+        // Two starts of the same check at once: one creates, the other is refused while the first runs.
+        var starts = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ =>
+            app.CallAsync("POST", "/api/documents/copy/jobs", new { Target, CheckId = check.GetProperty("checkId").GetString(), FileName = "copy.xlsx" }, cookie)));
+        Assert.Single(starts, s => s.Json.GetProperty("status").GetString() == "REJECTED");
+        var started = starts.Single(s => s.Json.GetProperty("status").GetString() != "REJECTED");
         var job = await app.WaitAsync($"/api/documents/import/jobs/{started.Json.GetProperty("jobId").GetString()}", cookie);
         Assert.Equal(2, job.GetProperty("created").GetInt32());
 

@@ -12,6 +12,7 @@ public sealed partial class DocumentCopyService
 {
     private readonly ConcurrentDictionary<string, StoredCheck> _checks = new();
     private readonly ConcurrentDictionary<string, string> _running = new();
+    private readonly SemaphoreSlim _starting = new(1, 1);
     private readonly ConcurrentDictionary<string, LotCheckJob> _lotChecks = new();
 
     public DocumentCopyService(DbConfigurationService configurations, UdfSapService sap, DocumentTemplateService templates, DocumentImportService imports, IDataProtectionProvider protection, IWebHostEnvironment environment, SapReadService reads)

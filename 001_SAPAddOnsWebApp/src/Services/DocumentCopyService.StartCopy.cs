@@ -70,14 +70,111 @@ public sealed partial class DocumentCopyService
         if (rows.All(r => r.SkipStatus.Length > 0))
             return Reject("Không còn chứng từ nào cần tạo.");
 
-        // Files with no source document have no source entries to lock or re-read. Instead, one
-        // running key per check id guards them against a double start.
-        if (check.Lots?.Book.Info.NoSource ?? false)
+        // Hai lần bấm tạo cùng lúc đi lần lượt: lần sau chỉ xét chứng từ gốc đang chạy khi lần trước đã ghi khóa của nó.
+        await _starting.WaitAsync(cancellationToken);
+        try
         {
-            var runningKey = string.Concat(check.CompanyKey, "|NOSOURCE|", check.Id);
-            if (_running.TryGetValue(runningKey, out var runningJob) && _imports.GetJob(runningJob, false)?.Status == "RUNNING")
-                return Reject("Lần tạo trước của file này vẫn đang chạy. Chờ lần đó xong; muốn tạo lại các chứng từ lỗi thì dùng file kết quả.");
-            var noSource = new DocumentImportExecuteRequest
+            // Files with no source document have no source entries to lock or re-read. Instead, one
+            // running key per check id guards them against a double start.
+            if (check.Lots?.Book.Info.NoSource ?? false)
+            {
+                var runningKey = string.Concat(check.CompanyKey, "|NOSOURCE|", check.Id);
+                if (_running.TryGetValue(runningKey, out var runningJob) && _imports.GetJob(runningJob, false)?.Status == "RUNNING")
+                    return Reject("Lần tạo trước của file này vẫn đang chạy. Chờ lần đó xong; muốn tạo lại các chứng từ lỗi thì dùng file kết quả.");
+                var noSource = new DocumentImportExecuteRequest
+                {
+                    DocumentType = check.TargetType,
+                    Target = request.Target,
+                    Rows = rows,
+                    SourceSheets = check.Response.SourceSheets,
+                    File = check.Response.File,
+                    FileName = request.FileName,
+                    AsDraft = request.AsDraft,
+                    Layout = "COPY",
+                    ReconcileByNumbers = true,
+                    ReadNumbers = (numbers, token) => new RunningContext { service = this, request = request, check = check }.ReadLineNumbers(numbers, token),
+                };
+                AttachLots(noSource, check, check.Lots, request.Target);
+                var started = _imports.StartJob(noSource);
+                // The key is recorded only when the job was not rejected.
+                if (started.Status != "REJECTED")
+                    _running[runningKey] = started.JobId;
+                return started;
+            }
+
+            var quantities = new List<(int Entry, int Line, double Quantity)>();
+            foreach (var row in rows.Where(r => r.SkipStatus.Length == 0))
+            {
+                using var payload = JsonDocument.Parse(row.Payload);
+                foreach (var line in payload.RootElement.GetProperty("DocumentLines").EnumerateArray())
+                    quantities.Add((Int(line, "BaseEntry", 0), Int(line, "BaseLine", 0), Number(line, "Quantity") ?? 0d));
+            }
+
+            // Lần tạo trước còn chạy trên cùng chứng từ gốc thì từ chối lần mới, tránh tạo trùng.
+            var entries = quantities.Select(q => q.Entry).Distinct().ToList();
+            // This is checked before the SAP re-read, so a busy run is reported without a round trip.
+            // The check only covers jobs whose status is still "RUNNING"; finished jobs leave their
+            // key in _running and do not block.
+            var busy = entries.Where(IsRunning).ToList();
+            if (busy.Count > 0)
+                return Reject($"Đang có lần tạo khác chạy trên {busy.Count} chứng từ gốc của file này. Chờ lần đó xong, rồi bấm \"Kiểm tra lại\" trước khi tạo.");
+
+            Dictionary<int, JsonElement> sources;
+            try
+            {
+                await using var reads = _reads.Open(request.Target);
+                sources = await SourceDocumentsAsync(reads, check.SourceType, entries, SapDocumentFields.Compact, null, cancellationToken);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                return Reject(string.Concat("Không đọc lại được chứng từ gốc từ SAP nên chưa tạo chứng từ nào: ", ex.Message));
+            }
+
+            var changes = new List<string>();
+            var allowOver = Flow(check.SourceType, check.TargetType).AllowOverQuantity;
+            foreach (var document in quantities.GroupBy(q => q.Entry))
+            {
+                var name = DocumentCopyWorkbook.Name(check.SourceType);
+                var found = sources.TryGetValue(document.Key, out var source);
+                // A document missing from the re-read counts as closed. A status that is present but
+                // not "bost_Open" also counts as closed, while an empty status is treated as still
+                // open.
+                if (!found || Text(source, "DocumentStatus") is { Length: > 0 } status && status != "bost_Open")
+                {
+                    changes.Add(string.Concat(name, " ", found ? Text(source, "DocNum") : document.Key.ToString(CultureInfo.InvariantCulture), " đã đóng"));
+                    continue;
+                }
+
+                var lines = source.TryGetProperty("DocumentLines", out var documentLines) && documentLines.ValueKind == JsonValueKind.Array
+                    ? documentLines.EnumerateArray().ToList()
+                    : new List<JsonElement>();
+                // Several file rows may draw on the same source line, so quantities are summed per
+                // line before comparing. Two rows of 3 against a line with 5 open are rejected even
+                // though each row fits alone.
+                foreach (var line in document.GroupBy(q => q.Line))
+                {
+                    // Lines are matched by LineNum, not by array position. A missing line yields a
+                    // default JsonElement whose ValueKind is Undefined, so hasLine is false and the
+                    // remaining quantity is 0.
+                    var sourceLine = lines.FirstOrDefault(l => Int(l, "LineNum", -1) == line.Key);
+                    var hasLine = sourceLine.ValueKind == JsonValueKind.Object;
+                    var open = hasLine && Text(sourceLine, "LineStatus") is "" or "bost_Open";
+                    var remaining = open ? OpenQuantity(sourceLine) : 0d;
+                    var wanted = line.Sum(q => q.Quantity);
+                    // Reject when nothing is left open on the line, or when the summed quantity
+                    // exceeds the remaining one and the flow forbids over-quantity. The 1e-09 margin
+                    // keeps float rounding from flagging an exact match: remaining 2.5 and wanted
+                    // 2.5000000001 still pass.
+                    if (remaining <= 0d || !allowOver && wanted > remaining + 1e-09)
+                        changes.Add($"{name} {Text(source, "DocNum")} dòng #{(hasLine ? Int(sourceLine, "VisualOrder", line.Key) + 1 : line.Key + 1)} nay còn {Format(remaining)}");
+                }
+            }
+            // Any single change rejects the whole run, so no target document is created from stale
+            // data. Only the first five messages are shown.
+            if (changes.Count > 0)
+                return Reject(string.Concat("Từ lúc kiểm tra, SAP đã thay đổi nên chưa tạo chứng từ nào: ", string.Join("; ", changes.Take(5)), changes.Count > 5 ? "…" : "", ". Bấm \"Kiểm tra lại\" để đọc số mới rồi sửa file nếu cần."));
+
+            var execute = new DocumentImportExecuteRequest
             {
                 DocumentType = check.TargetType,
                 Target = request.Target,
@@ -87,118 +184,30 @@ public sealed partial class DocumentCopyService
                 FileName = request.FileName,
                 AsDraft = request.AsDraft,
                 Layout = "COPY",
-                ReconcileByNumbers = true,
-                ReadNumbers = (numbers, token) => new RunningContext { service = this, request = request, check = check }.ReadLineNumbers(numbers, token),
+                CopyFrom = new DocumentCopyContext
+                {
+                    SourceType = check.SourceType,
+                    DownloadedAt = check.Marker.DownloadedAt,
+                    LockedFields = check.Marker.Locked.ToList(),
+                    NewDocumentFields = check.Marker.NewDocument.ToList(),
+                    AllowOverQuantity = allowOver,
+                    Template = request.Target is not null ? ExportTemplate(request.Target, check.SourceType) : null,
+                },
             };
-            AttachLots(noSource, check, check.Lots, request.Target);
-            var started = _imports.StartJob(noSource);
-            // The key is recorded only when the job was not rejected.
-            if (started.Status != "REJECTED")
-                _running[runningKey] = started.JobId;
-            return started;
-        }
-
-        var quantities = new List<(int Entry, int Line, double Quantity)>();
-        foreach (var row in rows.Where(r => r.SkipStatus.Length == 0))
-        {
-            using var payload = JsonDocument.Parse(row.Payload);
-            foreach (var line in payload.RootElement.GetProperty("DocumentLines").EnumerateArray())
-                quantities.Add((Int(line, "BaseEntry", 0), Int(line, "BaseLine", 0), Number(line, "Quantity") ?? 0d));
-        }
-
-        // Lần tạo trước còn chạy trên cùng chứng từ gốc thì từ chối lần mới, tránh tạo trùng.
-        var entries = quantities.Select(q => q.Entry).Distinct().ToList();
-        // This is checked before the SAP re-read, so a busy run is reported without a round trip.
-        // The check only covers jobs whose status is still "RUNNING"; finished jobs leave their
-        // key in _running and do not block.
-        var busy = entries.Where(IsRunning).ToList();
-        if (busy.Count > 0)
-            return Reject($"Đang có lần tạo khác chạy trên {busy.Count} chứng từ gốc của file này. Chờ lần đó xong, rồi bấm \"Kiểm tra lại\" trước khi tạo.");
-
-        Dictionary<int, JsonElement> sources;
-        try
-        {
-            await using var reads = _reads.Open(request.Target);
-            sources = await SourceDocumentsAsync(reads, check.SourceType, entries, SapDocumentFields.Compact, null, cancellationToken);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            return Reject(string.Concat("Không đọc lại được chứng từ gốc từ SAP nên chưa tạo chứng từ nào: ", ex.Message));
-        }
-
-        var changes = new List<string>();
-        var allowOver = Flow(check.SourceType, check.TargetType).AllowOverQuantity;
-        foreach (var document in quantities.GroupBy(q => q.Entry))
-        {
-            var name = DocumentCopyWorkbook.Name(check.SourceType);
-            var found = sources.TryGetValue(document.Key, out var source);
-            // A document missing from the re-read counts as closed. A status that is present but
-            // not "bost_Open" also counts as closed, while an empty status is treated as still
-            // open.
-            if (!found || Text(source, "DocumentStatus") is { Length: > 0 } status && status != "bost_Open")
+            if (check.Lots != null)
+                AttachLots(execute, check, check.Lots, request.Target);
+            var response = _imports.StartJob(execute);
+            if (response.Status != "REJECTED")
             {
-                changes.Add(string.Concat(name, " ", found ? Text(source, "DocNum") : document.Key.ToString(CultureInfo.InvariantCulture), " đã đóng"));
-                continue;
+                foreach (var entry in entries)
+                    _running[RunningKey(entry)] = response.JobId;
             }
-
-            var lines = source.TryGetProperty("DocumentLines", out var documentLines) && documentLines.ValueKind == JsonValueKind.Array
-                ? documentLines.EnumerateArray().ToList()
-                : new List<JsonElement>();
-            // Several file rows may draw on the same source line, so quantities are summed per
-            // line before comparing. Two rows of 3 against a line with 5 open are rejected even
-            // though each row fits alone.
-            foreach (var line in document.GroupBy(q => q.Line))
-            {
-                // Lines are matched by LineNum, not by array position. A missing line yields a
-                // default JsonElement whose ValueKind is Undefined, so hasLine is false and the
-                // remaining quantity is 0.
-                var sourceLine = lines.FirstOrDefault(l => Int(l, "LineNum", -1) == line.Key);
-                var hasLine = sourceLine.ValueKind == JsonValueKind.Object;
-                var open = hasLine && Text(sourceLine, "LineStatus") is "" or "bost_Open";
-                var remaining = open ? OpenQuantity(sourceLine) : 0d;
-                var wanted = line.Sum(q => q.Quantity);
-                // Reject when nothing is left open on the line, or when the summed quantity
-                // exceeds the remaining one and the flow forbids over-quantity. The 1e-09 margin
-                // keeps float rounding from flagging an exact match: remaining 2.5 and wanted
-                // 2.5000000001 still pass.
-                if (remaining <= 0d || !allowOver && wanted > remaining + 1e-09)
-                    changes.Add($"{name} {Text(source, "DocNum")} dòng #{(hasLine ? Int(sourceLine, "VisualOrder", line.Key) + 1 : line.Key + 1)} nay còn {Format(remaining)}");
-            }
+            return response;
         }
-        // Any single change rejects the whole run, so no target document is created from stale
-        // data. Only the first five messages are shown.
-        if (changes.Count > 0)
-            return Reject(string.Concat("Từ lúc kiểm tra, SAP đã thay đổi nên chưa tạo chứng từ nào: ", string.Join("; ", changes.Take(5)), changes.Count > 5 ? "…" : "", ". Bấm \"Kiểm tra lại\" để đọc số mới rồi sửa file nếu cần."));
-
-        var execute = new DocumentImportExecuteRequest
+        finally
         {
-            DocumentType = check.TargetType,
-            Target = request.Target,
-            Rows = rows,
-            SourceSheets = check.Response.SourceSheets,
-            File = check.Response.File,
-            FileName = request.FileName,
-            AsDraft = request.AsDraft,
-            Layout = "COPY",
-            CopyFrom = new DocumentCopyContext
-            {
-                SourceType = check.SourceType,
-                DownloadedAt = check.Marker.DownloadedAt,
-                LockedFields = check.Marker.Locked.ToList(),
-                NewDocumentFields = check.Marker.NewDocument.ToList(),
-                AllowOverQuantity = allowOver,
-                Template = request.Target is not null ? ExportTemplate(request.Target, check.SourceType) : null,
-            },
-        };
-        if (check.Lots != null)
-            AttachLots(execute, check, check.Lots, request.Target);
-        var response = _imports.StartJob(execute);
-        if (response.Status != "REJECTED")
-        {
-            foreach (var entry in entries)
-                _running[RunningKey(entry)] = response.JobId;
+            _starting.Release();
         }
-        return response;
 
         string RunningKey(int entry) =>
             string.Concat(check.CompanyKey, "|", check.SourceType, "|", entry.ToString(CultureInfo.InvariantCulture));
