@@ -69,8 +69,9 @@ public sealed partial class MasterDataService
         // Số dòng SAP (LinesNum) thuộc mã nào thì chồng mã vào bên trái — cũng là cột mã (v2 #30).
         foreach (var sheet in definition.FileLists.Where(s => s.KeyContainer != null))
             foreach (var key in Enumerable.Reverse(sheet.KeyProperties))
-                if (!columns.Any(c => c.Path == sheet.Collection + "." + key))
-                    columns.Insert(columns.FindIndex(c => c.Path == sheet.Collection + ".LinesNum"),
+                if (!columns.Any(c => c.Path == sheet.Collection + "." + key)
+                    && columns.FindIndex(c => c.Path == sheet.Collection + ".LinesNum") is var at and >= 0)
+                    columns.Insert(at,
                         new DocumentTemplateColumn
                         {
                             Path = sheet.Collection + "." + key,
