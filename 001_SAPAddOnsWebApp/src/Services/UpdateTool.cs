@@ -137,6 +137,7 @@ public static class UpdateTool {
             _work = Path.Combine(_install, "cap-nhat");
             _runner = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             _from = UpdateFiles.Version(configuration);
+            _http = args.Contains("--http");
             // The runner must live under the cap-nhat folder because Mirror overwrites the install
             // folder while excluding cap-nhat; a runner started from the install folder itself
             // would be overwriting its own files.
